@@ -1,0 +1,10 @@
+namespace CTEPDotNetLib
+{
+    /// <summary>
+    /// Receives terminal state changes as TerminalEvents values.
+    /// </summary>
+    public interface IServiceNotificationsListener
+    {
+        void OnTerminalEvent(TerminalEvent terminalEvent);
+    }
+}

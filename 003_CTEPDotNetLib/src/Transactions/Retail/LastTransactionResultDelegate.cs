@@ -1,0 +1,7 @@
+namespace CTEPDotNetLib.Transactions.Retail
+{
+    /// <summary>
+    /// Called with the details of the last transaction.
+    /// </summary>
+    public delegate void LastTransactionResultDelegate(LastTransactionResult result);
+}

@@ -1,0 +1,31 @@
+using AvaloniaTools;
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Avalonia.Markup.Xaml;
+
+namespace Frontoffice.GUI;
+
+/// <summary>
+/// Waits for the database sync; closes with false when it finishes, true when the user cancels.
+/// </summary>
+public class AwaitDatabaseWindow : WindowHelper
+{
+    public AwaitDatabaseWindow()
+    {
+        // Hook events
+        Platform.DatabaseSync.OnSyncFinished += ExitApplication;
+        AvaloniaXamlLoader.Load(this);
+    }
+
+    private void ExitApplication()
+    {
+        // Does not unsubscribe, so the handler stays attached after closing.
+        Close(false);
+    }
+
+    private void CancelRequest(object Sender, RoutedEventArgs Args)
+    {
+        Platform.DatabaseSync.OnSyncFinished -= ExitApplication;
+        Close(true);
+    }
+}

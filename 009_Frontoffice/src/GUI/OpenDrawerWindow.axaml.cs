@@ -1,0 +1,53 @@
+using Avalonia.Controls;
+using Avalonia.Threading;
+using AvaloniaTools;
+using System;
+using System.Threading;
+
+namespace Frontoffice.GUI
+{
+    /// <summary>
+    /// Shows how long the drawer has been open
+    /// </summary>
+    public partial class OpenDrawerWindow : WindowHelper
+    {
+        /// <summary>
+        /// The thread only checks this token once, before its loop starts.
+        /// </summary>
+        CancellationTokenSource CancelTimerToken = new CancellationTokenSource();
+
+        /// <summary>
+        /// Create a window
+        /// </summary>
+        public OpenDrawerWindow()
+        {
+            InitializeComponent();
+
+            // A background thread counts seconds so the UI thread is never blocked by the one
+            // second sleep.
+            new System.Threading.Thread(() =>
+            {
+                int Seconds = 0;
+                if (CancelTimerToken.IsCancellationRequested)
+                {
+                    return;
+                }
+
+                // The loop has no exit condition of its own.
+                while (true)
+                {
+                    // Set the timer in the main thread
+                    Dispatcher.UIThread.InvokeAsync(() =>
+                    {
+                        // Controls may only be changed on the UI thread, so the text is posted
+                        // there; mm:ss shows 75 seconds as 01:15.
+                        FindElement<TextBlock>("Timer").Text = TimeSpan.FromSeconds(Seconds).ToString(@"mm\:ss");
+                    });
+
+                    Seconds++;
+                    Thread.Sleep(1000);
+                }
+            }).Start();
+        }
+    }
+}

@@ -1,0 +1,421 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Collections.Immutable;
+using System.Runtime.CompilerServices;
+using System.Runtime.Versioning;
+using System.Threading.Tasks;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Selection;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
+using Avalonia.Data.Core;
+using Avalonia.Input;
+using Avalonia.Input.TextInput;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Markup.Xaml;
+using Avalonia.Media;
+using Avalonia.Platform;
+using Avalonia.Styling;
+using Avalonia.Threading;
+using AvaloniaTools;
+using CheckoutCore;
+using CheckoutCore.Hardware;
+using Database.Drivers;
+using HorecaClient;
+using HorecaClient.GUI;
+using IO_Tools;
+using Moment;
+using Moment.Localization;
+using Evrino.HorecaEvents;
+using NP.Utilities;
+using Platform;
+using Platform.GUI;
+using Platform.GUI.Messages;
+using UDPEvents;
+
+namespace Frontoffice.GUI;
+
+public class SettingsWindow : WindowHelper
+{
+	private struct HorecaHostRecord
+	{
+		public string Type { get; set; }
+
+		public HorecaHostDetails HostDetails { get; set; }
+	}
+
+	private SettingsObject CurrentSettings;
+
+	public TextBlock LastDatabaseSync;
+
+	public TextBox DeviceDescription;
+
+	public ComboBox Configuration;
+
+	public ComboBox SaleZone;
+
+	public ComboBox StartOnBoot;
+
+	public ComboBox Fullscreen;
+
+	public ComboBox OnScreenKeyboard;
+
+	public ComboBox DarkMode;
+
+	public DataGrid Hardware;
+
+	public bool IsInitial;
+
+	private DataGrid HorecaHosts;
+
+	private Button HorecaHostsDiscover;
+
+	private int SelectedHostIndex = -1;
+
+	public SettingsWindow()
+	{
+		AvaloniaXamlLoader.Load(this);
+		LastDatabaseSync = ((WindowHelper)this).FindElement<TextBlock>("LastSyncText");
+		Hardware = ((WindowHelper)this).FindElement<DataGrid>("Hardware");
+		DeviceDescription = ((WindowHelper)this).FindElement<TextBox>("DeviceDescription");
+		Configuration = ((WindowHelper)this).FindElement<ComboBox>("Configuration");
+		SaleZone = ((WindowHelper)this).FindElement<ComboBox>("SaleZone");
+		StartOnBoot = ((WindowHelper)this).FindElement<ComboBox>("StartOnBoot");
+		Fullscreen = ((WindowHelper)this).FindElement<ComboBox>("Fullscreen");
+		OnScreenKeyboard = ((WindowHelper)this).FindElement<ComboBox>("OnScreenKeyboard");
+		DarkMode = ((WindowHelper)this).FindElement<ComboBox>("DarkMode");
+		LoadConfigurations();
+		LoadSaleZones();
+		UpdateLastDatabaseSyncTimestamp();
+		// Settings are fetched only after both lists are filled, so the stored ids can be matched
+		// against the freshly loaded items.
+		CurrentSettings = Platform.Settings.FetchSettings();
+		DeviceDescription.Text = CurrentSettings.DeviceDescription;
+		ComboBoxHelper.SelectByItem(Configuration, CurrentSettings.ConfigurationId);
+		ComboBoxHelper.SelectByItem(SaleZone, CurrentSettings.SaleZoneId);
+		// Any stored value other than "Y" shows as "N", so the combo always has a matching tag.
+		ComboBoxHelper.SelectByTag(StartOnBoot, (object)((CurrentSettings.StartOnBoot == "Y") ? "Y" : "N"));
+		ComboBoxHelper.SelectByTag(Fullscreen, (object)((CurrentSettings.Fullscreen == "Y") ? "Y" : "N"));
+		ComboBoxHelper.SelectByTag(OnScreenKeyboard, (object)((CurrentSettings.OnScreenKeyBoard == "Y") ? "Y" : "N"));
+		// Only "AUTO" and "ON" are kept as stored; every other value is shown and later saved as
+		// "OFF".
+		ComboBoxHelper.SelectByTag(DarkMode, (object)((CurrentSettings.DarkMode == "AUTO" || CurrentSettings.DarkMode == "ON") ? CurrentSettings.DarkMode : "OFF"));
+		CreateHardwareList();
+		// The Horeca panel stays hidden unless the device is configured and the module is
+		// available, and HorecaHosts is only assigned here.
+		if (PlatformAPI.DeviceConfigurated(true) && PlatformAPI.ModuleAvailable("Horeca"))
+		{
+			InitializeHoreca();
+		}
+	}
+
+	/// <summary>
+	/// Used for the start-up settings dialog; it makes Cancel end the whole process instead of just
+	/// closing.
+	/// </summary>
+	public SettingsWindow Initial()
+	{
+		((WindowBase)this).Width = 980.0;
+		((WindowBase)this).Height = 700.0;
+		IsInitial = true;
+		return this;
+	}
+
+	private void UpdateLastDatabaseSyncTimestamp()
+	{
+		// The resource text holds a "{0}" placeholder that is replaced with the last sync time,
+		// parsed as "YYYY-MM-DD HH:mm:ss" and shown as "LL HH:mm:ss".
+		LastDatabaseSync.Text = ((object)ResourceNodeExtensions.FindResource((IResourceHost)(object)this, (object)"Settings_Database_LastSync")).ToString().Replace("{0}", new Moment.Moment(DatabaseSync.GetLastSyncTimestamp(), "YYYY-MM-DD HH:mm:ss").ToString("LL HH:mm:ss"));
+	}
+
+	public async void SyncDatabase(object Sender, RoutedEventArgs EventArgs)
+	{
+		await DatabaseSynchronisation.SyncDatabaseWithWindow(ShowErrors: false, this);
+		UpdateLastDatabaseSyncTimestamp();
+		// Reloading resets the selection to the first item, so the saved configuration id is
+		// re-selected straight after.
+		LoadConfigurations();
+		ComboBoxHelper.SelectByItem(Configuration, CurrentSettings.ConfigurationId);
+	}
+
+	public async void ForceSyncDatabase(object Sender, RoutedEventArgs EventArgs)
+	{
+		if (await ((WindowHelper)WindowHelper.CreateWindow<Confirm>().WithMessage(((object)ResourceNodeExtensions.FindResource((IResourceHost)(object)this, (object)"Settings_Database_ForceSync_Confirm")).ToString())).ShowDialog<bool>((WindowHelper)this))
+		{
+			await DatabaseSynchronisation.SyncDatabaseWithWindow(ShowErrors: true, this);
+			UpdateLastDatabaseSyncTimestamp();
+			LoadConfigurations();
+			ComboBoxHelper.SelectByItem(Configuration, CurrentSettings.ConfigurationId);
+			// After a forced sync the open receipts may be reset, and a parent main window then
+			// reloads its active receipts.
+			if (PlatformAPI.CheckOrderReset())
+			{
+				Receipts.Reset();
+				if (base.GetParentWindow() is MainWindow mainWindow)
+				{
+					mainWindow.LoadActiveReceipts();
+				}
+			}
+		}
+	}
+
+	/// <summary>
+	/// The generated list starts with a "Select" entry, which is selected by default and which Save
+	/// treats as id 0.
+	/// </summary>
+	private void LoadConfigurations()
+	{
+		try
+		{
+			((ItemsControl)Configuration).Items = (IEnumerable)ComboBoxHelper.GenerateListFromResultset(CheckoutCore.POSConfigurations.FetchAvailableConfigurations(), "config_configId", "config_description", ((object)ResourceNodeExtensions.FindResource((IResourceHost)(object)this, (object)"Select")).ToString());
+			((SelectingItemsControl)Configuration).SelectedIndex = 0;
+		}
+		catch (Exception e)
+		{
+			((WindowHelper)WindowHelper.CreateWindow<Alert>().WithException(e)).ShowDialog((WindowHelper)this);
+		}
+	}
+
+	private void LoadSaleZones()
+	{
+		try
+		{
+			((ItemsControl)SaleZone).Items = (IEnumerable)ComboBoxHelper.GenerateListFromResultset(CheckoutCore.SaleZones.FetchSaleZones(), "zone_zoneId", "zone_description", ((object)ResourceNodeExtensions.FindResource((IResourceHost)(object)this, (object)"Select")).ToString());
+			((SelectingItemsControl)SaleZone).SelectedIndex = 0;
+		}
+		catch (Exception e)
+		{
+			((WindowHelper)WindowHelper.CreateWindow<Alert>().WithException(e)).ShowDialog((WindowHelper)this);
+		}
+	}
+
+	private void CreateHardwareList()
+	{
+		// The list is a copy, so the extra "NEW" row is never added to CurrentSettings.Hardware.
+		List<HardwareDeviceObject> list = new List<HardwareDeviceObject>(CurrentSettings.Hardware);
+		// This trailing row with DeviceId "NEW" is how the grid offers adding a device;
+		// HandleEditHardware relies on that id.
+		list.Add(new HardwareDeviceObject
+		{
+			DeviceId = "NEW",
+			DeviceType = ((object)ResourceNodeExtensions.FindResource((IResourceHost)(object)this, (object)"Tree_Add_New")).ToString()
+		});
+		Hardware.Items = list;
+	}
+
+	public async void Save(object Sender, RoutedEventArgs EventArgs)
+	{
+		CurrentSettings.DeviceDescription = DeviceDescription.Text;
+		// Id 0 stands for "nothing selected" and is rejected further down.
+		CurrentSettings.ConfigurationId = ((CollectionUtils.Count(((ItemsControl)Configuration).Items) > 0) ? AvaloniaTools.Parsers.ParseInt((object)((ComboBoxItemPair)((SelectingItemsControl)Configuration).SelectedItem).Value) : 0);
+		CurrentSettings.SaleZoneId = ((CollectionUtils.Count(((ItemsControl)SaleZone).Items) > 0) ? AvaloniaTools.Parsers.ParseInt((object)((ComboBoxItemPair)((SelectingItemsControl)SaleZone).SelectedItem).Value) : 0);
+		CurrentSettings.StartOnBoot = ((object)((Control)(ComboBoxItem)((SelectingItemsControl)StartOnBoot).SelectedItem).Tag).ToString();
+		CurrentSettings.Fullscreen = ((object)((Control)(ComboBoxItem)((SelectingItemsControl)Fullscreen).SelectedItem).Tag).ToString();
+		CurrentSettings.OnScreenKeyBoard = ((object)((Control)(ComboBoxItem)((SelectingItemsControl)OnScreenKeyboard).SelectedItem).Tag).ToString();
+		CurrentSettings.DarkMode = ((object)((Control)(ComboBoxItem)((SelectingItemsControl)DarkMode).SelectedItem).Tag).ToString();
+		try
+		{
+			// Each exception message is a resource key that the catch block resolves into the text
+			// shown in the alert.
+			if (CurrentSettings.DeviceDescription.Equals(""))
+			{
+				throw new Exception("Settings_POS_Exception_CheckoutName");
+			}
+			int configurationId = CurrentSettings.ConfigurationId;
+			if (configurationId == 0)
+			{
+				throw new Exception("Settings_POS_Exception_Configuration");
+			}
+			configurationId = CurrentSettings.SaleZoneId;
+			if (configurationId == 0)
+			{
+				throw new Exception("Settings_POS_Exception_SaleZone");
+			}
+			// The rename is sent to the platform only if it differs from the stored name, and
+			// before saving, so a failed call leaves the local settings unsaved.
+			if (!Platform.Settings.FetchSettings().DeviceDescription.Equals(DeviceDescription.Text))
+			{
+				await PlatformAPI.UpdateDeviceDescription(DeviceDescription.Text);
+			}
+			Platform.Settings.SaveSettings(CurrentSettings);
+			((Window)this).Close(true);
+		}
+		catch (Exception ex)
+		{
+			((WindowHelper)WindowHelper.CreateWindow<Alert>().WithMessage(((object)ResourceNodeExtensions.FindResource((IResourceHost)(object)this, (object)ex.Message)).ToString())).ShowDialog((WindowHelper)(object)this);
+		}
+	}
+
+	public void Cancel(object Sender, RoutedEventArgs EventArgs)
+	{
+		if (IsInitial)
+		{
+			// During the initial setup there is nothing to return to, so cancelling exits the
+			// application.
+			Environment.Exit(0);
+		}
+		((WindowHelper)this).Close((object)false);
+	}
+
+	public async void HandleEditHardware(object Sender, RoutedEventArgs Args)
+	{
+		HardwareDeviceObject hardwareDeviceObject = (HardwareDeviceObject)((DataGrid)Hardware).SelectedItem;
+		HardwareDeviceObject editedDevice;
+		if (!hardwareDeviceObject.DeviceId.Equals("NEW"))
+		{
+			editedDevice = await WindowHelper.CreateWindow<DeviceWindow>().AllDevices(CurrentSettings.Hardware).EditDevice(hardwareDeviceObject).ShowDialog<HardwareDeviceObject>((WindowHelper)this);
+		}
+		else
+		{
+			editedDevice = await WindowHelper.CreateWindow<DeviceWindow>().AllDevices(CurrentSettings.Hardware).ShowDialog<HardwareDeviceObject>((WindowHelper)this);
+		}
+		if (editedDevice == null)
+		{
+			return;
+		}
+		// A device id that matches an existing entry replaces it, or removes it when Deleted is
+		// set; otherwise the device is appended as new.
+		for (int index = 0; index < CurrentSettings.Hardware.Count; index++)
+		{
+			if (CurrentSettings.Hardware[index].DeviceId.Equals(editedDevice.DeviceId))
+			{
+				if (editedDevice.Deleted)
+				{
+					CurrentSettings.Hardware.RemoveAt(index);
+				}
+				else
+				{
+					CurrentSettings.Hardware[index] = editedDevice;
+				}
+				CreateHardwareList();
+				return;
+			}
+		}
+		CurrentSettings.Hardware.Add(editedDevice);
+		CreateHardwareList();
+	}
+
+	public async void ExitApplication(object Sender, RoutedEventArgs Args)
+	{
+		// While a sync runs the user may choose to wait; a true result from that dialog cancels
+		// the exit.
+		if (DatabaseSync.IsSyncing && await ((WindowHelper)WindowHelper.CreateWindow<AwaitDatabaseWindow>()).ShowDialog<bool>((WindowHelper)this))
+		{
+			return;
+		}
+		CurrentState.SetAccountId(0);
+		Process.KillAllIOProcesses();
+		Environment.Exit(0);
+	}
+
+	private void HandleWindowOpened(object Sender, EventArgs Args)
+	{
+		// The on-screen keyboard is not set up when the window is opened from the splash screen
+		// during start-up.
+		if (!(base.GetParentWindow() is Splash))
+		{
+			((WindowHelper)this).HandleOnScreenKeyboardInitialization(Sender, Args);
+		}
+	}
+
+	private void InitializeHoreca()
+	{
+		((Visual)((WindowHelper)this).FindElement<Border>("HorecaSettings")).IsVisible = true;
+		HorecaHosts = ((WindowHelper)this).FindElement<DataGrid>("HorecaHosts");
+		HorecaHostsDiscover = ((WindowHelper)this).FindElement<Button>("HorecaHostsDiscover");
+		DiscoverHorecaHosts();
+	}
+
+	private async void DiscoverHorecaHosts(object Sender = null, RoutedEventArgs Args = null)
+	{
+		// The "SEARCHING" placeholder stays last, because hosts that are found are inserted at
+		// index 0.
+		List<HorecaHostRecord> FoundHosts = new List<HorecaHostRecord>
+		{
+			new HorecaHostRecord
+			{
+				Type = "SEARCHING"
+			}
+		};
+		((ItemsControl)HorecaHosts).Items = FoundHosts.ToArray();
+		((InputElement)HorecaHostsDiscover).IsEnabled = false;
+		HorecaHostDiscovery handler = delegate(object O, HostDiscoveryArgs Args)
+		{
+			// Discovery events can come from outside the UI thread, so the grid update is
+			// marshalled to the dispatcher.
+			Dispatcher.UIThread.InvokeAsync(delegate
+			{
+				FoundHosts.Insert(0, new HorecaHostRecord
+				{
+					Type = "HOST",
+					HostDetails = HorecaHostDetails.FromEventArgs(Args)
+				});
+				((ItemsControl)HorecaHosts).Items = FoundHosts.ToArray();
+				// Replacing Items clears the selection, so the index saved by
+				// HandleSelectedHostRecord is put back.
+				HorecaHosts.SelectedIndex = SelectedHostIndex;
+			}, DispatcherPriority.Normal);
+		};
+		HorecaEvents events = HorecaHostConnection.GetHostBroadcastConnection();
+		events.OnHostDiscovery += handler;
+		events.FireEvent("HostDiscoveryRequest", EventArgs.Empty);
+		// Hosts are collected for a fixed window of five seconds, after which the handler is
+		// detached.
+		await Task.Delay(5000);
+		events.OnHostDiscovery -= handler;
+		// This removes the "SEARCHING" placeholder, which is always the last element.
+		FoundHosts.RemoveAt(FoundHosts.Count - 1);
+		if (FoundHosts.Count == 0)
+		{
+			FoundHosts.Add(new HorecaHostRecord
+			{
+				Type = "NONE"
+			});
+		}
+		((ItemsControl)HorecaHosts).Items = FoundHosts.ToArray();
+		HorecaHosts.SelectedIndex = SelectedHostIndex;
+		((InputElement)HorecaHostsDiscover).IsEnabled = true;
+	}
+
+	private void HandleSelectedHostRecord(object Sender, SelectionChangedEventArgs Args)
+	{
+		SelectedHostIndex = HorecaHosts.SelectedIndex;
+		// Only "HOST" rows can stay selected; placeholder rows are unselected at once. The
+		// previous index is still stored, so a later refresh can select it again.
+		if (HorecaHosts.SelectedIndex != -1 && ((HorecaHostRecord)HorecaHosts.SelectedItem).Type != "HOST")
+		{
+			HorecaHosts.SelectedIndex = -1;
+		}
+	}
+
+	public async void HandleHorecaHostWindow(object Sender, RoutedEventArgs Args)
+	{
+		HorecaHostRecord SelectedHost = (HorecaHostRecord)HorecaHosts.SelectedItem;
+		if (!(SelectedHost.Type == "HOST"))
+		{
+			return;
+		}
+		// An unregistered host is registered first and gets a database sync before its details
+		// window opens; a null result from registration cancels the whole step.
+		if (!((HostDiscoveryArgs)SelectedHost.HostDetails).Registered)
+		{
+			if (await ((WindowHelper)WindowHelper.CreateWindow<RegisterHorecaHostWindow>().ForHost(SelectedHost.HostDetails)).ShowDialog<string>((WindowHelper)this) == null)
+			{
+				return;
+			}
+			// The list is refreshed in the background so the registered state shows up, while the
+			// sync dialog runs.
+			DiscoverHorecaHosts();
+			await ((WindowHelper)WindowHelper.CreateWindow<DatabaseSyncWindow>().Sync(SelectedHost.HostDetails, true)).ShowDialog((WindowHelper)this);
+		}
+		if (await ((WindowHelper)WindowHelper.CreateWindow<HorecaHostDetailsWindow>().ForHost(SelectedHost.HostDetails)).ShowDialog<bool>((WindowHelper)this))
+		{
+			DiscoverHorecaHosts();
+		}
+	}
+}

@@ -1,0 +1,129 @@
+using System;
+using System.Threading.Tasks;
+using Avalonia.Data;
+using Avalonia.Media;
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml;
+using AvaloniaTools;
+using Platform;
+using Platform.API;
+using Platform.GUI.Messages;
+using Newtonsoft.Json.Linq;
+using Moment;
+
+namespace HorecaClient.GUI{
+
+    public class HorecaHostDetailsWindow : WindowHelper{
+
+        TextBox HostDescription;
+
+        TextBox HostOSVersion;
+
+        TextBox HostIPAddress;
+
+        TextBox HostPhysicalAddress;
+
+        TextBlock LastDatabaseSync;
+
+        HorecaHostDetails WindowHostDetails;
+
+        public HorecaHostDetailsWindow(){
+            InitializeComponent();
+            HostDescription=FindElement<TextBox>("HostDescription");
+            HostOSVersion=FindElement<TextBox>("HostOSVersion");
+            HostIPAddress=FindElement<TextBox>("HostIPAddress");
+            HostPhysicalAddress=FindElement<TextBox>("HostPhysicalAddress");
+            LastDatabaseSync=FindElement<TextBlock>("LastSyncText");
+        }
+
+        private void InitializeComponent(){
+            AvaloniaXamlLoader.Load(this);
+        }
+
+        public HorecaHostDetailsWindow ForHost(HorecaHostDetails HostDetails){
+            WindowHostDetails=HostDetails;
+            // Not awaited, so the window is returned and shown while the details are still
+            // loading; fields stay empty if the request fails, since errors are swallowed.
+            LoadHostInformation();
+            return this;
+        }
+
+        public async Task LoadHostInformation(){
+            try{
+                dynamic? Response=await HorecaHostConnection.HostRequest(WindowHostDetails,"HorecaHost/Application/HostDetails",HostRequestMethod.Post);
+                HostDescription.Text=Response["device_description"].ToString();
+                HostOSVersion.Text=Response["device_operatingSystem"].ToString();
+                HostIPAddress.Text=Response["device_ipaddress"].ToString();
+                HostPhysicalAddress.Text=Response["device_physicalAddress"].ToString();
+                UpdateLastDatabaseSync(Response["device_lastDatabaseSync"].ToString());
+            }
+            catch(Exception){
+            }
+        }
+
+        /// <summary>
+        /// Asks the host for its sync time again after a sync dialog closes, so the label reflects
+        /// the sync that just ran; failures are only written to the console and the old text stays.
+        /// </summary>
+        private async Task UpdateLastDatabaseSync(){
+            try{
+                string Timestamp=await HorecaHostConnection.HostRequest(WindowHostDetails,"HorecaHost/Application/LastDatabaseSync",HostRequestMethod.Post);
+                UpdateLastDatabaseSync(Timestamp);
+            }
+            catch(Exception Error){
+                Console.Write(Error.Message);
+            }
+        }
+
+        /// <summary>
+        /// The server timestamp is parsed as "YYYY-MM-DD HH:mm:ss" and shown in long date form with
+        /// seconds; the localized resource must contain "{0}", which is replaced by that text.
+        /// </summary>
+        private void UpdateLastDatabaseSync(string Timestamp){
+            LastDatabaseSync.Text=this.FindResource("HorecaHosts_Details_Database_LastSync").ToString().Replace("{0}",new Moment.Moment(Timestamp,"YYYY-MM-DD HH:mm:ss").ToString("LL HH:mm:ss"));
+        }
+
+        public async void SyncDatabase(object Sender, global::Avalonia.Interactivity.RoutedEventArgs Args){
+            await CreateWindow<DatabaseSyncWindow>().Sync(WindowHostDetails,false).ShowDialog(this);
+            await UpdateLastDatabaseSync();
+        }
+
+        public async void ForceSyncDatabase(object Sender, global::Avalonia.Interactivity.RoutedEventArgs Args){
+            // A forced sync runs only after the user confirms; cancelling leaves the label
+            // untouched.
+            if(await CreateWindow<Confirm>().WithMessage(this.FindResource("HorecaHosts_Details_Database_ForceSync_Confirm").ToString()).ShowDialog<bool>(this)){
+                await CreateWindow<DatabaseSyncWindow>().Sync(WindowHostDetails,true).ShowDialog(this);
+                await UpdateLastDatabaseSync();
+            }
+        }
+
+        public async void Save(object Sender, global::Avalonia.Interactivity.RoutedEventArgs Args){
+            // An empty description is rejected before any request is sent.
+            if(HostDescription.Text==null || HostDescription.Text.Length==0){
+                CreateWindow<Alert>().WithMessage(this.FindResource("HorecaHost_Register_Exception").ToString()).ShowDialog(this);
+                return;
+            }
+            // An unchanged description closes with false without contacting the host, telling the
+            // caller nothing was saved.
+            if(HostDescription.Text==WindowHostDetails.Description){
+                Close(false);
+                return;
+            }
+            try{
+                await HorecaHostConnection.HostRequest(WindowHostDetails,"HorecaHost/Application/UpdateHostDescription",HostRequestMethod.Post,new JObject(new JProperty("Description",HostDescription.Text)));
+                // Closes with true only after the host accepted the new description; on failure
+                // the window stays open with the error shown.
+                Close(true);
+            } 
+            catch (Exception Exception){
+                await CreateWindow<Alert>().WithException(Exception).ShowDialog(this);
+            }
+        }
+
+        private void Close(object Sender, global::Avalonia.Interactivity.RoutedEventArgs Args){
+            Close(false);
+        }
+
+    }
+
+}

@@ -1,0 +1,58 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Diagnostics;
+
+namespace IO_Tools.ConnectionTypes {
+	public class USB : IConnectionType {
+		public int TCPRelay = 0;
+		private string GetExecuteablePath() {
+			return "IO_USB";
+		}
+
+		/// <summary>
+		/// Runs "IO_USB list"; each nonempty stdout line is a device. Any stderr output throws.
+		/// </summary>
+		public IEnumerable GetDevices() {
+			List<ConnectionDevice> Results = [];
+			var ListProcessStartInfo = new ProcessStartInfo();
+			ListProcessStartInfo.RedirectStandardError = true;
+			ListProcessStartInfo.RedirectStandardOutput = true;
+			ListProcessStartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+			ListProcessStartInfo.FileName = GetExecuteablePath();
+			ListProcessStartInfo.Arguments = "list";
+
+			var ListProcess = new System.Diagnostics.Process();
+			ListProcess.StartInfo = ListProcessStartInfo;
+			ListProcess.Start();
+			// Both streams are read only after exit, so output large enough to fill a pipe blocks
+			// the wait.
+			ListProcess.WaitForExit();
+			var Error = ListProcess.StandardError.ReadToEnd();
+			if (Error.Length > 0) {
+				throw new Exception(Error);
+			}
+			var DataOut = ListProcess.StandardOutput.ReadToEnd();
+			var PortMatch = DataOut.Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries);
+			foreach (var Item in PortMatch) {
+				Results.Add(new ConnectionDevice() { Value = Item, Label = Item });
+			}
+			return Results;
+		}
+
+		/// <summary>
+		/// Only the relay port is passed, so no device selection reaches the helper.
+		/// </summary>
+		public ProcessStartInfo GetProcess() {
+			var StartProcessInfo = new ProcessStartInfo() {
+				FileName = "IO_USB"
+			};
+			StartProcessInfo.ArgumentList.Add($"-t={TCPRelay}");
+			return StartProcessInfo;
+		}
+
+		public string GetIdentifier() {
+			return "NOT IMPLEMENTED YET";
+		}
+	}
+}

@@ -1,0 +1,7 @@
+namespace IO_Tools {
+	/// <summary>
+	/// Holds no members.
+	/// </summary>
+	public class IOConnection {
+	}
+}

@@ -1,0 +1,96 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Styling;
+using System;
+
+namespace Platform
+{
+    public partial class CalendarDatePicker : Avalonia.Controls.CalendarDatePicker, IStyleable
+    {
+        /// <summary>
+        /// The style key points at the base picker so the base control's theme and template still
+        /// apply to this subclass.
+        /// </summary>
+        Type IStyleable.StyleKey => typeof(Avalonia.Controls.CalendarDatePicker);
+
+        public static readonly StyledProperty<bool> SelectNoneProperty =
+            AvaloniaProperty.Register<CalendarDatePicker, bool>(
+                nameof(SelectNone),
+                defaultValue: true
+            );
+
+        public bool SelectNone
+        {
+            get => GetValue(SelectNoneProperty);
+            set => SetValue(SelectNoneProperty, value);
+        }
+
+        Popup DatePickerPopup;
+
+        TextBox PART_TextBox;
+
+        Button NoneButton;
+
+        protected override async void OnApplyTemplate(TemplateAppliedEventArgs Args)
+        {
+            base.OnApplyTemplate(Args);
+
+            DatePickerPopup = Args.NameScope.Find<Popup>("PART_Popup");
+
+            DatePickerPopup.Opened += PrepareCalendar;
+
+            PART_TextBox = Args.NameScope.Find<TextBox>("PART_TextBox");
+
+            // The text box is read-only, so input comes only through the popup and a typed date is
+            // never parsed.
+            PART_TextBox.Watermark = "";
+
+            PART_TextBox.IsReadOnly = true;
+
+            PART_TextBox.PointerReleased += ShowDatePicker;
+
+            PART_TextBox.GotFocus += ShowDatePicker;
+
+            PART_TextBox.LostFocus += HideDatePicker;
+
+            // The base button is hidden because clicking or focusing the text box already opens
+            // the popup.
+            Args.NameScope.Find<Button>("PART_Button").IsVisible = false;
+        }
+
+        void ShowDatePicker(object Sender, PointerReleasedEventArgs Args)
+        {
+            // Only the pointer path checks IsEnabled; the focus handler opens the popup without
+            // that check.
+            if ((Sender as TextBox).IsEnabled)
+            {
+                DatePickerPopup.Open();
+            }
+        }
+
+        /// <summary>
+        /// Clears the selection and closes the popup, for use by a none button.
+        /// </summary>
+        void SelectNoneDate(object Sender, RoutedEventArgs Args)
+        {
+            SelectedDate = null;
+
+            PART_TextBox.Watermark = "";
+
+            DatePickerPopup.Close();
+        }
+
+        void ShowDatePicker(object Sender, GotFocusEventArgs Args)
+        {
+            DatePickerPopup.Open();
+        }
+
+        void HideDatePicker(object Sender, RoutedEventArgs Args)
+        {
+            DatePickerPopup.Close();
+        }
+    }
+}

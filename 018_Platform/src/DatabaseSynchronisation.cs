@@ -1,0 +1,91 @@
+using AvaloniaTools;
+using Platform.GUI;
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace Platform
+{
+    public class DatabaseSynchronisation: DatabaseSync
+    {
+        static bool Syncing;
+
+        public static event SyncStateCallback SyncStateChanged;
+
+        /// <summary>
+        /// Polls every 100 ms on a pool thread until the running sync clears the flag. Two callers
+        /// can both pass the wait before either sets the flag.
+        /// </summary>
+        static async Task AwaitSyncComplete()
+        {
+            if (!Syncing)
+            {
+                return;
+            }
+
+            await Task.Run(
+                () =>
+                {
+                    while (Syncing)
+                    {
+                        Thread.Sleep(100);
+                    }
+                }
+            );
+        }
+
+        public static async Task SyncDatabase(bool Force)
+        {
+            await AwaitSyncComplete();
+
+            try
+            {
+                Syncing = true;
+
+                // The callback sleeps 10 ms on each progress report, which slows the sync but
+                // gives event handlers room to keep up.
+                await DatabaseSync.Sync(
+                    Force,
+                    (DatabaseSyncProgress Progress, string Table, int Percentage) =>
+                    {
+                        SyncStateChanged?.Invoke(Progress, Table, Percentage);
+
+                        Thread.Sleep(10);
+                    }
+                );
+
+                Syncing = false;
+            }
+
+            catch (Exception Exception)
+            {
+                Syncing = false;
+
+                // Rethrowing the caught variable resets its stack trace to this line.
+                throw Exception;
+            }
+        }
+
+        public async static Task SyncDatabaseWithWindow(bool Force, WindowHelper Window)
+        {
+            await WindowHelper.CreateWindow<DatabaseSyncWindow>().Sync(Force).ShowDialog(Window);
+        }
+
+        public static void AutoSync()
+        {
+            new Thread(
+                () =>
+                {
+                    while (true)
+                    {
+                        // The task is not awaited, so each loop sleeps five minutes (300000 ms)
+                        // from start, not from finish, and a failed sync goes unobserved.
+                        SyncDatabase(false);
+
+                        Thread.Sleep(300000);
+                    }
+                }
+            ).Start();
+        }
+    }
+}
