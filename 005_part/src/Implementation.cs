@@ -85,9 +85,8 @@ internal class Implementation
             // Read-eval-print loop
             while (true)
             {
-                // ReadLine returns null at end of input; mapping it to an empty string keeps
-                // Equals from throwing.
-                string InputLine = Console.ReadLine() ?? "";
+                // ReadLine returns null at end of input, which ends the tool like "exit".
+                string InputLine = Console.ReadLine() ?? "exit";
                 if (InputLine.Equals("exit")) { 
                     // Sometimes the serial port handlers below don't return
                     // and threads are left active. Need to manually exit.

@@ -394,9 +394,9 @@ namespace Moment {
             //Hours
             Replace(ref Format, "HH", DateTime.Hour, 2);
             Replace(ref Format, "H", DateTime.Hour);
-            // Hour 0 prints as 0 and hour 12 stays 12; only hours 13-23 are shifted down.
-            Replace(ref Format, "hh", DateTime.Hour > 12 ? DateTime.Hour - 12 : DateTime.Hour, 2);
-            Replace(ref Format, "h", DateTime.Hour > 12 ? DateTime.Hour - 12 : DateTime.Hour);
+            // Hours 0 and 12 both print as 12.
+            Replace(ref Format, "hh", DateTime.Hour % 12 == 0 ? 12 : DateTime.Hour % 12, 2);
+            Replace(ref Format, "h", DateTime.Hour % 12 == 0 ? 12 : DateTime.Hour % 12);
 
             //Minutes
             Replace(ref Format, "mm", DateTime.Minute, 2);
@@ -407,8 +407,8 @@ namespace Moment {
             Replace(ref Format, "s", DateTime.Second);
 
             //AM/PM
-            Replace(ref Format, "A", DateTime.Hour > 12 ? "{???}" : "{!!!}");
-            Replace(ref Format, "a", DateTime.Hour > 12 ? "{??}" : "{!!}");
+            Replace(ref Format, "A", DateTime.Hour >= 12 ? "{???}" : "{!!!}");
+            Replace(ref Format, "a", DateTime.Hour >= 12 ? "{??}" : "{!!}");
 
             // Month lists are indexed from 0, so each needs at least 12 entries in calendar order.
             Format = Format.Replace("{****}", CurrentLocale.MonthsLong[DateTime.Month - 1]);

@@ -6,6 +6,8 @@ using System.Threading;
 using Newtonsoft.Json.Linq;
 using System.Reflection;
 
+namespace UDPEvents;
+
 public class UDPEvents
 {
     

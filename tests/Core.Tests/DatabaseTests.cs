@@ -1,0 +1,41 @@
+using Database;
+using Database.Drivers;
+using Microsoft.Data.Sqlite;
+using Xunit;
+
+public class DatabaseTests
+{
+    public class ItemDAO
+    {
+        public int item_itemId { get; set; }
+        public string item_description { get; set; }
+        public double item_price { get; set; }
+        public List<string> item_tags { get; set; }
+    }
+
+    [Fact]
+    public void QueriesWithParametersFillTheDAO()
+    {
+        var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db");
+        File.WriteAllBytes(file, []);
+        var db = new Sqlite(file, Path.GetFileNameWithoutExtension(file));
+        Assert.Same(db, Database.Database.Connection(Path.GetFileNameWithoutExtension(file)));
+
+        db.Query("CREATE TABLE `Items` (`item_itemId` INTEGER PRIMARY KEY, `item_description` TEXT, `item_price` REAL, `item_tags` TEXT)");
+        var insert = db.Query("INSERT INTO `Items` VALUES (?, ?, ?, ?)", new QueryParams([7, "Cola", 1.85, "[\"drink\",\"cold\"]"]));
+        Assert.Equal(1, insert.AffectedRows);
+        db.Query("REPLACE INTO `Items` VALUES (?, ?, ?, ?)", new QueryParams([8, null, 0.5, "[]"]));
+
+        var item = db.Query("SELECT * FROM `Items` WHERE `item_itemId` = ?", new QueryParams([7])).Fetch<ItemDAO>();
+        Assert.Equal("Cola", item.item_description);
+        Assert.Equal(1.85, item.item_price);
+        Assert.Equal(["drink", "cold"], item.item_tags);
+
+        // A null parameter is stored as an empty string; a missing row gives an empty DAO.
+        Assert.Equal("", db.Query("SELECT * FROM `Items` WHERE `item_itemId` = ?", new QueryParams([8])).Fetch<ItemDAO>().item_description);
+        Assert.Equal(0, db.Query("SELECT * FROM `Items` WHERE `item_itemId` = ?", new QueryParams([9])).Fetch<ItemDAO>().item_itemId);
+        Assert.Equal(2, db.Query("SELECT * FROM `Items` ORDER BY `item_itemId`").FetchAll<ItemDAO>().Count);
+
+        Assert.Throws<SqliteException>(() => db.Query("SELECT * FROM `Missing`"));
+    }
+}
