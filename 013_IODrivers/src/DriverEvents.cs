@@ -24,3 +24,14 @@ public delegate void BarcodeScannedEventHandler(object Sender, BarcodeScannedEve
 /// Provides the availability status to <see cref="OptionalDriverFeatures.DriverAvailabilityCheck">Check Driver Available</see>
 /// </summary>
 public delegate bool DriverAvailabilityCheck(String Driver);
+
+public class BarcodeScannedEventArgs : EventArgs
+{
+    public string Barcode = "";
+    public BarcodeType Type;
+}
+
+public class PaperStateChangeEventArgs : EventArgs
+{
+    public PaperState State;
+}

@@ -11,9 +11,9 @@ public class Datalogic : Driver, IBarcodeScanner
         Drivername = "Datalogic Barcode Scanner";
         AvailableConnections = new ()
         {
-            ConnectionType.Ethernet,
-            ConnectionType.Serial,
-            ConnectionType.Hybrid
+            ConnectionType.TCP,
+            ConnectionType.RS232,
+            ConnectionType.USB
         };
         DataDelimiter = 0x0D;
 

@@ -37,7 +37,7 @@ public class PrinterClass : DocumentPrinter, IDocumentPrinter
             StartInfo.RedirectStandardError = true; 
             StartInfo.RedirectStandardOutput = true;
             
-            Process PdfPrintProcess = new Process { StartInfo = StartInfo };
+            System.Diagnostics.Process PdfPrintProcess = new System.Diagnostics.Process { StartInfo = StartInfo };
             PdfPrintProcess.ErrorDataReceived += HandleConsoleResponse;
             PdfPrintProcess.OutputDataReceived += HandleConsoleResponse;
             PdfPrintProcess.Start();

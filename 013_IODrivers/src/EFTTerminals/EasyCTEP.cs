@@ -15,8 +15,8 @@ public class EasyCTEP : Driver, IEFTTerminal
         Drivername = "Worldline CTEP Terminal";
         AvailableConnections = new AvailableConnections
         {
-            ConnectionType.Serial,
-            ConnectionType.Network
+            ConnectionType.RS232,
+            ConnectionType.CTEP
         };
         AdditionalFields = new[]
         {

@@ -29,8 +29,8 @@ public class VIC : Driver, IEFTTerminal
         Drivername = "VIC 1.07/13";
         AvailableConnections = new()
         {
-            ConnectionType.Serial,
-            ConnectionType.Ethernet
+            ConnectionType.RS232,
+            ConnectionType.TCP
         };
         // All terminal traffic arrives through this handler, including the bare ACK/NAK replies to
         // frames this driver sends.

@@ -1,6 +1,3 @@
-using IO_Drivers.EFT_Protocol.Enums;
-using IO_Drivers.EFT_Protocol.Structs;
-
 namespace IO_Drivers.Interfaces
 {
     #region Enums

@@ -1,4 +1,3 @@
-using IO_Tools.ExtensionMethods;
 using System;
 
 namespace IO_Drivers.Interfaces

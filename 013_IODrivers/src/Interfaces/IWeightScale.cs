@@ -27,6 +27,15 @@ namespace IO_Drivers.Interfaces
     }
     #endregion
 
+    /// <summary>
+    /// What a scale answered: Weight is usable only when Message is Success.
+    /// </summary>
+    public class CurrentWeightResponse
+    {
+        public WeightScaleResponseMessage Message;
+        public double Weight;
+    }
+
     public interface IWeightScale
     {
         #region Methods
