@@ -11,9 +11,9 @@ namespace AvaloniaTools;
 /// Styled as a plain TextBox, because the style key reports TextBox, so existing TextBox themes
 /// apply unchanged.
 /// </summary>
-public class OnScreenKeyBoardTextBox : TextBox, IStyleable
+public class OnScreenKeyBoardTextBox : TextBox
 {
-    Type IStyleable.StyleKey => typeof(TextBox);
+    protected override Type StyleKeyOverride => typeof(TextBox);
 
     public static readonly StyledProperty<OnScreenKeyBoardTextBoxTextTransform> TextTransformProperty =
         AvaloniaProperty.Register<OnScreenKeyBoardTextBox, OnScreenKeyBoardTextBoxTextTransform>(nameof(TextTransform), OnScreenKeyBoardTextBoxTextTransform.Uppercase);
@@ -34,7 +34,7 @@ public class OnScreenKeyBoardTextBox : TextBox, IStyleable
     {
         if (this.OnScreenKeyBoard == null)
         {
-            IControl Parent = this.Parent;
+            StyledElement Parent = this.Parent;
             while (Parent != null && Parent.GetType() != typeof(OnScreenKeyBoard))
             {
                 Parent = Parent.Parent;
@@ -153,5 +153,9 @@ public class OnScreenKeyBoardTextBox : TextBox, IStyleable
 
 public enum OnScreenKeyBoardTextBoxTextTransform {
     Lowercase,
-    Uppercase
+    Uppercase,
+    UpperCase = Uppercase,
+    None,
+    CleanText,
+    Email
 }

@@ -1,13 +1,14 @@
 using System;
+using System.Globalization;
 
 namespace AvaloniaTools
 {
-    public class Parsers
+    public static class Parsers
     {
         /// <summary>
         /// Returns 0 for null or unparsable input.
         /// </summary>
-        public static int ParseInt(object Input)
+        public static int ParseInt(this object Input)
         {
             try
             {
@@ -19,15 +20,17 @@ namespace AvaloniaTools
             }
         }
 
+        private static readonly NumberFormatInfo CommaDecimal = new NumberFormatInfo { NumberDecimalSeparator = ",", NumberGroupSeparator = "." };
+
         /// <summary>
-        /// Dots are replaced with commas before parsing with the current culture, so "1.5" reads as
-        /// 1.5 only where the comma is the decimal separator; failures return 0.
+        /// Dots are replaced with commas and the comma is read as the decimal separator, so "1.5"
+        /// and "1,5" both read as 1.5; failures return 0.
         /// </summary>
-        public static double ParseDouble(object Input)
+        public static double ParseDouble(this object Input)
         {
             try
             {
-                return Double.Parse(Input.ToString().Replace('.', ','));
+                return Double.Parse(Input.ToString().Replace('.', ','), CommaDecimal);
             }
             catch (Exception e)
             {

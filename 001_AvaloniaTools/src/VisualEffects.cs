@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
+using Avalonia;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 
@@ -8,7 +9,7 @@ namespace AvaloniaTools
 {
     public class VisualEffects
     {
-        public static async Task FadeIn(IVisual Element)
+        public static async Task FadeIn(Visual Element)
         {
             await VisualEffects.FadeIn(Element, 500);
         }
@@ -16,7 +17,7 @@ namespace AvaloniaTools
         /// <summary>
         /// Make fading IN effect
         /// </summary>
-        public static async Task FadeIn(IVisual Element, int Milliseconds)
+        public static async Task FadeIn(Visual Element, int Milliseconds)
         {
             // Opacity is changed on the UI thread in steps every 10 ms; 500 ms gives 50 steps of
             // 0.02.
@@ -49,7 +50,7 @@ namespace AvaloniaTools
             await Task.WaitAsync(CancellationToken.None);
         }
         
-        public static async Task FadeOut(IVisual Element)
+        public static async Task FadeOut(Visual Element)
         {
             await VisualEffects.FadeOut(Element, 500);
         }
@@ -57,7 +58,7 @@ namespace AvaloniaTools
         /// <summary>
         /// Make fading OUT effect
         /// </summary>
-        public static async Task FadeOut(IVisual Element, int Milliseconds)
+        public static async Task FadeOut(Visual Element, int Milliseconds)
         {
             // This mirrors FadeIn, stepping opacity down until it reaches 0 or less.
             Task Task = new Task(() =>

@@ -5,6 +5,17 @@ using Avalonia.Styling;
 
 namespace CompiledAvaloniaXaml
 {
+    /// <summary>
+    /// The keyboard colours as styles, included by avares://AvaloniaTools/OnScreenKeyBoard/OnScreenKeyBoard.axaml.
+    /// </summary>
+    internal class KeyboardThemeStyles : Styles
+    {
+        public KeyboardThemeStyles()
+        {
+            KeyboardThemeLoader.PopulateStyles(null, this);
+        }
+    }
+
     internal partial class KeyboardThemeLoader
     {
         /// <summary>
@@ -16,6 +27,12 @@ namespace CompiledAvaloniaXaml
             Styles _ = new Styles();
             PopulateStyles(sp, _);
             return _;
+        }
+
+        public static void PopulateStyles(IServiceProvider sp, Styles rootObject)
+        {
+            rootObject.Resources.ThemeDictionaries[ThemeVariant.Dark] = CreateDarkTheme(sp);
+            rootObject.Resources.ThemeDictionaries[ThemeVariant.Light] = CreateLightTheme(sp);
         }
 
         /// <summary>
