@@ -1,8 +1,7 @@
 using IO_Tools;
-using IO_Tools.Converters;
-using IO_Tools.Streams;
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Runtime.InteropServices;
 
 // PROC 06 = READY
@@ -37,23 +36,23 @@ internal class Implementation
 
     //----------------------------------> CLAP 
 
-    [DllImport("winspool.drv", EntryPoint = "OpenPrinter", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)]
-    public static extern long OpenPrinter(string pPrinterName, ref IntPtr phPrinter, int pDefault);
+    [DllImport("winspool.drv", EntryPoint = "OpenPrinter", CharSet = CharSet.Unicode, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    public static extern bool OpenPrinter(string pPrinterName, ref IntPtr phPrinter, int pDefault);
 
-    [DllImport("winspool.drv", EntryPoint = "StartDocPrinter", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)]
-    public static extern long StartDocPrinter(IntPtr hPrinter, Int32 Level, ref DOCINFO pDocInfo);
+    [DllImport("winspool.drv", EntryPoint = "StartDocPrinter", CharSet = CharSet.Unicode, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    public static extern int StartDocPrinter(IntPtr hPrinter, Int32 Level, ref DOCINFO pDocInfo);
 
-    [DllImport("winspool.drv", EntryPoint = "StartPagePrinter", CharSet = CharSet.Unicode, ExactSpelling = true, CallingConvention = CallingConvention.StdCall)]
-    public static extern long StartPagePrinter(IntPtr hPrinter);
+    [DllImport("winspool.drv", EntryPoint = "StartPagePrinter", CharSet = CharSet.Unicode, ExactSpelling = true, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    public static extern bool StartPagePrinter(IntPtr hPrinter);
 
-    [DllImport("winspool.drv", EntryPoint = "WritePrinter", CharSet = CharSet.Ansi, ExactSpelling = true, CallingConvention = CallingConvention.StdCall)]
-    public static extern long WritePrinter(IntPtr hPrinter, string data, Int32 buf, ref Int32 pcWritten);
+    [DllImport("winspool.drv", EntryPoint = "WritePrinter", CharSet = CharSet.Ansi, ExactSpelling = true, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    public static extern bool WritePrinter(IntPtr hPrinter, byte[] data, Int32 buf, ref Int32 pcWritten);
 
-    [DllImport("winspool.drv", EntryPoint = "EndPagePrinter", CharSet = CharSet.Unicode, ExactSpelling = true, CallingConvention = CallingConvention.StdCall)]
-    public static extern long EndPagePrinter(IntPtr hPrinter);
+    [DllImport("winspool.drv", EntryPoint = "EndPagePrinter", CharSet = CharSet.Unicode, ExactSpelling = true, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    public static extern bool EndPagePrinter(IntPtr hPrinter);
 
-    [DllImport("winspool.drv", EntryPoint = "EndDocPrinter", CharSet = CharSet.Unicode, ExactSpelling = true, CallingConvention = CallingConvention.StdCall)]
-    public static extern long EndDocPrinter(IntPtr hPrinter);
+    [DllImport("winspool.drv", EntryPoint = "EndDocPrinter", CharSet = CharSet.Unicode, ExactSpelling = true, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    public static extern bool EndDocPrinter(IntPtr hPrinter);
 
     [DllImport("winspool.drv", EntryPoint = "ClosePrinter", CharSet = CharSet.Unicode, ExactSpelling = true, CallingConvention = CallingConvention.StdCall)]
     public static extern long ClosePrinter(IntPtr hPrinter);
@@ -99,9 +98,8 @@ internal class Implementation
 
             while (true)
             {
-                // End of input gives an empty string instead of null, so the check below cannot
-                // throw.
-                string Data = Console.ReadLine() ?? "";
+                // ReadLine returns null at end of input, which ends the tool like "exit".
+                string Data = Console.ReadLine() ?? "exit";
 
                 // Only an exact, case-sensitive "exit" stops the process, with code 0 and no reply
                 // line.
@@ -109,8 +107,7 @@ internal class Implementation
 
                 try
                 {
-                    Data = IO_Tools.Convert.HexStringToPlainText(Data);
-                    PrintRaw(Data);
+                    PrintRaw(IO_Tools.Convert.HexStringToBytes(Data));
                     Console.WriteLine("SEND 06"); // OK!
                 }
                 catch (Exception E)
@@ -130,7 +127,7 @@ internal class Implementation
 
     //----------------------------------> Function
 
-    private static void PrintRaw(string Data)
+    private static void PrintRaw(byte[] Data)
     {
         IntPtr hPrinter = new IntPtr(0);
         Int32 dwWritten = 0;
@@ -142,27 +139,27 @@ internal class Implementation
         };
 
         // Each call opens its own print job. The page, document and printer are closed afterwards
-        // in the reverse order they were opened.
-        OpenPrinter(PrinterName, ref hPrinter, 0);
-        StartDocPrinter(hPrinter, 1, ref di);
-        StartPagePrinter(hPrinter);
-
+        // in the reverse order they were opened. A failed step throws the spooler's error to the
+        // caller; the printer is still closed.
+        Check(OpenPrinter(PrinterName, ref hPrinter, 0));
         try
         {
-            // With CharSet.Ansi, each char is sent as one byte, so the length is a char count. For
-            // example, "AB" sends 2 bytes.
-            WritePrinter(hPrinter, Data, Data.Length, ref dwWritten);
+            Check(StartDocPrinter(hPrinter, 1, ref di) != 0);
+            Check(StartPagePrinter(hPrinter));
+            // The bytes are sent as they are, so the length is the byte count.
+            Check(WritePrinter(hPrinter, Data, Data.Length, ref dwWritten));
+            Check(EndPagePrinter(hPrinter));
+            Check(EndDocPrinter(hPrinter));
         }
-        catch (Exception ex)
+        finally
         {
-            // Goes to standard error so the standard output protocol lines stay parseable. The job
-            // is still closed below.
-            Console.Error.WriteLine(ex.Message);
+            ClosePrinter(hPrinter);
         }
+    }
 
-        EndPagePrinter(hPrinter);
-        EndDocPrinter(hPrinter);
-        ClosePrinter(hPrinter);
+    private static void Check(bool Succeeded)
+    {
+        if (!Succeeded) { throw new Win32Exception(); }
     }
 
     //--------------------------------> Events
@@ -172,8 +169,7 @@ internal class Implementation
         // Relay jobs report nothing to the parent, either on success or on failure.
         try
         {
-            string Data = IO_Tools.Convert.BytesToPlainText(Args.Buffer);
-            PrintRaw(Data);
+            PrintRaw(Args.Buffer);
         }
         catch (Exception)
         {
