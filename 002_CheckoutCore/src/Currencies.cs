@@ -154,8 +154,12 @@ namespace CheckoutCore
             // end. Rounding is therefore symmetric around zero.
             bool IsNegative = Amount < 0;
 
-            Amount = Math.Abs(Amount);
             DAO.CurrenciesDAO CurrencyRecord = GetCurrency(CurrencyId);
+            // The amount is first brought to the currency's decimals, so the step is taken from a
+            // value on the grid of cents; a currency without a rounding step keeps that value.
+            Amount = Math.Round(Math.Abs(Amount), CurrencyRecord.currency_decimals);
+            if (!(CurrencyRecord.currency_rounding > 0))
+                return (IsNegative ? -Amount : Amount);
 
             // The remainder is rounded to the currency's decimals to strip floating-point noise.
             // For 0.05 rounding, 1.12 % 0.05 gives 0.02.
@@ -186,6 +190,7 @@ namespace CheckoutCore
                         break;
                 }
 
+                RoundedAmount = Math.Round(RoundedAmount, CurrencyRecord.currency_decimals);
                 return (IsNegative ? -RoundedAmount : RoundedAmount);
             }
 

@@ -246,7 +246,12 @@ namespace CheckoutCore {
 				}
 			}
 
-			private string CreateStatementParameter(JValue Value) {
+			private string CreateStatementParameter(object Item) {
+				// Get also answers counts ("x.length") as numbers and lists or objects as containers.
+				if (Item is JContainer) {
+					return QuoteLiteral(Item.ToString());
+				}
+				JValue Value = Item == null || Item is JValue ? (JValue)Item : new JValue(Item);
 				if (Value == null) {
 					return "null";
 				}
@@ -267,7 +272,7 @@ namespace CheckoutCore {
 
 			public string Date(string Value, string[] Args) {
 				Value = (string)this.Get(Value);
-				string Format = Args.Length > 0 ? Args[0] : "d/m/Y";
+				string Format = Args.Length > 0 ? Args[0] : "DD/MM/YYYY";
 				return new Moment.Moment(Value, "YYYY-MM-DD HH:mm:ss").ToString(Format);
 			}
 
@@ -288,7 +293,7 @@ namespace CheckoutCore {
 
 			public string Join(string Value, string[] Args) {
 				string Seperator = Args.Length > 0 ? Args[0] : ", ";
-				return String.Join(Seperator, (string[])this.Get(Value));
+				return String.Join(Seperator, ((JArray)this.Get(Value)).Select(Item => Item.ToString()));
 			}
 			
 			private string[] FetchDefaultCurrency() {
@@ -311,9 +316,10 @@ namespace CheckoutCore {
 								SetPrefix = NextPrefix.Substring(0, NextPrefix.IndexOf("_"));
 							}
 						}
-						// Empty fields are dropped, so a partial set shifts the positions Currency
-						// expects. Only a fully empty set falls back to the default currency.
-						Args = new string[]{ this.Get(SetPrefix + "_currencySymbol"), this.Get(SetPrefix + "_currencySymbolLocation"), this.Get(SetPrefix + "_currencyIso"), this.Get(SetPrefix + "_currencyDecimals"), this.Get(SetPrefix + "_currencyDecimalSeperator"), this.Get(SetPrefix + "_currencyThousandSeperator") }.Where(X => !string.IsNullOrEmpty(X)).ToArray();
+						// An empty field (no thousands separator) keeps its place; only a fully
+						// empty set falls back to the default currency.
+						string[] Fields = new string[]{ (string)this.Get(SetPrefix + "_currencySymbol"), (string)this.Get(SetPrefix + "_currencySymbolLocation"), (string)this.Get(SetPrefix + "_currencyIso"), (string)this.Get(SetPrefix + "_currencyDecimals"), (string)this.Get(SetPrefix + "_currencyDecimalSeperator"), (string)this.Get(SetPrefix + "_currencyThousandSeperator") };
+						Args = Fields.All(string.IsNullOrEmpty) ? new string[0] : Fields.Select(X => X ?? "").ToArray();
 					}
 					if (Args.Length == 0) {
 						Args = this.FetchDefaultCurrency();

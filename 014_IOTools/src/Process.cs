@@ -145,9 +145,9 @@ namespace IO_Tools {
 		private void HandleOutputData(Object Sender, DataReceivedEventArgs Args) {
 			if (AwaitWriteResponse) { return; }
 			string Out = Args.Data ?? "";
-			if (Out.Length < 4) { return; }
+			// Shorter than "OPER SS" carries no status.
+			if (Out.Length < 7) { return; }
 			var Operation = Out.Substring(0, 4);
-			// A line of exactly four characters makes Substring(5) throw.
 			Out = Out.Substring(5); // Erase the operation prefix
 			var Success = true;
 			var ParsedData = new Byte[0];
@@ -242,9 +242,11 @@ namespace IO_Tools {
 			var WriteTaskCompletionSource = new TaskCompletionSource<bool>();
 			DataReceivedEventHandler WriteAwaiter = null!;
 			WriteAwaiter = (object Sender, DataReceivedEventArgs Args) => {
-				// Takes the very next output line, whatever it is. A reply other than "SEND 06"
-				// counts as not delivered.
-				WriteTaskCompletionSource.TrySetResult(Args.Data!.Substring(0, 4) == "SEND" && Args.Data!.Substring(5, 2) == "06");
+				// Waits for the helper's SEND line; device data (RECV) arriving first is not the
+				// answer. A reply other than "SEND 06", or the helper's end, counts as not
+				// delivered.
+				if (Args.Data != null && !Args.Data.StartsWith("SEND")) { return; }
+				WriteTaskCompletionSource.TrySetResult(Args.Data?.StartsWith("SEND 06") == true);
 				Subprocess.OutputDataReceived -= WriteAwaiter;
 			};
 

@@ -85,13 +85,13 @@ namespace CheckoutCore.DataHandlers
             {
                 case "a":
                 default:
-                    return ReceiptFont.A;
+                    return ReceiptFont.FONT_A;
                 case "b":
-                    return ReceiptFont.B;
+                    return ReceiptFont.FONT_B;
                 case "c":
-                    return ReceiptFont.C;
+                    return ReceiptFont.FONT_C;
                 case "d":
-                    return ReceiptFont.D;
+                    return ReceiptFont.FONT_D;
             }
         }
 
@@ -100,15 +100,15 @@ namespace CheckoutCore.DataHandlers
         /// </summary>
         private void AddLogo(XmlNode Node)
         {
-            HandleAlign(Node, ReceiptTextAlign.Center);
+            HandleAlign(Node, ReceiptTextAlign.CENTER);
             Printer.Logo();
         }
         private void AddBarcode(XmlNode Node)
         {
-            HandleAlign(Node, ReceiptTextAlign.Center);
+            HandleAlign(Node, ReceiptTextAlign.CENTER);
             // Always CODE128 with fixed size arguments 100 and 30; only the content comes from the
             // node.
-            Printer.Barcode(BarcodeType.CODE128, ReplaceParameters(Node.InnerText), 100, 30);
+            Printer.Barcode(BarcodeType.Code128, ReplaceParameters(Node.InnerText), 100, 30);
         }
         private void AddText(XmlNode Node)
         {
@@ -159,16 +159,22 @@ namespace CheckoutCore.DataHandlers
                     }
                     if(CleanLength != Words[i].Length)
                     {
-                        // Regex.Split leaves an empty piece where each tag sat, so empty pieces
-                        // are consumed in step with the matches, in order.
+                        // Regex.Split gives the text before each tag, then the text after the
+                        // last one, so tag N is applied after piece N.
                         MatchCollection Matches = TagHelper.Matches(Words[i]);
-                        int MatchIndex = 0;
-                        foreach(string word in TagHelper.Split(Words[i]))
+                        string[] Pieces = TagHelper.Split(Words[i]);
+                        for (int MatchIndex = 0; MatchIndex < Pieces.Length; MatchIndex++)
                         {
-                            if (word.Length == 0)
+                            string word = Pieces[MatchIndex];
+                            if (word.Length > 0)
                             {
-                                // Unknown tags such as one with extra text inside the brackets are
-                                // counted but do nothing.
+                                Printer.Text(word);
+                                CurrentLineLength += word.Length;
+                            }
+                            if (MatchIndex < Matches.Count)
+                            {
+                                // Unknown tags such as one with extra text inside the brackets do
+                                // nothing.
                                 switch(Matches[MatchIndex].Value.ToLower())
                                 {
                                     case "[b]":
@@ -208,18 +214,12 @@ namespace CheckoutCore.DataHandlers
                                         Printer.CharHeight(1);
                                         break;
                                     case "[red]":
-                                        Printer.Color(ReceiptColor.Red);
+                                        Printer.Color(ReceiptColor.RED);
                                         break;
                                     case "[/red]":
-                                        Printer.Color(ReceiptColor.Black);
+                                        Printer.Color(ReceiptColor.BLACK);
                                         break;
                                 }
-                                MatchIndex++;
-                            }
-                            else
-                            {
-                                Printer.Text(word);
-                                CurrentLineLength += word.Length;
                             }
                         }
                         // No space after the last word, so the line length counts only printed
@@ -247,13 +247,13 @@ namespace CheckoutCore.DataHandlers
         public void HandleReset()
         {
             Printer.Reset();
-            CurrentFont = ReceiptFont.A;
-            CurrentAlign = ReceiptTextAlign.Left;
+            CurrentFont = ReceiptFont.FONT_A;
+            CurrentAlign = ReceiptTextAlign.LEFT;
             CurrentBold = false;
             CurrentUnderLine = false;
             CurrentItalic = false;
             CurrentInverse = false;
-            CurrentColor = ReceiptColor.Black;
+            CurrentColor = ReceiptColor.BLACK;
             CurrentCharWidth = 1;
             CurrentCharHeight = 1;
         }
@@ -264,10 +264,10 @@ namespace CheckoutCore.DataHandlers
         /// </summary>
         private void HandleDisplay(XmlNode Node, bool Cell)
         {
-            HandleFont(Node, ReceiptFont.A);
+            HandleFont(Node, ReceiptFont.FONT_A);
             if (!Cell)
             {
-                HandleAlign(Node, ReceiptTextAlign.Left);
+                HandleAlign(Node, ReceiptTextAlign.LEFT);
             }
             bool bold = GetXmlNodeAttribute(Node, "bold").ToLower() == "true";
             if (bold != CurrentBold)
@@ -293,19 +293,20 @@ namespace CheckoutCore.DataHandlers
                 Printer.Inverse(inverse);
                 CurrentInverse = inverse;
             }
-            ReceiptColor color = (GetXmlNodeAttribute(Node, "color").ToLower() == "red") ? ReceiptColor.Red : ReceiptColor.Black;
+            ReceiptColor color = (GetXmlNodeAttribute(Node, "color").ToLower() == "red") ? ReceiptColor.RED : ReceiptColor.BLACK;
             if (color != CurrentColor)
             {
                 Printer.Color(color);
                 CurrentColor = color;
             }
             // Locals shadow the fields; the fields are compared and updated only below.
-            int CurrentCharWidth = 1;
-            // A missing or invalid value makes TryParse write 0, not 1, so a node without
-            // char-width asks for width 0 unless double-width is set.
-            int.TryParse(GetXmlNodeAttribute(Node, "char-width"), out CurrentCharWidth);
-            int CurrentCharHeight = 1;
-            int.TryParse(GetXmlNodeAttribute(Node, "char-height"), out CurrentCharHeight);
+            // A missing or invalid value keeps the normal size 1.
+            int CurrentCharWidth;
+            if (!int.TryParse(GetXmlNodeAttribute(Node, "char-width"), out CurrentCharWidth))
+                CurrentCharWidth = 1;
+            int CurrentCharHeight;
+            if (!int.TryParse(GetXmlNodeAttribute(Node, "char-height"), out CurrentCharHeight))
+                CurrentCharHeight = 1;
             // double-width and double-height override any char-width or char-height value.
             if (GetXmlNodeAttribute(Node, "double-width").ToLower() == "true")
             {
@@ -337,16 +338,16 @@ namespace CheckoutCore.DataHandlers
             switch (GetXmlNodeAttribute(Node, "font").ToLower())
             {
                 case "a":
-                    font = ReceiptFont.A;
+                    font = ReceiptFont.FONT_A;
                     break;
                 case "b":
-                    font = ReceiptFont.B;
+                    font = ReceiptFont.FONT_B;
                     break;
                 case "c":
-                    font = ReceiptFont.C;
+                    font = ReceiptFont.FONT_C;
                     break;
                 case "d":
-                    font = ReceiptFont.D;
+                    font = ReceiptFont.FONT_D;
                     break;
 
             }
@@ -363,13 +364,13 @@ namespace CheckoutCore.DataHandlers
             switch (GetXmlNodeAttribute(Node, "align").ToLower())
             {
                 case "left":
-                    align = ReceiptTextAlign.Left;
+                    align = ReceiptTextAlign.LEFT;
                     break;
                 case "center":
-                    align = ReceiptTextAlign.Center;
+                    align = ReceiptTextAlign.CENTER;
                     break;
                 case "right":
-                    align = ReceiptTextAlign.Right;
+                    align = ReceiptTextAlign.RIGHT;
                     break;
             }
             if (align != CurrentAlign)
@@ -455,6 +456,8 @@ namespace CheckoutCore.DataHandlers
                     else
                     {
                         string[] Words = CellContents.Split(' ');
+                        // Emptied once placed, so later rows print it blank.
+                        Cell.InnerText = "";
                         for (int i = 0; i < Words.Length; i++)
                         {
                             // Uses less than, not less or equal, so a word that would exactly fill
@@ -469,11 +472,18 @@ namespace CheckoutCore.DataHandlers
                             }
                             else
                             {
+                                // A word longer than the whole cell is cut, so every row takes
+                                // some of it.
+                                if (CellFinal.Length == 0)
+                                {
+                                    CellFinal = Words[i].Substring(0, CellLength);
+                                    Words[i] = Words[i].Substring(CellLength);
+                                }
                                 CellFinal = CellFinal.Trim(); //Remove already added spaces as the algorith will add them.
                                 // Keeps the unplaced words for the next row and asks for another
                                 // pass.
-                                Cell.InnerText = String.Join(' ', Words.Skip(i));
-                                LongerText = true;
+                                Cell.InnerText = String.Join(' ', Words.Skip(i)).Trim();
+                                LongerText |= Cell.InnerText != "";
                                 break;
                             }
                         }

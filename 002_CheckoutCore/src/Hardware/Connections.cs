@@ -34,10 +34,17 @@ namespace CheckoutCore.Hardware
 
 		public static async Task Start(List<HardwareDeviceObject> Devices)
 		{
-			// Devices are started one after another, each awaited before the next begins.
+			// Devices are started one after another, each awaited before the next begins; a device
+			// that cannot be started (unknown driver or connection) does not keep the others off.
 			foreach (HardwareDeviceObject Device in Devices)
 			{
-				await StartDevice (Device);
+				try
+				{
+					await StartDevice (Device);
+				} catch (Exception Ex)
+				{
+					System.Console.WriteLine("{0} - Device {1} was not started: {2}", DateTime.Now, Device.DeviceId, Ex.Message);
+				}
 			}
 		}
 
@@ -67,7 +74,7 @@ namespace CheckoutCore.Hardware
 				Device = Device,
 				Driver = Driver,
 				Process = Driver,
-				State = SubprocessState.Stopped,
+				State = SubprocessState.NotRunning,
 				LastErrorMessage = ""
 			});
 
@@ -120,7 +127,8 @@ namespace CheckoutCore.Hardware
 			{
 				BarcodeScanners.RegisterBarcodeScanner(Device, Driver);
 			}
-			if (Driver is ICashDrawer)
+			// A receipt printer's drawer is registered by ReceiptPrinters when its settings say so.
+			if (Driver is ICashDrawer && Driver is not IReceiptPrinter)
 			{
 				CashDrawers.RegisterCashDrawer(Device, Driver);
 			}
@@ -139,6 +147,10 @@ namespace CheckoutCore.Hardware
 			if (Driver is IStickerPrinter)
 			{
 				StickerPrinters.RegisterStickerPrinter(Device, Driver);
+			}
+			if (Driver is IDocumentPrinter)
+			{
+				DocumentPrinters.RegisterDocumentPrinter(Device, (DocumentPrinter)Driver);
 			}
 			if (Driver is IWeightScale)
 			{
@@ -159,7 +171,7 @@ namespace CheckoutCore.Hardware
 				{
 					BarcodeScanners.UnregisterBarcodeScanner(Conn.Device);
 				}
-				if (Conn.Driver is ICashDrawer)
+				if (Conn.Driver is ICashDrawer && Conn.Driver is not IReceiptPrinter)
 				{
 					CashDrawers.UnregisterCashDrawer(Conn.Device);
 				}
@@ -178,6 +190,10 @@ namespace CheckoutCore.Hardware
 				if (Conn.Driver is IStickerPrinter)
 				{
 					StickerPrinters.UnregisterStickerPrinter(Conn.Device);
+				}
+				if (Conn.Driver is IDocumentPrinter)
+				{
+					DocumentPrinters.UnregisterDocumentPrinter(Conn.Device);
 				}
 				if (Conn.Driver is IWeightScale)
 				{
@@ -208,8 +224,8 @@ namespace CheckoutCore.Hardware
 				return RegisteredConnections[DeviceId].State;
 			}
 
-			// Devices never registered report Unknown rather than throwing.
-			return SubprocessState.Unknown;
+			// Devices never registered report NotRunning rather than throwing.
+			return SubprocessState.NotRunning;
 		}
 	}
 }

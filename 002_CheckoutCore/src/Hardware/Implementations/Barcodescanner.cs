@@ -1,4 +1,3 @@
-using _IO.Tools;
 
 namespace CheckoutCore.Hardware.Implementations
 {

@@ -81,14 +81,14 @@ namespace CheckoutCore.Hardware.Implementations
 
 				// Longer text is cut to NameColumnWidth - 3 characters plus "...", so the amount
 				// on the right is always shown in full.
-				Line1 = (Line1.Length <= NameColumnWidth) ? Line1.PadRight(NameColumnWidth, ' ') : Line1.Substring(0, NameColumnWidth - 3) + "...";
+				string Text1 = (Line1.Length <= NameColumnWidth) ? Line1.PadRight(NameColumnWidth, ' ') : Line1.Substring(0, NameColumnWidth - 3) + "...";
 
 				var Line2Width = CustomerDisplay.GetLineWidth();
 				int NameColumn2Width = Line2Width - Amount2.Length;
 
-				Line2 = (Line2.Length <= NameColumn2Width) ? Line2.PadRight(NameColumn2Width, ' ') : Line2.Substring(0, NameColumn2Width - 3) + "...";
+				string Text2 = (Line2.Length <= NameColumn2Width) ? Line2.PadRight(NameColumn2Width, ' ') : Line2.Substring(0, NameColumn2Width - 3) + "...";
 
-				Display.GetDisplay().Update(Line1 + Amount1, Line2 + Amount2);
+				Display.GetDisplay().Update(Text1 + Amount1, Text2 + Amount2);
 			}
 		}
 

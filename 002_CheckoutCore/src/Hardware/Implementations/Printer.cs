@@ -1,4 +1,3 @@
-using IO.Drivers.USB;
 
 namespace CheckoutCore.Hardware.Implementations
 {

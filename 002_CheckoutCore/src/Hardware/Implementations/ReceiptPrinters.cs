@@ -61,9 +61,6 @@ namespace CheckoutCore.Hardware.Implementations
         {
             return RegisteredReceiptPrinters.Values.ToArray();
         }
-        /// <summary>
-        /// Report uses the same ReceiptFunctionsReceipt flag as Receipt.
-        /// </summary>
         public static RegisteredReceiptPrinter[] FetchReceiptPrinters(ReceiptType Type)
         {
             switch (Type)
@@ -71,7 +68,7 @@ namespace CheckoutCore.Hardware.Implementations
                 case ReceiptType.Receipt:
                     return RegisteredReceiptPrinters.Values.Where(Printer => Printer.Device.ReceiptFunctionsReceipt).ToArray();
                 case ReceiptType.Report:
-                    return RegisteredReceiptPrinters.Values.Where(Printer => Printer.Device.ReceiptFunctionsReceipt).ToArray();
+                    return RegisteredReceiptPrinters.Values.Where(Printer => Printer.Device.ReceiptFunctionsReport).ToArray();
                 default:
                     throw new Exception("Unknown receipt type was requested");
             }
