@@ -45,12 +45,15 @@ public static class PlatformAPI
 
 	/// <summary>
 	/// Returns the reply as a JToken. Every failure is a PlatformException; a cancel or a timeout
-	/// (seconds) is a TaskCanceledException.
+	/// (seconds; 0 = none, as AwaitAPIWindow's requests without one pass) is a TaskCanceledException.
 	/// </summary>
 	public static async Task<dynamic> Request(string Function, APIParameters Parameters, int Timeout, CancellationToken Token)
 	{
 		using var Limit = CancellationTokenSource.CreateLinkedTokenSource(Token);
-		Limit.CancelAfter(TimeSpan.FromSeconds(Timeout));
+		if (Timeout > 0)
+		{
+			Limit.CancelAfter(TimeSpan.FromSeconds(Timeout));
+		}
 		using var Message = new HttpRequestMessage(HttpMethod.Post, BaseUrl() + "api/" + Function);
 		Message.Headers.Add("X-App-Id", AppId);
 		Message.Headers.Add("X-App-Secret", AppSecret);
@@ -148,6 +151,8 @@ public static class PlatformAPI
 	public static string AppIdentifier() => (string?)Device["appIdentifier"] ?? "";
 	public static string CustomerNumber() => (string?)Device["customerNumber"] ?? "";
 	public static string DeviceToken() => (string?)Device["deviceToken"] ?? "";
+	/// <summary>The number the platform gave this device; receipts carry it as order_deviceId.</summary>
+	public static int DeviceId() => (int?)Device["deviceId"] ?? 0;
 
 	public static async Task UpdateDeviceDescription(string Description)
 	{

@@ -9,7 +9,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.VisualTree;
 using AvaloniaTools;
-using CKeeper.DAO;
 using CheckoutCore;
 using CheckoutCore.DAO;
 using Material.Icons;

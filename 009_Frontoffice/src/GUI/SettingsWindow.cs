@@ -31,7 +31,6 @@ using HorecaClient.GUI;
 using IO_Tools;
 using Moment;
 using Moment.Localization;
-using Evrino.HorecaEvents;
 using NP.Utilities;
 using Platform;
 using Platform.GUI;
