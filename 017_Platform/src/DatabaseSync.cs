@@ -2,6 +2,7 @@ using Database;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -32,6 +33,7 @@ namespace Platform {
             await Sync(Force, Database, (Progress, Table, Percentage) => {});
         }
         public static async Task Sync(bool Force, Connection Database, SyncStateCallback Callback) {
+            bool InTransaction = false;
             try {
                 IsSyncing = true;
                 BeforeSyncStart?.Invoke();
@@ -39,6 +41,7 @@ namespace Platform {
                 // Only a forced sync runs in a transaction, committed at the very end.
                 if (Force) {
                     Database.StartTransaction();
+                    InTransaction = true;
                 }
 
                 
@@ -46,7 +49,7 @@ namespace Platform {
 
                 Callback(DatabaseSyncProgress.Download, "", 0);
 
-                byte[] Response = Convert.FromBase64String(await PlatformAPI.Request("syncDatabase", new APIParameters { Force ? 1 : 0, GetLastSyncTimestamp() }));
+                byte[] Response = Convert.FromBase64String((string)await PlatformAPI.Request("syncDatabase", new APIParameters { Force ? 1 : 0, GetLastSyncTimestamp() }));
 
                 Callback(DatabaseSyncProgress.Download, "", 100);
                 
@@ -97,14 +100,20 @@ namespace Platform {
 
                 if (Force) {
                     Database.CommitTransaction();
+                    InTransaction = false;
                 }
 
                 Callback(DatabaseSyncProgress.Complete, "", 100);
             }
             catch(Exception ex) {
                 Console.WriteLine("Exception occured while syncing the database: " + ex.Message);
+                // A failed forced sync leaves nothing half written, and the caller sees the error.
+                if (InTransaction) {
+                    Database.RollbackTransaction();
+                }
                 OnSyncFinished?.Invoke();
                 Callback(DatabaseSyncProgress.Complete, "", 100);
+                throw;
             }
             finally {
                 // Cleared on both success and failure.
@@ -157,18 +166,18 @@ namespace Platform {
 
         /// <summary>
         /// Numeric defaults are normalised through int, then double, so equal numbers compare the
-        /// same text form; anything unparsable, including null, is kept as text, with null becoming
-        /// an empty string.
+        /// same text form whatever the culture; anything unparsable, including null, is kept as
+        /// text, with null becoming an empty string.
         /// </summary>
         private static string ConvertDefault(string Default) {
             try {
-                int IntValue = int.Parse(Default);
-                return IntValue.ToString();
+                int IntValue = int.Parse(Default, CultureInfo.InvariantCulture);
+                return IntValue.ToString(CultureInfo.InvariantCulture);
             }
             catch (Exception) {
                 try {
-                    double DoubleValue = double.Parse(Default);
-                    return DoubleValue.ToString();
+                    double DoubleValue = double.Parse(Default, CultureInfo.InvariantCulture);
+                    return DoubleValue.ToString(CultureInfo.InvariantCulture);
                 }
                 catch (Exception) {
                     return Default ?? "";
@@ -221,7 +230,7 @@ namespace Platform {
             foreach (JValue Value in JArray) {
                 switch (Value.Type) {
                     case JTokenType.Integer:
-                        Params.Add((int) Value);
+                        Params.Add((long) Value);
                         break;
 
                     case JTokenType.Float:

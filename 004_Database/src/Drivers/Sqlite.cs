@@ -390,15 +390,15 @@ namespace Database.Drivers
 		{
 			try
 			{
-				int Number = int.Parse(Value);
-				return Number.ToString();
+				int Number = int.Parse(Value, System.Globalization.CultureInfo.InvariantCulture);
+				return Number.ToString(System.Globalization.CultureInfo.InvariantCulture);
 			}
 			catch(Exception)
 			{
 				try
 				{
-					double Number = double.Parse(Value);
-					return Number.ToString();
+					double Number = double.Parse(Value, System.Globalization.CultureInfo.InvariantCulture);
+					return Number.ToString(System.Globalization.CultureInfo.InvariantCulture);
 				}
 				catch(Exception)
 				{
