@@ -28,7 +28,6 @@ namespace Frontoffice
         public static AppBuilder BuildAvaloniaApp()
         {
             return AppBuilder.Configure<App>()
-                .With(new Win32PlatformOptions() { EnableMultitouch = true })
                 .With(new X11PlatformOptions() { EnableMultiTouch = true})
                 .UsePlatformDetect()
                 .LogToTrace();

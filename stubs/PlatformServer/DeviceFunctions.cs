@@ -19,6 +19,7 @@ public static class DeviceFunctions
 		var Devices = Call.State.Devices();
 		Devices[Token] = new JsonObject
 		{
+			["deviceId"] = Devices.Count + 1,
 			["customerNumber"] = Call.Text(0),
 			["description"] = Call.Text(2),
 			["appIdentifier"] = Call.AppIdentifier,
@@ -67,6 +68,7 @@ public static class DeviceFunctions
 		return new JsonObject
 		{
 			["deviceToken"] = Token,
+			["deviceId"] = Device["deviceId"]?.DeepClone(),
 			["customerNumber"] = Device["customerNumber"]?.DeepClone(),
 			["description"] = Device["description"]?.DeepClone(),
 			["appIdentifier"] = Device["appIdentifier"]?.DeepClone(),

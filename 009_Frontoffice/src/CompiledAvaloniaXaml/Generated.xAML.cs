@@ -14,6 +14,18 @@ using Material.Icons.Avalonia;
 
 namespace CompiledAvaloniaXaml
 {
+    /// <summary>
+    /// The styles of /Style/Styles.axaml (whose source is lost), included by App.axaml in its
+    /// place.
+    /// </summary>
+    internal class FrontofficeStyles : Styles
+    {
+        public FrontofficeStyles()
+        {
+            CompiledXaml.PopulateStyles(null, this);
+        }
+    }
+
     [EditorBrowsable(EditorBrowsableState.Never)]
     internal partial class CompiledXaml
     {
@@ -295,7 +307,7 @@ namespace CompiledAvaloniaXaml
         /// This builds a style from a selector and its setters, added in the order given. If
         /// several setters target the same property, the later one takes effect within this style.
         /// </summary>
-        private static Style StyleFor(Selector selector, params ISetter[] setters)
+        private static Style StyleFor(Selector selector, params SetterBase[] setters)
         {
             var style = new Style { Selector = selector };
             foreach (var setter in setters)
@@ -309,7 +321,7 @@ namespace CompiledAvaloniaXaml
         /// This sets a fixed value. The value must match the property's type, for example a double
         /// for FontSize, or applying the setter fails.
         /// </summary>
-        private static ISetter SetterFor(AvaloniaProperty property, object value)
+        private static SetterBase SetterFor(AvaloniaProperty property, object value)
         {
             return new Setter(property, value);
         }
@@ -318,7 +330,7 @@ namespace CompiledAvaloniaXaml
         /// This resolves the key lazily through DynamicResourceExtension. If the key is missing
         /// from all resource scopes, the property stays unset instead of throwing.
         /// </summary>
-        private static ISetter ResourceSetter(AvaloniaProperty property, string resourceKey)
+        private static SetterBase ResourceSetter(AvaloniaProperty property, string resourceKey)
         {
             return new Setter(property, new DynamicResourceExtension(resourceKey));
         }

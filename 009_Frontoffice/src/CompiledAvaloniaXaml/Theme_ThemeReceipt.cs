@@ -6,8 +6,7 @@ using Avalonia.Controls.Presenters;
 using Avalonia.Controls.Primitives;
 using Avalonia.Data;
 using Avalonia.Layout;
-using Avalonia.Markup.Xaml.Templates;
-using Avalonia.Markup.Xaml.XamlIl.Runtime;
+using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Avalonia.Styling;
 using Frontoffice.GUI.Theme;
@@ -16,6 +15,18 @@ using System;
 
 namespace CompiledAvaloniaXaml
 {
+    /// <summary>
+    /// The receipt panel's styles, included by /GUI/Theme/ThemeReceipt.axaml (which holds the
+    /// template they point at).
+    /// </summary>
+    internal class ThemeReceiptStyles : Styles
+    {
+        public ThemeReceiptStyles()
+        {
+            Theme_ThemeReceipt.PopulateThemeReceipt(null, this);
+        }
+    }
+
     internal partial class Theme_ThemeReceipt
     {
         /// <summary>
@@ -256,16 +267,13 @@ namespace CompiledAvaloniaXaml
                 }
             });
 
-            // Supplies the panel's control template. The content is built lazily for each
-            // templated instance, using the service provider passed in here.
+            // Supplies the panel's control template: the resource ThemeReceiptTemplate of
+            // /GUI/Theme/ThemeReceipt.axaml, built for each templated instance.
             rootStyle.Add(new Style(x => x.OfType<ThemeReceipt>())
             {
                 Setters =
                 {
-                    new Setter(TemplatedControl.TemplateProperty, new ControlTemplate
-                    {
-                        Content = XamlIlRuntimeHelpers.DeferredTransformationFactoryV2<IControl>(XamlClosure_23.Build, serviceProvider)
-                    }),
+                    new Setter(TemplatedControl.TemplateProperty, new DynamicResourceExtension("ThemeReceiptTemplate")),
                 }
             });
         }

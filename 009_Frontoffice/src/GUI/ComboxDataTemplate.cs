@@ -14,7 +14,7 @@ namespace Frontoffice.GUI
   public class ComboxDataTemplate : IDataTemplate
   {
 
-    public IControl Build(Object Data)
+    public Control? Build(Object? Data)
     {
       TextBlock Block = new TextBlock();
       Block.Bind(TextBlock.TextProperty, new Binding
@@ -32,7 +32,7 @@ namespace Frontoffice.GUI
       return Block;
     }
 
-    public Boolean Match(Object Data)
+    public Boolean Match(Object? Data)
     {
       return true;
     }

@@ -463,7 +463,7 @@ public class MainWindow: WindowHelper
     private void HandleDarkTheme(bool Enable)
     {
         // Either enable or disable the darkmode options
-        NP.Avalonia.Visuals.Behaviors.ResourceTreeHelper.GetThemeLoader(Application.Current.Resources, "ThemeLoader").SelectedThemeId = Enable ? "Dark" : "Light";
+        Application.Current.RequestedThemeVariant = Enable ? ThemeVariant.Dark : ThemeVariant.Light;
 
         // Enable or disable the dark class for elements which provide special css properties
         if (Enable && !Classes.Contains("Dark"))

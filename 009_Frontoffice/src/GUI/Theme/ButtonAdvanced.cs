@@ -7,18 +7,16 @@ using CheckoutCore;
 using NP.Utilities;
 using System;
 using System.Linq;
-using System.Reactive.Subjects;
 using System.Timers;
 using Avalonia.Reactive;
 using Avalonia.LogicalTree;
 using Avalonia.Layout;
 using Avalonia.Threading;
-using Frontoffice.GUI.PointOfSale;
 using Avalonia.VisualTree;
 
 namespace Frontoffice.GUI.Theme;
 
-public class ThemeButtonGrid : Grid, IStyleable
+public class ThemeButtonGrid : Grid
 {
 
     public static readonly StyledProperty<int> LayerProperty =
@@ -57,14 +55,13 @@ public class ThemeButtonGrid : Grid, IStyleable
         set => SetValue(VerticalButtonsPoperty, value);
     }
 
-    Type IStyleable.StyleKey => typeof(Grid);
+    protected override Type StyleKeyOverride => typeof(Grid);
 
-    public ThemeButtonGrid()
+    static ThemeButtonGrid()
     {
-        // These subscriptions are class-wide, so every instance adds another handler and each size
-        // change regenerates the sending grid once per constructed grid.
-        HorizontalButtonsProperty.Changed.Subscribe(Args => { (Args.Sender as ThemeButtonGrid)?.GenerateGrid(); });
-        VerticalButtonsPoperty.Changed.Subscribe(Args => { (Args.Sender as ThemeButtonGrid)?.GenerateGrid(); });
+        // Class handlers, registered once: a size change regenerates the grid it happened on.
+        HorizontalButtonsProperty.Changed.AddClassHandler<ThemeButtonGrid>((Grid, Args) => Grid.GenerateGrid());
+        VerticalButtonsPoperty.Changed.AddClassHandler<ThemeButtonGrid>((Grid, Args) => Grid.GenerateGrid());
     }
 
     /// <summary>
@@ -85,7 +82,7 @@ public class ThemeButtonGrid : Grid, IStyleable
 
         // Old buttons are removed before new ones are added so child indexes match the row-major
         // layout used by AttachButtonProperties.
-        CollectionUtils.RemoveAll(Children);
+        Children.Clear();
 
         for (var Y = 0; Y < VerticalButtons; Y++)
         {
@@ -93,7 +90,7 @@ public class ThemeButtonGrid : Grid, IStyleable
             {
                 var ControlElement = new ThemeButton
                 {
-                    Classes = Classes.Parse("Color1")
+                    Classes = { "Color1" }
                 };
 
                 SetColumn(ControlElement, X);
@@ -140,7 +137,7 @@ public class ThemeButtonGrid : Grid, IStyleable
     /// </summary>
     public static void ResetAll(Window Window)
     {
-        foreach (var ButtonGrid in (Window.Content as IControl).GetVisualDescendants().OfType<ThemeButtonGrid>().Where(ButtonGrid => ButtonGrid as ThemeNumpad == null).ToArray())
+        foreach (var ButtonGrid in (Window.Content as Visual).GetVisualDescendants().OfType<ThemeButtonGrid>().Where(ButtonGrid => ButtonGrid as ThemeNumpad == null).ToArray())
         {
             ButtonGrid.Reset();
         }
@@ -152,7 +149,7 @@ public class ThemeButtonGrid : Grid, IStyleable
     /// </summary>
     public static ThemeButtonGrid FindGrid(Window Window, string Element)
     {
-        var ButtonGrids = (Window.Content as IControl).GetVisualDescendants().OfType<ThemeButtonGrid>().Where(ButtonGrid => ButtonGrid.Element == Element).ToArray();
+        var ButtonGrids = (Window.Content as Visual).GetVisualDescendants().OfType<ThemeButtonGrid>().Where(ButtonGrid => ButtonGrid.Element == Element).ToArray();
 
         if (ButtonGrids.Length == 0)
         {
@@ -163,9 +160,9 @@ public class ThemeButtonGrid : Grid, IStyleable
     }
 }
 
-public class ThemeNumpad : ThemeButtonGrid, IStyleable
+public class ThemeNumpad : ThemeButtonGrid
 {
-    Type IStyleable.StyleKey => typeof(Grid);
+    protected override Type StyleKeyOverride => typeof(Grid);
 
     public ThemeNumpad()
     {

@@ -124,11 +124,67 @@ namespace Frontoffice.GUI.Theme
             private set => SetValue(HasImageSourceProperty, value);
         }
 
+        /// <summary>Scales of the image/icon in the templates (ButtonScale times the X/Y scale).</summary>
+        public static readonly StyledProperty<double> ButtonScaleProperty = AvaloniaProperty.Register<ThemeButton, double>("ButtonScale", 1.0);
+
+        public double ButtonScale
+        {
+            get => GetValue(ButtonScaleProperty);
+            set => SetValue(ButtonScaleProperty, value);
+        }
+
+        public static readonly StyledProperty<double> ButtonImageScaleXProperty = AvaloniaProperty.Register<ThemeButton, double>("ButtonImageScaleX", 1.0);
+
+        public double ButtonImageScaleX
+        {
+            get => GetValue(ButtonImageScaleXProperty);
+            set => SetValue(ButtonImageScaleXProperty, value);
+        }
+
+        public static readonly StyledProperty<double> ButtonImageScaleYProperty = AvaloniaProperty.Register<ThemeButton, double>("ButtonImageScaleY", 1.0);
+
+        public double ButtonImageScaleY
+        {
+            get => GetValue(ButtonImageScaleYProperty);
+            set => SetValue(ButtonImageScaleYProperty, value);
+        }
+
+        public static readonly StyledProperty<double> ButtonWithTextImageScaleXProperty = AvaloniaProperty.Register<ThemeButton, double>("ButtonWithTextImageScaleX", 1.0);
+
+        public double ButtonWithTextImageScaleX
+        {
+            get => GetValue(ButtonWithTextImageScaleXProperty);
+            set => SetValue(ButtonWithTextImageScaleXProperty, value);
+        }
+
+        public static readonly StyledProperty<double> ButtonWithTextImageScaleYProperty = AvaloniaProperty.Register<ThemeButton, double>("ButtonWithTextImageScaleY", 1.0);
+
+        public double ButtonWithTextImageScaleY
+        {
+            get => GetValue(ButtonWithTextImageScaleYProperty);
+            set => SetValue(ButtonWithTextImageScaleYProperty, value);
+        }
+
         private MainWindow MainWindowReference;
 
         private bool OverlayCheck = false;
         private ThemeOverlay OverlayReference;
         private POSConfigurationsButtonsDAO ButtonAction;
+
+        static ThemeButton()
+        {
+            TextProperty.Changed.AddClassHandler<ThemeButton, string>((Button, Args) => Button.HandleTextPropertyChange(Args));
+            IconProperty.Changed.AddClassHandler<ThemeButton, MaterialIconKind>((Button, Args) => Button.HandleIconPropertyChange(Args));
+            ImageSourceProperty.Changed.AddClassHandler<ThemeButton, IImage>((Button, Args) => Button.HandleImagePropertyChange(Args));
+        }
+
+        public ThemeButton()
+        {
+            PointerPressed += OnPointerPressed;
+            PointerReleased += OnPointerReleased;
+            PointerEntered += OnPointerEnter;
+            PointerExited += OnPointerLeave;
+        }
 
         private async Task FireButtonEvent()
         {
@@ -136,7 +192,7 @@ namespace Frontoffice.GUI.Theme
             {
                 // The owning main window is looked up once by walking the parent chain and then
                 // cached for later presses.
-                for (IControl Control = Parent; Control != null; Control = Control.Parent)
+                for (StyledElement Control = Parent; Control != null; Control = Control.Parent)
                 {
                     if (Control is MainWindow @MainWindow)
                     {
@@ -155,7 +211,7 @@ namespace Frontoffice.GUI.Theme
             // the search to one pass.
             if(OverlayCheck)
             {
-                for (IControl Control = Parent; Control != null; Control = Control.Parent)
+                for (StyledElement Control = Parent; Control != null; Control = Control.Parent)
                 {
                     if (Control is ThemeOverlay @ThemeOverlay)
                     {
@@ -225,7 +281,7 @@ namespace Frontoffice.GUI.Theme
             Icon = ParseMaterialIcon(Properties.button_displayIcon);
             // Replaces all style classes; colour index n maps to class "Color(n+1)", e.g. 0 gives
             // "Color1".
-            Classes = Classes.Parse("Color" + (Properties.button_displayColor + 1));
+            Classes.Replace(Classes.Parse("Color" + (Properties.button_displayColor + 1)));
             // The article image is used only when the flag is "Y" and an article storage id is
             // set; otherwise the button's own thumbnail is used.
             string? ThumbnailID = (Properties.button_displayImageFromArticle == "Y" && Properties.button_displayArticleImageStorageId > 0 ? Properties.button_displayArticleImageThumbnail : Properties.button_displayStorageThumbnail);

@@ -6,8 +6,6 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using CheckoutCore;
-using Frontoffice.GUI.PointOfSale.POSTicket;
-using Frontoffice.GUI.PointOfSale;
 using System.Linq;
 
 namespace Frontoffice.GUI.Theme;
@@ -32,6 +30,25 @@ public class ThemeOverlay : ContentControl
         set => SetValue(AutoCloseProperty, value);
     }
 
+    public static readonly StyledProperty<string> OverlayTextProperty =
+        AvaloniaProperty.Register<ThemeOverlay, string>(nameof(OverlayText));
+
+    /// <summary>The heading the template shows above the overlay's content.</summary>
+    public string OverlayText
+    {
+        get => GetValue(OverlayTextProperty);
+        set => SetValue(OverlayTextProperty, value);
+    }
+
+    public static readonly StyledProperty<double> OverlayTextSizeProperty =
+        AvaloniaProperty.Register<ThemeOverlay, double>(nameof(OverlayTextSize), 24);
+
+    public double OverlayTextSize
+    {
+        get => GetValue(OverlayTextSizeProperty);
+        set => SetValue(OverlayTextSizeProperty, value);
+    }
+
     public ThemeOverlay()
     {
         // Hiding is queued on the UI thread rather than done directly, so it happens after
@@ -44,7 +61,7 @@ public class ThemeOverlay : ContentControl
     /// </summary>
     private static ThemeOverlay? FindOverlay(Window Window, string Identifier)
     {
-        return (Window.Content as IControl).GetVisualDescendants().OfType<ThemeOverlay>().Where(Overlay => Overlay.TemplateName == Identifier).FirstOrDefault();
+        return (Window.Content as Visual).GetVisualDescendants().OfType<ThemeOverlay>().Where(Overlay => Overlay.TemplateName == Identifier).FirstOrDefault();
     }
 
     /// <summary>
@@ -60,7 +77,7 @@ public class ThemeOverlay : ContentControl
             return;
         }
 
-        foreach (var ButtonGrid in (Overlay as IControl).GetVisualDescendants().OfType<ThemeButtonGrid>().Where(ButtonGrid => ButtonGrid as ThemeNumpad == null).ToArray())
+        foreach (var ButtonGrid in (Overlay as Visual).GetVisualDescendants().OfType<ThemeButtonGrid>().Where(ButtonGrid => ButtonGrid as ThemeNumpad == null).ToArray())
         {
             ButtonGrid.Reset();
         }

@@ -5,6 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 
 using Avalonia;
+using Avalonia.Collections;
 using Avalonia.Interactivity;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
@@ -21,15 +22,10 @@ using Avalonia.LogicalTree;
 
 using NP.Utilities;
 
-using NP.Avalonia.UniDataGrid;
-
 using AvaloniaTools;
 
 using CheckoutCore;
 using CheckoutCore.DAO;
-using CheckoutCore.Methods;
-
-using static NP.Utilities.CollectionUtils;
 
 namespace Frontoffice.GUI.Theme;
 
@@ -177,6 +173,18 @@ public partial class ThemeReceipt : TemplatedControl {
   }
 
   /// <summary>
+  /// Takes the template parts (SlotButtons, SlotAdd, ReceiptLines) that the slot and line
+  /// methods wait for.
+  /// </summary>
+  private void OnTemplateApplied(Object? Sender, TemplateAppliedEventArgs Args) {
+    Args.NameScope.Find<Button>("SlotAdd")!.Click += SlotAdd_Click;
+    ReceiptLines = Args.NameScope.Find<DataGrid>("ReceiptLines");
+    ReceiptLines!.ItemsSource = new AvaloniaList<ReceiptLine>();
+    ReceiptLines.SelectionChanged += ReceiptSelectionChanged;
+    SlotButtons = Args.NameScope.Find<StackPanel>("SlotButtons");
+  }
+
+  /// <summary>
   /// Triggered when the selection of the receipt has changed.
   /// 
   /// To ensure a complete rule is selected it calls SelectCompleteRule and 
@@ -262,7 +270,7 @@ public partial class ThemeReceipt : TemplatedControl {
       Button Slot = new() {
         Content = Receipt,
         Tag = Receipt,
-        Classes = Classes.Parse("Slot")
+        Classes = { "Slot" }
       };
       Slot.Click += (Sender, Args) => {
         RaiseEvent(new SelectSlotRoutedEventArgs {
@@ -280,7 +288,7 @@ public partial class ThemeReceipt : TemplatedControl {
   /// </summary>
   /// <returns>False if there are none</returns>
   public Boolean HasLines() {
-    return Count(ReceiptLines!.Items) > 0;
+    return ((AvaloniaList<ReceiptLine>)ReceiptLines!.ItemsSource).Count > 0;
   }
 
   /// <summary>
@@ -335,7 +343,7 @@ public partial class ThemeReceipt : TemplatedControl {
     // is searched. If no control with that name is found, the field stays null and the search runs
     // again on the next receipt.
     if (Totals != null && ReceiptTotals == null) {
-      IControl? LookingOutsideWindow = this.Parent;
+      StyledElement? LookingOutsideWindow = this.Parent;
       while (LookingOutsideWindow != null) {
         if (LookingOutsideWindow is Window) {
           ReceiptTotals = ((Window)LookingOutsideWindow).Find<ThemeReceiptTotals>(Totals);
@@ -360,7 +368,7 @@ public partial class ThemeReceipt : TemplatedControl {
     foreach (Button Button in SlotButtons!.Children) {
       // Replaces the button's class list with only "Active" or nothing. The button whose Tag
       // equals the receipt number is highlighted.
-      Button.Classes = Classes.Parse(Button.Tag!.ToString()! == Receipt.order_receiptNumber ? "Active" : "");
+      Button.Classes.Replace(Classes.Parse(Button.Tag!.ToString()! == Receipt.order_receiptNumber ? "Active" : ""));
     }
 
     FindReceiptTotals();
@@ -380,7 +388,7 @@ public partial class ThemeReceipt : TemplatedControl {
     }
 
     // Check if there were any rules actually added otherwise stop here.
-    if (Count(ReceiptLines.Items) == 0) {
+    if (((AvaloniaList<ReceiptLine>)ReceiptLines.ItemsSource).Count == 0) {
       return;
     }
 
@@ -453,7 +461,7 @@ public partial class ThemeReceipt : TemplatedControl {
     });
 
     // Select the last line
-    ReceiptLines.SelectedIndex = Count(ReceiptLines.Items) - 1;
+    ReceiptLines.SelectedIndex = ((AvaloniaList<ReceiptLine>)ReceiptLines.ItemsSource).Count - 1;
 
     // The scroll runs on the UI thread after a short pause on a separate thread, so the grid has
     // laid out the new rows first. The selection then moves back to the last selectable rule.
@@ -477,7 +485,7 @@ public partial class ThemeReceipt : TemplatedControl {
   /// <param name="Idx">Index</param>
   public void SelectRuleIdx(int Idx) {
     // Negative indexes are not rejected here. Indexes at or past the end are ignored.
-    if (ReceiptLines != null && Idx < Count(ReceiptLines.Items)) {
+    if (ReceiptLines != null && Idx < ((AvaloniaList<ReceiptLine>)ReceiptLines.ItemsSource).Count) {
       ReceiptLines.SelectedIndex = Idx;
       SelectCompleteRule();
     }
@@ -507,7 +515,7 @@ public partial class ThemeReceipt : TemplatedControl {
     }
 
     // Select entire rule
-    List<ReceiptLine> Lines = (List<ReceiptLine>)ReceiptLines.Items!;
+    AvaloniaList<ReceiptLine> Lines = (AvaloniaList<ReceiptLine>)ReceiptLines.ItemsSource!;
 
     // Ignore selection changes to custom text lines
     if (Lines[Idx].rule_type == ReceiptLineType.Text && Lines[Idx].rule_selectable) {
@@ -692,7 +700,7 @@ public partial class ThemeReceipt : TemplatedControl {
   private void GenerateSystemDiscountRule(OrdersRulesDAO Rule, String Text) {
     AddLine(new ReceiptLine {
       rule_guid = Rule.rule_guid,
-      rule_type = Rule.rule_systemDiscountDiscountId > 0 ? ReceiptLineType.SystemDiscount : ReceiptLineType.SystemCondition,
+      rule_type = Rule.rule_systemDiscountDiscountId > 0 ? ReceiptLineType.Discount : ReceiptLineType.Condition,
       rule_description = Text
     });
   }
@@ -874,7 +882,7 @@ public partial class ThemeReceipt : TemplatedControl {
   /// </summary>
   /// <returns>Index of the rule, or -1 if there is none</returns>
   public Int32 GetLastSelectableRuleIndex() {
-    List<ReceiptLine> Lines = (List<ReceiptLine>)ReceiptLines!.Items!;
+    AvaloniaList<ReceiptLine> Lines = (AvaloniaList<ReceiptLine>)ReceiptLines!.ItemsSource!;
 
     // Only Rule and Text rows are candidates. Subtotals, totals and the scroll-fix row are skipped
     // even when they are marked selectable.
@@ -894,7 +902,7 @@ public partial class ThemeReceipt : TemplatedControl {
   private void Reset() {
     // A new list instance replaces the old items, so rows from the previous receipt never mix with
     // new ones.
-    ReceiptLines!.Items = new List<ReceiptLine>();
+    ReceiptLines!.ItemsSource = new AvaloniaList<ReceiptLine>();
     if (ReceiptTotals != null) {
       ReceiptTotals.Reset();
     }
@@ -905,7 +913,7 @@ public partial class ThemeReceipt : TemplatedControl {
   /// </summary>
   /// <param name="Line">Receipt line</param>
   private void AddLine(ReceiptLine Line) {
-    ((List<ReceiptLine>)ReceiptLines!.Items!).Add(Line);
+    ((AvaloniaList<ReceiptLine>)ReceiptLines!.ItemsSource!).Add(Line);
   }
 
   #endregion

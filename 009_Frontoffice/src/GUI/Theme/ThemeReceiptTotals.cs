@@ -63,7 +63,7 @@ public class ThemeReceiptTotals: TemplatedControl
         TotalAmount.Text  = Currencies.Format(Order.order_totals.total_pay.GetValueOrDefault());
 
         // Cleared on each update so VAT lines never accumulate across calls.
-        VatLines.Children.RemoveAll();
+        VatLines.Children.Clear();
         
         foreach (var VatDetail in Order.order_totals.total_vatDetails)
         { 
