@@ -1,4 +1,6 @@
 using System.Runtime.CompilerServices;
+using CheckoutCore;
+using CheckoutCore.DAO;
 using Database;
 using Database.Drivers;
 using Newtonsoft.Json.Linq;
@@ -49,6 +51,9 @@ public class PlatformTests(PlatformServerFixture server) : IClassFixture<Platfor
         var lastSync = DatabaseSync.GetLastSyncTimestamp();
         Assert.NotEqual("1970-01-01 01:00:00", lastSync);
         Assert.Equal(1, (int)PlatformAPI.Settings["locationInformation"]["currencyId"]);
+        // The login list holds the accounts whose rights open the app identifier the platform handed
+        // out (Database.Default() is a database synced by this class).
+        Assert.Equal(["Marie Peeters", "Tom Janssens"], Accounts.FetchAccounts().FetchAll<AccountsDAO>().Select(Account => Account.account_display));
 
         // The platform revises an article after that sync; the next sync brings it.
         var file = Path.Combine(server.StateFolder, "tables", "Articles.json");
