@@ -25,7 +25,7 @@ public class LookupTests
     public void ArticlesAreFoundByBarcodeWithVatPriceLevelAndDeposit()
     {
         var Scanned = Articles.LookupBarcode("5412345000044");
-        Assert.Equal("DRK01", Scanned.article_code);
+        Assert.Equal(4, Scanned.article_articleId);
         var Article = Articles.FetchArticle(Scanned.article_articleId);
         Assert.Equal(21, Article.article_vatPercentage);
         Assert.Equal(17.5, Article.article_pricelevel2);

@@ -51,8 +51,8 @@ public class ReceiptPrintTests(SeedDatabase Seed)
             var Text = Encoding.GetEncoding(858).GetString(Bytes);
             // The logo is a raster image, the shop's name centred.
             Assert.Contains("\u001Dv0\0", Text);
-            var BeforeName = Text[..Text.IndexOf("Buurtwinkel De Molen")];
-            Assert.Equal('\u0001', BeforeName[BeforeName.LastIndexOf("\u001Ba") + 2]);
+            var BeforeName = Text[..Text.IndexOf("Buurtwinkel De Molen", StringComparison.Ordinal)];
+            Assert.Equal('\u0001', BeforeName[BeforeName.LastIndexOf("\u001Ba", StringComparison.Ordinal) + 2]);
             Assert.Contains("K1-000042", Text);
             Assert.Contains("05-03-2024 14:07", Text);
             Assert.Matches(@"   2 Croissant +€ 2,60", Text);
