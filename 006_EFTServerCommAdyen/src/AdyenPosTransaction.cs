@@ -17,6 +17,16 @@ namespace EFTServer.Comm.Adyen
         public event Action<TransactionProgressInfo> OnCompleted;
         public event Action<AdyenPosReceipts> OnPrintReceipt;
 
+        public AdyenPosTransaction(Tender tenderObj, PosHelper posHelper)
+        {
+            _tenderObj = tenderObj;
+            _posHelper = posHelper;
+            posHelper.TenderProgress += TenderProgressCallback;
+            posHelper.TenderCheckSignature += CheckSignatureCallback;
+            posHelper.TenderPrintReceipt += TenderPrintReceiptCallback;
+            posHelper.TenderFinal += TenderFinalCallback;
+        }
+
         private void CheckSignatureCallback(PedDevice pedobj, Tender tenderobj, ResponseHdr headerObj)
         {
             // Copying the delegate first means a handler removed meanwhile cannot cause a null

@@ -11,13 +11,13 @@ namespace EFTServer.Comm.Adyen
     public static class Extentions
     {
         /// <summary>
-        /// Any type other than Payment or Refund maps to "UNKNOWN".
+        /// Any type other than GoodsServices or Refund maps to "UNKNOWN".
         /// </summary>
         public static string GetTransactionType(this TransactionTypeEnum type)
         {
             switch (type)
             {
-                case TransactionTypeEnum.Payment:
+                case TransactionTypeEnum.GoodsServices:
                     return "GOODS_SERVICES";
                 case TransactionTypeEnum.Refund:
                     return "REFUND";
@@ -68,7 +68,8 @@ namespace EFTServer.Comm.Adyen
             var result = new List<string>();
 
             var nlines = receiptLines.GetLineCount();
-            for (var i = 0; i < nlines; i++)
+            // Lines are indexed from 1, matching the library.
+            for (var i = 1; i <= nlines; i++)
             {
                 object indent = null, lineText = null, lineValue = null, lineStyle = null;
                 receiptLines.GetReceiptLine(i, ref indent, ref lineText, ref lineValue, ref lineStyle);
@@ -114,9 +115,9 @@ namespace EFTServer.Comm.Adyen
 
             try
             {
-                // A null state maps to TENDER_ERROR, and a name the enum does not define maps to
+                // A null state maps to ERROR, and a name the enum does not define maps to
                 // UNKNOWN.
-                progressInfo.TenderState = tenderState != null ? (TenderState)Enum.Parse(typeof(TenderState), tenderState.ToString()) : TenderState.TENDER_ERROR;
+                progressInfo.TenderState = tenderState != null ? (TenderState)Enum.Parse(typeof(TenderState), tenderState.ToString()) : TenderState.ERROR;
             }
             catch (Exception)
             {

@@ -1,3 +1,4 @@
+using System;
 using Adyen;
 
 namespace EFTServer.Comm.Adyen
@@ -39,11 +40,60 @@ namespace EFTServer.Comm.Adyen
         public comFeedback_TenderPrintReceiptEventHandler TenderPrintReceipt2 = delegate { };
         public comFeedback_TenderProgressEventHandler TenderProgress = delegate { };
         public comFeedback_TxStoreReportCBEventHandler TxStoreReportCB = delegate { };
-        /// <summary>
-        /// Never assigned here, so the three result-string methods throw a NullReferenceException
-        /// until it is set.
-        /// </summary>
         private POS _pos;
+
+        /// <summary>
+        /// Attaches each On method to the library event of the same name.
+        /// </summary>
+        public PosHelper(POS pos)
+        {
+            _pos = pos;
+            pos.CancelOrRefundCB += OnCancelOrRefundCB;
+            pos.CreateTenderCB += OnCreateTenderCB;
+            pos.ExitLibraryCB += OnExitLibraryCB;
+            pos.GiftCardBalanceAcquired += OnGiftCardBalanceAcquired;
+            pos.GiftCardBalanceInquiryCB += OnGiftCardBalanceInquiryCB;
+            pos.GiftCardLoadCB += OnGiftCardLoadCB;
+            pos.InitLibraryCB += OnInitLibraryCB;
+            pos.LibraryException += OnLibraryException;
+            pos.LibraryLog += OnLibraryLog;
+            pos.PedStateChange += OnPedStateChange;
+            pos.RefundCB += OnRefundCB;
+            pos.RegisterAppCB += OnRegisterAppCB;
+            pos.RegisterPedCB += OnRegisterPedCB;
+            pos.ShowScreenCB += OnShowScreenCB;
+            pos.TenderAdditionalData += OnTenderAdditionalData;
+            pos.TenderCheckSignature += OnTenderCheckSignature;
+            pos.TenderDCC += OnTenderDCC;
+            pos.TenderFinal += OnTenderFinal;
+            pos.TenderPrintReceipt += OnTenderPrintReceipt;
+            pos.TenderPrintReceipt2 += OnTenderPrintReceipt2;
+            pos.TenderProgress += OnTenderProgress;
+            pos.TxStoreReportCB += OnTxStoreReportCB;
+        }
+
+        /// <summary>
+        /// Makes a library request whose answer comes by callback: subscribe attaches a handler to
+        /// the callback field and returns how to detach it. The first answer goes to callback,
+        /// converted by toResult when all three result codes are 0, else as an AdyenException; a
+        /// request the library refuses at once goes there as an AdyenException too.
+        /// </summary>
+        internal void Request<TCom, T>(Func<int> call, Func<Action<TCom, int, int, int, string>, Action> subscribe, Func<TCom, string, T> toResult, Action<T, AdyenException> callback)
+        {
+            Action unsubscribe = null;
+            unsubscribe = subscribe((obj, libResult, pedResult, pspResult, message) =>
+            {
+                unsubscribe();
+                if (libResult == 0 && pedResult == 0 && pspResult == 0) callback(toResult(obj, message), null);
+                else callback(default(T), new AdyenException(message, pedResult, pspResult, libResult, this));
+            });
+            var result = call();
+            if (result != 0)
+            {
+                unsubscribe();
+                callback(default(T), new AdyenException(GetLIBresultStr(result), 0, 0, result, this));
+            }
+        }
 
         /// <summary>
         /// Turns a library result code into text. The PED and PSP versions below do the same for

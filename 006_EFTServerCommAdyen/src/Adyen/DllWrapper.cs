@@ -7,7 +7,6 @@ namespace Adyen {
     /// </summary>
     [global::System.Runtime.InteropServices.ComImportAttribute()]
     [global::System.Runtime.InteropServices.GuidAttribute("251E8299-0131-4C89-B58D-C638CF7D61B1")]
-    [global::System.Runtime.InteropServices.TypeIdentifierAttribute()]
     public interface FinalResponse {
         
         /// <summary>
@@ -37,7 +36,6 @@ namespace Adyen {
     /// </summary>
     [global::System.Runtime.InteropServices.ComImportAttribute()]
     [global::System.Runtime.InteropServices.GuidAttribute("3A8B0E68-9EAF-4CE0-8C51-1508CC628302")]
-    [global::System.Runtime.InteropServices.TypeIdentifierAttribute()]
     public interface CancelOrRefundReference {
         
         /// <summary>
@@ -64,7 +62,6 @@ namespace Adyen {
     /// </summary>
     [global::System.Runtime.InteropServices.ComImportAttribute()]
     [global::System.Runtime.InteropServices.GuidAttribute("21CAD34D-8A62-41A9-8EBA-3FB650CE4728")]
-    [global::System.Runtime.InteropServices.TypeIdentifierAttribute()]
     public interface AdditionalData {
         
         /// <summary>
@@ -98,7 +95,6 @@ namespace Adyen {
     /// </summary>
     [global::System.Runtime.InteropServices.ComImportAttribute()]
     [global::System.Runtime.InteropServices.GuidAttribute("B1080D9B-A097-4AAE-BF35-F9C0704FC11B")]
-    [global::System.Runtime.InteropServices.TypeIdentifierAttribute()]
     public interface AppInfo {
         
         /// <summary>
