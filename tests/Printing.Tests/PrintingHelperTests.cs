@@ -2,6 +2,8 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
+using IO_Drivers.Interfaces;
+using IO_Drivers.ReceiptPrinters;
 using IO_Tools.ConnectionTypes;
 using Xunit;
 
@@ -100,6 +102,31 @@ public class PrintingHelperTests
         finally
         {
             process.Kill();
+        }
+    }
+
+    [Fact]
+    public async Task TheReceiptPrinterDriverPrintsAReceiptThroughThePrintingConnection()
+    {
+        var printer = NewPrinter();
+        var driver = new EscPos { Connection = new Printing { Printer = Path.GetFileName(printer) } };
+        await driver.Start().WaitAsync(TimeSpan.FromSeconds(20));
+        try
+        {
+            driver.Reset();
+            driver.Align(ReceiptTextAlign.CENTER);
+            driver.Text("Total \u20AC 2,50\n");
+            driver.Cut();
+            driver.Write();
+            for (int i = 0; i < 100 && Jobs(printer).Length == 0; i++)
+                await Task.Delay(100);
+            // The euro sign is 0xD5 in the printer's code page 858.
+            Assert.Equal(new[] { new byte[] { 0x1B, 0x40, 0x1B, 0x74, 19, 0x1B, 0x61, 1,
+                0x54, 0x6F, 0x74, 0x61, 0x6C, 0x20, 0xD5, 0x20, 0x32, 0x2C, 0x35, 0x30, 0x0A, 0x1D, 0x56, 0x41, 3 } }, Jobs(printer));
+        }
+        finally
+        {
+            driver.Stop();
         }
     }
 }
