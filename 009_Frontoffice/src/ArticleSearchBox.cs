@@ -6,12 +6,11 @@ using Avalonia.Styling;
 using AvaloniaTools;
 using CheckoutCore;
 using CheckoutCore.DAO;
-using PlatformAPI.PlatformObjects;
 using ArticlesDAO = CheckoutCore.DAO.ArticlesDAO;
 
 namespace Frontoffice
 {
-    public class ArticleSearchBox : TextBox, IStyleable
+    public class ArticleSearchBox : TextBox
     {
         public static readonly StyledProperty<int> ArticleIdProperty =
             AvaloniaProperty.Register<GUI.Theme.ThemeReceipt, int>(nameof(ArticleId));
@@ -25,10 +24,7 @@ namespace Frontoffice
         {
             // Any change to ArticleId, whether from code, a binding or the search dialog, reloads
             // the shown description.
-            ArticleIdProperty.Changed.Subscribe(Args =>
-            {
-                (Args.Sender as ArticleSearchBox)?.LoadArticle();
-            });
+            ArticleIdProperty.Changed.AddClassHandler<ArticleSearchBox>((Box, Args) => Box.LoadArticle());
         }
 
         public void HandlePointerPressed(object Sender, PointerReleasedEventArgs E)
@@ -61,7 +57,7 @@ namespace Frontoffice
             if (SearchWindow is not null) { return;}
             // Walks up the visual parents to find the owning window, because ShowDialog needs an
             // owner; without one, nothing opens.
-            IControl? Current = Parent;
+            StyledElement? Current = Parent;
             while (Current is not null)
             {
                 if (Current is WindowHelper Window)
@@ -88,6 +84,6 @@ namespace Frontoffice
         /// <summary>
         /// Styled as a plain TextBox so the existing TextBox theme applies to this subclass.
         /// </summary>
-        Type IStyleable.StyleKey => typeof(TextBox);
+        protected override Type StyleKeyOverride => typeof(TextBox);
     }
 }

@@ -125,27 +125,10 @@ namespace Frontoffice
                 order_pricelevel = MainWindow.Configuration?.config_pricelevel ?? 1,
                 order_receiptLayoutId = MainWindow.Configuration?.config_receiptDesignId ?? 0,
                 order_receiptStartTimestamp = Now(),
-                order_receiptBarcode = ReceiptBarcode(Number),
                 order_relationType = "ANONYMOUS",
             });
             new Receipt(Number).PrepareReceipt().Save();
             return Number;
-        }
-
-        /// <summary>
-        /// 263 + receipt number (6 digits) + device string (4) + device number (3): the layout
-        /// MainWindow.HandleScannedReceipt reads back. The device string is the end of the
-        /// customer number.
-        /// </summary>
-        static string ReceiptBarcode(string Number)
-        {
-            return "263" + Number.PadLeft(6, '0') + DeviceString() + PlatformAPI.DeviceId().ToString().PadLeft(3, '0');
-        }
-
-        static string DeviceString()
-        {
-            string Customer = PlatformAPI.CustomerNumber().PadLeft(4, '0');
-            return Customer.Substring(Customer.Length - 4);
         }
 
         static string Now()
@@ -191,6 +174,7 @@ namespace Frontoffice
                 OrdersDAO Order = Read<OrdersDAO>(ReceiptNumber);
                 Order.order_state = "FINAL";
                 Order.order_timestamp = Now();
+                Order.order_receiptBarcode = ReceiptBarcode(ReceiptNumber);
                 Write(ReceiptNumber, Order);
 
                 foreach (string Name in new[] { "Receipts", "Training" })
@@ -372,11 +356,26 @@ namespace Frontoffice
             return Order.order_state == "FINAL" ? Order : null;
         }
 
-        /// <summary>A receipt by its barcode parts (MainWindow.HandleScannedReceipt).</summary>
-        public static async Task<OrdersDAO?> FetchDataset(string DeviceString, int Device, string Id, WindowHelper Parent)
+        /// <summary>
+        /// The receipt barcode, read back by MainWindow.HandleScannedReceipt: 263, the day of
+        /// the receipt (yyMMdd), its number (4 digits) and the device (3 digits).
+        /// </summary>
+        static string ReceiptBarcode(string Number)
         {
-            string Number = Id.TrimStart('0');
-            return LocalReceipt(Number, Device) ?? await FetchFromPlatform(new APIParameters { Number, Device, null, DeviceString }, Parent);
+            return "263" + DateTime.Now.ToString("yyMMdd") + Number.PadLeft(4, '0') + PlatformAPI.DeviceId().ToString().PadLeft(3, '0');
+        }
+
+        /// <summary>
+        /// True when the timestamp asked for is the receipt's own, or its day in the barcode's
+        /// yyMMdd form; none asked matches any.
+        /// </summary>
+        static bool TimestampMatches(string? Timestamp, string? Asked)
+        {
+            if (Asked == null)
+            {
+                return true;
+            }
+            return Asked.Length == 6 ? Timestamp != null && DateTime.Parse(Timestamp).ToString("yyMMdd") == Asked : Timestamp == Asked;
         }
 
         /// <summary>A receipt of this till by its number.</summary>
@@ -385,10 +384,19 @@ namespace Frontoffice
             return await FetchDataset(ReceiptNumber, PlatformAPI.DeviceId(), null, Parent);
         }
 
-        /// <summary>A receipt of any till: this till's own store first, else the platform.</summary>
+        /// <summary>
+        /// A receipt of any till by number, device and timestamp (a receipt barcode gives a
+        /// zero-padded number and the day only): this till's own store first, else the platform.
+        /// </summary>
         public static async Task<OrdersDAO?> FetchDataset(string ReceiptNumber, int DeviceId, string Timestamp, WindowHelper Parent)
         {
-            return LocalReceipt(ReceiptNumber, DeviceId) ?? await FetchFromPlatform(new APIParameters { ReceiptNumber, DeviceId, Timestamp, null }, Parent);
+            ReceiptNumber = ReceiptNumber.TrimStart('0');
+            OrdersDAO? Local = LocalReceipt(ReceiptNumber, DeviceId);
+            if (Local != null && TimestampMatches(Local.order_timestamp, Timestamp))
+            {
+                return Local;
+            }
+            return await FetchFromPlatform(new APIParameters { ReceiptNumber, DeviceId, Timestamp }, Parent);
         }
 
         /// <summary>Asks the platform while a wait window shows; null when it has no such receipt or fails.</summary>

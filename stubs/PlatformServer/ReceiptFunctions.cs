@@ -47,19 +47,17 @@ public static class ReceiptFunctions
 	}
 
 	/// <summary>
-	/// [receiptNumber, deviceId, timestamp or null, device string or null]: a stored receipt, or
-	/// null. A timestamp must match; a device string (from a receipt barcode) must be the end of
-	/// the customer number.
+	/// [receiptNumber, deviceId, timestamp or null]: a stored receipt, or null. The timestamp is
+	/// the receipt's own, or its day as yyMMdd (read from a receipt barcode).
 	/// </summary>
 	[Function("fetchReceipt")]
 	public static JsonNode? FetchReceipt(PlatformCall Call)
 	{
 		Call.Device(Call.State.Devices());
 		var Receipt = Find(Stored(Call), Call.Text(0), (int?)Call.Parameter(1));
-		var Timestamp = Call.Parameter(2);
-		var DeviceString = Call.Parameter(3);
-		var Customer = ((string?)Call.State.Platform()["customer"]?["customerNumber"] ?? "").PadLeft(4, '0');
-		if (Receipt == null || (Timestamp != null && (string?)Timestamp != (string?)Receipt["order_timestamp"]) || (DeviceString != null && (string?)DeviceString != Customer[^4..]))
+		var Asked = (string?)Call.Parameter(2);
+		var Timestamp = (string?)Receipt?["order_timestamp"];
+		if (Receipt == null || (Asked != null && (Asked.Length == 6 ? Timestamp == null || DateTime.Parse(Timestamp).ToString("yyMMdd") != Asked : Timestamp != Asked)))
 		{
 			return null;
 		}

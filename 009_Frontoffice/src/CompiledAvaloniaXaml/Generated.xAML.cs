@@ -47,7 +47,7 @@ namespace CompiledAvaloniaXaml
             styles.Add(StyleFor(splashText,
                 ResourceSetter(TextBlock.ForegroundProperty, "SplashColor"),
                 SetterFor(TextBlock.FontSizeProperty, 12d)));
-            styles.Add(StyleFor(Selectors.Class(splashText, "AppName"),
+            styles.Add(StyleFor(ClassOf(splashText, "AppName"),
                 SetterFor(TextBlock.FontWeightProperty, FontWeight.Bold),
                 SetterFor(TextBlock.PaddingProperty, new Thickness(0d, 0d, 0d, 5d))));
 
@@ -64,7 +64,7 @@ namespace CompiledAvaloniaXaml
                 SetterFor(Layoutable.HorizontalAlignmentProperty, HorizontalAlignment.Center),
                 SetterFor(TextBlock.FontSizeProperty, 13d),
                 SetterFor(TextBlock.LineHeightProperty, 20d)));
-            styles.Add(StyleFor(Selectors.Class(loginBulletsText, "Header"),
+            styles.Add(StyleFor(ClassOf(loginBulletsText, "Header"),
                 SetterFor(TextBlock.FontSizeProperty, 14d),
                 SetterFor(TextBlock.FontWeightProperty, FontWeight.Bold)));
             // Passcode4 fixes the bullet row at 240 px and centres it. The icons are 30 px wide
@@ -118,7 +118,7 @@ namespace CompiledAvaloniaXaml
                 SetterFor(Layoutable.MarginProperty, new Thickness(0d, 6d, 0d, 6d))));
             styles.Add(StyleFor(accountTextBlock,
                 SetterFor(Layoutable.MarginProperty, new Thickness(0d, 2d, 0d, 2d))));
-            styles.Add(StyleFor(Selectors.Class(accountTextBlock, "Function"),
+            styles.Add(StyleFor(ClassOf(accountTextBlock, "Function"),
                 SetterFor(Visual.OpacityProperty, 0.65d)));
 
             // Relation form
@@ -158,7 +158,7 @@ namespace CompiledAvaloniaXaml
                 SetterFor(TemplatedControl.BorderThicknessProperty, new Thickness(1d, 1d, 1d, 1d))));
             // The opacity dim on pointer-over applies on top of the per-colour rules that keep the
             // background. The feedback comes from opacity, not from a colour change.
-            styles.Add(StyleFor(Selectors.Class(buttonGridButton, ":pointerover"),
+            styles.Add(StyleFor(ClassOf(buttonGridButton, ":pointerover"),
                 SetterFor(Visual.OpacityProperty, 0.85d)));
             styles.Add(StyleFor(Selectors.OfType(Selectors.Descendant(buttonGridButton), typeof(MaterialIcon)),
                 ResourceSetter(TemplatedControl.ForegroundProperty, "DefaultForeground")));
@@ -177,17 +177,17 @@ namespace CompiledAvaloniaXaml
             // button's own colour. This keeps the colour from being replaced by the theme's
             // default hover or disabled brush. Only :pressed switches to the shared pressed
             // colour.
-            styles.Add(StyleFor(Selectors.OfType(Selectors.Template(Selectors.Class(color1, ":pointerover")), typeof(ContentPresenter)),
+            styles.Add(StyleFor(Selectors.OfType(Selectors.Template(ClassOf(color1, ":pointerover")), typeof(ContentPresenter)),
                 ResourceSetter(ContentPresenter.BackgroundProperty, "ButtonGridColor1")));
-            styles.Add(StyleFor(Selectors.OfType(Selectors.Template(Selectors.Class(color1, ":disabled")), typeof(ContentPresenter)),
+            styles.Add(StyleFor(Selectors.OfType(Selectors.Template(ClassOf(color1, ":disabled")), typeof(ContentPresenter)),
                 ResourceSetter(ContentPresenter.BackgroundProperty, "ButtonGridColor1")));
-            styles.Add(StyleFor(Selectors.OfType(Selectors.Template(Selectors.Class(color1, ":pressed")), typeof(ContentPresenter)),
+            styles.Add(StyleFor(Selectors.OfType(Selectors.Template(ClassOf(color1, ":pressed")), typeof(ContentPresenter)),
                 ResourceSetter(ContentPresenter.BackgroundProperty, "ButtonGridColorPressed"),
                 ResourceSetter(ContentPresenter.BorderBrushProperty, "ButtonGridColor1")));
             // Two rules target Color1's pressed state. The template rule sets both brushes, and
             // this descendant rule sets only the border. In Color2 the descendant rule sets the
             // background as well, so the two colours are not styled the same way.
-            styles.Add(StyleFor(Selectors.OfType(Selectors.Descendant(Selectors.Class(color1, ":pressed")), typeof(ContentPresenter)),
+            styles.Add(StyleFor(Selectors.OfType(Selectors.Descendant(ClassOf(color1, ":pressed")), typeof(ContentPresenter)),
                 ResourceSetter(ContentPresenter.BorderBrushProperty, "ButtonGridColor1")));
 
             // Button colour 2
@@ -199,13 +199,13 @@ namespace CompiledAvaloniaXaml
             // This repeats the border rule that follows, which additionally sets the pressed
             // background. Color2 has no template-scoped pressed rule, so the background comes only
             // from the descendant selector.
-            styles.Add(StyleFor(Selectors.OfType(Selectors.Descendant(Selectors.Class(color2, ":pressed")), typeof(ContentPresenter)),
+            styles.Add(StyleFor(Selectors.OfType(Selectors.Descendant(ClassOf(color2, ":pressed")), typeof(ContentPresenter)),
                 ResourceSetter(ContentPresenter.BorderBrushProperty, "ButtonGridColor2")));
-            styles.Add(StyleFor(Selectors.OfType(Selectors.Template(Selectors.Class(color2, ":pointerover")), typeof(ContentPresenter)),
+            styles.Add(StyleFor(Selectors.OfType(Selectors.Template(ClassOf(color2, ":pointerover")), typeof(ContentPresenter)),
                 ResourceSetter(ContentPresenter.BackgroundProperty, "ButtonGridColor2")));
-            styles.Add(StyleFor(Selectors.OfType(Selectors.Template(Selectors.Class(color2, ":disabled")), typeof(ContentPresenter)),
+            styles.Add(StyleFor(Selectors.OfType(Selectors.Template(ClassOf(color2, ":disabled")), typeof(ContentPresenter)),
                 ResourceSetter(ContentPresenter.BackgroundProperty, "ButtonGridColor2")));
-            styles.Add(StyleFor(Selectors.OfType(Selectors.Descendant(Selectors.Class(color2, ":pressed")), typeof(ContentPresenter)),
+            styles.Add(StyleFor(Selectors.OfType(Selectors.Descendant(ClassOf(color2, ":pressed")), typeof(ContentPresenter)),
                 ResourceSetter(ContentPresenter.BackgroundProperty, "ButtonGridColorPressed"),
                 ResourceSetter(ContentPresenter.BorderBrushProperty, "ButtonGridColor2")));
 
@@ -277,7 +277,7 @@ namespace CompiledAvaloniaXaml
 
             // Header and training mode
             var header = Selectors.Class(Selectors.OfType(null, typeof(Grid)), "Header");
-            var trainingHeader = Selectors.Class(header, "TrainingModeActive");
+            var trainingHeader = ClassOf(header, "TrainingModeActive");
 
             // Hidden for every header; the later TrainingModeActive rule turns it back on. Both
             // selectors match the same element, and the later, more specific rule wins. Training
@@ -301,6 +301,18 @@ namespace CompiledAvaloniaXaml
         private static Selector ReceiptCellOfType(ReceiptLineType lineType)
         {
             return Selectors.PropertyEquals(Selectors.OfType(null, typeof(ReceiptCell)), ReceiptCell.TypeProperty, lineType);
+        }
+
+        /// <summary>
+        /// The selector extended with a class or pseudo-class, leaving the selector itself as it
+        /// was: Avalonia's Selectors.Class adds the class to a type/class selector it is given, so
+        /// extending a stored selector that way changed every style already built on it (the
+        /// hidden TrainingMode text, for one, showed until training mode). A new type step on the
+        /// same element (any element: the selector already names the type) takes the class instead.
+        /// </summary>
+        private static Selector ClassOf(Selector selector, string name)
+        {
+            return Selectors.Class(Selectors.Is(selector, typeof(StyledElement)), name);
         }
 
         /// <summary>

@@ -65,7 +65,7 @@ public class ArticleStickerWindow : WindowHelper
         ReadoutWeight = FindElement<MaterialIcon>("ReadoutWeight");
         // Fetch a list of label templates
         List<DocumentsDAO> Labels = Documents.FetchDocuments("LABEL").FetchAll<DocumentsDAO>().ToList();
-        Label.Items = Labels;
+        Label.ItemsSource = Labels;
         Label.SelectedIndex = 0;
         // The picker is only shown when there is a choice; with one template it stays hidden but
         // still selected, and with none SelectedItem stays null and printing ends in the alert.
@@ -73,7 +73,7 @@ public class ArticleStickerWindow : WindowHelper
 
         // Fetch a list of printers
         var Printers = CheckoutCore.Hardware.Implementations.StickerPrinters.FetchStickerPrinters();
-        Printer.Items = Printers;
+        Printer.ItemsSource = Printers;
         Printer.SelectedIndex = 0;
         PrinterContainer.IsVisible = Printers.Length > 1;
         // Non-weight articles type into the amount field by default; WithArticle switches this to
@@ -214,8 +214,8 @@ public class ArticleStickerWindow : WindowHelper
             Liquid.UseRubyDateFormat = true;
             // A label with an empty template or none selected fails here and lands in the catch
             // below, shown as an alert.
-            Template Parser = Template.Parse(Label.document_xml);
-            Template.RegisterFilter(typeof(LiquidFilters));
+            DotLiquid.Template Parser = DotLiquid.Template.Parse(Label.document_xml);
+            DotLiquid.Template.RegisterFilter(typeof(LiquidFilters));
 
             // Confert the xml to something we can push to the printer
             string ProcessedXml = Parser.Render(Hash.FromAnonymousObject(GetPreparedArticle()));
@@ -308,7 +308,7 @@ public class ArticleStickerWindow : WindowHelper
         CurrentWeightResponse Result = await WindowHelper.CreateWindow<AutoWeightWindow>().Initialize(Article, 1, Scale).ShowDialog<CurrentWeightResponse>(this);
         // A timeout closes the dialog with null and an unstable reading has another message;
         // neither touches the weight field.
-        if (Result?.Message == WeightScaleResponseMessage.WEIGHT_STABLE)
+        if (Result?.Message == WeightScaleResponseMessage.Success)
         {
             // The field holds grams while scale results are kilos, so 1.25 becomes "1250".
             Weight.Text = (Result.Weight * 1000).ToString();
@@ -359,7 +359,7 @@ public class ArticleStickerWindow : WindowHelper
         }
         // Rounds the sum up to the next multiple of 10, e.g. sum 87 gives 90 - 87 = 3; a multiple
         // of 10 gives 0.
-        return (int)(Math.Ceiling(sum / 10) * 10 - sum);
+        return (int)(CheckoutCore.Math.Ceiling(sum / 10) * 10 - sum);
     }
 
     private static string AddFakeNumber(string eanCode)

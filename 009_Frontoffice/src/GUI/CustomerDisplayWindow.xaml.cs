@@ -77,13 +77,13 @@ AvaloniaProperty.Register<CustomerDisplayWindow, bool>(nameof(HasLogo));
             Console.WriteLine(Configuration.config_customerDisplayDefaultLogoStorageHash);
             string Storage = Platform.Storage.GetLocalFilePath(Configuration.config_customerDisplayDefaultLogoStorageHash);
             // Every visual image tagged "Logo" gets its own bitmap loaded from the stored file.
-            foreach (Image Image in ((IVisual)Content).GetVisualDescendants().OfType<Image>().Where((Image) => Image.Tag == "Logo"))
+            foreach (Image Image in ((Visual)Content).GetVisualDescendants().OfType<Image>().Where((Image) => Image.Tag == "Logo"))
             {
                 Image.Source = new Bitmap(Storage);
             }
         }
 
-        LocationDAO Installation = Location.FetchLocation();
+        LocationDAO Installation = CheckoutCore.Location.FetchLocation();
         FindElement<TextBlock>("LocationName").Text = Installation.location_companyname;
         FindElement<TextBlock>("YourPurchase").Text = this.FindResource("CustomerDisplay_YourPurchase").ToString().Replace("%1", Installation.location_companyname);
         // Images are only enabled when the XAML has an image element to show them in.
@@ -96,13 +96,13 @@ AvaloniaProperty.Register<CustomerDisplayWindow, bool>(nameof(HasLogo));
     /// </summary>
     public void SetClosed(bool Closed)
     {
-        CustomerDisplayState = Closed ? CustomerDisplayStates.Closed : CustomerDisplayStates.Idle;
+        CustomerDisplayState = Closed ? CustomerDisplayStates.Closed : CustomerDisplayStates.Welcome;
     }
 
     public void DisplayReceipt(Receipt Receipt)
     {
         // Receipts without lines put the display back to idle.
-        CustomerDisplayState = Receipt.HasRules() ? CustomerDisplayStates.Receipt : CustomerDisplayStates.Idle;
+        CustomerDisplayState = Receipt.HasRules() ? CustomerDisplayStates.Receipt : CustomerDisplayStates.Welcome;
         // Sometimes things get tricky, add a delay
 
         Dispatcher.UIThread.InvokeAsync(async () =>
@@ -120,7 +120,7 @@ AvaloniaProperty.Register<CustomerDisplayWindow, bool>(nameof(HasLogo));
         {
             // The image area is hidden first so a failed or missing image never leaves the
             // previous article's picture visible.
-            ArticleImage.Parent.IsVisible = false;
+            ((Control)ArticleImage.Parent).IsVisible = false;
             // Index below 0 means no line is selected.
             if (Index >= 0 && Line.Line.rule_articleId > 0)
             {
@@ -129,7 +129,7 @@ AvaloniaProperty.Register<CustomerDisplayWindow, bool>(nameof(HasLogo));
                     try
                     {
                         ArticleImage.Source = new Bitmap(Image);
-                        ArticleImage.Parent.IsVisible = true;
+                        ((Control)ArticleImage.Parent).IsVisible = true;
                     } catch (Exception m) { }
                 }
             }

@@ -32,7 +32,7 @@ namespace Frontoffice.GUI
             for (var i = 1; i <= Amount; i++)
             {
                 DescriptionsLayer.Children.Add(new TextBlock
-                    { Classes = Avalonia.Controls.Classes.Parse("Caption FormLabel"), Text = this.FindResource("Descriptions_Description")?.ToString() + " " + i + ":" });
+                    { Classes = { "Caption", "FormLabel" }, Text = this.FindResource("Descriptions_Description")?.ToString() + " " + i + ":" });
                 
                 DescriptionsLayer.Children.Add(new OnScreenKeyBoardTextBox{TextTransform = OnScreenKeyBoardTextBoxTextTransform.UpperCase});
             }

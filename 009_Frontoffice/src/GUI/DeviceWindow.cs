@@ -227,11 +227,11 @@ namespace Frontoffice.GUI
         {
             // Both DeviceType and its SelectedItem's Tag must be set, or this throws. The XAML is
             // expected to preselect an item.
-            Driver.Items = IO_Drivers.Driver.GetDrivers(((ComboBoxItem) DeviceType.SelectedItem)!.Tag!.ToString());
+            Driver.ItemsSource = IO_Drivers.Driver.GetDrivers(((ComboBoxItem) DeviceType.SelectedItem)!.Tag!.ToString());
 
             if (Driver.ItemCount == 0)
             {
-                Driver.Items = ComboBoxHelper.EmptyList((String) this.FindResource("Empty")!);
+                Driver.ItemsSource = ComboBoxHelper.EmptyList((String) this.FindResource("Empty")!);
             }
             Driver.SelectedIndex = 0;
         }
@@ -243,7 +243,7 @@ namespace Frontoffice.GUI
         {
             try
             {
-                PaymentMethodId.Items = ComboBoxHelper.GenerateListFromResultset(PaymentMethods.FetchPaymentMethods(), "method_methodId", "method_description");
+                PaymentMethodId.ItemsSource = ComboBoxHelper.GenerateListFromResultset(PaymentMethods.FetchPaymentMethods(), "method_methodId", "method_description");
                 PaymentMethodId.SelectedIndex = 0;
             }
             catch (Exception e)
@@ -258,7 +258,7 @@ namespace Frontoffice.GUI
         {
             try
             {
-                WeightUnitId.Items = ComboBoxHelper.GenerateListFromResultset(ArticleUnits.FetchWeightUnits(), "unit_unitId", "unit_description");
+                WeightUnitId.ItemsSource = ComboBoxHelper.GenerateListFromResultset(ArticleUnits.FetchWeightUnits(), "unit_unitId", "unit_description");
                 WeightUnitId.SelectedIndex = 0;
             }
             catch (Exception e)
@@ -337,7 +337,7 @@ namespace Frontoffice.GUI
                 DriverDetails DriverDetails = (DriverDetails) Driver.SelectedItem;
                 StackPanel DriverFields = FindElement<StackPanel>("DriverFields");
                 
-                DriverFields.Children.RemoveAll();
+                DriverFields.Children.Clear();
                 // The cash drawer option is shown only when an instance of the selected driver
                 // implements ICashDrawer.
                 ReceiptFunctionsCashDrawer.IsVisible = Connections.CreateInstance(DriverDetails.Value) is ICashDrawer;
@@ -350,7 +350,7 @@ namespace Frontoffice.GUI
                     {
                         DriverFields.Children.Add(new TextBlock
                         {
-                            Classes = Avalonia.Controls.Classes.Parse("Caption FormLabel"),
+                            Classes = { "Caption", "FormLabel" },
                             Text = this.FindResource("DriverFields_"+DriverDetails.Value+"_"+DriverField.Name)!.ToString()
                         });
                     }
@@ -404,7 +404,7 @@ namespace Frontoffice.GUI
         {
             try
             {
-                PortDetails_RS232Port.Items = new RS232().GetDevices();
+                PortDetails_RS232Port.ItemsSource = new RS232().GetDevices();
             }
             catch (Exception e)
             {
@@ -417,7 +417,7 @@ namespace Frontoffice.GUI
             // An empty list is replaced by a placeholder so that SelectedIndex 0 is always valid.
             if (PortDetails_RS232Port.ItemCount == 0)
             {
-                PortDetails_RS232Port.Items = ComboBoxHelper.EmptyList((string) this.FindResource("Empty")!);
+                PortDetails_RS232Port.ItemsSource = ComboBoxHelper.EmptyList((string) this.FindResource("Empty")!);
             }
             PortDetails_RS232Port.SelectedIndex = 0;
             
@@ -431,7 +431,7 @@ namespace Frontoffice.GUI
         {
             try
             {
-                PortDetails_USBDevice.Items = new USB().GetDevices();
+                PortDetails_USBDevice.ItemsSource = new USB().GetDevices();
             }
             catch (Exception e)
             {
@@ -443,7 +443,7 @@ namespace Frontoffice.GUI
 
             if (PortDetails_USBDevice.ItemCount == 0)
             {
-                PortDetails_USBDevice.Items = ComboBoxHelper.EmptyList((string) this.FindResource("Empty")!);
+                PortDetails_USBDevice.ItemsSource = ComboBoxHelper.EmptyList((string) this.FindResource("Empty")!);
             }
             PortDetails_USBDevice.SelectedIndex = 0;
         }
@@ -462,11 +462,11 @@ namespace Frontoffice.GUI
                 // not reload it.
                 if (ComboBoxHelper.GetSelectedItem(Driver) == "IO_Drivers.StickerPrinters.Dymo")
                 {
-                    PortDetails_PrintingPrinter.Items = await IO_Drivers.StickerPrinters.Dymo.GetPrinters();
+                    PortDetails_PrintingPrinter.ItemsSource = await IO_Drivers.StickerPrinters.Dymo.GetPrinters();
                 }
                 else
                 {
-                    PortDetails_PrintingPrinter.Items = new Printing().GetDevices();
+                    PortDetails_PrintingPrinter.ItemsSource = new Printing().GetDevices();
                 }
             }
             catch (Exception e)
@@ -479,7 +479,7 @@ namespace Frontoffice.GUI
 
             if (PortDetails_PrintingPrinter.ItemCount == 0)
             {
-                PortDetails_PrintingPrinter.Items = ComboBoxHelper.EmptyList((string) this.FindResource("Empty")!);
+                PortDetails_PrintingPrinter.ItemsSource = ComboBoxHelper.EmptyList((string) this.FindResource("Empty")!);
             }
             PortDetails_PrintingPrinter.SelectedIndex = 0;
         }
@@ -492,7 +492,7 @@ namespace Frontoffice.GUI
         {
             try
             {
-                PortDetails_CTEPRS232Port.Items = new RS232().GetDevices();
+                PortDetails_CTEPRS232Port.ItemsSource = new RS232().GetDevices();
             }
             catch (Exception e)
             {
@@ -504,7 +504,7 @@ namespace Frontoffice.GUI
 
             if (PortDetails_CTEPRS232Port.ItemCount == 0)
             {
-                PortDetails_CTEPRS232Port.Items = ComboBoxHelper.EmptyList((string) this.FindResource("Empty")!);
+                PortDetails_CTEPRS232Port.ItemsSource = ComboBoxHelper.EmptyList((string) this.FindResource("Empty")!);
             }
             PortDetails_CTEPRS232Port.SelectedIndex = 0;
             PortDetails_CTEPTCPPort.Text = "9000";

@@ -174,7 +174,7 @@ namespace Frontoffice.GUI
             }
 
             // Add data to window
-            this.Drawers.Items = DataSource;
+            this.Drawers.ItemsSource = DataSource;
             if(DataSource.Count > 0)
             {
                 // Preselecting the first row lets StartCount work without a click; an empty list

@@ -362,10 +362,10 @@ namespace Frontoffice.GUI
 			SummaryCount.IsVisible = false;
 
 			CountingModeButton.Classes.Add("Active");
-			DisposeModeButton.Classes.RemoveAll();
-			SummaryModeButton.Classes.RemoveAll();
+			DisposeModeButton.Classes.Clear();
+			SummaryModeButton.Classes.Clear();
 
-			foreach(Control ctrl in ScrollViewer.Parent.GetVisualDescendants())
+			foreach(Control ctrl in ((Visual)ScrollViewer.Parent).GetVisualDescendants())
 			{
 				if(ctrl?.Tag == "Rolls")
 					ctrl.IsVisible = true;
@@ -390,11 +390,11 @@ namespace Frontoffice.GUI
 			CurrencyCount.IsVisible = true;
 			SummaryCount.IsVisible = false;
 
-			CountingModeButton.Classes.RemoveAll();
+			CountingModeButton.Classes.Clear();
 			DisposeModeButton.Classes.Add("Active");
-			SummaryModeButton.Classes.RemoveAll();
+			SummaryModeButton.Classes.Clear();
 
-			foreach(Control ctrl in ScrollViewer.Parent.GetVisualDescendants())
+			foreach(Control ctrl in ((Visual)ScrollViewer.Parent).GetVisualDescendants())
 			{
 				if(ctrl?.Tag == "Rolls")
 					ctrl.IsVisible = false;
@@ -416,8 +416,8 @@ namespace Frontoffice.GUI
 			CurrencyCount.IsVisible = false;
 			SummaryCount.IsVisible = true;
 
-			CountingModeButton.Classes.RemoveAll();
-			DisposeModeButton.Classes.RemoveAll();
+			CountingModeButton.Classes.Clear();
+			DisposeModeButton.Classes.Clear();
 			SummaryModeButton.Classes.Add("Active");
 
 			Mode = "SUMMARY";
@@ -513,7 +513,7 @@ namespace Frontoffice.GUI
 			this.Close(true);
 		}
 
-		private IControl GetNextSibling(IControl control)
+		private Control GetNextSibling(Control control)
         {
             if (control.Parent is Panel panel)
             {
@@ -521,7 +521,7 @@ namespace Frontoffice.GUI
                 var nextIndex = children.IndexOf(control) + 1;
                 // Returns null when the control is last, not found or has no Panel parent.
                 if (nextIndex > 0 && nextIndex < children.Count)
-                    return (IControl)children[nextIndex];
+                    return (Control)children[nextIndex];
             }
             return null;
         }

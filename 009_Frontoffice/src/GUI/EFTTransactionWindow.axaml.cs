@@ -11,9 +11,8 @@ using Avalonia.Controls.Documents;
 using System.Threading;
 using Avalonia.Threading;
 using Material.Icons;
-using Platform.GUI.Parsers;
 using Platform;
-using IO_Drivers.Implementations.EFTTerminals;
+using IO_Drivers.EFTTerminals;
 
 namespace Frontoffice.GUI
 {
@@ -110,7 +109,7 @@ namespace Frontoffice.GUI
 
                 // Any status other than Approved, including TimeOut, offers retry, close and
                 // manual approval instead of closing.
-                if (Details.StatusCode != EFTStatusCode.Approved)
+                if (Details.StatusCode != EFTStatusCode.PositiveMessage)
                 {
                     Icon.Kind = MaterialIconKind.CloseCircle;
                     TimeoutBar.Classes.Add("Error");
@@ -158,7 +157,7 @@ namespace Frontoffice.GUI
 
             // If no answer came before the countdown ran out, a TimeOut result is reported the
             // same way a terminal failure is.
-            if (WaitingForResult) TransactionResponse(new EFTResponseDetails { StatusCode = EFTStatusCode.TimeOut });
+            if (WaitingForResult) TransactionResponse(new EFTResponseDetails { StatusCode = EFTStatusCode.TimeoutExpiration });
         }
 
         /// <summary>

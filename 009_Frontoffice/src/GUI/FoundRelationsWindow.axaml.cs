@@ -25,7 +25,7 @@ namespace Frontoffice.GUI
 
         public FoundRelationsWindow WithFoundRelations(List<RelationsDAO> Relations)
         {
-            Results.Items = Relations;
+            Results.ItemsSource = Relations;
             // Preselects the first match so that selecting has an item. An empty list leaves
             // nothing selected.
             Results.SelectedIndex = 0;

@@ -27,7 +27,7 @@ namespace Frontoffice.GUI
 
         public HardwareSelectWindow WithDeviceList(HardwareDeviceObject[] List)
         {
-            Devices.Items = List;
+            Devices.ItemsSource = List;
 
             return this;
         }

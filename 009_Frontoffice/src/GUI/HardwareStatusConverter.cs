@@ -19,10 +19,10 @@ namespace Frontoffice.GUI
 
             if (Parameter.ToString().Equals("true"))
             {
-                return State == SubprocessState.Running;
+                return State == SubprocessState.Started;
             }
 
-            return State != SubprocessState.Running;
+            return State != SubprocessState.Started;
         }
     }
 }

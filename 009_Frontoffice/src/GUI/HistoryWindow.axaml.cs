@@ -7,7 +7,6 @@ using CheckoutCore.DAO;
 using NP.Utilities;
 using Avalonia.Interactivity;
 using System;
-using Platform.GUI.Lists;
 using Platform.GUI.Messages;
 using Avalonia.Input;
 using System.Collections.Generic;
@@ -105,7 +104,7 @@ namespace Frontoffice.GUI
                 // A new result set clears the selection, so opening stays disabled until a row is
                 // picked again.
                 OpenReceiptButton.IsEnabled = false;
-                Results.Items = Response.ToObject<OrdersDAO[]>();
+                Results.ItemsSource = Response.ToObject<OrdersDAO[]>();
             }
         }
 

@@ -7,12 +7,12 @@ using Avalonia.Input;
 using Avalonia.Markup.Xaml;
 using NP.Utilities;
 using System;
-using Platform.GUI.Parsers;
 using Platform.GUI.Messages;
 using Newtonsoft.Json.Linq;
+using Platform;
 using Platform.GUI;
 using IO_Drivers.Interfaces;
-using IO_Drivers.Implementations.EFTTerminals;
+using IO_Drivers.EFTTerminals;
 using CheckoutCore.Hardware.Implementations;
 
 namespace Frontoffice.GUI
@@ -82,7 +82,7 @@ namespace Frontoffice.GUI
         {
             try
             {
-                PaymentMethod.Items = ComboBoxHelper.GenerateListFromResultset(PaymentMethods.FetchPaymentMethods(), "method_methodId", "method_description");
+                PaymentMethod.ItemsSource = ComboBoxHelper.GenerateListFromResultset(PaymentMethods.FetchPaymentMethods(), "method_methodId", "method_description");
                 PaymentMethod.SelectedIndex = 0;
             }
             catch (Exception Exception)
@@ -145,7 +145,7 @@ namespace Frontoffice.GUI
 
             PaymentAmount.Text = Currencies.Format(GetPaymentAmount());
 
-            RemainingAmount.Text = Currencies.Format(Math.Abs(Invoice.invoice_amountUnpayed - GetPaymentAmount()));
+            RemainingAmount.Text = Currencies.Format(CheckoutCore.Math.Abs(Invoice.invoice_amountUnpayed - GetPaymentAmount()));
 
             RemainingLabel.IsVisible = !ReturnInsteadOfRemaining;
             ReturnLabel.IsVisible = ReturnInsteadOfRemaining;

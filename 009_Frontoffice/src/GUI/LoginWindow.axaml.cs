@@ -24,7 +24,9 @@ namespace Frontoffice.GUI
 
 		bool IsManagerOnly { get; set; } = false;
 		bool IsLockWindow { get; set; } = false;
-		string CurrentInput { get; set; } = "Hello World";
+		// Starts empty: a leftover text here counted as typed digits, so the first key press
+		// submitted it as a PIN.
+		string CurrentInput { get; set; } = "";
 		string FirstPINCode = "";
 
 		public LoginWindow()
@@ -97,7 +99,7 @@ namespace Frontoffice.GUI
 		void FillAccountList()
 		{
 			try
-			{ Results.Items = GetAccounts(); }
+			{ Results.ItemsSource = GetAccounts(); }
 			catch (Exception Exception)
 			{ CreateWindow<Alert>().WithException(Exception).ShowDialog(this); }
 		}
@@ -279,7 +281,7 @@ namespace Frontoffice.GUI
 		private void CancelLogin(object Sender, RoutedEventArgs E) { Close(null); }
 
 		private void BindBarcodeListener(object Sender, EventArgs Args)   { CheckoutCore.Hardware.Implementations.BarcodeScanners.BarcodeScanned += OnBarcodeScanned; }
-		private void UnbindBarcodeListener(object Sender, CancelEventArgs Args) { CheckoutCore.Hardware.Implementations.BarcodeScanners.BarcodeScanned -= OnBarcodeScanned; }
+		private void UnbindBarcodeListener(object Sender, WindowClosingEventArgs Args) { CheckoutCore.Hardware.Implementations.BarcodeScanners.BarcodeScanned -= OnBarcodeScanned; }
 
 		private void OnBarcodeScanned(object Sender, CheckoutCore.Hardware.Implementations.BarcodeScannedEventArgs Args)
 		{

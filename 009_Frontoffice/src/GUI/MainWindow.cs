@@ -6,6 +6,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Styling;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using AvaloniaTools;
 using CheckoutCore.Hardware.Implementations;
 using Database;
@@ -30,6 +31,7 @@ using IO_Drivers;
 using CheckoutCore.DAO;
 using Platform.GUI;
 using NP.Utilities;
+using Platform;
 
 namespace Frontoffice.GUI;
 
@@ -89,8 +91,9 @@ public class MainWindow: WindowHelper
         // Check if an account is logged in. If not, ask for a login
         HandleLogin();
 
-        // Start the thread that detects the idle timeout for the auto lock screen
-        new Thread(DetectAutoLockScreen).Start();
+        // Start the thread that detects the idle timeout for the auto lock screen (a background
+        // thread, so its endless loop does not keep the process alive after the last window)
+        new Thread(DetectAutoLockScreen) { IsBackground = true }.Start();
     }
 
     /// <summary>
@@ -107,20 +110,20 @@ public class MainWindow: WindowHelper
 
             switch (Progress)
             {
-                case Platform.DatabaseSyncProgress.DownloadDatabase:
+                case Platform.DatabaseSyncProgress.Download:
                     DatabaseSyncPanel.IsVisible = true;
-                    DatabaseSync.Text = FindResource("DatabaseSync_Downloading").ToString();
+                    DatabaseSync.Text = this.FindResource("DatabaseSync_Downloading").ToString();
                     break;
                 case Platform.DatabaseSyncProgress.CreateTable:
                     DatabaseSyncPanel.IsVisible = true;
                     // {0} in the resource text is replaced by the table name.
-                    DatabaseSync.Text = FindResource("DatabaseSync_CreateTable").ToString().Replace("{0}", Table);
+                    DatabaseSync.Text = this.FindResource("DatabaseSync_CreateTable").ToString().Replace("{0}", Table);
                     break;
                 case Platform.DatabaseSyncProgress.InsertData:
                     DatabaseSyncPanel.IsVisible = true;
-                    DatabaseSync.Text = FindResource("DatabaseSync_InsertData").ToString().Replace("{0}", Table) + " (" + Percentage.ToString() + "%)";
+                    DatabaseSync.Text = this.FindResource("DatabaseSync_InsertData").ToString().Replace("{0}", Table) + " (" + Percentage.ToString() + "%)";
                     break;
-                case Platform.DatabaseSyncProgress.Done:
+                case Platform.DatabaseSyncProgress.Complete:
                     DatabaseSyncPanel.IsVisible = false;
                     DatabaseSync.Text = "";
                     break;
@@ -155,7 +158,7 @@ public class MainWindow: WindowHelper
     {
         // The first child of the canvas stays. Everything after it is removed before the interface
         // is drawn again.
-        foreach (IControl Element in Canvas.Children.Skip(1).ToList())
+        foreach (Control Element in Canvas.Children.Skip(1).ToList())
         {
             Canvas.Children.Remove(Element);
         }
@@ -216,7 +219,7 @@ public class MainWindow: WindowHelper
             // other than NONE. Type CUSTOM loads its layout from the configuration.
             if (Screens.All.Count > 1 && Configuration.config_customerDisplay != "NONE")
             {
-                Avalonia.Platform.Screen SecondaryScreen = Screens.All.Where((Avalonia.Platform.Screen Screen) => !Screen.Primary).FirstOrDefault();
+                Avalonia.Platform.Screen SecondaryScreen = Screens.All.Where((Avalonia.Platform.Screen Screen) => !Screen.IsPrimary).FirstOrDefault();
 
                 CustomerDisplay = Configuration.config_customerDisplay == "CUSTOM" ? CreateWindow<CustomerDisplayWindow>(Configuration.config_customerDisplayCustomXaml) : CreateWindow<CustomerDisplayWindow>().WithConfiguration(Configuration);
                 CustomerDisplay.Position = new PixelPoint(SecondaryScreen.Bounds.X, SecondaryScreen.Bounds.Y);
@@ -290,7 +293,7 @@ public class MainWindow: WindowHelper
     /// </summary>
     private void EnableBarcodeScanner()
     {
-        Hardware.EnableScanner(new ScanType[] { ScanType.Barcode, ScanType.Card, ScanType.OtherBarcode });
+        Hardware.EnableScanner(new ScanType[] { ScanType.Article, ScanType.CustomerIdentify, ScanType.AccountIdentify });
     }
 
     /// <summary>
@@ -298,13 +301,13 @@ public class MainWindow: WindowHelper
     /// </summary>
     private void DisableBarcodeScanner()
     {
-        Hardware.DisableScanner(new ScanType[] { ScanType.Barcode, ScanType.Card, ScanType.OtherBarcode });
+        Hardware.DisableScanner(new ScanType[] { ScanType.Article, ScanType.CustomerIdentify, ScanType.AccountIdentify });
     }
 
     /// <summary>
     /// Handles a barcode from the scanner as input
     /// </summary>
-    private void HandleScannedBarcode(object Sender, BarcodeScannedEventArgs Args)
+    private void HandleScannedBarcode(object Sender, CheckoutCore.Hardware.Implementations.BarcodeScannedEventArgs Args)
     {
         HandleUserInteraction();
 
@@ -393,7 +396,7 @@ public class MainWindow: WindowHelper
         if (Receipts.FetchActiveReceipts().ActiveReceipts.Count == 5)
         {
             // Show a messagebox to inform the user
-            CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(FindResource("Slots_Max_Reached").ToString()).ShowDialog(this);
+            CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("Slots_Max_Reached").ToString()).ShowDialog(this);
         }
         else
         {
@@ -439,7 +442,7 @@ public class MainWindow: WindowHelper
     {
         try
         {
-            LocationDAO CurrentLocation = Location.FetchLocation();
+            LocationDAO CurrentLocation = CheckoutCore.Location.FetchLocation();
             SettingsObject CurrentSettings = Settings.FetchSettings();
 
             FindElement<TextBlock>("AppVersion").Text = "v" + Assembly.GetExecutingAssembly().GetName().Version?.ToString();
@@ -485,8 +488,8 @@ public class MainWindow: WindowHelper
         {
             while (true)
             {
-                // The clock thread never ends. It posts an update to the UI thread once per
-                // second.
+                // The clock thread never ends (it is a background thread, so it does not keep the
+                // process alive). It posts an update to the UI thread once per second.
                 Dispatcher.UIThread.InvokeAsync(() =>
                 {
                     FindElement<TextBlock>("CurrentDate").Text = new Moment.Moment().ToString("dddd LL");
@@ -495,7 +498,7 @@ public class MainWindow: WindowHelper
 
                 Thread.Sleep(1000);
             }
-        }).Start();
+        }) { IsBackground = true }.Start();
     }
 
     public void HandleKeyPressEvent(object Sender, KeyEventArgs Args)
@@ -631,7 +634,7 @@ public class MainWindow: WindowHelper
                 // it to route a scanned manager token to ConfirmInput and then closes this dialog
                 // with false.
                 AwaitManagerScan = CreateWindow<Platform.GUI.Messages.Confirm>();
-                if (await AwaitManagerScan.WithTitle(FindResource("Manager_Required").ToString()).WithMessage(FindResource("Manager_Required_Info").ToString()).WithButtonTexts(FindResource("Manager_Required_Login").ToString(), FindResource("Cancel").ToString()).ShowDialog<bool>(this))
+                if (await AwaitManagerScan.WithTitle(this.FindResource("Manager_Required").ToString()).WithMessage(this.FindResource("Manager_Required_Info").ToString()).WithButtonTexts(this.FindResource("Manager_Required_Login").ToString(), this.FindResource("Cancel").ToString()).ShowDialog<bool>(this))
                 {
                     // Ask for login
                     int AccountId = await CreateWindow<LoginWindow>().ManagerOnly().Cancelable().ShowDialog<int>(this);
@@ -852,7 +855,7 @@ public class MainWindow: WindowHelper
 
     private void AddReturnToInputRule()
     {
-        string ReturnInInputRule = "[" + FindResource("InputRule_Return")?.ToString() + "]";
+        string ReturnInInputRule = "[" + this.FindResource("InputRule_Return")?.ToString() + "]";
 
         if (!InputRule.Contains(ReturnInInputRule))
         {
@@ -863,7 +866,7 @@ public class MainWindow: WindowHelper
 
     private void AddReadArticleToRule()
     {
-        string OpenPriceInInputRule = "[" + FindResource("InputRule_ReadArticle")?.ToString() + "]";
+        string OpenPriceInInputRule = "[" + this.FindResource("InputRule_ReadArticle")?.ToString() + "]";
 
         if (!InputRule.Contains(OpenPriceInInputRule))
         {
@@ -874,7 +877,7 @@ public class MainWindow: WindowHelper
 
     private void AddOpenPriceToInputRule()
     {
-        string OpenPriceInInputRule = "[" + FindResource("InputRule_OpenPrice")?.ToString() + "]";
+        string OpenPriceInInputRule = "[" + this.FindResource("InputRule_OpenPrice")?.ToString() + "]";
         
         if (!InputRule.Contains(OpenPriceInInputRule))
         {
@@ -988,9 +991,9 @@ public class MainWindow: WindowHelper
         // call, even when it turns out invalid and nothing is booked.
         ClearInputRule();
 
-        string ReturnInInputRule = "[" + FindResource("InputRule_Return")?.ToString() + "]";
-        string OpenPriceInInputRule = "[" + FindResource("InputRule_OpenPrice")?.ToString() + "]";
-        string ReadArticleInInputRule = "[" + FindResource("InputRule_ReadArticle")?.ToString() + "]";
+        string ReturnInInputRule = "[" + this.FindResource("InputRule_Return")?.ToString() + "]";
+        string OpenPriceInInputRule = "[" + this.FindResource("InputRule_OpenPrice")?.ToString() + "]";
+        string ReadArticleInInputRule = "[" + this.FindResource("InputRule_ReadArticle")?.ToString() + "]";
 
         // The marker texts come from localized resources, so the same strings have to be built
         // here as in the Add...ToInputRule methods. If they differ, a marker is not recognised and
@@ -1005,7 +1008,7 @@ public class MainWindow: WindowHelper
         {
             if (!AllowRead)
             {
-                CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(FindResource("InputRule_ReadNotAllowed").ToString()).ShowDialog(this);
+                CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("InputRule_ReadNotAllowed").ToString()).ShowDialog(this);
                 CurrentInput.Valid = false;
                 return CurrentInput;
             }
@@ -1031,7 +1034,7 @@ public class MainWindow: WindowHelper
             // an alert.
             if (!FromConfirm || CurrentInput.Return || CurrentInput.OpenPrice)
             {
-                (CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(FindResource("InputRule_Exception").ToString())).ShowDialog(this);
+                (CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("InputRule_Exception").ToString())).ShowDialog(this);
                 CurrentInput.Valid = false;
                 return CurrentInput;
             }
@@ -1073,7 +1076,7 @@ public class MainWindow: WindowHelper
         // "do nothing".
         if (CurrentInput.Amount == 0)
         {
-            (CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(FindResource("Input_Exception").ToString())).ShowDialog(this);
+            (CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("Input_Exception").ToString())).ShowDialog(this);
             CurrentInput.Valid = false;
             return CurrentInput;
         }
@@ -1109,10 +1112,10 @@ public class MainWindow: WindowHelper
         ClearInputRule();
 
         // Clear the account information on the interface
-        FindElement<TextBlock>("CurrentAccount").Text = FindResource("Not_Authenticated").ToString();
+        FindElement<TextBlock>("CurrentAccount").Text = this.FindResource("Not_Authenticated").ToString();
 
         // Update the customer display
-        Hardware.UpdateCustomerDisplay(FindResource("LUI_Closed_Line1").ToString(), FindResource("LUI_Closed_Line2").ToString());
+        Hardware.UpdateCustomerDisplay(this.FindResource("LUI_Closed_Line1").ToString(), this.FindResource("LUI_Closed_Line2").ToString());
 
         // Update the customer display window
         if (CustomerDisplay != null)
@@ -1190,7 +1193,7 @@ public class MainWindow: WindowHelper
                     DateTime DrawerOpened = default;
 
                     // The opened event is not always triggered. The timeout creates the drawer receipt when it isn't
-                    DrawerOpenedEventHandler OpenedHandler = null;
+                    IO_Drivers.DrawerOpenedEventHandler OpenedHandler = null;
                     OpenedHandler = delegate
                     {
                         TimeoutEvent.TrySetResult(false);
@@ -1207,7 +1210,7 @@ public class MainWindow: WindowHelper
                     };
 
                     // Register the time the drawer was open when it's closed
-                    DrawerClosedEventHandler ClosedHandler = null;
+                    IO_Drivers.DrawerClosedEventHandler ClosedHandler = null;
                     ClosedHandler = delegate
                     {
                         // The recorded open time is rounded up to whole seconds, so 3.2 seconds is
@@ -1280,7 +1283,7 @@ public class MainWindow: WindowHelper
         if (Receipt.order_receiptNumber == null || Receipt.order_state != "FINAL")
         {
             // For sure not an existing receipt
-            CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(FindResource("Receipt_NotFound").ToString()).ShowDialog(this);
+            CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("Receipt_NotFound").ToString()).ShowDialog(this);
             return;
         }
 
@@ -1297,14 +1300,14 @@ public class MainWindow: WindowHelper
             if (Account.account_accountId == 0)
             {
                 // No account for the specified id's
-                await CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(FindResource("ScannedBarcode_Employee_NotFound").ToString()).ShowDialog(this);
+                await CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("ScannedBarcode_Employee_NotFound").ToString()).ShowDialog(this);
                 return;
             }
 
             // Check if this employee has the correct authorization for the account
             if (!Account.account_levels.Contains("MANAGER"))
             {
-                await CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(FindResource("ScannedBarcode_Employee_NoManager").ToString()).ShowDialog(this);
+                await CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("ScannedBarcode_Employee_NoManager").ToString()).ShowDialog(this);
                 return;
             }
 
@@ -1348,9 +1351,10 @@ public class MainWindow: WindowHelper
 
     private void CloseOverlay(POSConfigurationsButtonsDAO Button)
     {
-        // The overlay is found by walking up the parent chain to the nearest ThemeOverlay. If
-        // there is none, nothing happens.
-        IControl Element = Button as IControl;
+        // The overlay is found by walking up the parent chain of the pressed button to the nearest
+        // ThemeOverlay. If there is none, nothing happens. (The chain starts at the button control
+        // carrying this configuration: the configuration itself is no control.)
+        StyledElement Element = this.GetVisualDescendants().OfType<ThemeButton>().FirstOrDefault(Control => Control.ButtonProperties == Button);
         while (Element != null)
         {
             if (Element is ThemeOverlay)
@@ -1387,7 +1391,7 @@ public class MainWindow: WindowHelper
         // Without a configured CashKeeper terminal the manager window is never opened.
         if (EFTTerminals.FetchEFTTerminals(typeof(IO_Drivers.EFTTerminals.CashKeeper)).Length == 0)
         {
-            CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(FindResource("EFTTerminal_No_CashKeeper").ToString()).ShowDialog(this);
+            CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("EFTTerminal_No_CashKeeper").ToString()).ShowDialog(this);
             return;
         }
 
@@ -1434,7 +1438,7 @@ public class MainWindow: WindowHelper
                 if (Relation.relation_vatLiable == "N" && Location.location_intraCommunity == "Y")
                 {
                     // Ask if the intracommunity option should be applied
-                    IntracommunityApplied = await CreateWindow<Platform.GUI.Messages.Confirm>().WithMessage(FindResource("Receipt_ConfirmIntraCommunity").ToString()).ShowDialog<bool>(this);
+                    IntracommunityApplied = await CreateWindow<Platform.GUI.Messages.Confirm>().WithMessage(this.FindResource("Receipt_ConfirmIntraCommunity").ToString()).ShowDialog<bool>(this);
                 }
 
                 Receipt.SetRelation(Relation, Configuration.config_pricelevel, IntracommunityApplied);
@@ -1490,7 +1494,7 @@ public class MainWindow: WindowHelper
 
             // Only a stable reading is used directly. Any other response message selects a
             // localized text named after that message.
-            if (Result.Message == WeightScaleResponseMessage.Stable)
+            if (Result.Message == WeightScaleResponseMessage.Success)
             {
                 // If the weight has retrieved successfully, return the weight within the eventargs
                 return Result.Weight;
@@ -1498,8 +1502,8 @@ public class MainWindow: WindowHelper
 
             // The process of auto-weighing failed, ask the user what to do
             var AskManual = await CreateWindow<Platform.GUI.Messages.Confirm>()
-                .WithMessage(FindResource("Weight_AutoFailure_" + Result.Message.ToString()).ToString())
-                .WithButtonTexts(FindResource("Weight_AutoFailureTryAgain").ToString(), FindResource("Weight_AutoFailureManual").ToString())
+                .WithMessage(this.FindResource("Weight_AutoFailure_" + Result.Message.ToString()).ToString())
+                .WithButtonTexts(this.FindResource("Weight_AutoFailureTryAgain").ToString(), this.FindResource("Weight_AutoFailureManual").ToString())
                 .ShowDialog<bool>(this);
 
             // The first button means "try again", so true restarts the whole scale process
@@ -1545,7 +1549,7 @@ public class MainWindow: WindowHelper
         }
         else
         {
-            await CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(FindResource("InputRule_UnknownArticleBarcode").ToString()).ShowDialog(this);
+            await CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("InputRule_UnknownArticleBarcode").ToString()).ShowDialog(this);
         }
     }
 
@@ -1572,7 +1576,7 @@ public class MainWindow: WindowHelper
         {
             // %1 is replaced by the required age and %2 by the date exactly that many years before
             // today, so staff can compare it with a date of birth.
-            if (!await CreateWindow<Platform.GUI.Messages.Confirm>().WithMessage(FindResource("InputRule_RequireAge").ToString().Replace("%1", Article.article_requireAge.ToString()).Replace("%2", new Moment.Moment().Subtract(Article.article_requireAge, MomentType.Year).ToString("LL"))).ShowDialog<bool>(this))
+            if (!await CreateWindow<Platform.GUI.Messages.Confirm>().WithMessage(this.FindResource("InputRule_RequireAge").ToString().Replace("%1", Article.article_requireAge.ToString()).Replace("%2", new Moment.Moment().Subtract(Article.article_requireAge, MomentType.Year).ToString("LL"))).ShowDialog<bool>(this))
             {
                 return;
             }
@@ -1632,7 +1636,7 @@ public class MainWindow: WindowHelper
             // Open a window to request the price
             if (Departments.FetchDepartment(Article.article_departmentId).department_allowOpenprice != "Y")
             {
-                await CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(FindResource("InputRule_ExceptionOpenPriceForDepartment").ToString()).ShowDialog(this);
+                await CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("InputRule_ExceptionOpenPriceForDepartment").ToString()).ShowDialog(this);
                 return;
             }
 
@@ -1674,7 +1678,7 @@ public class MainWindow: WindowHelper
 
         if (Input.OpenPrice)
         {
-            await CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(FindResource("InputRule_ExceptionOpenPrice").ToString()).ShowDialog(this);
+            await CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("InputRule_ExceptionOpenPrice").ToString()).ShowDialog(this);
             return;
         }
 
@@ -1825,7 +1829,7 @@ public class MainWindow: WindowHelper
         // only changes the window title and the sign of the quantity.
         if (Input.Input == "")
         {
-            double? Value = await CreateWindow<OpenPriceWindow>().AsManualPrice(FindResource(Return ? "Receipt_FreeDepositReturned" : "Receipt_FreeDepositDelivered").ToString()).ShowDialog<double?>(this);
+            double? Value = await CreateWindow<OpenPriceWindow>().AsManualPrice(this.FindResource(Return ? "Receipt_FreeDepositReturned" : "Receipt_FreeDepositDelivered").ToString()).ShowDialog<double?>(this);
 
             if (Value == null)
             {
@@ -1839,7 +1843,7 @@ public class MainWindow: WindowHelper
             Deposit = Currencies.ParseCents(Input.Input.ParseInt());
         }
 
-        OrdersRulesDAO Rule = Receipt.AddFreeDeposit( Return ? -Input.Amount : Input.Amount, FindResource("Receipt_Deposit").ToString(), Deposit);
+        OrdersRulesDAO Rule = Receipt.AddFreeDeposit( Return ? -Input.Amount : Input.Amount, this.FindResource("Receipt_Deposit").ToString(), Deposit);
         HandleReceiptUpdate();
 
         // Update the customer display
@@ -1974,7 +1978,7 @@ public class MainWindow: WindowHelper
         // Check if the discount is allowed
         if (Rule.rule_type != "ARTICLE" && Rule.rule_type != "DEPARTMENT")
         {
-            CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(FindResource("ManualDiscount_NotAllowed").ToString()).ShowDialog(this);
+            CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("ManualDiscount_NotAllowed").ToString()).ShowDialog(this);
             return;
         }
 
@@ -2035,14 +2039,14 @@ public class MainWindow: WindowHelper
         // Alert the user that the discount has to be below 100
         if (DiscountType == "PERCENTAGE" && DiscountPercentageAmount > 100)
         {
-            CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(FindResource("ManualDiscount_Percentage100").ToString()).ShowDialog(this);
+            CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("ManualDiscount_Percentage100").ToString()).ShowDialog(this);
             return;
         }
         
         // Alert the user that the discount may not be over 100%
         if (DiscountType == "AMOUNT" && DiscountAmount > Rule.rule_nett!)
         {
-            CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(FindResource("ManualDiscount_Amount100").ToString()).ShowDialog(this);
+            CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("ManualDiscount_Amount100").ToString()).ShowDialog(this);
             return;
         }
 
@@ -2052,7 +2056,7 @@ public class MainWindow: WindowHelper
         // also when the percentage was derived from an amount discount.
         if (DiscountPercentageAmount > Department.department_maxPercentageDiscount && Department.department_maxPercentageDiscount > 0)
         {
-            CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(FindResource("ManualDiscount_PercentageDepartment").ToString().Replace("%1", Department.department_maxPercentageDiscount.ToString())).ShowDialog(this);
+            CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("ManualDiscount_PercentageDepartment").ToString().Replace("%1", Department.department_maxPercentageDiscount.ToString())).ShowDialog(this);
             return;
         }
 
@@ -2125,14 +2129,14 @@ public class MainWindow: WindowHelper
         // Alert the user that the discount has to be below 100
         if (DiscountType == "PERCENTAGE" && DiscountPercentageAmount > 100)
         {
-            CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(FindResource("OrderDiscount_Percentage100").ToString()).ShowDialog(this);
+            CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("OrderDiscount_Percentage100").ToString()).ShowDialog(this);
             return;
         }
         
         // Alert the user that the discount may not be over 100%
         if (DiscountType == "AMOUNT" && DiscountAmount > Receipt.GetOrder().order_totals.total_remaining)
         {
-            CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(FindResource("OrderDiscount_Amount100").ToString()).ShowDialog(this);
+            CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("OrderDiscount_Amount100").ToString()).ShowDialog(this);
             return;
         }
 
@@ -2172,7 +2176,7 @@ public class MainWindow: WindowHelper
         // meaningful here.
         if (Input.Return || Input.OpenPrice || Input.Amount > 1)
         {
-            CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(FindResource("InputRule_Exception").ToString()).ShowDialog(this);
+            CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("InputRule_Exception").ToString()).ShowDialog(this);
             return;
         }
 
@@ -2191,7 +2195,7 @@ public class MainWindow: WindowHelper
             }
             else
             {
-                CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(FindResource("InputRule_OrderNotTotalled").ToString()).ShowDialog(this);
+                CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("InputRule_OrderNotTotalled").ToString()).ShowDialog(this);
             }
             
             return;
@@ -2205,7 +2209,7 @@ public class MainWindow: WindowHelper
         {
             if (CheckoutCore.Relations.FetchRelation(CurrentOrder.order_relationId ?? 0).relation_paymentOnAccount == "Y")
             {
-                if (!await CreateWindow<Platform.GUI.Messages.Confirm>().WithMessage(FindResource("Receipt_ConfirmPaymentForRelationOnAccount").ToString()).ShowDialog<bool>(this))
+                if (!await CreateWindow<Platform.GUI.Messages.Confirm>().WithMessage(this.FindResource("Receipt_ConfirmPaymentForRelationOnAccount").ToString()).ShowDialog<bool>(this))
                 {
                     return;
                 }
@@ -2217,7 +2221,7 @@ public class MainWindow: WindowHelper
         {
             if ((Method.method_allowNegativeTransaction ?? "N") != "Y")
             {
-                CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(FindResource("InputRule_ExceptionPaymentMethodNegativeNotSupported").ToString()).ShowDialog(this);
+                CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("InputRule_ExceptionPaymentMethodNegativeNotSupported").ToString()).ShowDialog(this);
                 return;
             }
         }
@@ -2235,7 +2239,7 @@ public class MainWindow: WindowHelper
         if (Terminal == null && CurrentOrder.order_totals.total_remaining < 0 && EFTTerminals.FetchEFTTerminals(MethodId, false).Length > 0)
         {
             // Inform the user that he/she can't handle negative amounts without connected eft terminal
-            CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(FindResource("InputRule_ExceptionPaymentAmountNegativeNoTerminal").ToString()).ShowDialog(this);
+            CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("InputRule_ExceptionPaymentAmountNegativeNoTerminal").ToString()).ShowDialog(this);
             return;
         }
 
@@ -2251,7 +2255,7 @@ public class MainWindow: WindowHelper
         if (Method.method_roundingApply == "Y" && Amount != Currencies.Rounding(Amount, Method.method_currencyId))
         {
             // Inform the user that the amount doesn't match the rounding of the payment method
-            CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(FindResource("InputRule_ExceptionPaymentAmountRounding").ToString()).ShowDialog(this);
+            CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("InputRule_ExceptionPaymentAmountRounding").ToString()).ShowDialog(this);
             return;
         }
 
@@ -2274,7 +2278,7 @@ public class MainWindow: WindowHelper
         {
             TransactionCost = Receipt.CalculateTransactionCost(Method, Amount);
 
-            if (await CreateWindow<Platform.GUI.Messages.Confirm>().WithMessage(FindResource("InputRule_PaymentConfirmTransactionCost").ToString().Replace("%1", Currencies.Format(TransactionCost, Method.method_currencyId))).ShowDialog<bool>(this) == false)
+            if (await CreateWindow<Platform.GUI.Messages.Confirm>().WithMessage(this.FindResource("InputRule_PaymentConfirmTransactionCost").ToString().Replace("%1", Currencies.Format(TransactionCost, Method.method_currencyId))).ShowDialog<bool>(this) == false)
             {
                 return;
             }
@@ -2287,7 +2291,7 @@ public class MainWindow: WindowHelper
             if (Method.method_maxAmountOnTotal == "N" && Amount > Method.method_maxAmount)
             {
                 // Max amount is on payment level
-                CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(FindResource("InputRule_ExceptionPaymentAmountMaxAmount").ToString().Replace("%1", Currencies.Format(Method.method_maxAmount, Method.method_currencyId))).ShowDialog(this);
+                CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("InputRule_ExceptionPaymentAmountMaxAmount").ToString().Replace("%1", Currencies.Format(Method.method_maxAmount, Method.method_currencyId))).ShowDialog(this);
                 return;
             }
             else if (Method.method_maxAmountOnTotal == "Y")
@@ -2301,12 +2305,12 @@ public class MainWindow: WindowHelper
                     if (Method.method_maxAmount == 0)
                     {
                         // Do not allow to give a change
-                        CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(FindResource("InputRule_ExceptionPaymentAmountMaxAmountOnTotalZero").ToString().Replace("%1", Currencies.Format(Method.method_maxAmount, Method.method_currencyId))).ShowDialog(this);
+                        CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("InputRule_ExceptionPaymentAmountMaxAmountOnTotalZero").ToString().Replace("%1", Currencies.Format(Method.method_maxAmount, Method.method_currencyId))).ShowDialog(this);
                         return;
                     }
                     
                     // Alert the user that he/she can't pay that amount
-                    CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(FindResource("InputRule_ExceptionPaymentAmountMaxAmountOnTotal").ToString().Replace("%1", Currencies.Format(Method.method_maxAmount, Method.method_currencyId))).ShowDialog(this);
+                    CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("InputRule_ExceptionPaymentAmountMaxAmountOnTotal").ToString().Replace("%1", Currencies.Format(Method.method_maxAmount, Method.method_currencyId))).ShowDialog(this);
                     return;
                 }
             }
@@ -2318,7 +2322,7 @@ public class MainWindow: WindowHelper
         if (Amount > 0 && RemainingAmount < 0)
         {
             // Inform the user that he/she can't handle negative amounts without connected eft terminal
-            CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(FindResource("InputRule_ExceptionPaymentAmountNegative").ToString()).ShowDialog(this);
+            CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("InputRule_ExceptionPaymentAmountNegative").ToString()).ShowDialog(this);
             return;
         }
 
@@ -2332,7 +2336,7 @@ public class MainWindow: WindowHelper
 
             if (Amount == 0)
             {
-                CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(FindResource("InputRule_ExceptionPaymentAmount").ToString()).ShowDialog(this);
+                CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("InputRule_ExceptionPaymentAmount").ToString()).ShowDialog(this);
                 // A terminal never receives a zero amount.
                 return;
             }
@@ -2399,7 +2403,7 @@ public class MainWindow: WindowHelper
     {
         if (!Receipt.IsTotalled())
         {
-            CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(FindResource("InputRule_OrderNotTotalled").ToString()).ShowDialog(this);
+            CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("InputRule_OrderNotTotalled").ToString()).ShowDialog(this);
             return;
         }
 
@@ -2408,17 +2412,17 @@ public class MainWindow: WindowHelper
         // Check if the relation allows payment on account
         if ((CurrentOrder.order_relationId ?? 0) <= 0)
         {
-            CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(FindResource("Receipt_OnAccountNoRelation").ToString()).ShowDialog(this);
+            CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("Receipt_OnAccountNoRelation").ToString()).ShowDialog(this);
             return;
         }
 
         if ((CheckoutCore.Relations.FetchRelation(CurrentOrder.order_relationId ?? 0).relation_paymentOnAccount ?? "N") != "Y")
         {
-            CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(FindResource("Receipt_OnAccountRelationNotOnAccount").ToString()).ShowDialog(this);
+            CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("Receipt_OnAccountRelationNotOnAccount").ToString()).ShowDialog(this);
             return;
         }
 
-        if (await CreateWindow<Platform.GUI.Messages.Confirm>().WithMessage(FindResource("Receipt_ConfirmOnAccount").ToString()).ShowDialog<bool>(this))
+        if (await CreateWindow<Platform.GUI.Messages.Confirm>().WithMessage(this.FindResource("Receipt_ConfirmOnAccount").ToString()).ShowDialog<bool>(this))
         {
             Receipt.OnAccount();
             HandleReceiptUpdate();
@@ -2580,7 +2584,7 @@ public class MainWindow: WindowHelper
 
         if (Rule.rule_guid == null)
         {
-            await CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(FindResource("InputRule_NoRuleSelected").ToString()).ShowDialog(this);
+            await CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("InputRule_NoRuleSelected").ToString()).ShowDialog(this);
         }
 
         return Rule;
@@ -2594,7 +2598,7 @@ public class MainWindow: WindowHelper
 
         if (Payment.payment_guid == null)
         {
-            await CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(FindResource("InputRule_NoRuleSelected").ToString()).ShowDialog(this);
+            await CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("InputRule_NoRuleSelected").ToString()).ShowDialog(this);
         }
 
         return Payment;
@@ -2617,7 +2621,7 @@ public class MainWindow: WindowHelper
     {
         if (Receipt.IsTotalled())
         {
-            CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(FindResource("InputRule_OrderTotalled").ToString()).ShowDialog(this);
+            CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("InputRule_OrderTotalled").ToString()).ShowDialog(this);
             return true;
         }
 
@@ -2637,11 +2641,11 @@ public class MainWindow: WindowHelper
         // Cancelling is blocked once a payment exists.
         if (Receipt.HasPayments())
         {
-            await CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(FindResource("Receipt_CancelPayments").ToString()).ShowDialog(this);
+            await CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("Receipt_CancelPayments").ToString()).ShowDialog(this);
             return;
         }
 
-        if (await CreateWindow<Platform.GUI.Messages.Confirm>().WithMessage(FindResource("Receipt_ConfirmCancel").ToString()).ShowDialog<bool>(this))
+        if (await CreateWindow<Platform.GUI.Messages.Confirm>().WithMessage(this.FindResource("Receipt_ConfirmCancel").ToString()).ShowDialog<bool>(this))
         {
             Receipt.Cancel();
             HandleReceiptUpdate();
@@ -2650,7 +2654,7 @@ public class MainWindow: WindowHelper
 
     private void UpdateCustomerDisplayForCorrection()
     {
-        CustomerDisplays.UpdateCustomerDisplay(FindResource("Receipt_Correction").ToString(), "", FindResource("Receipt_Subtotal").ToString(), Currencies.Format(Receipt.GetOrder().order_totals.total_remaining.GetValueOrDefault()));
+        CustomerDisplays.UpdateCustomerDisplay(this.FindResource("Receipt_Correction").ToString(), "", this.FindResource("Receipt_Subtotal").ToString(), Currencies.Format(Receipt.GetOrder().order_totals.total_remaining.GetValueOrDefault()));
     }
 
     private void UpdateCustomerDisplay(OrdersRulesDAO Rule)
@@ -2665,18 +2669,18 @@ public class MainWindow: WindowHelper
                 // Check if we need to add a minus infront of the amount
                 string PriceFormatted = Currencies.Format((Rule.rule_amount < 0 ? -(Rule.rule_deposit) : Rule.rule_deposit) ?? 0);
 
-                CustomerDisplays.UpdateCustomerDisplay(FirstLine, PriceFormatted, FindResource("Receipt_Subtotal").ToString(), Currencies.Format(Receipt.GetOrder().order_totals.total_remaining.GetValueOrDefault()));
+                CustomerDisplays.UpdateCustomerDisplay(FirstLine, PriceFormatted, this.FindResource("Receipt_Subtotal").ToString(), Currencies.Format(Receipt.GetOrder().order_totals.total_remaining.GetValueOrDefault()));
                 break;
             case "TEXT":
 
                 // Show only the text on the top half
-                CustomerDisplays.UpdateCustomerDisplay(Rule.rule_description ?? "", "", FindResource("Receipt_Subtotal").ToString(), Currencies.Format(Receipt.GetOrder().order_totals.total_remaining.GetValueOrDefault()));
+                CustomerDisplays.UpdateCustomerDisplay(Rule.rule_description ?? "", "", this.FindResource("Receipt_Subtotal").ToString(), Currencies.Format(Receipt.GetOrder().order_totals.total_remaining.GetValueOrDefault()));
                 break;
             default:
                 string Line2First = Rule.rule_description ?? "";
                 string Line2Second = Currencies.Format(Rule.rule_nett.GetValueOrDefault());
 
-                CustomerDisplays.UpdateCustomerDisplay(Line2First, Line2Second, FindResource("Receipt_Subtotal").ToString(), Currencies.Format(Receipt.GetOrder().order_totals.total_remaining.GetValueOrDefault()));
+                CustomerDisplays.UpdateCustomerDisplay(Line2First, Line2Second, this.FindResource("Receipt_Subtotal").ToString(), Currencies.Format(Receipt.GetOrder().order_totals.total_remaining.GetValueOrDefault()));
                 break;
         }
     }
@@ -2761,7 +2765,7 @@ public class MainWindow: WindowHelper
         // Signature receipt - Creditcard
         if (Configuration.config_autoPrintReceipt == "Y" && PrintOrder.order_cancelled != "Y" || PrintOrder.order_requestedPaymentMoment == "ONACCOUNT" || PrintOrder.order_type == "EFTTRANSFER" || PrintOrder.order_signatureRequired == "Y")
         {
-            IReceiptPrinter Printer = await Hardware.FetchReceiptPrinter(ReceiptType.None, this);
+            IReceiptPrinter Printer = await Hardware.FetchReceiptPrinter(ReceiptType.Receipt, this);
             ICashDrawer CashDrawer = await Hardware.FetchCashDrawer(this);
 
             if (PrintOrder.order_signatureRequired == "Y")
@@ -2783,7 +2787,7 @@ public class MainWindow: WindowHelper
                 }).Start();
 
                 // Display an alert message (actually do this to prevent returning to the start-screen before the beep has been played)
-                await CreateWindow<Platform.GUI.Messages.Message>().WithMessage(FindResource("Receipt_SignatureRequired").ToString()).ShowDialog(this);
+                await CreateWindow<Platform.GUI.Messages.Message>().WithMessage(this.FindResource("Receipt_SignatureRequired").ToString()).ShowDialog(this);
 
                 // Open the cash drawer
                 await OpenDrawer(true);
@@ -2842,7 +2846,7 @@ public class MainWindow: WindowHelper
 
     public async Task PrintReceipt(string ReceiptNumber)
     {
-        IReceiptPrinter Printer = await Hardware.FetchReceiptPrinter(ReceiptType.None, this);
+        IReceiptPrinter Printer = await Hardware.FetchReceiptPrinter(ReceiptType.Receipt, this);
         PrintReceipt(ReceiptNumber, Printer, false);
     }
 
@@ -2873,7 +2877,7 @@ public class MainWindow: WindowHelper
                     // For sure not an existing receipt
                     Dispatcher.UIThread.InvokeAsync(() =>
                     {
-                        CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(FindResource("Receipt_NotFound").ToString()).ShowDialog(this);
+                        CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("Receipt_NotFound").ToString()).ShowDialog(this);
                     });
 
                     return;

@@ -5,7 +5,6 @@ using AvaloniaTools;
 using CheckoutCore.DAO;
 using Material.Icons;
 using Material.Icons.Avalonia;
-using Platform.GUI.Messages.Models;
 using System;
 
 namespace Frontoffice.GUI
@@ -93,7 +92,7 @@ namespace Frontoffice.GUI
         {
             // No department is fetched here, so order discounts are only bound by the 100 percent
             // and gross amount checks.
-            Description.Text = FindResource("ManualDiscount_DescriptionOrder").ToString();
+            Description.Text = this.FindResource("ManualDiscount_DescriptionOrder").ToString();
             ContentsLayer.IsVisible = false;
 
             SalePrice.Text = CheckoutCore.Currencies.Format(GrossAmount);
@@ -291,7 +290,7 @@ namespace Frontoffice.GUI
             if (DiscountMode == "PERCENTAGE" && GetDiscountPercentage() > 100)
             {
                 WindowHelper.CreateWindow<Platform.GUI.Messages.Alert>()
-                    .WithMessage(FindResource("ManualDiscount_Percentage100").ToString())
+                    .WithMessage(this.FindResource("ManualDiscount_Percentage100").ToString())
                     .ShowDialog(this);
                 return;
             }
@@ -299,7 +298,7 @@ namespace Frontoffice.GUI
             if (DiscountMode == "AMOUNT" && GetDiscountAmount() > CalculateFrom)
             {
                 WindowHelper.CreateWindow<Platform.GUI.Messages.Alert>()
-                    .WithMessage(FindResource("ManualDiscount_Amount100").ToString())
+                    .WithMessage(this.FindResource("ManualDiscount_Amount100").ToString())
                     .ShowDialog(this);
                 return;
             }
@@ -317,7 +316,7 @@ namespace Frontoffice.GUI
             if (Department != null && DiscountPercentage > Department.department_maxPercentageDiscount && Department.department_maxPercentageDiscount > 0)
             {
                 WindowHelper.CreateWindow<Platform.GUI.Messages.Alert>()
-                    .WithMessage(FindResource("ManualDiscount_PercentageDepartment").ToString().Replace("%1", Department.department_maxPercentageDiscount.ToString()))
+                    .WithMessage(this.FindResource("ManualDiscount_PercentageDepartment").ToString().Replace("%1", Department.department_maxPercentageDiscount.ToString()))
                     .ShowDialog(this);
                 return;
             }

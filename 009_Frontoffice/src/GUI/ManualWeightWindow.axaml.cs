@@ -5,7 +5,6 @@ using AvaloniaTools;
 using CheckoutCore.DAO;
 using Material.Icons;
 using Material.Icons.Avalonia;
-using Platform.GUI.Messages.Models;
 
 namespace Frontoffice.GUI
 {
@@ -56,7 +55,7 @@ namespace Frontoffice.GUI
             Article.Text = RequestedArticle.article_description;
             // The label names the reference quantity, for example "100 g", and the price below is
             // for that quantity.
-            SalePriceLabel.Text = FindResource("Weight_SalePrice").ToString().Replace("%1", RequestedArticle.article_weightPresentationContents.ToString() + " " + PresentationUnit.unit_short);
+            SalePriceLabel.Text = this.FindResource("Weight_SalePrice").ToString().Replace("%1", RequestedArticle.article_weightPresentationContents.ToString() + " " + PresentationUnit.unit_short);
 
             // Scales the unit price to the reference quantity: main contents 1, ratio 0.001 and
             // presentation contents 100 multiply to 0.1, so a price of 12.00 shows 1.20.
@@ -229,7 +228,7 @@ namespace Frontoffice.GUI
             if (Weight == 0)
             {
                 WindowHelper.CreateWindow<Platform.GUI.Messages.Alert>()
-                    .WithMessage(FindResource("Weight_Exception").ToString())
+                    .WithMessage(this.FindResource("Weight_Exception").ToString())
                     .ShowDialog(this);
                 return;
             }

@@ -5,7 +5,6 @@ using AvaloniaTools;
 using CheckoutCore.DAO;
 using Material.Icons;
 using Material.Icons.Avalonia;
-using Platform.GUI.Messages.Models;
 using System;
 
 namespace Frontoffice.GUI
@@ -270,7 +269,7 @@ namespace Frontoffice.GUI
             if (Amount == 0)
             {
                 WindowHelper.CreateWindow<Platform.GUI.Messages.Alert>()
-                    .WithMessage(FindResource("OpenPrice_Exception").ToString())
+                    .WithMessage(this.FindResource("OpenPrice_Exception").ToString())
                     .ShowDialog(this);
                 return;
             }
@@ -283,7 +282,7 @@ namespace Frontoffice.GUI
                 if (CurrentPaymentMethod.method_roundingApply == "Y" && Amount != CheckoutCore.Currencies.Rounding(Amount, CurrentPaymentMethod.method_currencyId))
                 {
                     WindowHelper.CreateWindow<Platform.GUI.Messages.Alert>()
-                        .WithMessage(FindResource("InputRule_ExceptionPaymentAmountRounding").ToString())
+                        .WithMessage(this.FindResource("InputRule_ExceptionPaymentAmountRounding").ToString())
                         .ShowDialog(this);
                     // Input is cleared after this alert so the cashier starts over, unlike the
                     // zero-amount alert.

@@ -5,7 +5,6 @@ using Frontoffice.GUI.Theme;
 using Material.Icons;
 using Material.Icons.Avalonia;
 using Moment;
-using NP.Avalonia.Visuals;
 
 namespace Frontoffice.GUI
 {
@@ -65,7 +64,7 @@ namespace Frontoffice.GUI
             Account.Text = Receipt.order_account;
             // The invoice marker is shown whenever an invoice number exists, even an empty one.
             HasInvoice.IsVisible = Receipt.order_invoiceNumber != null;
-            Pricelevel.Text = FindResource("ReceiptDetails_PricelevelValue")?.ToString() + " " + Receipt.order_pricelevel;
+            Pricelevel.Text = this.FindResource("ReceiptDetails_PricelevelValue")?.ToString() + " " + Receipt.order_pricelevel;
             // A conditions group id of zero or less shows "-" instead of a name.
             ConditionsGroup.Text = (Receipt.order_conditionsGroupId > 0) ? Receipt.order_conditionsGroup : "-";
             // The marker is shown only when the VAT type is "NONE".
@@ -102,7 +101,7 @@ namespace Frontoffice.GUI
 
                 if (Receipt.order_invoiceVat != null)
                 {
-                    RelationDetails.Text += FindResource("ReceiptDetails_VATNumber")?.ToString() + ": " + Receipt.order_invoiceVat + "\n";
+                    RelationDetails.Text += this.FindResource("ReceiptDetails_VATNumber")?.ToString() + ": " + Receipt.order_invoiceVat + "\n";
                 }
 
             } else

@@ -42,7 +42,7 @@ namespace Frontoffice.GUI
       CashDrawers.DrawerClosed += DrawerClosedEventReceived;
     }
 
-    public void UnbindDrawerListener(Object Sender, CancelEventArgs Args)
+    public void UnbindDrawerListener(Object Sender, WindowClosingEventArgs Args)
     {
       CashDrawers.DrawerOpened -= DrawerOpenedEventReceived;
       CashDrawers.DrawerClosed -= DrawerClosedEventReceived;

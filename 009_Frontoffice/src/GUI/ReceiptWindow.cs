@@ -7,6 +7,7 @@ using CheckoutCore;
 using CheckoutCore.DAO;
 using CheckoutCore.DataHandlers;
 using CheckoutCore.Hardware.Implementations;
+using IO_Drivers.Interfaces;
 using Newtonsoft.Json.Linq;
 using Platform;
 using Platform.GUI;
@@ -92,7 +93,7 @@ namespace Frontoffice.GUI
 
     public async void PrintReceipt(Object Sender, RoutedEventArgs Args)
     {
-      var Printer = await Hardware.FetchReceiptPrinter(ReceiptType.CUSTOMER, this);
+      var Printer = await Hardware.FetchReceiptPrinter(ReceiptType.Receipt, this);
       if (Printer == null)
       {
         return;
@@ -148,7 +149,7 @@ namespace Frontoffice.GUI
       try
       {
         await CheckNeedsSync();
-        IDocumentPrinter Printer = await Hardware.FetchDocumentPrinter(DocumentType.INVOICE, this);
+        IDocumentPrinter Printer = await Hardware.FetchDocumentPrinter(DocumentType.Invoice, this);
         if (Printer == null)
         {
           return;

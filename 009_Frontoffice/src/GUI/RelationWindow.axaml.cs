@@ -76,11 +76,11 @@ public partial class RelationWindow : WindowHelper
 		var StackPanel = new StackPanel();
 		Border.Child = StackPanel;
 
-		StackPanel.Children.Add(new TextBlock { Classes = new Classes("Heading"), Text = Block.block_title });
+		StackPanel.Children.Add(new TextBlock { Classes = { "Heading" }, Text = Block.block_title });
 
 		foreach(var Row in Block.block_rows) {
 			var Grid = new Grid ();
-			Grid.Classes = Classes.Parse("RelationForm");
+			Grid.Classes.Add("RelationForm");
 			StackPanel.Children.Add(Grid);
 
 			var ResultingColumnSize = 0;
@@ -92,10 +92,10 @@ public partial class RelationWindow : WindowHelper
 				var ColumnWrap = new StackPanel ();
 				Grid.SetRow(ColumnWrap, 0);
 				Grid.SetColumn(ColumnWrap, ColumnIndex);
-				ColumnWrap.Classes = Classes.Parse("RelationForm");
+				ColumnWrap.Classes.Add("RelationForm");
 				Grid.Children.Add(ColumnWrap);
 
-				Control Label = new TextBlock { Classes = Classes.Parse("Caption FormLabel"),
+				Control Label = new TextBlock { Classes = { "Caption", "FormLabel" },
 					Text = (this.FindResource("Relation_Field_" + Column.column_field) ?? "").ToString() + ":" };
 
 				if(isRecognitionField(Column.column_field)) {
@@ -145,7 +145,7 @@ public partial class RelationWindow : WindowHelper
 			case "relation_businessTypeId":
 			case "address_countryId": {
 
-				var Element = new ComboBox { ItemTemplate = new ComboxDataTemplate (), Items = GetComboBoxItems(Field),
+				var Element = new ComboBox { ItemTemplate = new ComboxDataTemplate (), ItemsSource = GetComboBoxItems(Field),
 					Tag = Field };
 				Binding.Converter = new ComboBoxValue();
 				Binding.ConverterParameter = Element;
@@ -467,7 +467,7 @@ public partial class RelationWindow : WindowHelper
 		((Grid) Element.Child).RowDefinitions = RowDefinitions.Parse("Auto,Auto,Auto");
 
 		var Companyname = new TextBlock { TextWrapping = TextWrapping.Wrap, Text = "[companyname]\n[address]" };
-		var LastChecked = new TextBlock { TextWrapping = TextWrapping.Wrap, Text = "[lastchecked]", Classes = Classes.Parse("LastChecked") };
+		var LastChecked = new TextBlock { TextWrapping = TextWrapping.Wrap, Text = "[lastchecked]", Classes = { "LastChecked" } };
 
 		Grid.SetRow(Companyname, 1); Grid.SetColumn(Companyname, 1);
 		Grid.SetRow(LastChecked, 2); Grid.SetColumn(LastChecked, 1);
@@ -484,7 +484,7 @@ public partial class RelationWindow : WindowHelper
 
     Border GenerateViesElement(string Class, MaterialIconKind Icon, string Text) {
 
-		var Border = new Border { Classes = Classes.Parse("Alert Alert" + Class), Margin = Thickness.Parse("0,15,0,0") };
+		var Border = new Border { Classes = { "Alert", "Alert" + Class }, Margin = Thickness.Parse("0,15,0,0") };
 		Border.IsVisible = false;
 
 		var Grid = new Grid { ColumnDefinitions = ColumnDefinitions.Parse("Auto,*"), RowDefinitions = RowDefinitions.Parse("Auto,*") };
@@ -667,7 +667,7 @@ public partial class RelationWindow : WindowHelper
 		foreach(var Element in LookupFields) {
 			try {
 				// The field's parent column is hidden, so its label disappears along with it.
-				Element.Parent!.IsVisible = RelationMode.IsChecked ?? false;
+				((Control)Element.Parent!).IsVisible = RelationMode.IsChecked ?? false;
 			} catch (System.Exception) {  }
 		}
 
@@ -677,7 +677,7 @@ public partial class RelationWindow : WindowHelper
 		foreach(var Element in GroupElements) {
 			try {
 				Element.IsVisible = Element.GetVisualDescendants().OfType<Avalonia.Controls.Primitives.TemplatedControl>()
-						.Where(Control => Control.Tag != null && Control.Parent!.IsVisible).Count() > 0;
+						.Where(Control => Control.Tag != null && ((Control)Control.Parent!).IsVisible).Count() > 0;
 			} catch (System.Exception) {  }
 		}
 	}

@@ -60,7 +60,7 @@ namespace Frontoffice.GUI
       // for two or more zones.
       if (SaleZones.Length > 1)
         Report.Columns.Add(
-          new DataGridTextColumn() { Header = this.FindResource("Report_Total").ToString(), Width = new(200), CellStyleClasses = global::Avalonia.Controls.Classes.Parse("ReportTotal"), Binding = new Binding("department_total") { Converter = new Currency(), Mode = BindingMode.OneWay } }
+          new DataGridTextColumn() { Header = this.FindResource("Report_Total").ToString(), Width = new(200), CellStyleClasses = { "ReportTotal" }, Binding = new Binding("department_total") { Converter = new Currency(), Mode = BindingMode.OneWay } }
         );
       return this;
     }
@@ -96,7 +96,7 @@ namespace Frontoffice.GUI
       Records.Add(
         new ReportRecord() { department_totalRecord = true, department_description = this.FindResource("Report_Total").ToString(), department_saleZones = ExtractSaleZones(Response["report_totals"] as JObject, "total_saleZones"), department_total = Response["report_totals"]["total_total"].ToObject<Double>() }
       );
-      Report.Items = Records;
+      Report.ItemsSource = Records;
       
       // Wait until the report is loaded, then add Empty Currency class to empty currency cells and the Report Total class to the total row
       while (true)

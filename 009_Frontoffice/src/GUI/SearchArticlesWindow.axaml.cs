@@ -28,7 +28,7 @@ namespace Frontoffice.GUI
       PrintSticker = this.FindElement<Button>("PrintSticker");
       // The sticker button shows only if at least one LABEL document and one sticker printer
       // exist.
-      PrintSticker.IsVisible = ((IDictionary<String, Object>[])Documents.FetchDocuments("LABEL").FetchAll()).Length > 0 && Hardware.Implementations.StickerPrinters.FetchStickerPrinters().Length > 0;
+      PrintSticker.IsVisible = ((IDictionary<String, Object>[])Documents.FetchDocuments("LABEL").FetchAll()).Length > 0 && CheckoutCore.Hardware.Implementations.StickerPrinters.FetchStickerPrinters().Length > 0;
       // Columns follow the configured priority order; the binding path is the configured column
       // name itself.
       foreach (POSConfigurationsSearchArticleColumnsDAO Column in MainWindow.Configuration.config_interfaceSearchArticleColumns.OrderBy(Column => Column.column_priority))
@@ -71,7 +71,7 @@ namespace Frontoffice.GUI
     /// </summary>
     public void UpdateArticleResult(Object Sender, global::Avalonia.Input.KeyEventArgs EventArgs = null)
     {
-      try { Results.Items = Articles.SearchArticles(Keywords.Text, 1).FetchAll<ArticlesSimplifiedDAO>(); }
+      try { Results.ItemsSource = Articles.SearchArticles(Keywords.Text, 1).FetchAll<ArticlesSimplifiedDAO>(); }
       catch (Exception Exception)
       {
         WindowHelper.CreateWindow<Alert>().WithException(Exception).ShowDialog(this);

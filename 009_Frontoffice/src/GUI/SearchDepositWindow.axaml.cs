@@ -31,7 +31,7 @@ namespace Frontoffice.GUI
     public void UpdateDepositResult(Object Sender, global::Avalonia.Input.KeyEventArgs EventArgs = null)
     {
       // Reruns the search on each key event; errors show an alert and keep the previous results.
-      try { Results.Items = ArticleDeposits.SearchDeposit(Keywords.Text, true).FetchAll<ArticleDepositsDAO>(); }
+      try { Results.ItemsSource = ArticleDeposits.SearchDeposit(Keywords.Text, true).FetchAll<ArticleDepositsDAO>(); }
       catch (Exception Exception)
       {
         WindowHelper.CreateWindow<Alert>().WithException(Exception).ShowDialog(this);

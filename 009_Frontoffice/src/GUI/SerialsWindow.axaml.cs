@@ -28,7 +28,7 @@ namespace Frontoffice.GUI
       RequiredAmount = Required;
       for (Int32 Serial = 1; Serial <= Amount; Serial++)
       {
-        SerialsLayer.Children.Add(new TextBlock() { Classes = global::Avalonia.Controls.Classes.Parse("Caption FormLabel"), Text = this.FindResource("Serials_Serial") + " " + Serial + ":" });
+        SerialsLayer.Children.Add(new TextBlock() { Classes = { "Caption", "FormLabel" }, Text = this.FindResource("Serials_Serial") + " " + Serial + ":" });
         SerialsLayer.Children.Add(new OnScreenKeyBoardTextBox() { TextTransform = OnScreenKeyBoardTextBoxTextTransform.None });
       }
       // Each serial adds 60 px on a 200 px base, e.g. 3 serials give 380; the window moves up by

@@ -134,7 +134,7 @@ public class SettingsWindow : WindowHelper
 
 	public async void SyncDatabase(object Sender, RoutedEventArgs EventArgs)
 	{
-		await DatabaseSynchronisation.SyncDatabaseWithWindow(ShowErrors: false, this);
+		await DatabaseSynchronisation.SyncDatabaseWithWindow(Force: false, this);
 		UpdateLastDatabaseSyncTimestamp();
 		// Reloading resets the selection to the first item, so the saved configuration id is
 		// re-selected straight after.
@@ -146,7 +146,7 @@ public class SettingsWindow : WindowHelper
 	{
 		if (await ((WindowHelper)WindowHelper.CreateWindow<Confirm>().WithMessage(((object)ResourceNodeExtensions.FindResource((IResourceHost)(object)this, (object)"Settings_Database_ForceSync_Confirm")).ToString())).ShowDialog<bool>((WindowHelper)this))
 		{
-			await DatabaseSynchronisation.SyncDatabaseWithWindow(ShowErrors: true, this);
+			await DatabaseSynchronisation.SyncDatabaseWithWindow(Force: true, this);
 			UpdateLastDatabaseSyncTimestamp();
 			LoadConfigurations();
 			ComboBoxHelper.SelectByItem(Configuration, CurrentSettings.ConfigurationId);
@@ -171,7 +171,7 @@ public class SettingsWindow : WindowHelper
 	{
 		try
 		{
-			((ItemsControl)Configuration).Items = (IEnumerable)ComboBoxHelper.GenerateListFromResultset(CheckoutCore.POSConfigurations.FetchAvailableConfigurations(), "config_configId", "config_description", ((object)ResourceNodeExtensions.FindResource((IResourceHost)(object)this, (object)"Select")).ToString());
+			((ItemsControl)Configuration).ItemsSource = (IEnumerable)ComboBoxHelper.GenerateListFromResultset(CheckoutCore.POSConfigurations.FetchAvailableConfigurations(), "config_configId", "config_description", ((object)ResourceNodeExtensions.FindResource((IResourceHost)(object)this, (object)"Select")).ToString());
 			((SelectingItemsControl)Configuration).SelectedIndex = 0;
 		}
 		catch (Exception e)
@@ -184,7 +184,7 @@ public class SettingsWindow : WindowHelper
 	{
 		try
 		{
-			((ItemsControl)SaleZone).Items = (IEnumerable)ComboBoxHelper.GenerateListFromResultset(CheckoutCore.SaleZones.FetchSaleZones(), "zone_zoneId", "zone_description", ((object)ResourceNodeExtensions.FindResource((IResourceHost)(object)this, (object)"Select")).ToString());
+			((ItemsControl)SaleZone).ItemsSource = (IEnumerable)ComboBoxHelper.GenerateListFromResultset(CheckoutCore.SaleZones.FetchSaleZones(), "zone_zoneId", "zone_description", ((object)ResourceNodeExtensions.FindResource((IResourceHost)(object)this, (object)"Select")).ToString());
 			((SelectingItemsControl)SaleZone).SelectedIndex = 0;
 		}
 		catch (Exception e)
@@ -204,15 +204,15 @@ public class SettingsWindow : WindowHelper
 			DeviceId = "NEW",
 			DeviceType = ((object)ResourceNodeExtensions.FindResource((IResourceHost)(object)this, (object)"Tree_Add_New")).ToString()
 		});
-		Hardware.Items = list;
+		Hardware.ItemsSource = list;
 	}
 
 	public async void Save(object Sender, RoutedEventArgs EventArgs)
 	{
 		CurrentSettings.DeviceDescription = DeviceDescription.Text;
 		// Id 0 stands for "nothing selected" and is rejected further down.
-		CurrentSettings.ConfigurationId = ((CollectionUtils.Count(((ItemsControl)Configuration).Items) > 0) ? AvaloniaTools.Parsers.ParseInt((object)((ComboBoxItemPair)((SelectingItemsControl)Configuration).SelectedItem).Value) : 0);
-		CurrentSettings.SaleZoneId = ((CollectionUtils.Count(((ItemsControl)SaleZone).Items) > 0) ? AvaloniaTools.Parsers.ParseInt((object)((ComboBoxItemPair)((SelectingItemsControl)SaleZone).SelectedItem).Value) : 0);
+		CurrentSettings.ConfigurationId = ((Configuration.ItemCount > 0) ? AvaloniaTools.Parsers.ParseInt((object)((ComboBoxItemPair)((SelectingItemsControl)Configuration).SelectedItem).Value) : 0);
+		CurrentSettings.SaleZoneId = ((SaleZone.ItemCount > 0) ? AvaloniaTools.Parsers.ParseInt((object)((ComboBoxItemPair)((SelectingItemsControl)SaleZone).SelectedItem).Value) : 0);
 		CurrentSettings.StartOnBoot = ((object)((Control)(ComboBoxItem)((SelectingItemsControl)StartOnBoot).SelectedItem).Tag).ToString();
 		CurrentSettings.Fullscreen = ((object)((Control)(ComboBoxItem)((SelectingItemsControl)Fullscreen).SelectedItem).Tag).ToString();
 		CurrentSettings.OnScreenKeyBoard = ((object)((Control)(ComboBoxItem)((SelectingItemsControl)OnScreenKeyboard).SelectedItem).Tag).ToString();
@@ -341,7 +341,7 @@ public class SettingsWindow : WindowHelper
 				Type = "SEARCHING"
 			}
 		};
-		((ItemsControl)HorecaHosts).Items = FoundHosts.ToArray();
+		HorecaHosts.ItemsSource = FoundHosts.ToArray();
 		((InputElement)HorecaHostsDiscover).IsEnabled = false;
 		HorecaHostDiscovery handler = delegate(object O, HostDiscoveryArgs Args)
 		{
@@ -354,7 +354,7 @@ public class SettingsWindow : WindowHelper
 					Type = "HOST",
 					HostDetails = HorecaHostDetails.FromEventArgs(Args)
 				});
-				((ItemsControl)HorecaHosts).Items = FoundHosts.ToArray();
+				HorecaHosts.ItemsSource = FoundHosts.ToArray();
 				// Replacing Items clears the selection, so the index saved by
 				// HandleSelectedHostRecord is put back.
 				HorecaHosts.SelectedIndex = SelectedHostIndex;
@@ -376,7 +376,7 @@ public class SettingsWindow : WindowHelper
 				Type = "NONE"
 			});
 		}
-		((ItemsControl)HorecaHosts).Items = FoundHosts.ToArray();
+		HorecaHosts.ItemsSource = FoundHosts.ToArray();
 		HorecaHosts.SelectedIndex = SelectedHostIndex;
 		((InputElement)HorecaHostsDiscover).IsEnabled = true;
 	}
@@ -410,7 +410,7 @@ public class SettingsWindow : WindowHelper
 			// The list is refreshed in the background so the registered state shows up, while the
 			// sync dialog runs.
 			DiscoverHorecaHosts();
-			await ((WindowHelper)WindowHelper.CreateWindow<DatabaseSyncWindow>().Sync(SelectedHost.HostDetails, true)).ShowDialog((WindowHelper)this);
+			await ((WindowHelper)WindowHelper.CreateWindow<HorecaClient.GUI.DatabaseSyncWindow>().Sync(SelectedHost.HostDetails, true)).ShowDialog((WindowHelper)this);
 		}
 		if (await ((WindowHelper)WindowHelper.CreateWindow<HorecaHostDetailsWindow>().ForHost(SelectedHost.HostDetails)).ShowDialog<bool>((WindowHelper)this))
 		{

@@ -54,7 +54,7 @@ public class Splash : WindowHelper
 		}
 		if (!DatabaseSync.DatabasePopulated())
 		{
-			await DatabaseSynchronisation.SyncDatabaseWithWindow(ShowErrors: true, this);
+			await DatabaseSynchronisation.SyncDatabaseWithWindow(Force: true, this);
 		}
 		// A configuration id of 0 means none has been chosen yet, so the initial settings dialog
 		// is required before the main window opens.

@@ -48,7 +48,7 @@ namespace Frontoffice.GUI
             {
                 // The alert text differs by mode so the same window can serve both text rule and
                 // description prompts.
-                WindowHelper.CreateWindow<Alert>().WithMessage(FindResource(DescriptionMode ? "TextRule_DescriptionException" : "TextRule_Exception")!.ToString()).ShowDialog(this);
+                WindowHelper.CreateWindow<Alert>().WithMessage(this.FindResource(DescriptionMode ? "TextRule_DescriptionException" : "TextRule_Exception")!.ToString()).ShowDialog(this);
             }
             else
             {

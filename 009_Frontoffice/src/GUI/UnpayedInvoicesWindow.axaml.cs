@@ -66,8 +66,8 @@ namespace Frontoffice.GUI
         {
             JToken Return = await WindowHelper.CreateWindow<AwaitAPIWindow>()
                 .WithRequest("fetchUnpayedInvoices")
-                .WithRequestMessage(FindResource("UnpayedInvoices_Loading")!.ToString())
-                .WithExceptionMessage(FindResource("UnpayedInvoices_Exception")!.ToString())
+                .WithRequestMessage(this.FindResource("UnpayedInvoices_Loading")!.ToString())
+                .WithExceptionMessage(this.FindResource("UnpayedInvoices_Exception")!.ToString())
                 .ShowDialog<JToken>(this);
             // An integer -1 from the API dialog means the request failed or was aborted; this
             // window then closes instead of showing an empty list.
@@ -93,7 +93,7 @@ namespace Frontoffice.GUI
             }
             // The grid items are replaced as a whole, so a reload after payment drops the previous
             // selection.
-            UnpayedInvoices.Items = Records;
+            UnpayedInvoices.ItemsSource = Records;
         }
         
     }

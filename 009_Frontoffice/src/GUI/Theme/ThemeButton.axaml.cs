@@ -167,9 +167,14 @@ namespace Frontoffice.GUI.Theme
 
         private MainWindow MainWindowReference;
 
-        private bool OverlayCheck = false;
+        // Set until the first press has looked for the overlay the button sits in (it started
+        // unset, so auto-closing overlays never closed).
+        private bool OverlayCheck = true;
         private ThemeOverlay OverlayReference;
         private POSConfigurationsButtonsDAO ButtonAction;
+
+        /// <summary>The configuration the button fires (MainWindow.CloseOverlay finds the button by it).</summary>
+        public POSConfigurationsButtonsDAO ButtonProperties => ButtonAction;
 
         static ThemeButton()
         {

@@ -12,9 +12,10 @@ namespace Frontoffice.GUI.Theme;
 
 /// <summary>
 /// Lookups here always report the key as absent, so no resource is ever served from this
-/// dictionary.
+/// dictionary. (Avalonia 11's resource interfaces cannot be implemented outside Avalonia, and
+/// nothing uses this type, so it is a plain dictionary.)
 /// </summary>
-public class ThemeResources: AvaloniaDictionary<object, object>, IResourceDictionary
+public class ThemeResources: AvaloniaDictionary<object, object>
 {
     public   ThemeResources()
     {
