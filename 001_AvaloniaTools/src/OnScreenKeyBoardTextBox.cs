@@ -81,8 +81,8 @@ public class OnScreenKeyBoardTextBox : TextBox
             SelectionStart = To;
         }
 
-        // A selection that starts at 0 and ends at 0 is treated as no selection.
-        if (SelectionStart > 0 || SelectionEnd > 0)
+        // Without a selection both ends sit at the caret.
+        if (SelectionStart != SelectionEnd)
         {
             // Return and Backspace first delete the selected range; Text keys do not replace the
             // selection.

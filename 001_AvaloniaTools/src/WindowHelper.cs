@@ -16,6 +16,13 @@ namespace AvaloniaTools
         private WindowHelper ParentWindow;
         private WindowHelper ChildWindow;
 
+        static WindowHelper()
+        {
+            // The runtime XAML loader resolves types only from assemblies already loaded, and
+            // Avalonia.Markup (bindings) is not loaded until something uses it.
+            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(Avalonia.Data.MultiBinding).TypeHandle);
+        }
+
         public WindowHelper()
         {
             this.KeyDown += this.DisableKeyBoardClose;

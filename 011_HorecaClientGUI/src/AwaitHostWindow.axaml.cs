@@ -2,12 +2,10 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using AvaloniaTools;
-using AvaloniaTools.Alert;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using Avalonia.Threading;
-using HorecaClient.REST;
 using Newtonsoft.Json.Linq;
 
 namespace HorecaClient.GUI;

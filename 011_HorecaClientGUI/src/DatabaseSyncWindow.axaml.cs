@@ -33,7 +33,7 @@ namespace HorecaClient.GUI
 			HorecaHostConnection.GetHostBroadcastConnection().OnHostDatabaseSync += DatabaseSyncStatusCallback;
 		}
 
-		public void UnbindStateChangeCallback(object Sender, System.ComponentModel.CancelEventArgs Args)
+		public void UnbindStateChangeCallback(object Sender, WindowClosingEventArgs Args)
 		{
 			// Wired to the window's Closing event, so the window no longer handles broadcasts
 			// after it closes.
@@ -52,7 +52,7 @@ namespace HorecaClient.GUI
 					(
 						HostDetails,
 						"HorecaHost/Application/SyncDatabase",
-						HostRequestMethod.Parameterized,
+						HostRequestMethod.POST,
 						new JObject(new JProperty("Force", Force), new JProperty("WithUDPEvents", true))
 					);
 
@@ -84,7 +84,7 @@ namespace HorecaClient.GUI
 			{
 				switch (Args.Progress)
 				{
-					case Platform.DatabaseSyncProgress.Downloading:
+					case Platform.DatabaseSyncProgress.Download:
 						// Runs on the UI thread because the broadcast can arrive on any thread,
 						// and the text block and progress bar may only be touched from the UI
 						// thread.

@@ -6,7 +6,6 @@ using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
 using AvaloniaTools;
 using Platform;
-using Platform.API;
 using Platform.GUI.Messages;
 using Newtonsoft.Json.Linq;
 using Moment;
@@ -50,7 +49,7 @@ namespace HorecaClient.GUI{
 
         public async Task LoadHostInformation(){
             try{
-                dynamic? Response=await HorecaHostConnection.HostRequest(WindowHostDetails,"HorecaHost/Application/HostDetails",HostRequestMethod.Post);
+                dynamic? Response=await HorecaHostConnection.HostRequest(WindowHostDetails,"HorecaHost/Application/HostDetails",HostRequestMethod.POST);
                 HostDescription.Text=Response["device_description"].ToString();
                 HostOSVersion.Text=Response["device_operatingSystem"].ToString();
                 HostIPAddress.Text=Response["device_ipaddress"].ToString();
@@ -67,7 +66,7 @@ namespace HorecaClient.GUI{
         /// </summary>
         private async Task UpdateLastDatabaseSync(){
             try{
-                string Timestamp=await HorecaHostConnection.HostRequest(WindowHostDetails,"HorecaHost/Application/LastDatabaseSync",HostRequestMethod.Post);
+                string Timestamp=await HorecaHostConnection.HostRequest(WindowHostDetails,"HorecaHost/Application/LastDatabaseSync",HostRequestMethod.POST);
                 UpdateLastDatabaseSync(Timestamp);
             }
             catch(Exception Error){
@@ -110,7 +109,7 @@ namespace HorecaClient.GUI{
                 return;
             }
             try{
-                await HorecaHostConnection.HostRequest(WindowHostDetails,"HorecaHost/Application/UpdateHostDescription",HostRequestMethod.Post,new JObject(new JProperty("Description",HostDescription.Text)));
+                await HorecaHostConnection.HostRequest(WindowHostDetails,"HorecaHost/Application/UpdateHostDescription",HostRequestMethod.POST,new JObject(new JProperty("Description",HostDescription.Text)));
                 // Closes with true only after the host accepted the new description; on failure
                 // the window stays open with the error shown.
                 Close(true);

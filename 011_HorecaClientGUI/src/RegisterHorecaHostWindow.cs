@@ -10,7 +10,6 @@ using AvaloniaTools;
 using Moment;
 using Newtonsoft.Json;
 using Platform;
-using Platform.Events;
 
 namespace HorecaClient.GUI;
 
@@ -69,7 +68,7 @@ public class RegisterHorecaHostWindow : WindowHelper
       // An empty or null description is rejected before any request is sent; the alert is not
       // awaited, so the handler returns at once.
       WindowHelper.CreateWindow<Platform.GUI.Messages.Alert>()
-        .WithMessage(FindResource("HorecaHost_Register_Exception").ToString()).ShowDialog(this);
+        .WithMessage(this.FindResource("HorecaHost_Register_Exception").ToString()).ShowDialog(this);
 
       return;
     }

@@ -7,20 +7,21 @@ namespace CompiledAvaloniaXaml {
     using Avalonia.Media;
     using Avalonia.Styling;
 
+    /// <summary>
+    /// The palette as a style, included by avares://Citrus.Avalonia/Citrus.xaml.
+    /// </summary>
+    internal class CitrusPalette : Style {
+        public CitrusPalette() {
+            StyleFactory.PopulateThemeResources(null, this);
+        }
+    }
+
     internal partial class StyleFactory {
         /// <summary>
         /// Fills the style's resource dictionary with the palette. Each key may be added only once,
         /// because a repeated key makes Resources.Add throw partway through.
         /// </summary>
         public static void PopulateThemeResources(IServiceProvider serviceProvider, Style style) {
-            XamlIlContext.Context<Style> context = new XamlIlContext.Context<Style>(serviceProvider, new object[] {
-                        h.Singleton}, "avares://Citrus.Avalonia/Palette/CitrusPalette.xaml");
-            context.RootObject = style;
-            context.IntermediateRoot = style;
-            // The style stays the current parent until the matching PopParent at the end, so
-            // markup extensions resolve against it.
-            context.PushParent(style);
-
             void AddColor(string key, uint argb) {
                 style.Resources.Add(key, Color.FromUInt32(argb));
             }
@@ -29,23 +30,13 @@ namespace CompiledAvaloniaXaml {
             // replaced, every brush bound to it repaints without being rebuilt.
             void AddDynamicBrush(string key, string colorKey, double? opacity = null) {
                 SolidColorBrush brush = new SolidColorBrush();
-                // Pushes the brush as the parent so the dynamic resource is looked up from the
-                // brush's position in the tree. The PopParent below must pair with this push, or
-                // later brushes would resolve under the wrong parent.
-                context.PushParent(brush);
-                DynamicResourceExtension extension = new DynamicResourceExtension(colorKey);
-                // The extension reads the target property while it builds its binding. The
-                // property is cleared right after so no later ProvideValue sees a stale target.
-                context.ProvideTargetProperty = SolidColorBrush.ColorProperty;
-                IBinding binding = extension.ProvideValue(context);
-                context.ProvideTargetProperty = null;
-                AvaloniaObjectExtensions.Bind(brush, SolidColorBrush.ColorProperty, binding, null);
+                // The colour is looked up from the style's resources, wherever the style is added.
+                brush.Bind(SolidColorBrush.ColorProperty, style.GetResourceObservable(colorKey));
                 // Opacity scales the whole brush on top of the colour's own alpha. For example,
                 // 0.4 on a fully opaque accent paints at 40%.
                 if (opacity.HasValue) {
                     brush.Opacity = opacity.Value;
                 }
-                context.PopParent();
                 style.Resources.Add(key, brush);
             }
 
@@ -137,15 +128,6 @@ namespace CompiledAvaloniaXaml {
             style.Resources.Add("ScrollBarThumbThickness", 8.0);
             style.Resources.Add("IconElementThemeHeight", 20.0);
             style.Resources.Add("IconElementThemeWidth", 20.0);
-
-            // Pairs with the PushParent of the style at the start.
-            context.PopParent();
-            // The style receives the name scope gathered by the context. Complete is called only
-            // after that, which closes the scope to further registrations.
-            if ((object) style is StyledElement styledElement) {
-                NameScope.SetNameScope(styledElement, context.AvaloniaNameScope);
-            }
-            context.AvaloniaNameScope.Complete();
         }
     }
 }

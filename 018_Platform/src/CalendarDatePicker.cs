@@ -8,13 +8,13 @@ using System;
 
 namespace Platform
 {
-    public partial class CalendarDatePicker : Avalonia.Controls.CalendarDatePicker, IStyleable
+    public partial class CalendarDatePicker : Avalonia.Controls.CalendarDatePicker
     {
         /// <summary>
         /// The style key points at the base picker so the base control's theme and template still
         /// apply to this subclass.
         /// </summary>
-        Type IStyleable.StyleKey => typeof(Avalonia.Controls.CalendarDatePicker);
+        protected override Type StyleKeyOverride => typeof(Avalonia.Controls.CalendarDatePicker);
 
         public static readonly StyledProperty<bool> SelectNoneProperty =
             AvaloniaProperty.Register<CalendarDatePicker, bool>(
@@ -59,6 +59,24 @@ namespace Platform
             // The base button is hidden because clicking or focusing the text box already opens
             // the popup.
             Args.NameScope.Find<Button>("PART_Button").IsVisible = false;
+        }
+
+        /// <summary>
+        /// With SelectNone, the popup gets a button under the calendar that clears the date; it is
+        /// added the first time the popup opens.
+        /// </summary>
+        void PrepareCalendar(object Sender, EventArgs Args)
+        {
+            if (!SelectNone || NoneButton != null)
+            {
+                return;
+            }
+
+            Control Calendar = DatePickerPopup.Child;
+            DatePickerPopup.Child = null;
+            NoneButton = new Button { Content = this.FindResource("CalendarDatePicker_None"), HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch };
+            NoneButton.Click += SelectNoneDate;
+            DatePickerPopup.Child = new StackPanel { Children = { Calendar, NoneButton } };
         }
 
         void ShowDatePicker(object Sender, PointerReleasedEventArgs Args)

@@ -28,7 +28,7 @@ namespace Platform.GUI
             DatabaseSynchronisation.SyncStateChanged += DatabaseSyncStatusCallback;
         }
 
-        public void UnbindStateChangeCallback(object Sender, CancelEventArgs Args)
+        public void UnbindStateChangeCallback(object Sender, WindowClosingEventArgs Args)
         {
             DatabaseSynchronisation.SyncStateChanged -= DatabaseSyncStatusCallback;
         }
@@ -41,9 +41,9 @@ namespace Platform.GUI
             {
                 switch (Progress)
                 {
-                    case DatabaseSyncProgress.DownloadingFile: CurrentAction.Text = this.FindResource("DatabaseSync_Downloading").ToString(); break;
-                    case DatabaseSyncProgress.CreatingTable: CurrentAction.Text = this.FindResource("DatabaseSync_CreateTable").ToString().Replace("{0}", Table); break;
-                    case DatabaseSyncProgress.InsertingData: CurrentAction.Text = this.FindResource("DatabaseSync_InsertData").ToString().Replace("{0}", Table); break;
+                    case DatabaseSyncProgress.Download: CurrentAction.Text = this.FindResource("DatabaseSync_Downloading").ToString(); break;
+                    case DatabaseSyncProgress.CreateTable: CurrentAction.Text = this.FindResource("DatabaseSync_CreateTable").ToString().Replace("{0}", Table); break;
+                    case DatabaseSyncProgress.InsertData: CurrentAction.Text = this.FindResource("DatabaseSync_InsertData").ToString().Replace("{0}", Table); break;
                     // Unlisted states leave the text unchanged but still update the bar.
                     default: break;
                 }
