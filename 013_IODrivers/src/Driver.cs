@@ -50,6 +50,30 @@ public abstract class Driver : IO_Tools.Process
     protected void DrawerClosedReceived() => DrawerClosed?.Invoke(this, EventArgs.Empty);
 
     /// <summary>
+    /// Polls the ESC/POS status (DLE EOT 1) for at most ten minutes; a LOW drawer sensor (bit 2
+    /// off) is taken as open. Without an answer the watch ends.
+    /// </summary>
+    protected async Task WatchDrawer()
+    {
+        bool Opened = false;
+        for (var Until = DateTime.Now.AddMinutes(10); DateTime.Now < Until; await Task.Delay(250))
+        {
+            var Status = await WriteBuffer([0x10, 0x04, 0x01], 1, 1000);
+            if (Status.Length == 0)
+                return;
+            bool Open = (Status[0] & 0x04) == 0;
+            if (Open && !Opened)
+                DrawerOpenedReceived();
+            if (!Open && Opened)
+            {
+                DrawerClosedReceived();
+                return;
+            }
+            Opened = Open;
+        }
+    }
+
+    /// <summary>
     /// The drivers in this assembly for a device type tag (BarcodeScanner, ReceiptPrinter, ...):
     /// every driver implementing the interface I&lt;tag&gt; that passes the availability check.
     /// </summary>

@@ -195,7 +195,8 @@ namespace IO_Tools {
 		}
 
 		/// <summary>
-		/// Accepts byte[], byte and string (ASCII-encoded) in order; any other type is silently
+		/// Accepts byte[], byte, int (its significant bytes, most significant first: 0x1B gives 1B,
+		/// 0x642 gives 06 42) and string (ASCII-encoded) in order; any other type is silently
 		/// skipped, and a null item throws.
 		/// </summary>
 		public static byte[] Combine(params Object[] Input) {
@@ -209,6 +210,10 @@ namespace IO_Tools {
 				} else if (Item.GetType() == typeof(Byte)) {
 					byte ParsedItem = (byte)Item;
 					FinalMemoryWriter.Write([ParsedItem]);
+				} else if (Item.GetType() == typeof(int)) {
+					int Value = (int)Item;
+					byte[] ParsedItem = new[] { (byte)(Value >> 24), (byte)(Value >> 16), (byte)(Value >> 8), (byte)Value }.SkipWhile(x => x == 0).DefaultIfEmpty((byte)0).ToArray();
+					FinalMemoryWriter.Write(ParsedItem);
 				} else if (Item.GetType() == typeof(string)) {
 					string ParsedItem = (string)Item;
 					FinalMemoryWriter.Write(Convert.PlainTextToBytes(ParsedItem));
@@ -239,6 +244,8 @@ namespace IO_Tools {
 				await Task.Delay(250);
 			}
 
+			// The awaiters unsubscribe from this helper even when Stop has let go of it meanwhile.
+			var Helper = Subprocess;
 			var WriteTaskCompletionSource = new TaskCompletionSource<bool>();
 			DataReceivedEventHandler WriteAwaiter = null!;
 			WriteAwaiter = (object Sender, DataReceivedEventArgs Args) => {
@@ -247,7 +254,7 @@ namespace IO_Tools {
 				// delivered.
 				if (Args.Data != null && !Args.Data.StartsWith("SEND")) { return; }
 				WriteTaskCompletionSource.TrySetResult(Args.Data?.StartsWith("SEND 06") == true);
-				Subprocess.OutputDataReceived -= WriteAwaiter;
+				Helper.OutputDataReceived -= WriteAwaiter;
 			};
 
 			var HexWriteString = Convert.BytesToHexString(Buffer);
@@ -277,7 +284,7 @@ namespace IO_Tools {
 				// appears in the latest chunk. For example, with AwaitBytes 4, chunks of 2 and 3
 				// bytes finish at 5, and all 5 are returned.
 				if (AwaitResponse.Length < AwaitBytes && (TerminationByte == null || OutArray.Contains(TerminationByte!.GetValueOrDefault()) == false)) { return; }
-				Subprocess.OutputDataReceived -= ResponseAwaiter;
+				Helper.OutputDataReceived -= ResponseAwaiter;
 				AwaitTaskCompletionSource.TrySetResult();
 			};
 

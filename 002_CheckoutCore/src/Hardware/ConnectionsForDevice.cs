@@ -19,7 +19,7 @@ namespace CheckoutCore.Hardware
 				case "TCP":
 					return new TCP { Hostname = Device.TCPHostname, Port = Device.TCPPort, TCPRelay = Relay };
 				case "USB":
-					return new USB { TCPRelay = Relay };
+					return new USB { Device = Device.USBDevice, TCPRelay = Relay };
 				case "Printing":
 					return new Printing { Printer = Device.PrintingPrinter, TCPRelay = Relay };
 				case "CTEP":

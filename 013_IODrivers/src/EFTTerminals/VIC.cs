@@ -111,9 +111,10 @@ public class VIC : Driver, IEFTTerminal
         if (Bitmap[4 - 1])
         {
             // The code is BCD: it is read as hex digits, so bytes 0x40 0x05 give the text "4005"
-            // and the number 4005. If it does not parse, ResponseCode ends up 0, which
-            // GetStatusCode maps to UnexpectedMessage.
-            Int32.TryParse(BitConverter.ToString(Response.Take(2).ToArray()).Replace("-",""), out ResponseCode);
+            // and the number 4005. If it does not parse, ResponseCode is -1, which GetStatusCode
+            // maps to UnexpectedMessage.
+            if (!Int32.TryParse(BitConverter.ToString(Response.Take(2).ToArray()).Replace("-",""), out ResponseCode))
+                ResponseCode = -1;
             Response = Response.Skip(2).ToArray();
         } 
         if (Bitmap[6 - 1]) Response = Response.Skip(1).ToArray();
@@ -198,9 +199,8 @@ public class VIC : Driver, IEFTTerminal
             new byte[] { 0x00, 0x01 },
             new byte[] { 0x13 }
         );
-        // The watchdog thread is started before sending. It clears TransactionStarted only after
-        // it begins running, so an ACK that arrives before that point is wiped out and reported as
-        // a connection failure.
+        // Cleared before the watchdog starts and the frame is sent, so an early ACK still counts.
+        TransactionStarted = false;
         new Thread(AwaitTransactionAck).Start();
         SendVICMessage(Message);
     }
@@ -210,7 +210,6 @@ public class VIC : Driver, IEFTTerminal
     {
         // Any ACK that arrives within one second counts as the start, whichever block it
         // acknowledges. Without one, ConnectionFailure is reported.
-        TransactionStarted = false;
         Thread.Sleep(1000);
         if (!TransactionStarted)
         {
@@ -936,13 +935,16 @@ public class VIC : Driver, IEFTTerminal
     }
 
     /// <summary>
-    /// Maps the terminal's decimal status codes to EFTStatusCode. Several codes share one status,
-    /// and any unlisted code, including 0 from a failed parse, gives UnexpectedMessage.
+    /// Maps the terminal's decimal status codes to EFTStatusCode: 0 is the approval. Several codes
+    /// share one status, and any unlisted code, including -1 (absent or unreadable), gives
+    /// UnexpectedMessage.
     /// </summary>
     private EFTStatusCode GetStatusCode(int Number)
     {
         switch (Number)
         {
+            case 0:
+                return EFTStatusCode.PositiveMessage;
             case 2001:
                 return EFTStatusCode.NoPaper;
             case 2002:

@@ -190,28 +190,4 @@ public class EscPos : Driver, IReceiptPrinter, ICashDrawer
         Add(0x1B, 0x70, 0, 25, 250);
         ListenToDrawer |= WithEventListener;
     }
-
-    /// <summary>
-    /// Polls the printer status (DLE EOT 1) for at most ten minutes; a LOW drawer sensor (bit 2
-    /// off) is taken as open. Without an answer the watch ends.
-    /// </summary>
-    private async Task WatchDrawer()
-    {
-        bool Opened = false;
-        for (var Until = DateTime.Now.AddMinutes(10); DateTime.Now < Until; await Task.Delay(250))
-        {
-            var Status = await WriteBuffer([0x10, 0x04, 0x01], 1, 1000);
-            if (Status.Length == 0)
-                return;
-            bool Open = (Status[0] & 0x04) == 0;
-            if (Open && !Opened)
-                DrawerOpenedReceived();
-            if (!Open && Opened)
-            {
-                DrawerClosedReceived();
-                return;
-            }
-            Opened = Open;
-        }
-    }
 }

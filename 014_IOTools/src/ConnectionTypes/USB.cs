@@ -5,6 +5,10 @@ using System.Diagnostics;
 
 namespace IO_Tools.ConnectionTypes {
 	public class USB : IConnectionType {
+		/// <summary>
+		/// The device node chosen from the list, e.g. /dev/hidraw0.
+		/// </summary>
+		public string Device = "";
 		public int TCPRelay = 0;
 		private string GetExecuteablePath() {
 			return "IO_USB";
@@ -41,18 +45,19 @@ namespace IO_Tools.ConnectionTypes {
 		}
 
 		/// <summary>
-		/// Only the relay port is passed, so no device selection reaches the helper.
+		/// The flags are -d device node and -t relay port, where 0 means no relay.
 		/// </summary>
 		public ProcessStartInfo GetProcess() {
 			var StartProcessInfo = new ProcessStartInfo() {
 				FileName = "IO_USB"
 			};
+			StartProcessInfo.ArgumentList.Add($"-d={Device}");
 			StartProcessInfo.ArgumentList.Add($"-t={TCPRelay}");
 			return StartProcessInfo;
 		}
 
 		public string GetIdentifier() {
-			return "NOT IMPLEMENTED YET";
+			return $"{Device}";
 		}
 	}
 }

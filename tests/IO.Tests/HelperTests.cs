@@ -1,0 +1,83 @@
+using System.Net;
+using System.Net.Sockets;
+using IO_Tools.ConnectionTypes;
+using Xunit;
+
+/// <summary>IO_TCP and IO_USB as IO_Tools.Process starts them for their connection types.</summary>
+public class HelperTests
+{
+    static async Task<byte[]> Read(Stream stream, int count)
+    {
+        var bytes = new byte[count];
+        for (int read = 0; read < count;)
+            read += await stream.ReadAsync(bytes.AsMemory(read)).AsTask().WaitAsync(TimeSpan.FromSeconds(10));
+        return bytes;
+    }
+
+    static async Task<(IO_Tools.Process, Task<byte[]>)> Start(IConnectionType connection)
+    {
+        var helper = new IO_Tools.Process { Connection = connection };
+        var received = new TaskCompletionSource<byte[]>();
+        helper.DataReceived += (s, e) => received.TrySetResult(e.Buffer);
+        await helper.Start().WaitAsync(TimeSpan.FromSeconds(20));
+        return (helper, received.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+    }
+
+    [Fact]
+    public async Task TheTcpHelperPassesBytesBothWaysAndSharesThem()
+    {
+        var device = new TcpListener(IPAddress.Loopback, 0);
+        device.Start();
+        var share = IOTestsSetup.FreePort();
+        var (helper, received) = await Start(new TCP { Hostname = "127.0.0.1", Port = ((IPEndPoint)device.LocalEndpoint).Port, TCPRelay = share });
+        try
+        {
+            using var deviceSide = await device.AcceptTcpClientAsync();
+            var stream = deviceSide.GetStream();
+            await helper.WriteBuffer([0x1B, 0x40, 0x41]);
+            Assert.Equal(new byte[] { 0x1B, 0x40, 0x41 }, await Read(stream, 3));
+
+            // A client of the share port writes to the device and gets what the device sends.
+            using var client = new TcpClient();
+            await client.ConnectAsync(IPAddress.Loopback, share);
+            client.GetStream().Write([0x07]);
+            Assert.Equal(new byte[] { 0x07 }, await Read(stream, 1));
+            stream.Write([0x68, 0x69]);
+            Assert.Equal(new byte[] { 0x68, 0x69 }, await received);
+            Assert.Equal(new byte[] { 0x68, 0x69 }, await Read(client.GetStream(), 2));
+        }
+        finally
+        {
+            helper.Stop();
+            device.Stop();
+        }
+    }
+
+    [Fact]
+    public async Task TheUsbHelperPassesBytesBothWaysOnItsDeviceNode()
+    {
+        using var pty = new PtyPair();
+        using var device = pty.OpenDevice();
+        var (helper, received) = await Start(new USB { Device = pty.PosSide });
+        try
+        {
+            await helper.WriteBuffer([0x00, 0x01, 0x02]);
+            Assert.Equal(new byte[] { 0x00, 0x01, 0x02 }, await Read(device, 3));
+            device.Write([0x00, 0x42]);
+            device.Flush();
+            Assert.Equal(new byte[] { 0x00, 0x42 }, await received);
+        }
+        finally
+        {
+            helper.Stop();
+        }
+    }
+
+    [Fact]
+    public void AMissingDeviceIsReportedWithProc15()
+    {
+        Assert.StartsWith("PROC 15", Suite.Run(Path.Combine(Suite.Bin, "IO_TCP"), "-h=127.0.0.1", $"-p={IOTestsSetup.FreePort()}", "-t=0"));
+        Assert.StartsWith("PROC 15", Suite.Run(Path.Combine(Suite.Bin, "IO_USB"), "-d=/dev/hidraw-missing", "-t=0"));
+        Assert.All(new USB().GetDevices().Cast<ConnectionDevice>(), device => Assert.StartsWith("/dev/hidraw", device.Value));
+    }
+}
