@@ -30,9 +30,9 @@ namespace WWClient
             WWComClass TargetClient = null;
             foreach (KeyValuePair<string, WWClient.WWComClass> WWClient in ClientList)
             {
-                // Compares the path of an existing client's endpoint with ServiceEndpoint. If
+                // Compares the endpoint an existing client was made for with ServiceEndpoint. If
                 // several clients match, the last one found is reused.
-                if (WWClient.Value.Endpoint.Uri.AbsolutePath == ServiceEndpoint)
+                if (WWClient.Value.ServiceEndpoint == ServiceEndpoint)
                 {
                     TargetClient = (WWComClass)WWClient.Value;
                 }

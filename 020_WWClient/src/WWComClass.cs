@@ -25,6 +25,7 @@ namespace WWClient
 
         public bool BindingFile = false;
         internal System.ServiceModel.EndpointAddress Endpoint;
+        internal string ServiceEndpoint;
 
         /// <summary>
         /// Static, so the pDebug constructor switches logging on or off for every instance in the
@@ -100,6 +101,7 @@ namespace WWClient
         /// </summary>
         public void InitWWClient(string pEndpoint)
         {
+            this.ServiceEndpoint = pEndpoint;
             // EXE CONFIG
             try
             {
@@ -109,18 +111,9 @@ namespace WWClient
                 {
                     throw new Exception(Process.GetCurrentProcess().MainModule.FileName + ".config not found");
                 }
-
-
-                Log("Try to use WSHttpBinding_IWWWCF in " + Process.GetCurrentProcess().MainModule.FileName + ".config");
-                // The section is read from the calling process's config, not from a file beside
-                // the library.
-                this.Binding = new WSHttpBinding("WSHttpBinding_IWWWCF");
-                this.Endpoint = new EndpointAddress(new Uri(pEndpoint));
-                this.WWService = new WWService.WWWCFClient(this.Binding, this.Endpoint);
-                this.BindingFile = true;
-
-                Log("WSHttpBinding_IWWWCF is used");
-                LogWsHttpBindingConfig((WSHttpBinding)this.Binding);
+                // .NET reads no binding sections from a config file, so WSHttpBinding_IWWWCF takes
+                // the same fallback path.
+                throw new PlatformNotSupportedException("WSHttpBinding_IWWWCF is not read from " + Process.GetCurrentProcess().MainModule.FileName + ".config on .NET");
             }
 
             // STD CONFIG
@@ -140,7 +133,7 @@ namespace WWClient
                     }
                     else
                     {
-                        EndpointWithService += "/WWService/";
+                        EndpointWithService = EndpointWithService.TrimEnd('/') + "/WWService/";
                     }
                 }
 
@@ -161,7 +154,8 @@ namespace WWClient
                 {
                     Log("fail to use BasicHttpBinding : " + ex2.Message);
 
-                    this.Binding = new WSHttpBinding();
+                    // Without security: message security is not available on .NET and would throw here.
+                    this.Binding = new WSHttpBinding(SecurityMode.None);
                     ((WSHttpBinding)this.Binding).Security.Transport.ClientCredentialType = HttpClientCredentialType.None;
                     // Uses the endpoint as passed, not the /WWService form built above.
                     this.Endpoint = new EndpointAddress(new Uri(pEndpoint));

@@ -22,7 +22,7 @@ namespace WWService
         internal ServiceStatusEnum ServiceStatus;
         public String DllVersion
         {
-            get { return Version.getLibraryVersion(); }
+            get { return CTEPDotNetLib.Version.getLibraryVersion(); }
         }
         public Boolean TerminalConnected { get; private set; }
 
@@ -66,9 +66,9 @@ namespace WWService
             service = new Service(ListenPort, this, this);
             // Certification mode is switched on only when certification.txt exists in the common
             // documents folder; without that file the library defaults apply.
-            if (System.IO.File.Exists(System.Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments) + @"\certification.txt"))
+            if (System.IO.File.Exists(System.IO.Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments), "certification.txt")))
             {
-                service.enableCertificationMode((System.Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments) + @"\"), "selfcertification.txt");
+                service.enableCertificationMode(System.Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments), "selfcertification.txt");
                 service.setCurrencyCode("EUR");
                 service.setCardRecognitionTimeout(45);
                 service.setCardInfoTrailingRequestTimeout(20);
@@ -317,7 +317,7 @@ namespace WWService
                     st.setProprietaryData(new List<byte> { 0xAA, 0xBB, 0xCC });
                     Log("New Transaction " + pTransac.Id + " | " + pTransac.ActionIdentifier.ToString() + " Amount " + pTransac.Amount + " send to terminal");
 
-                    st.send(oTerminal, SaleAction.FullSale, pTransac.Amount);
+                    st.send(oTerminal, SaleAction.Sale, pTransac.Amount);
                 }
                 catch (Exception ex)
                 {
@@ -368,7 +368,7 @@ namespace WWService
         {
             Log("Send Card Info transaction");
 
-            CardInfoOption option = withSale ? CardInfoOption.SaleAndCardInfo : CardInfoOption.CardInfoOnly;
+            CardInfoOption option = withSale ? CardInfoOption.SaleAfterRecognition : CardInfoOption.NoSaleAfterRecognition;
             // Seconds the terminal waits for a card before the card info request times out.
             int timeoutS = 30;
             RequestCardInfoTransaction.send(oTerminal, option, timeoutS, OnCardInfoResult);

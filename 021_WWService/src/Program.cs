@@ -18,9 +18,9 @@ namespace WWService
 
         internal static string InstallDir
         {
-            get { return Path.GetDirectoryName(new Uri(System.Reflection.Assembly.GetExecutingAssembly().CodeBase).LocalPath) + "\\"; }
+            get { return Path.GetDirectoryName(new Uri(System.Reflection.Assembly.GetExecutingAssembly().CodeBase).LocalPath) + Path.DirectorySeparatorChar; }
         }
 
-        internal readonly static string AppRootDir = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\";
+        internal readonly static string AppRootDir = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + Path.DirectorySeparatorChar;
     }
 }

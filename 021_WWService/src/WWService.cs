@@ -90,8 +90,6 @@ namespace WWService
                     // address.
                     ServMetaBehaviour.HttpGetEnabled = true;
 
-                    ServMetaBehaviour.MetadataExporter.PolicyVersion = PolicyVersion.Policy15;
-
                     serviceHost.Description.Behaviors.Add(ServMetaBehaviour);
 
                     serviceHost.AddServiceEndpoint("IMetadataExchange", MetadataExchangeBindings.CreateMexHttpBinding(),"mex");
@@ -278,7 +276,12 @@ namespace WWService
             {
                 serviceHost.Close();
             }
-            
+
+            foreach (var term in TerminalList)
+            {
+                term.ServiceStop();
+            }
+
             string listFile = Program.InstallDir + @"port.list";
 
             if (File.Exists(listFile))

@@ -56,18 +56,6 @@ namespace WWClient.WWService {
         public WWWCFClient() {
         }
         
-        public WWWCFClient(string endpointConfigurationName) : 
-                base(endpointConfigurationName) {
-        }
-        
-        public WWWCFClient(string endpointConfigurationName, string remoteAddress) : 
-                base(endpointConfigurationName, remoteAddress) {
-        }
-        
-        public WWWCFClient(string endpointConfigurationName, System.ServiceModel.EndpointAddress remoteAddress) : 
-                base(endpointConfigurationName, remoteAddress) {
-        }
-        
         public WWWCFClient(System.ServiceModel.Channels.Binding binding, System.ServiceModel.EndpointAddress remoteAddress) : 
                 base(binding, remoteAddress) {
         }

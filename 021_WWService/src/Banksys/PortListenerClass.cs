@@ -23,7 +23,10 @@ namespace WWService.Banksys
             _Port = pPort;
 
             Running = true;
-            Listener = new System.Threading.Thread(Process);
+            Banksys = new AtosBCClass(Port);
+            // In the background, so a listener still waiting for its terminal does not keep the
+            // process alive after the service stops.
+            Listener = new System.Threading.Thread(Process) { IsBackground = true };
             Listener.Start();
         }
 
@@ -93,8 +96,6 @@ namespace WWService.Banksys
 
         void Process()
         {
-            Banksys = new AtosBCClass(Port);
-
             while (Running)
             {
                 Banksys.ListenService();

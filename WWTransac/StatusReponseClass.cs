@@ -1,0 +1,9 @@
+namespace WWTransac
+{
+    public class StatusReponseClass
+    {
+        public int StatusCode;
+        public string Status;
+        public string Description;
+    }
+}
