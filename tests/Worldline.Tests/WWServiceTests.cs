@@ -25,10 +25,11 @@ public class WWServiceTests
 
         public void Start()
         {
-            var info = new ProcessStartInfo("mono-service", ["-l:" + Path.Combine(Folder, "lock"), "-d:" + Folder, "-m:WWService", "WWService.exe"]);
+            var lockFile = Path.Combine(Folder, "lock");
+            File.Delete(lockFile);
+            var info = new ProcessStartInfo("mono-service", ["-l:" + lockFile, "-d:" + Folder, "-m:WWService", "WWService.exe"]);
             info.Environment["MONO_EVENTLOG_TYPE"] = "local:" + EventLog;
             Process.Start(info)!.WaitForExit();
-            var lockFile = Path.Combine(Folder, "lock");
             process = Process.GetProcessById(Eventually(() => File.Exists(lockFile) && int.TryParse(File.ReadAllText(lockFile), out var pid) ? pid : 0, pid => pid > 0, 20));
         }
 
@@ -70,7 +71,7 @@ public class WWServiceTests
     }
 
     static WWComClass Connect() =>
-        Eventually(() => { try { var c = new WWComClass(Endpoint); c.ServiceVersion(); return c; } catch { return null; } }, c => c != null, 30)!;
+        Eventually(() => { try { var c = new WWComClass(Endpoint); c.ServiceVersion(); return c; } catch { return null; } }, c => c != null)!;
 
     [Fact]
     public void SalesOnTwoTerminalsThenTheListSurvivesARestart()
@@ -89,8 +90,10 @@ public class WWServiceTests
         Assert.Contains(terminal2 + "*Till 2", list);
         Assert.Equal(-1, client.NewTransac(5, "00000000", "").StatusCode);
 
-        // The first sale holds the service's dispatcher for 10 s after the terminal connected, so
-        // the sales asked for meanwhile on the other terminal are still waiting.
+        // A sale waits 10 s after the terminal's previous one, holding the service's dispatcher, so
+        // sales asked for meanwhile on the other terminal are still waiting.
+        var first = client.NewTransac(3, terminal1, "");
+        Assert.Equal(2, Eventually(() => client.GetTransacStatus(first.Description), s => s.StatusCode >= 2).StatusCode);
         var refused = client.NewTransac(10.13, terminal1, "");
         Eventually(() => client.GetTransacStatus(refused.Description).Status, s => s == "OnTerminal");
         Assert.Equal(-7, client.NewTransac(1, terminal1, "").StatusCode);
