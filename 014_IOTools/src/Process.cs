@@ -195,7 +195,8 @@ namespace IO_Tools {
 		}
 
 		/// <summary>
-		/// Accepts byte[], byte and string (ASCII-encoded) in order; any other type is silently
+		/// Accepts byte[], byte, int (its significant bytes, most significant first: 0x1B gives 1B,
+		/// 0x642 gives 06 42) and string (ASCII-encoded) in order; any other type is silently
 		/// skipped, and a null item throws.
 		/// </summary>
 		public static byte[] Combine(params Object[] Input) {
@@ -209,6 +210,10 @@ namespace IO_Tools {
 				} else if (Item.GetType() == typeof(Byte)) {
 					byte ParsedItem = (byte)Item;
 					FinalMemoryWriter.Write([ParsedItem]);
+				} else if (Item.GetType() == typeof(int)) {
+					int Value = (int)Item;
+					byte[] ParsedItem = new[] { (byte)(Value >> 24), (byte)(Value >> 16), (byte)(Value >> 8), (byte)Value }.SkipWhile(x => x == 0).DefaultIfEmpty((byte)0).ToArray();
+					FinalMemoryWriter.Write(ParsedItem);
 				} else if (Item.GetType() == typeof(string)) {
 					string ParsedItem = (string)Item;
 					FinalMemoryWriter.Write(Convert.PlainTextToBytes(ParsedItem));
