@@ -70,8 +70,12 @@ public class WWServiceTests
         return seen;
     }
 
-    static WWComClass Connect() =>
-        Eventually(() => { try { var c = new WWComClass(Endpoint); c.ServiceVersion(); return c; } catch { return null; } }, c => c != null)!;
+    /// <summary>Once the service listens: a client made while it is down falls back to an unchecked binding.</summary>
+    static WWComClass Connect()
+    {
+        Eventually(() => { try { new TcpClient().Connect(IPAddress.Loopback, 6127); return true; } catch (SocketException) { return false; } }, up => up);
+        return new WWComClass(Endpoint);
+    }
 
     [Fact]
     public void SalesOnTwoTerminalsThenTheListSurvivesARestart()
