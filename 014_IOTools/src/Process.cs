@@ -247,7 +247,7 @@ namespace IO_Tools {
 				// delivered.
 				if (Args.Data != null && !Args.Data.StartsWith("SEND")) { return; }
 				WriteTaskCompletionSource.TrySetResult(Args.Data?.StartsWith("SEND 06") == true);
-				Subprocess.OutputDataReceived -= WriteAwaiter;
+				((System.Diagnostics.Process)Sender).OutputDataReceived -= WriteAwaiter;
 			};
 
 			var HexWriteString = Convert.BytesToHexString(Buffer);
@@ -277,7 +277,7 @@ namespace IO_Tools {
 				// appears in the latest chunk. For example, with AwaitBytes 4, chunks of 2 and 3
 				// bytes finish at 5, and all 5 are returned.
 				if (AwaitResponse.Length < AwaitBytes && (TerminationByte == null || OutArray.Contains(TerminationByte!.GetValueOrDefault()) == false)) { return; }
-				Subprocess.OutputDataReceived -= ResponseAwaiter;
+				((System.Diagnostics.Process)Sender).OutputDataReceived -= ResponseAwaiter;
 				AwaitTaskCompletionSource.TrySetResult();
 			};
 
