@@ -244,8 +244,6 @@ namespace IO_Tools {
 				await Task.Delay(250);
 			}
 
-			// The awaiters unsubscribe from this helper even when Stop has let go of it meanwhile.
-			var Helper = Subprocess;
 			var WriteTaskCompletionSource = new TaskCompletionSource<bool>();
 			DataReceivedEventHandler WriteAwaiter = null!;
 			WriteAwaiter = (object Sender, DataReceivedEventArgs Args) => {
@@ -254,7 +252,7 @@ namespace IO_Tools {
 				// delivered.
 				if (Args.Data != null && !Args.Data.StartsWith("SEND")) { return; }
 				WriteTaskCompletionSource.TrySetResult(Args.Data?.StartsWith("SEND 06") == true);
-				Helper.OutputDataReceived -= WriteAwaiter;
+				((System.Diagnostics.Process)Sender).OutputDataReceived -= WriteAwaiter;
 			};
 
 			var HexWriteString = Convert.BytesToHexString(Buffer);
@@ -284,7 +282,7 @@ namespace IO_Tools {
 				// appears in the latest chunk. For example, with AwaitBytes 4, chunks of 2 and 3
 				// bytes finish at 5, and all 5 are returned.
 				if (AwaitResponse.Length < AwaitBytes && (TerminationByte == null || OutArray.Contains(TerminationByte!.GetValueOrDefault()) == false)) { return; }
-				Helper.OutputDataReceived -= ResponseAwaiter;
+				((System.Diagnostics.Process)Sender).OutputDataReceived -= ResponseAwaiter;
 				AwaitTaskCompletionSource.TrySetResult();
 			};
 
