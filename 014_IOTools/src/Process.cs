@@ -145,9 +145,9 @@ namespace IO_Tools {
 		private void HandleOutputData(Object Sender, DataReceivedEventArgs Args) {
 			if (AwaitWriteResponse) { return; }
 			string Out = Args.Data ?? "";
-			if (Out.Length < 4) { return; }
+			// Shorter than "OPER SS" carries no status.
+			if (Out.Length < 7) { return; }
 			var Operation = Out.Substring(0, 4);
-			// A line of exactly four characters makes Substring(5) throw.
 			Out = Out.Substring(5); // Erase the operation prefix
 			var Success = true;
 			var ParsedData = new Byte[0];
@@ -195,7 +195,8 @@ namespace IO_Tools {
 		}
 
 		/// <summary>
-		/// Accepts byte[], byte and string (ASCII-encoded) in order; any other type is silently
+		/// Accepts byte[], byte, int (its significant bytes, most significant first: 0x1B gives 1B,
+		/// 0x642 gives 06 42) and string (ASCII-encoded) in order; any other type is silently
 		/// skipped, and a null item throws.
 		/// </summary>
 		public static byte[] Combine(params Object[] Input) {
@@ -209,6 +210,10 @@ namespace IO_Tools {
 				} else if (Item.GetType() == typeof(Byte)) {
 					byte ParsedItem = (byte)Item;
 					FinalMemoryWriter.Write([ParsedItem]);
+				} else if (Item.GetType() == typeof(int)) {
+					int Value = (int)Item;
+					byte[] ParsedItem = new[] { (byte)(Value >> 24), (byte)(Value >> 16), (byte)(Value >> 8), (byte)Value }.SkipWhile(x => x == 0).DefaultIfEmpty((byte)0).ToArray();
+					FinalMemoryWriter.Write(ParsedItem);
 				} else if (Item.GetType() == typeof(string)) {
 					string ParsedItem = (string)Item;
 					FinalMemoryWriter.Write(Convert.PlainTextToBytes(ParsedItem));
@@ -242,10 +247,12 @@ namespace IO_Tools {
 			var WriteTaskCompletionSource = new TaskCompletionSource<bool>();
 			DataReceivedEventHandler WriteAwaiter = null!;
 			WriteAwaiter = (object Sender, DataReceivedEventArgs Args) => {
-				// Takes the very next output line, whatever it is. A reply other than "SEND 06"
-				// counts as not delivered.
-				WriteTaskCompletionSource.TrySetResult(Args.Data!.Substring(0, 4) == "SEND" && Args.Data!.Substring(5, 2) == "06");
-				Subprocess.OutputDataReceived -= WriteAwaiter;
+				// Waits for the helper's SEND line; device data (RECV) arriving first is not the
+				// answer. A reply other than "SEND 06", or the helper's end, counts as not
+				// delivered.
+				if (Args.Data != null && !Args.Data.StartsWith("SEND")) { return; }
+				WriteTaskCompletionSource.TrySetResult(Args.Data?.StartsWith("SEND 06") == true);
+				((System.Diagnostics.Process)Sender).OutputDataReceived -= WriteAwaiter;
 			};
 
 			var HexWriteString = Convert.BytesToHexString(Buffer);
@@ -275,7 +282,7 @@ namespace IO_Tools {
 				// appears in the latest chunk. For example, with AwaitBytes 4, chunks of 2 and 3
 				// bytes finish at 5, and all 5 are returned.
 				if (AwaitResponse.Length < AwaitBytes && (TerminationByte == null || OutArray.Contains(TerminationByte!.GetValueOrDefault()) == false)) { return; }
-				Subprocess.OutputDataReceived -= ResponseAwaiter;
+				((System.Diagnostics.Process)Sender).OutputDataReceived -= ResponseAwaiter;
 				AwaitTaskCompletionSource.TrySetResult();
 			};
 
