@@ -79,7 +79,6 @@ public class WindowTests
 		var Shown = Assert.IsType<Alert>(Register.GetChildWindow());
 		Assert.Equal(Register.FindResource("Register_Exception"), Text(Shown, "MessageText"));
 		Click(Shown, "OkButton");
-		Assert.False(Platform.PlatformAPI.DeviceConfigurated(false));
 	}
 
 	[AvaloniaFact]

@@ -1,0 +1,91 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using AvaloniaTools;
+using Database.Drivers;
+using Newtonsoft.Json.Linq;
+using Platform;
+using Platform.GUI;
+using Platform.GUI.Messages;
+using Xunit;
+using static Gui.Tests.WindowTests;
+
+namespace Gui.Tests;
+
+/// <summary>The platform windows against the platform stand-in.</summary>
+public class PlatformWindowTests : IClassFixture<PlatformServerFixture>
+{
+	static readonly string DatabaseFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db");
+
+	public PlatformWindowTests()
+	{
+		PlatformAPI.AppCredentials("YOUR_APP_ID", "YOUR_APP_SECRET");
+	}
+
+	static async Task<T> Until<T>(Func<T?> Value) where T : class
+	{
+		for (var Tries = 0; Tries < 300; Tries++)
+		{
+			if (Value() is T Found)
+				return Found;
+			Dispatcher.UIThread.RunJobs();
+			await Task.Delay(50);
+		}
+		throw new TimeoutException();
+	}
+
+	[AvaloniaFact]
+	public async Task RegisterWindowRegistersTheDevice()
+	{
+		var Register = WindowHelper.CreateWindow<RegisterWindow>();
+		var Shown = Register.ShowDialog(OpenParent());
+		Register.FindElement<TextBox>("CustomerNumber").Text = "100200";
+		Register.FindElement<TextBox>("RegistrationCode").Text = "MOLEN-2024";
+		Register.FindElement<TextBox>("DeviceDescription").Text = "Kassa bij de deur";
+
+		Click(Register, "RegisterButton");
+		await Shown;
+
+		Assert.True(PlatformAPI.DeviceConfigurated(true));
+		Assert.Equal(("100200", "Kassa bij de deur"), (PlatformAPI.CustomerNumber(), PlatformAPI.DeviceDescription()));
+	}
+
+	[AvaloniaFact]
+	public async Task DatabaseSyncWindowSyncsAndReportsItsStages()
+	{
+		await PlatformAPI.RegisterDevice("100200", "MOLEN-2024", "Kassa 2");
+		File.WriteAllBytes(DatabaseFile, []);
+		var Database = new Sqlite(DatabaseFile, Path.GetFileNameWithoutExtension(DatabaseFile));
+		var Window = WindowHelper.CreateWindow<DatabaseSyncWindow>();
+		var Stages = new List<string>();
+		Window.FindElement<TextBlock>("CurrentAction").PropertyChanged += (Sender, Args) =>
+		{
+			if (Args.Property == TextBlock.TextProperty)
+				Stages.Add((string)Args.NewValue!);
+		};
+
+		await Window.Sync(true).ShowDialog(OpenParent());
+
+		Assert.Equal(9, Database.Query("SELECT COUNT(*) AS `n` FROM `Articles`").Fetch().GetInt("n"));
+		Assert.Contains(Window.FindResource("DatabaseSync_Downloading"), Stages);
+		Assert.Contains(Window.FindResource("DatabaseSync_CreateTable")!.ToString()!.Replace("{0}", "Articles"), Stages);
+		Assert.Contains(Window.FindResource("DatabaseSync_InsertData")!.ToString()!.Replace("{0}", "Articles"), Stages);
+	}
+
+	[AvaloniaFact]
+	public async Task AwaitAPIWindowGivesTheReplyOrAlertsAndGivesMinusOne()
+	{
+		await PlatformAPI.RegisterDevice("100200", "MOLEN-2024", "Kassa 3");
+		var Parent = OpenParent();
+
+		var Reply = await WindowHelper.CreateWindow<AwaitAPIWindow>().WithRequest("fetchDeviceInformation").ShowDialog<JToken>(Parent);
+		Assert.Equal("Kassa 3", (string)Reply["description"]!);
+
+		var Await = WindowHelper.CreateWindow<AwaitAPIWindow>().WithRequest("registerDevice", new APIParameters { "100200", "FOUT", "Kassa 4" });
+		var Failed = Await.ShowDialog<JToken>(Parent);
+		var Shown = await Until(() => Await.GetChildWindow() as Alert);
+		Assert.Equal("The customer number or the registration code is not valid", Text(Shown, "MessageText"));
+		Click(Shown, "OkButton");
+		Assert.Equal(-1, (int)await Failed);
+	}
+}
