@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using LORROLIOSocket;
 
 using EFTServer.Comm.CTEP;
 
@@ -182,15 +181,15 @@ namespace EFTServer.Terminal.CTEP
 
         public static string TerminalLogsPath(string terminalInterface)
         {
-            var ret = TerminalPath(terminalInterface) + "Logs\\";
+            var ret = System.IO.Path.Combine(TerminalPath(terminalInterface), "Logs") + System.IO.Path.DirectorySeparatorChar;
             System.IO.Directory.CreateDirectory(ret);
             return ret;
         }
 
         public static string TerminalPath(string terminalInterface)
         {
-            var ret = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) +
-                   "\\LORROLIO\\EFTServer.NET\\" + terminalInterface + "\\";
+            var ret = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+                   "LORROLIO", "EFTServer.NET", terminalInterface) + System.IO.Path.DirectorySeparatorChar;
             System.IO.Directory.CreateDirectory(ret);
             return ret;
         }
@@ -733,9 +732,10 @@ namespace EFTServer.Terminal.CTEP
                 }
 
                 // The recovered result counts only if it belongs to the transaction in flight,
-                // matched by SaleSystemActionIdentifier. Any other last transaction is reported as
-                // failed, so a past payment is never credited to this sale.
-                if (getLastTransaction.SaleSystemActionIdentifier == _transaction.SaleSystemActionIdentifier)
+                // matched by the text of its SaleSystemActionIdentifier (two identifier objects are
+                // never the same object). Any other last transaction is reported as failed, so a
+                // past payment is never credited to this sale.
+                if (getLastTransaction.SaleSystemActionIdentifier?.ToString() == _transaction.SaleSystemActionIdentifier?.ToString())
                 {
                     // After each completion, WaitingCommand is raised by hand, so the progress
                     // handler behaves as it would after a normal end.

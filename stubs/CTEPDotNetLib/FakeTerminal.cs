@@ -27,8 +27,7 @@ namespace CTEPDotNetLib
         TcpClient Link;
         Dictionary<string, string> Last;
         int Sequence;
-        Thread Sale;
-        volatile bool ResetRequested;
+        volatile bool Busy, ResetRequested;
 
         internal FakeTerminal(int port)
         {
@@ -78,13 +77,12 @@ namespace CTEPDotNetLib
 
         void Handle(string verb, Dictionary<string, string> request)
         {
-            var busy = Sale != null && Sale.IsAlive;
             if (verb == "RESET")
             {
-                ResetRequested = busy;
+                ResetRequested = Busy;
                 return;
             }
-            if (busy)
+            if (Busy)
             {
                 Send("RESULT", Answer(verb, "Rejected", "1802", "Unexpected message"));
                 return;
@@ -93,8 +91,8 @@ namespace CTEPDotNetLib
             {
                 case "SALE":
                     ResetRequested = false;
-                    Sale = new Thread(() => RunSale(request)) { IsBackground = true };
-                    Sale.Start();
+                    Busy = true;
+                    new Thread(() => RunSale(request)) { IsBackground = true }.Start();
                     break;
                 case "LAST":
                     Send("RESULT", Last == null ? Answer("LAST", "Rejected", "2808", "No transaction found")
@@ -123,6 +121,7 @@ namespace CTEPDotNetLib
                 Thread.Sleep(100);
                 if (ResetRequested)
                 {
+                    Busy = false;
                     Send("RESULT", Answer("SALE", "Rejected", "2628", "Transaction cancelled by the cash register"));
                     return;
                 }
@@ -148,6 +147,7 @@ namespace CTEPDotNetLib
             result["clientticket"] = Ticket(result, cents, currency, refused, "CARDHOLDER COPY");
             result["merchantticket"] = Ticket(result, cents, currency, refused, "MERCHANT COPY");
             Last = result;
+            Busy = false;
             if (cents % 100 == 99)
             {
                 Link.Close();
