@@ -50,6 +50,7 @@ public static class PlatformAPI
 	public static async Task<dynamic> Request(string Function, APIParameters Parameters, int Timeout, CancellationToken Token)
 	{
 		using var Limit = CancellationTokenSource.CreateLinkedTokenSource(Token);
+		// A timeout of 0 seconds means none (AwaitAPIWindow's default).
 		if (Timeout > 0)
 		{
 			Limit.CancelAfter(TimeSpan.FromSeconds(Timeout));

@@ -204,6 +204,8 @@ public class CashSaleTests
 		using var Server = new PlatformServerFixture();
 		using var PrinterPty = new PtyPair();
 		using var Printer = PrinterPty.OpenDevice();
+		using var ScannerPty = new PtyPair();
+		using var Scanner = ScannerPty.OpenDevice();
 		await Till.Configured(new SettingsObject
 		{
 			DeviceDescription = "Kassa 1", ConfigurationId = 1, SaleZoneId = 1,
@@ -212,6 +214,11 @@ public class CashSaleTests
 				DeviceId = "printer", DeviceType = "ReceiptPrinter", Driver = "IO_Drivers.ReceiptPrinters.EscPos", ConnectionType = "RS232",
 				RS232Port = PrinterPty.PosSide, RS232Baudrate = 9600, RS232Databits = 8, RS232Stopbits = 1, RS232Parity = "NONE",
 				ReceiptFunctionsReceipt = true, AdditionalFields = new() { ["LineWidth"] = "42" }
+			}, new HardwareDeviceObject
+			{
+				DeviceId = "scanner", DeviceType = "BarcodeScanner", Driver = "IO_Drivers.BarcodeScanners.Datalogic", ConnectionType = "RS232",
+				RS232Port = ScannerPty.PosSide, RS232Baudrate = 9600, RS232Databits = 8, RS232Stopbits = 1, RS232Parity = "NONE",
+				ScannerFunctionsArticles = true
 			}]
 		});
 		try
@@ -230,10 +237,14 @@ public class CashSaleTests
 			Assert.Equal("Er is geen artikel met deze barcode.", Till.Text(Unknown, "MessageText"));
 			Till.Click(Unknown, "OkButton");
 
-			// Boerenbrood 3,20 and 2 x Croissant 1,30.
-			Till.Type(Main, "5412345000013\n2x5412345000020\n");
+			// Boerenbrood 3,20 typed, then 2 x a Croissant (1,30) the scanner reads: once the till
+			// has enabled the scanner, its label arrives as the Datalogic sends it.
+			Till.Type(Main, "5412345000013\n2x");
+			await Task.Run(() => ReadUntil(Scanner, "E"));
+			Scanner.Write("F5412345000020\r"u8);
+			Scanner.Flush();
+			Till.Until(() => Receipts.LoadReceipt(Receipts.FetchActiveReceipts().SelectedReceipt).order_totals.total_pay == 5.80, "the scanned croissants");
 			var Order = Receipts.LoadReceipt(Receipts.FetchActiveReceipts().SelectedReceipt);
-			Assert.Equal(5.80, Order.order_totals.total_pay);
 
 			Till.Press(Main, "Totaal");
 			Till.Press(Main, "Contant");
