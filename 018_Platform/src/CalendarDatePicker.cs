@@ -72,11 +72,15 @@ namespace Platform
                 return;
             }
 
+            // The open popup shows its child through its host, so the host lets go of the calendar
+            // before it moves into a panel with the button.
             Control Calendar = DatePickerPopup.Child;
+            DatePickerPopup.Host?.SetChild(null);
             DatePickerPopup.Child = null;
             NoneButton = new Button { Content = this.FindResource("CalendarDatePicker_None"), HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch };
             NoneButton.Click += SelectNoneDate;
             DatePickerPopup.Child = new StackPanel { Children = { Calendar, NoneButton } };
+            DatePickerPopup.Host?.SetChild(DatePickerPopup.Child);
         }
 
         void ShowDatePicker(object Sender, PointerReleasedEventArgs Args)

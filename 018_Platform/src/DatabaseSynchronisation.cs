@@ -71,6 +71,9 @@ namespace Platform
             await WindowHelper.CreateWindow<DatabaseSyncWindow>().Sync(Force).ShowDialog(Window);
         }
 
+        /// <summary>
+        /// Syncs every five minutes on a background thread, which ends with the program.
+        /// </summary>
         public static void AutoSync()
         {
             new Thread(
@@ -85,7 +88,7 @@ namespace Platform
                         Thread.Sleep(300000);
                     }
                 }
-            ).Start();
+            ) { IsBackground = true }.Start();
         }
     }
 }

@@ -8,12 +8,16 @@ namespace CompiledAvaloniaXaml
     /// <summary>
     /// The keyboard colours as styles, included by avares://AvaloniaTools/OnScreenKeyBoard/OnScreenKeyBoard.axaml.
     /// </summary>
-    internal class KeyboardThemeStyles : Styles
+    internal class KeyboardThemeStyles : Styles, IResourceNode
     {
         public KeyboardThemeStyles()
         {
             KeyboardThemeLoader.PopulateStyles(null, this);
         }
+
+        // Its resources are only theme dictionaries, which Avalonia does not count here; without
+        // this, resource look-ups pass these styles by.
+        bool IResourceNode.HasResources => true;
     }
 
     internal partial class KeyboardThemeLoader
