@@ -56,17 +56,24 @@ namespace HorecaClient
                 // host will split it wrongly.
                 byte[] Request = Encoding.UTF8.GetBytes(Method.ToString() + "|" + Endpoint + "|" + JsonConvert.SerializeObject(Parameters));
 
-                TcpClient HostConnection = new TcpClient(Host.IPAddress!, 5092);
+                // Timeout is in seconds, 0 = none; it and Token end the request with a
+                // TaskCanceledException.
+                using CancellationTokenSource Limit = CancellationTokenSource.CreateLinkedTokenSource(Token);
+                if (Timeout > 0)
+                    Limit.CancelAfter(TimeSpan.FromSeconds(Timeout));
+
+                using TcpClient HostConnection = new TcpClient();
+                await HostConnection.ConnectAsync(Host.IPAddress!, 5092, Limit.Token);
                 NetworkStream HostStream = HostConnection.GetStream();
                 StreamReader HostStreamReader = new StreamReader(HostStream);
 
                 // The request is written in full before reading; the reply is read until the host
                 // closes the connection.
-                HostStream.Write(Request, 0, Request.Length);
+                await HostStream.WriteAsync(Request, Limit.Token);
 
                 // Split into at most two parts so a '|' inside the JSON body stays in the body. A
                 // reply with no '|' leaves only the status part.
-                var Response = (await HostStreamReader.ReadToEndAsync()).Split('|', 2);
+                var Response = (await HostStreamReader.ReadToEndAsync(Limit.Token)).Split('|', 2);
 
                 HostStreamReader.Close();
                 HostStream.Close();
@@ -95,6 +102,10 @@ namespace HorecaClient
             catch (HostException)
             {
                 throw;
+            }
+            catch (OperationCanceledException ex)
+            {
+                throw new TaskCanceledException(ex.Message, ex);
             }
             catch (Exception ex)
             {

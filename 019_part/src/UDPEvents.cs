@@ -10,7 +10,12 @@ namespace UDPEvents;
 
 public class UDPEvents
 {
-    
+    /// <summary>
+    /// Where FireEvent sends its messages: the UDP_BROADCAST_ADDRESS environment variable, else
+    /// the broadcast address 255.255.255.255. The host program may set it.
+    /// </summary>
+    public static string BroadcastAddress { get; set; } = Environment.GetEnvironmentVariable("UDP_BROADCAST_ADDRESS") ?? "255.255.255.255";
+
     private int UDPReadPort;
     private int UDPWritePort;
 
@@ -34,7 +39,16 @@ public class UDPEvents
 
     private void StartListening()
     {
-        UdpClient ListenClient = new UdpClient(UDPReadPort);
+        UdpClient ListenClient;
+        try
+        {
+            ListenClient = new UdpClient(UDPReadPort);
+        }
+        catch (SocketException e)
+        {
+            Console.WriteLine("Can't listen on UDP port " + UDPReadPort + ": " + e.Message);
+            return;
+        }
         IPEndPoint Endpoint = new IPEndPoint(IPAddress.Any, UDPReadPort);
 
         Thread ReadThread = new Thread(() =>
@@ -52,11 +66,12 @@ public class UDPEvents
             }
         });
 
+        ReadThread.IsBackground = true;
         ReadThread.Start();
     }
     private void HandleMessage(String Message)
     {
-        String[] Parts = Message.Split('|');
+        String[] Parts = Message.Split('|', 2);
         EventInfo Event = GetType().GetEvent("On" + Parts[0]);
         if(Event != null)
         {
@@ -89,7 +104,7 @@ public class UDPEvents
         UdpClient SendClient = new UdpClient();
         SendClient.EnableBroadcast = true;
 
-        SendClient.Send(Data, Data.Length, "255.255.255.255", UDPWritePort);
+        SendClient.Send(Data, Data.Length, BroadcastAddress, UDPWritePort);
 
         SendClient.Close();
 
