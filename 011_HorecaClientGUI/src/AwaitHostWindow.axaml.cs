@@ -49,6 +49,12 @@ public class AwaitHostWindow : WindowHelper {
 				// reaches the caller as a normal reply.
 				if (Response.Type != JTokenType.Integer || Response.ToObject<int>() != -1)
 					Dispatcher.UIThread.InvokeAsync(() => Close(Response));
+			} catch (HostException Exception) {
+				// A host error is shown over this window, which then closes with -1.
+				Dispatcher.UIThread.InvokeAsync(async () => {
+					await CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(ExceptionMessage ?? Exception.Message).WithException(Exception).ShowDialog(this);
+					Close(JToken.Parse("-1"));
+				});
 			} catch (TaskCanceledException) {
 				// Cancelling closes the window with the integer -1, so callers must read -1 as
 				// "cancelled".

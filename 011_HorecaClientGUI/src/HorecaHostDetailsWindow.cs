@@ -42,9 +42,8 @@ namespace HorecaClient.GUI{
 
         public HorecaHostDetailsWindow ForHost(HorecaHostDetails HostDetails){
             WindowHostDetails=HostDetails;
-            // Not awaited, so the window is returned and shown while the details are still
-            // loading; fields stay empty if the request fails, since errors are swallowed.
-            LoadHostInformation();
+            // The details load once the window is shown; a failure shows as an alert over it.
+            Opened+=async(Sender,Args)=>await LoadHostInformation();
             return this;
         }
 
@@ -57,7 +56,8 @@ namespace HorecaClient.GUI{
                 HostPhysicalAddress.Text=Response["device_physicalAddress"].ToString();
                 UpdateLastDatabaseSync(Response["device_lastDatabaseSync"].ToString());
             }
-            catch(Exception){
+            catch(Exception Error){
+                await CreateWindow<Alert>().WithException(Error).ShowDialog(this);
             }
         }
 
@@ -67,7 +67,7 @@ namespace HorecaClient.GUI{
         /// </summary>
         private async Task UpdateLastDatabaseSync(){
             try{
-                string Timestamp=await HorecaHostConnection.HostRequest(WindowHostDetails,"HorecaHost/Application/LastDatabaseSync",HostRequestMethod.Post);
+                string Timestamp=(string)await HorecaHostConnection.HostRequest(WindowHostDetails,"HorecaHost/Application/LastDatabaseSync",HostRequestMethod.Post);
                 UpdateLastDatabaseSync(Timestamp);
             }
             catch(Exception Error){
