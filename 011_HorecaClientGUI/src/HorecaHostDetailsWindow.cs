@@ -67,7 +67,7 @@ namespace HorecaClient.GUI{
         /// </summary>
         private async Task UpdateLastDatabaseSync(){
             try{
-                string Timestamp=(string)await HorecaHostConnection.HostRequest(WindowHostDetails,"HorecaHost/Application/LastDatabaseSync",HostRequestMethod.Post);
+                string Timestamp=await HorecaHostConnection.HostRequest(WindowHostDetails,"HorecaHost/Application/LastDatabaseSync",HostRequestMethod.Post);
                 UpdateLastDatabaseSync(Timestamp);
             }
             catch(Exception Error){

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Net.Sockets;
 using System.Text.Json.Nodes;
 
 namespace Horeca.Tests;
@@ -13,15 +12,13 @@ public sealed class HorecaHostFixture : IDisposable
 
 	public HorecaHostFixture()
 	{
-		var Info = new ProcessStartInfo("dotnet") { UseShellExecute = false };
+		var Info = new ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardOutput = true };
 		foreach (var Arg in new[] { Path.Combine(Suite.Bin, "HorecaHost.dll"), "--state", StateFolder, "--source", Path.Combine(Suite.Bin, "PlatformData") })
 			Info.ArgumentList.Add(Arg);
 		Host = Process.Start(Info)!;
-		for (var Tries = 0; ; Tries++)
-		{
-			try { using var Client = new TcpClient("127.0.0.1", 5092); break; }
-			catch (SocketException) when (Tries < 200 && !Host.HasExited) { Thread.Sleep(100); }
-		}
+		// Its first line says it listens; a busy port ends it without one.
+		if (Host.StandardOutput.ReadLine() == null)
+			throw new InvalidOperationException("The Horeca host did not start (UDP 5091 or TCP 5092 busy?)");
 	}
 
 	/// <summary>The host's host.json, read or changed between requests.</summary>

@@ -140,7 +140,7 @@ public class HorecaTests(HorecaHostFixture Host, PlatformServerFixture Server) :
 		var Silent = new TcpListener(IPAddress.Parse("127.0.0.2"), 5092);
 		Silent.Start();
 		var Quiet = new HorecaHostDetails { IPAddress = "127.0.0.2" };
-		await Assert.ThrowsAsync<TaskCanceledException>(() => (Task)HorecaHostConnection.HostRequest(Quiet, "HorecaHost/Application/HostDetails", HostRequestMethod.POST, 1));
+		await Assert.ThrowsAsync<TaskCanceledException>(() => ((Task)HorecaHostConnection.HostRequest(Quiet, "HorecaHost/Application/HostDetails", HostRequestMethod.POST, 1)).WaitAsync(TimeSpan.FromSeconds(5)));
 
 		var Await = WindowHelper.CreateWindow<AwaitHostWindow>().WithRequest(Quiet, "HorecaHost/Application/HostDetails", HostRequestMethod.POST);
 		var Reply = Await.ShowDialog<JToken>(OpenParent());
