@@ -50,7 +50,11 @@ public static class PlatformAPI
 	public static async Task<dynamic> Request(string Function, APIParameters Parameters, int Timeout, CancellationToken Token)
 	{
 		using var Limit = CancellationTokenSource.CreateLinkedTokenSource(Token);
-		Limit.CancelAfter(TimeSpan.FromSeconds(Timeout));
+		// A timeout of 0 seconds means none (AwaitAPIWindow's default).
+		if (Timeout > 0)
+		{
+			Limit.CancelAfter(TimeSpan.FromSeconds(Timeout));
+		}
 		using var Message = new HttpRequestMessage(HttpMethod.Post, BaseUrl() + "api/" + Function);
 		Message.Headers.Add("X-App-Id", AppId);
 		Message.Headers.Add("X-App-Secret", AppSecret);
