@@ -8,9 +8,7 @@ using CheckoutCore.DAO;
 namespace Frontoffice.GUI
 {
     /// <summary>
-    /// Shows an article's details without booking it (the READARTICLE input marker). Its view
-    /// names Description, Contents, Price, Department, Location (TextBlocks) and wires
-    /// Click="Close".
+    /// Shows an article's details without booking it (the READARTICLE input marker).
     /// </summary>
     public class ArticleInfoWindow : WindowHelper
     {
@@ -24,8 +22,9 @@ namespace Frontoffice.GUI
             FindElement<TextBlock>("Description").Text = Article.article_description;
             FindElement<TextBlock>("Contents").Text = (Article.article_package + " " + Article.article_contents + " " + Article.article_contentsUnit).Trim();
             FindElement<TextBlock>("Price").Text = Currencies.Format(Article.article_pricelevel1);
-            FindElement<TextBlock>("Department").Text = Article.article_department;
-            FindElement<TextBlock>("Location").Text = (Article.article_locationDescription + " " + Article.article_shelf + " " + Article.article_row + " " + Article.article_position).Trim();
+            // Articles.FetchArticle fills no department name into the article, so it is looked up.
+            FindElement<TextBlock>("Department").Text = Departments.FetchDepartment(Article.article_departmentId).department_description;
+            FindElement<TextBlock>("Location").Text = (Article.article_locationShort + " " + Article.article_shelf + " " + Article.article_row + " " + Article.article_position).Trim();
             return this;
         }
 

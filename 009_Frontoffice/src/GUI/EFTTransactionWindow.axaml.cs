@@ -18,8 +18,8 @@ namespace Frontoffice.GUI
 {
     /// <summary>
     /// Shows a card terminal payment with a countdown. Closes with the response details on
-    /// approval, with the approve text on manual approval, and with null when the payment is
-    /// abandoned.
+    /// approval (by the terminal, or by hand with the approve text as its receipt), and with null
+    /// when the payment is abandoned.
     /// </summary>
     public class EFTTransactionWindow : WindowHelper, IEFTTransactionWindow
     {
@@ -193,7 +193,7 @@ namespace Frontoffice.GUI
 
         public void ManualApprovePayment(object Sender, RoutedEventArgs Args)
         {
-            Close(this.FindResource("EFTTransaction_ApproveText"));
+            Close(new EFTResponseDetails { StatusCode = EFTStatusCode.PositiveMessage, Receipt = this.FindResource("EFTTransaction_ApproveText").ToString() });
         }
     }
 }

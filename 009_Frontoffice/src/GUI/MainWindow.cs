@@ -1491,10 +1491,12 @@ public class MainWindow: WindowHelper
         {
             // Create an autoweight window that'll handle the process of measuring the weight
             CurrentWeightResponse Result = await CreateWindow<AutoWeightWindow>().Initialize(Article, Pricelevel, Scale).ShowDialog<CurrentWeightResponse>(this);
+            // The window closes with null when the scale did not answer within its timeout.
+            WeightScaleResponseMessage Message = Result?.Message ?? WeightScaleResponseMessage.Timeout;
 
             // Only a stable reading is used directly. Any other response message selects a
             // localized text named after that message.
-            if (Result.Message == WeightScaleResponseMessage.Success)
+            if (Message == WeightScaleResponseMessage.Success)
             {
                 // If the weight has retrieved successfully, return the weight within the eventargs
                 return Result.Weight;
@@ -1502,7 +1504,7 @@ public class MainWindow: WindowHelper
 
             // The process of auto-weighing failed, ask the user what to do
             var AskManual = await CreateWindow<Platform.GUI.Messages.Confirm>()
-                .WithMessage(this.FindResource("Weight_AutoFailure_" + Result.Message.ToString()).ToString())
+                .WithMessage(this.FindResource("Weight_AutoFailure_" + Message.ToString()).ToString())
                 .WithButtonTexts(this.FindResource("Weight_AutoFailureTryAgain").ToString(), this.FindResource("Weight_AutoFailureManual").ToString())
                 .ShowDialog<bool>(this);
 
@@ -2093,8 +2095,9 @@ public class MainWindow: WindowHelper
         {
             if (Input.Input != "")
             {
-                // Digits typed for an order discount are parsed as a double, not as cents.
-                DiscountAmount = Input.Input.ParseDouble();
+                // Digits typed for an amount are cents, as for a line discount (500 is 5.00); for
+                // a percentage they are the percentage.
+                DiscountAmount = DiscountType == "AMOUNT" ? Currencies.ParseCents(Input.Input.ParseInt()) : Input.Input.ParseDouble();
             }
             else
             {
@@ -2115,6 +2118,9 @@ public class MainWindow: WindowHelper
                 {
                     return;
                 }
+
+                // The window gives the percentage or the amount in currency units.
+                DiscountAmount = WindowDiscountAmount.GetValueOrDefault();
             }
         }
 
@@ -2122,8 +2128,8 @@ public class MainWindow: WindowHelper
 
         if (DiscountType == "AMOUNT")
         {
-            DiscountAmount = Currencies.ParseCents(DiscountPercentageAmount);
-            DiscountPercentageAmount = (int)(DiscountAmount / GrossAmount);
+            // The amount as a percentage of the gross total (2.50 off 10.00 gives 25).
+            DiscountPercentageAmount = (int)(DiscountAmount / GrossAmount * 100);
         }
 
         // Alert the user that the discount has to be below 100
@@ -2361,7 +2367,8 @@ public class MainWindow: WindowHelper
             // order has no VAT, its VAT. The sum is rounded to the order's currency decimals.
             double TransactionAmount = CheckoutCore.Math.Round(Amount + (TransactionCostRule.rule_sale ?? 0) + (CurrentOrder.order_vatType != "NONE" ? (TransactionCostRule.rule_vat ?? 0) : 0), CurrentOrder.order_currencyDecimals.GetValueOrDefault());
 
-            EFTResponseDetails? Result = await CreateEFTTransactionWindow(TransactionAmount, Terminal).ShowDialog<EFTResponseDetails>(this);
+            // The window closes with null when the payment is abandoned (cancelled or refused).
+            EFTResponseDetails? Result = await CreateEFTTransactionWindow(TransactionAmount, Terminal).ShowDialog<EFTResponseDetails?>(this);
             if (Result != null)
             {
                 // The transaction has been handled successful, add it to the receipt
@@ -2454,7 +2461,7 @@ public class MainWindow: WindowHelper
         }
 
         // Start the EFT window to handle the actual transaction
-        EFTResponseDetails? Result = await CreateEFTTransactionWindow(Amount, Terminal).ShowDialog<EFTResponseDetails>(this);
+        EFTResponseDetails? Result = await CreateEFTTransactionWindow(Amount, Terminal).ShowDialog<EFTResponseDetails?>(this);
 
         if (Result != null)
         {

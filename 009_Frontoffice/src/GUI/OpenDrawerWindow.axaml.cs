@@ -12,7 +12,7 @@ namespace Frontoffice.GUI
     public partial class OpenDrawerWindow : WindowHelper
     {
         /// <summary>
-        /// The thread only checks this token once, before its loop starts.
+        /// Cancelled when the window closes; it ends the timer thread.
         /// </summary>
         CancellationTokenSource CancelTimerToken = new CancellationTokenSource();
 
@@ -22,19 +22,16 @@ namespace Frontoffice.GUI
         public OpenDrawerWindow()
         {
             InitializeComponent();
+            Closed += (Sender, Args) => CancelTimerToken.Cancel();
 
             // A background thread counts seconds so the UI thread is never blocked by the one
             // second sleep.
             new System.Threading.Thread(() =>
             {
                 int Seconds = 0;
-                if (CancelTimerToken.IsCancellationRequested)
-                {
-                    return;
-                }
 
-                // The loop has no exit condition of its own.
-                while (true)
+                // The loop runs until the window closes.
+                while (!CancelTimerToken.IsCancellationRequested)
                 {
                     // Set the timer in the main thread
                     Dispatcher.UIThread.InvokeAsync(() =>
