@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
@@ -33,13 +34,17 @@ public static class Sale
 
 	public static List<OrdersRulesDAO> Lines() => Order().order_parts.SelectMany(Part => Part.part_rules).ToList();
 
-	/// <summary>Taps the receipt line with this text on the main screen.</summary>
-	public static void Select(MainWindow Main, string Description)
+	/// <summary>Taps the receipt line with this text (or of this kind) on the main screen.</summary>
+	public static void Select(MainWindow Main, string Description) => Select(Main, Line => Line.rule_description == Description);
+
+	public static void Select(MainWindow Main, Predicate<ReceiptLine> Which)
 	{
 		var Grid = Main.FindControl<ThemeReceipt>("ReceiptLines")!.GetVisualDescendants().OfType<DataGrid>().First();
-		Till.Until(() => Grid.ItemsSource!.Cast<ReceiptLine>().Any(Line => Line.rule_description == Description), Description + " on the receipt");
-		Grid.SelectedIndex = Grid.ItemsSource!.Cast<ReceiptLine>().ToList().FindIndex(Line => Line.rule_description == Description);
+		Till.Until(() => Grid.ItemsSource!.Cast<ReceiptLine>().Any(Line => Which(Line)), "the line on the receipt");
+		Grid.SelectedIndex = Grid.ItemsSource!.Cast<ReceiptLine>().ToList().FindIndex(Which);
 	}
+
+	public static double Total() => Order().order_totals.total_pay ?? 0;
 
 	/// <summary>Types into the text boxes of the window, in order.</summary>
 	public static void Fill(Window Window, params string[] Texts)
@@ -58,6 +63,64 @@ public static class Sale
 		var Text = Till.Text(Message, "MessageText");
 		Till.Click(Message, Button);
 		return Text;
+	}
+}
+
+/// <summary>A device of stubs/Devices played on the device side of a pty pair the till opens over RS232.</summary>
+public sealed class Device : IDisposable
+{
+	readonly PtyPair Pty = new();
+	readonly Process Script;
+	public readonly HardwareDeviceObject Settings;
+
+	public Device(string Script, string DeviceType, string Driver)
+	{
+		var Info = new ProcessStartInfo("python3") { RedirectStandardInput = true, RedirectStandardOutput = true };
+		Info.ArgumentList.Add(Path.Combine(Suite.Root, "stubs", "Devices", Script));
+		Info.ArgumentList.Add(Pty.DeviceSide);
+		this.Script = Process.Start(Info)!;
+		WaitFor("ready");
+		Settings = new HardwareDeviceObject
+		{
+			DeviceId = Script, DeviceType = DeviceType, Driver = Driver, Description = Script, ConnectionType = "RS232",
+			RS232Port = Pty.PosSide, RS232Baudrate = 9600, RS232Databits = 8, RS232Stopbits = 1, RS232Parity = "NONE"
+		};
+	}
+
+	/// <summary>What a person does at the device.</summary>
+	public void Type(string Line)
+	{
+		Script.StandardInput.WriteLine(Line);
+		Script.StandardInput.Flush();
+	}
+
+	/// <summary>Reads the device's report lines until one starts with the text (the UI keeps running meanwhile).</summary>
+	public string WaitFor(string Start)
+	{
+		var Found = Task.Run(() =>
+		{
+			string? Line;
+			while ((Line = Script.StandardOutput.ReadLine()) != null && !Line.StartsWith(Start)) { }
+			return Line ?? "";
+		});
+		Till.Until(() => Found.IsCompleted, "the device to report " + Start);
+		return Found.Result;
+	}
+
+	/// <summary>The device goes silent (its line stays).</summary>
+	public void Stop()
+	{
+		if (!Script.HasExited)
+		{
+			Script.Kill();
+			Script.WaitForExit();
+		}
+	}
+
+	public void Dispose()
+	{
+		Stop();
+		Pty.Dispose();
 	}
 }
 
@@ -87,6 +150,232 @@ public class ArticleJobTests
 			Assert.Equal(("Boerenbrood wit", "Brood & banket"), (Till.Text(Info, "Description"), Till.Text(Info, "Department")));
 			Till.Click(Info, "CloseButton");
 			Assert.Single(Sale.Lines());
+		}
+		finally
+		{
+			Till.CloseAll();
+		}
+	}
+}
+
+public class LineWindowTests
+{
+	[AvaloniaFact]
+	public async Task DescriptionsSerialsTextAndOpenPricesAreAskedAndTheRequiredOnesEnforced()
+	{
+		using var Server = new PlatformServerFixture();
+		var Main = await Sale.Started();
+		try
+		{
+			// The cake asks two descriptions, both required.
+			Till.Press(Main, "Taart");
+			var Descriptions = Till.Shown<DescriptionsWindow>();
+			Sale.Fill(Descriptions, "Happy birthday");
+			Till.Click(Descriptions, "Continue");
+			Assert.Equal("Vul alle verplichte omschrijvingen in.", Sale.Answer<Alert>("OkButton"));
+			Sale.Fill(Descriptions, "Happy birthday", "Chocolade");
+			Till.Click(Descriptions, "Continue");
+			Till.Until(() => Sale.Lines().Count == 1, "the cake");
+			Assert.Equal(["Happy birthday", "Chocolade"], Sale.Lines()[0].rule_extraDescriptions.Select(Line => Line.description_description));
+
+			// Two USB sticks ask a serial each.
+			Till.Type(Main, "2x");
+			Till.Press(Main, "Usb-stick");
+			var Serials = Till.Shown<SerialsWindow>();
+			Sale.Fill(Serials, "SN-1");
+			Till.Click(Serials, "Continue");
+			Assert.Equal("Vul alle verplichte serienummers in.", Sale.Answer<Alert>("OkButton"));
+			Sale.Fill(Serials, "SN-1", "SN-2");
+			Till.Click(Serials, "Continue");
+			Till.Until(() => Sale.Lines().Count == 2, "the sticks");
+			Assert.Equal(["SN-1", "SN-2"], Sale.Lines()[1].rule_serials.Select(Serial => Serial.serial_serial));
+
+			// "Diversen" asks its price, its own description and one optional description.
+			Till.Press(Main, "Diversen");
+			var Price = Till.Shown<OpenPriceWindow>();
+			Till.Keypad(Price, "1250");
+			Till.Click(Price, "Enter");
+			var Description = Till.Shown<TextRuleWindow>();
+			Sale.Fill(Description, "Batterijen");
+			Till.Click(Description, "Continue");
+			Till.Click(Till.Shown<DescriptionsWindow>(), "Continue");
+			Till.Until(() => Sale.Lines().Count == 3, "the department line");
+			Assert.Equal(("Batterijen", 12.50), (Sale.Lines()[2].rule_description, Sale.Lines()[2].rule_total));
+
+			// An open price for an article, then a text line.
+			Till.Press(Main, "Open prijs");
+			Till.Press(Main, "Diverse artikelen");
+			Price = Till.Shown<OpenPriceWindow>();
+			Till.Keypad(Price, "350");
+			Till.Click(Price, "Enter");
+			Till.Until(() => Sale.Lines().Count == 4, "the open price");
+			Assert.Equal(3.50, Sale.Lines()[3].rule_total);
+			Till.Press(Main, "Tekstregel");
+			var Text = Till.Shown<TextRuleWindow>();
+			Sale.Fill(Text, "Levering vrijdag");
+			Till.Click(Text, "Continue");
+			Till.Until(() => Sale.Lines().Count == 5, "the text line");
+			Assert.Equal(("TEXT", "Levering vrijdag"), (Sale.Lines()[4].rule_type, Sale.Lines()[4].rule_description));
+		}
+		finally
+		{
+			Till.CloseAll();
+		}
+	}
+}
+
+public class WeightTests
+{
+	[AvaloniaFact]
+	public async Task TheScaleWeighsAndAFailedOrSilentScaleFallsBackToTheKeypad()
+	{
+		using var Server = new PlatformServerFixture();
+		using var Scale = new Device("scale.py", "WeightScale", "IO_Drivers.WeightScales.Dialog06");
+		Scale.Settings.WeightUnitId = 2;
+		var Main = await Sale.Started(1, Scale.Settings);
+		try
+		{
+			Till.Until(() => Connections.GetProcessState("scale.py") == IO_Tools.SubprocessState.Started, "the scale");
+			Scale.Type("1.255");
+			Scale.WaitFor("plate");
+			Till.Press(Main, "Kaas jong");
+			Till.Until(() => Sale.Lines().Count == 1, "the weighed cheese");
+			// 1.255 kg on the plate less the article's tare.
+			Assert.Equal(1.25, Sale.Lines()[0].rule_weight);
+
+			// Still moving: the cashier weighs by hand and cancels.
+			Scale.Type("~0.800");
+			Scale.WaitFor("plate");
+			Till.Press(Main, "Kaas jong");
+			Assert.Equal("Het gewicht is nog niet stabiel.", Sale.Answer<Confirm>("NoButton"));
+			Till.Click(Till.Shown<ManualWeightWindow>(), "Cancel");
+
+			// No answer within five seconds: the window gives up and the weight is typed.
+			Scale.Stop();
+			Till.Press(Main, "Kaas jong");
+			Assert.Equal("De weegschaal antwoordt niet.", Sale.Answer<Confirm>("NoButton"));
+			var Manual = Till.Shown<ManualWeightWindow>();
+			Till.Keypad(Manual, "500");
+			Till.Click(Manual, "Enter");
+			Till.Until(() => Sale.Lines().Count == 2, "the typed weight");
+			Assert.Equal(0.5, Sale.Lines()[1].rule_weight);
+		}
+		finally
+		{
+			Till.CloseAll();
+		}
+	}
+}
+
+public class DiscountAndCorrectionTests
+{
+	[AvaloniaFact]
+	public async Task DiscountsCorrectionsPriceLevelAndCancelChangeTheReceipt()
+	{
+		using var Server = new PlatformServerFixture();
+		var Main = await Sale.Started();
+		try
+		{
+			Till.Type(Main, "3x");
+			Till.Press(Main, "Croissant");
+			Till.Press(Main, "Boerenbrood");
+			Till.Until(() => Sale.Total() == 7.10, "3 croissants and a bread");
+
+			Sale.Select(Main, "Croissant");
+			Till.Press(Main, "Korting 10%");
+			Till.Until(() => Sale.Total() == 6.71, "10 % off the croissants");
+
+			// The manager's layer: 0.20 off the bread, then 1.51 off the receipt, both typed in their window.
+			Till.Press(Main, "Beheer");
+			Sale.Select(Main, "Boerenbrood wit");
+			Till.Press(Main, "Korting bedrag");
+			var Discount = Till.Shown<ManualDiscountWindow>();
+			Till.Keypad(Discount, "20");
+			Till.Click(Discount, "Continue");
+			Till.Until(() => Sale.Total() == 6.51, "0.20 off the bread");
+			Till.Press(Main, "Ticketkorting bedrag");
+			Discount = Till.Shown<ManualDiscountWindow>();
+			Till.Keypad(Discount, "151");
+			Till.Click(Discount, "Continue");
+			Till.Until(() => Sale.Total() == 5.00, "1.51 off the receipt");
+			Till.Press(Main, "Sluiten");
+			Assert.False(Main.GetVisualDescendants().OfType<ThemeOverlay>().Any(Overlay => Overlay.IsVisible));
+			Assert.Equal(("AMOUNT", 1.51), (Sale.Order().order_discountType, Sale.Order().order_discountAmount));
+
+			Till.Type(Main, "10");
+			Till.Press(Main, "Ticketkorting");
+			Till.Until(() => Sale.Order().order_discountType == "PERCENTAGE", "10 % off the receipt");
+			Assert.Equal(10, Sale.Order().order_discountAmount);
+
+			Sale.Select(Main, "Boerenbrood wit");
+			Till.Press(Main, "Correctie");
+			Till.Until(() => Sale.Lines().Single(Line => Line.rule_description == "Boerenbrood wit").rule_amount == 0, "the bread corrected");
+
+			Till.Press(Main, "Horecaprijs");
+			Till.Until(() => Sale.Order().order_pricelevel == 2, "the horeca prices");
+			// 3 croissants at 1.10, 10 % off the line and 10 % off the receipt.
+			Assert.Equal(2.67, Sale.Total());
+
+			// Subtotal, total and a payment, each corrected again.
+			Till.Press(Main, "Subtotaal");
+			Sale.Select(Main, Line => Line.rule_type == ReceiptLineType.Subtotal);
+			Till.Press(Main, "Correctie");
+			Till.Until(() => Sale.Order().order_parts.Last().part_locked == "N", "the subtotal corrected");
+			Till.Press(Main, "Totaal");
+			Sale.Select(Main, Line => Line.rule_type == ReceiptLineType.Total);
+			Till.Press(Main, "Correctie");
+			Till.Until(() => Sale.Order().order_locked == "N", "the total corrected");
+			Till.Press(Main, "Totaal");
+			Till.Type(Main, "100");
+			Till.Press(Main, "Contant");
+			Till.Until(() => Sale.Order().order_payments.Count == 1, "a payment of 1.00");
+			Sale.Select(Main, Line => Line.rule_type == ReceiptLineType.Payment);
+			Till.Press(Main, "Correctie");
+			Till.Until(() => Sale.Order().order_payments.Count == 0, "the payment corrected");
+
+			// Cancelling asks first; the cancelled receipt is finished and a new one started.
+			var Cancelled = Sale.Order().order_receiptNumber;
+			Till.Press(Main, "Annuleren");
+			Assert.Equal("Het hele ticket annuleren?", Sale.Answer<Confirm>("YesButton"));
+			Till.Until(() => Receipts.LoadReceipt(Cancelled).order_cancelled == "Y" && Sale.Order().order_receiptNumber != Cancelled, "the cancelled receipt");
+		}
+		finally
+		{
+			Till.CloseAll();
+		}
+	}
+}
+
+public class DepositTests
+{
+	[AvaloniaFact]
+	public async Task FixedSearchedAndFreeDepositsAreBookedFromTheDepositLayer()
+	{
+		using var Server = new PlatformServerFixture();
+		var Main = await Sale.Started();
+		try
+		{
+			Till.Press(Main, "Leeggoed");
+			Till.Press(Main, "Flesje");
+			Till.Until(() => Sale.Total() == 0.10, "a bottle's deposit");
+			Assert.False(Main.GetVisualDescendants().OfType<ThemeOverlay>().Any(Overlay => Overlay.IsVisible));
+
+			Till.Press(Main, "Leeggoed");
+			Till.Press(Main, "Leeggoed zoeken");
+			var Search = Till.Shown<SearchDepositWindow>();
+			var Keywords = Search.FindControl<TextBox>("Keywords")!;
+			Keywords.Text = "bak";
+			Keywords.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyUpEvent, Key = Key.K });
+			Search.Results.SelectedIndex = 0;
+			Till.Click(Search, "AddButton");
+			Till.Until(() => Sale.Total() == 4.00, "a crate's deposit");
+
+			Till.Press(Main, "Leeggoed");
+			Till.Press(Main, "Vrije retour");
+			var Price = Till.Shown<OpenPriceWindow>();
+			Till.Keypad(Price, "150");
+			Till.Click(Price, "Enter");
+			Till.Until(() => Sale.Total() == 2.50, "1.50 deposit returned");
 		}
 		finally
 		{

@@ -309,10 +309,11 @@ public partial class ThemeReceipt : TemplatedControl {
     }
     // Items always hold ReceiptLine objects, because Reset and AddLine only ever store those.
     ReceiptLine Line = (ReceiptLine)ReceiptLines!.SelectedItem!;
-    // Order and manual discounts carry only the line. Payments report their guid and id as payment
-    // fields. Every other type is reported as a Rule, including text, totals and linked rows.
+    // Order and manual discounts, subtotals and totals carry only the line (MainWindow.Correction
+    // tells a subtotal and a total by their type). Payments report their guid and id as payment
+    // fields. Every other type is reported as a Rule, including text and linked rows.
     return Line.rule_type switch {
-      ReceiptLineType.OrderDiscount or ReceiptLineType.ManualDiscount => new SelectedReceiptLine {
+      ReceiptLineType.OrderDiscount or ReceiptLineType.ManualDiscount or ReceiptLineType.Subtotal or ReceiptLineType.Total => new SelectedReceiptLine {
         Type = Line.rule_type,
         Line = Line
       },
