@@ -175,6 +175,12 @@ namespace Frontoffice
                 Order.order_state = "FINAL";
                 Order.order_timestamp = Now();
                 Order.order_receiptBarcode = ReceiptBarcode(ReceiptNumber);
+                // A receipt opened before anyone logged in gets the cashier who closes it.
+                if ((Order.order_accountId ?? 0) == 0)
+                {
+                    Order.order_accountId = CurrentAccount.account_accountId;
+                    Order.order_account = CurrentAccount.account_display;
+                }
                 Write(ReceiptNumber, Order);
 
                 foreach (string Name in new[] { "Receipts", "Training" })
