@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using CheckoutCore.Hardware;
 using Avalonia.Headless.XUnit;
 using Frontoffice;
 using Frontoffice.GUI;
@@ -70,6 +71,76 @@ public class CardPaymentTests
 			Till.Shown<ReceiptFinishWindow>();
 			var Payments = Receipts.LoadReceipt(Order).order_payments;
 			Assert.Equal(("FINAL", "Bancontact"), (Receipts.LoadReceipt(Order).order_state, Payments[1].payment_cardBrandName));
+		}
+		finally
+		{
+			Till.CloseAll();
+		}
+	}
+}
+
+public class FinishScreenTests
+{
+	static HardwareDeviceObject DocumentPrinter(string Spool)
+	{
+		Environment.SetEnvironmentVariable("WINSPOOL_DIR", Spool);
+		Directory.CreateDirectory(Path.Combine(Spool, "Office"));
+		return new HardwareDeviceObject
+		{
+			DeviceId = "office", DeviceType = "DocumentPrinter", Driver = "IO_Drivers.DocumentPrinters.PrinterClass",
+			ConnectionType = "Printing", PrintingPrinter = "Office", DocumentFunctionsInvoice = true
+		};
+	}
+
+	[AvaloniaFact]
+	public async Task TheFinishScreenReprintsTakesACustomerAndPrintsAndMailsTheInvoice()
+	{
+		using var Server = new PlatformServerFixture();
+		using var Printer = new Device("printer.py", "ReceiptPrinter", "IO_Drivers.ReceiptPrinters.EscPos");
+		Printer.Settings.ReceiptFunctionsReceipt = true;
+		var Spool = Directory.CreateTempSubdirectory("spool").FullName;
+		var Main = await Sale.Started(1, Printer.Settings, DocumentPrinter(Spool));
+		try
+		{
+			Till.Until(() => CheckoutCore.Hardware.Connections.GetProcessState("printer.py") == IO_Tools.SubprocessState.Started, "the printer");
+			Till.Press(Main, "Croissant");
+			Till.Press(Main, "Totaal");
+			Till.Type(Main, "130");
+			var Order = Sale.Order().order_receiptNumber;
+			Till.Press(Main, "Contant");
+			var Finish = Till.Shown<ReceiptFinishWindow>();
+			Printer.WaitFor("Croissant");
+			Till.Click(Finish, "PrintReceipt");
+			Printer.WaitFor("Croissant");
+
+			Till.Click(Finish, "ChangeCustomerButton");
+			Till.Click(CustomerTests.Recognised(Till.Shown<RelationWindow>(), "BE0412345614"), "SaveButton");
+			Till.Until(() => Receipts.LoadReceipt(Order).order_relationId == 1, "the customer on the receipt");
+
+			Till.Click(Finish, "PrintInvoiceButton");
+			var Office = Path.Combine(Spool, "Office");
+			Till.Until(() => Directory.GetFiles(Office).Length == 1, "the printed invoice");
+			var Invoice = File.ReadAllText(Directory.GetFiles(Office)[0], System.Text.Encoding.Latin1);
+			Assert.StartsWith("%PDF", Invoice);
+			Assert.Contains("Brasserie Het Pleintje", Invoice);
+
+			Till.Click(Finish, "MailInvoiceButton");
+			var Address = Till.Shown<MailAddressWindow>();
+			Assert.Equal("sofie@pleintje.example", Address.FindControl<TextBox>("MailAddress")!.Text);
+			Till.Click(Address, "Continue");
+			Assert.Equal("De factuur is verstuurd.", Sale.Answer<Platform.GUI.Messages.Message>("OkButton"));
+			var Mail = Newtonsoft.Json.Linq.JArray.Parse(File.ReadAllText(Path.Combine(Server.StateFolder, "outbox", "mails.json"))).Single();
+			Assert.Equal("sofie@pleintje.example", (string?)Mail["to"]);
+			Till.Click(Finish, "CloseButton");
+
+			// The Ticket button prints the last receipt again; its barcode opens it.
+			Till.Press(Main, "Ticket");
+			Printer.WaitFor("Croissant");
+			Till.Type(Main, "263" + DateTime.Now.ToString("yyMMdd") + Order.PadLeft(4, '0') + Platform.PlatformAPI.DeviceId().ToString("000") + "\n");
+			var Details = Till.Shown<ReceiptDetailsWindow>();
+			Assert.Equal(Order, Till.Text(Details, "ReceiptNumber"));
+			Assert.StartsWith("Brasserie Het Pleintje", Till.Text(Details, "RelationDetails"));
+			Till.Click(Details, "CloseButton");
 		}
 		finally
 		{

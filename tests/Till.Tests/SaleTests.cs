@@ -94,13 +94,13 @@ public sealed class Device : IDisposable
 		Script.StandardInput.Flush();
 	}
 
-	/// <summary>Reads the device's report lines until one starts with the text (the UI keeps running meanwhile).</summary>
+	/// <summary>Reads the device's report lines until one holds the text (the UI keeps running meanwhile).</summary>
 	public string WaitFor(string Start)
 	{
 		var Found = Task.Run(() =>
 		{
 			string? Line;
-			while ((Line = Script.StandardOutput.ReadLine()) != null && !Line.StartsWith(Start)) { }
+			while ((Line = Script.StandardOutput.ReadLine()) != null && !Line.Contains(Start)) { }
 			return Line ?? "";
 		});
 		Till.Until(() => Found.IsCompleted, "the device to report " + Start);
