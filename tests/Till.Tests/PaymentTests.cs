@@ -148,3 +148,49 @@ public class FinishScreenTests
 		}
 	}
 }
+
+public class DrawerTests
+{
+	[AvaloniaFact]
+	public async Task TheDrawerIsTimedWhenOpenedByHandAndTheFinishScreenWaitsForItToClose()
+	{
+		using var Server = new PlatformServerFixture();
+		using var Printer = new Device("printer.py", "ReceiptPrinter", "IO_Drivers.ReceiptPrinters.EscPos");
+		using var Kitchen = new Device("printer.py", "ReceiptPrinter", "IO_Drivers.ReceiptPrinters.EscPos");
+		Printer.Settings.ReceiptFunctionsReceipt = Printer.Settings.ReceiptFunctionsCashDrawer = Kitchen.Settings.ReceiptFunctionsReceipt = true;
+		Kitchen.Settings.DeviceId = Kitchen.Settings.Description = "kitchen";
+		var Main = await Sale.Started(1, Printer.Settings, Kitchen.Settings);
+		try
+		{
+			Till.Until(() => CheckoutCore.Hardware.Connections.GetProcessState("kitchen") == IO_Tools.SubprocessState.Started, "the printers");
+			Till.Press(Main, "Lade");
+			Printer.WaitFor("drawer open");
+			var Open = Till.Shown<OpenDrawerWindow>();
+			Printer.Type("close");
+			Till.Until(() => !Open.IsVisible, "the drawer closed");
+			var Drawer = Frontoffice.Receipts.LoadReceipt(Frontoffice.Receipts.FetchActiveReceipts().LastReceiptNo.ToString());
+			Assert.Equal(("DRAWER", "FINAL"), (Drawer.order_type, Drawer.order_state));
+			Assert.True(Drawer.order_drawerTime > 0);
+
+			// Two printers print receipts: the cashier picks the one with the drawer.
+			Till.Press(Main, "Croissant");
+			Till.Press(Main, "Totaal");
+			Till.Type(Main, "200");
+			var Order = Sale.Order().order_receiptNumber;
+			Till.Press(Main, "Contant");
+			var Choice = Till.Shown<HardwareSelectWindow>();
+			Choice.FindControl<DataGrid>("Devices")!.SelectedIndex = 0;
+			Till.Click(Choice, "SelectButton");
+			Printer.WaitFor("drawer open");
+			var Finish = Till.Shown<ReceiptFinishWindow>();
+			Till.Until(() => !Finish.FindControl<Button>("CloseButton")!.IsEnabled, "the open drawer");
+			Printer.Type("close");
+			Till.Until(() => !Finish.IsVisible, "the finish screen closing by itself");
+			Assert.True(Frontoffice.Receipts.LoadReceipt(Order).order_drawerTime > 0);
+		}
+		finally
+		{
+			Till.CloseAll();
+		}
+	}
+}
