@@ -1,0 +1,109 @@
+using System.Reflection;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Platform;
+using Avalonia.VisualTree;
+using Frontoffice;
+using Frontoffice.GUI;
+using Frontoffice.GUI.Theme;
+using Newtonsoft.Json.Linq;
+using Platform;
+using Xunit;
+
+namespace Till.Tests;
+
+/// <summary>
+/// Stands in for the till's second monitor: the screens of a window (the headless platform has
+/// one). Avalonia's screen interface is not implementable in code, so it answers as a proxy.
+/// </summary>
+public class TwoScreens : DispatchProxy
+{
+	static readonly Screen[] All = [
+		new Screen(1, new PixelRect(0, 0, 1280, 800), new PixelRect(0, 0, 1280, 800), true),
+		new Screen(1, new PixelRect(1280, 0, 800, 600), new PixelRect(1280, 0, 800, 600), false)];
+
+	protected override object? Invoke(MethodInfo? Method, object?[]? Arguments) => Method!.Name switch
+	{
+		"get_AllScreens" => All,
+		"get_ScreenCount" => All.Length,
+		"RequestScreenDetails" => Task.FromResult(true),
+		"get_Changed" or "set_Changed" => null,
+		_ => All[0]
+	};
+
+	public static void On(Window Window)
+	{
+		var Impl = DispatchProxy.Create(typeof(Screen).Assembly.GetType("Avalonia.Platform.IScreenImpl")!, typeof(TwoScreens));
+		typeof(TopLevel).GetField("_screens", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(Window, Activator.CreateInstance(typeof(Screens), Impl));
+	}
+}
+
+public class DisplayTests
+{
+	/// <summary>The main screen on a till with two monitors, nobody logged in.</summary>
+	static async Task<MainWindow> StartedWithTwoScreens(params CheckoutCore.Hardware.HardwareDeviceObject[] Hardware)
+	{
+		await Till.Configured(new SettingsObject { DeviceDescription = "Kassa 1", ConfigurationId = 1, SaleZoneId = 1, Hardware = [.. Hardware] });
+		Receipts.Reset();
+		CurrentState.SetAccountId(0);
+		var Main = new MainWindow();
+		TwoScreens.On(Main);
+		Main.Show();
+		return Main;
+	}
+
+	[AvaloniaFact]
+	public async Task TheCustomerSeesClosedWelcomeTheReceiptAndTheSelectedArticle()
+	{
+		using var Server = new PlatformServerFixture();
+		using var Pole = new Device("display.py", "CustomerDisplay", "IO_Drivers.CustomerDisplays.CD5220");
+		var Main = await StartedWithTwoScreens(Pole.Settings);
+		try
+		{
+			var Display = Till.Shown<CustomerDisplayWindow>();
+			Assert.Equal(1280, Display.Position.X);
+			Till.Until(() => Display.CustomerDisplayState == CustomerDisplayStates.Closed, "the closed display");
+			var Login = Till.Shown<LoginWindow>();
+			Login.FindControl<DataGrid>("Accounts")!.SelectedIndex = 0;
+			Till.Keypad(Login, "1234");
+			Till.Until(() => Display.CustomerDisplayState == CustomerDisplayStates.Welcome, "the welcome");
+			Assert.Equal("Buurtwinkel De Molen", Till.Text(Display, "LocationName"));
+
+			Till.Press(Main, "Boerenbrood");
+			Till.Until(() => Display.CustomerDisplayState == CustomerDisplayStates.Receipt, "the receipt on the display");
+			var Lines = Display.FindControl<ThemeReceipt>("ReceiptLines")!;
+			Till.Until(() => Lines.GetVisualDescendants().OfType<DataGrid>().FirstOrDefault()?.ItemsSource?.Cast<ReceiptLine>().Any(Line => Line.rule_description == "Boerenbrood wit") == true, "the bread on the display");
+			Pole.WaitFor("[Boerenbro...");
+
+			Sale.Select(Main, "Boerenbrood wit");
+			var Image = Display.FindControl<Image>("ArticleImage")!;
+			Till.Until(() => ((Control)Image.Parent!).IsVisible && Image.Source != null, "the bread's picture");
+		}
+		finally
+		{
+			Till.CloseAll();
+		}
+	}
+
+	[AvaloniaFact]
+	public async Task ACustomDisplayIsLoadedFromTheConfiguredXaml()
+	{
+		using var Server = new PlatformServerFixture();
+		var Configurations = Path.Combine(Server.StateFolder, "tables", "POSConfigurations.json");
+		var Table = JArray.Parse(File.ReadAllText(Configurations));
+		Table[0]["config_customerDisplay"] = "CUSTOM";
+		File.WriteAllText(Configurations, Table.ToString());
+		var Main = await StartedWithTwoScreens();
+		try
+		{
+			var Display = Till.Shown<CustomerDisplayWindow>();
+			Till.Until(() => Display.FindControl<TextBlock>("Closed")?.IsVisible == true, "the custom display, closed");
+			Assert.False(Display.FindControl<TextBlock>("Welcome")!.IsVisible);
+		}
+		finally
+		{
+			Till.CloseAll();
+		}
+	}
+}
