@@ -38,7 +38,7 @@ public class CustomerTests
 		try
 		{
 			// A new foreign business: its VAT number is valid, so it is not VAT liable here.
-			Till.Press(Main, "Klant");
+			Sale.Press(Main, "Klant");
 			var Form = Till.Shown<RelationWindow>();
 			Enter(Form, "relation_companyname", "Bakkerij Jansen");
 			Enter(Form, "relation_vat", "NL123456782B01");
@@ -60,26 +60,26 @@ public class CustomerTests
 			Assert.Equal((Sale.Order().order_relationId, "N"), ((int?)Stored["relation_relationId"], (string?)Stored["relation_vatLiable"]));
 
 			// No customer any more.
-			Till.Press(Main, "Klant");
+			Sale.Press(Main, "Klant");
 			Till.Click(Till.Shown<RelationWindow>(), "AnonymousButton");
 			Till.Until(() => Sale.Order().order_vatType == "INCLUDE" && Sale.Order().order_relationId == -1, "the customer removed");
 
 			// A known customer who buys on account, recognised by the VAT number.
-			Till.Press(Main, "Croissant");
-			Till.Press(Main, "Klant");
+			Sale.Press(Main, "Croissant");
+			Sale.Press(Main, "Klant");
 			Till.Click(Recognised(Till.Shown<RelationWindow>(), "BE0412345614"), "SaveButton");
 			Till.Until(() => Sale.Order().order_relationId == 1, "the known customer");
 			Assert.Equal(("Brasserie Het Pleintje", 2), (Sale.Order().order_invoiceCompanyname, Sale.Order().order_pricelevel));
 			var Order = Sale.Order().order_receiptNumber;
-			Till.Press(Main, "Totaal");
-			Till.Press(Main, "Ticket op rekening");
+			Sale.Press(Main, "Totaal");
+			Sale.Press(Main, "Ticket op rekening");
 			Assert.Equal("Het ticket op rekening van de klant zetten?", Sale.Answer<Confirm>("YesButton"));
 			Till.Shown<ReceiptFinishWindow>();
 			Assert.Equal(("FINAL", "ONACCOUNT"), (Frontoffice.Receipts.LoadReceipt(Order).order_state, Frontoffice.Receipts.LoadReceipt(Order).order_requestedPaymentMoment));
 		}
 		finally
 		{
-			Till.CloseAll();
+			Sale.Done();
 		}
 	}
 }

@@ -41,24 +41,12 @@ public class TwoScreens : DispatchProxy
 
 public class DisplayTests
 {
-	/// <summary>The main screen on a till with two monitors, nobody logged in.</summary>
-	static async Task<MainWindow> StartedWithTwoScreens(params CheckoutCore.Hardware.HardwareDeviceObject[] Hardware)
-	{
-		await Till.Configured(new SettingsObject { DeviceDescription = "Kassa 1", ConfigurationId = 1, SaleZoneId = 1, Hardware = [.. Hardware] });
-		Receipts.Reset();
-		CurrentState.SetAccountId(0);
-		var Main = new MainWindow();
-		TwoScreens.On(Main);
-		Main.Show();
-		return Main;
-	}
-
 	[AvaloniaFact]
 	public async Task TheCustomerSeesClosedWelcomeTheReceiptAndTheSelectedArticle()
 	{
 		using var Server = new PlatformServerFixture();
 		using var Pole = new Device("display.py", "CustomerDisplay", "IO_Drivers.CustomerDisplays.CD5220");
-		var Main = await StartedWithTwoScreens(Pole.Settings);
+		var Main = await Sale.Started(0, [Pole.Settings], TwoScreens.On);
 		try
 		{
 			var Display = Till.Shown<CustomerDisplayWindow>();
@@ -70,7 +58,7 @@ public class DisplayTests
 			Till.Until(() => Display.CustomerDisplayState == CustomerDisplayStates.Welcome, "the welcome");
 			Assert.Equal("Buurtwinkel De Molen", Till.Text(Display, "LocationName"));
 
-			Till.Press(Main, "Boerenbrood");
+			Sale.Press(Main, "Boerenbrood");
 			Till.Until(() => Display.CustomerDisplayState == CustomerDisplayStates.Receipt, "the receipt on the display");
 			var Lines = Display.FindControl<ThemeReceipt>("ReceiptLines")!;
 			Till.Until(() => Lines.GetVisualDescendants().OfType<DataGrid>().FirstOrDefault()?.ItemsSource?.Cast<ReceiptLine>().Any(Line => Line.rule_description == "Boerenbrood wit") == true, "the bread on the display");
@@ -82,7 +70,7 @@ public class DisplayTests
 		}
 		finally
 		{
-			Till.CloseAll();
+			Sale.Done();
 		}
 	}
 
@@ -94,7 +82,7 @@ public class DisplayTests
 		var Table = JArray.Parse(File.ReadAllText(Configurations));
 		Table[0]["config_customerDisplay"] = "CUSTOM";
 		File.WriteAllText(Configurations, Table.ToString());
-		var Main = await StartedWithTwoScreens();
+		var Main = await Sale.Started(0, null, TwoScreens.On);
 		try
 		{
 			var Display = Till.Shown<CustomerDisplayWindow>();
@@ -103,7 +91,7 @@ public class DisplayTests
 		}
 		finally
 		{
-			Till.CloseAll();
+			Sale.Done();
 		}
 	}
 }

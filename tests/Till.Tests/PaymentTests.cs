@@ -12,7 +12,7 @@ public class CardPaymentTests
 	static EFTTransactionWindow Paying(MainWindow Main, string Amount, bool Totalled = true)
 	{
 		Till.Type(Main, Amount);
-		Till.Press(Main, "Bancontact");
+		Sale.Press(Main, "Bancontact");
 		if (Totalled)
 		{
 			// Bancontact has no transaction cost: the till still asks to accept 0.00.
@@ -28,7 +28,7 @@ public class CardPaymentTests
 		using var Terminal = new Device("easyctep.py", "EFTTerminal", "IO_Drivers.EFTTerminals.EasyCTEP");
 		Terminal.Settings.PaymentMethodId = 2;
 		Terminal.Settings.AdditionalFields["TerminalID"] = "1234567";
-		var Main = await Sale.Started(1, Terminal.Settings);
+		var Main = await Sale.Started(1, [Terminal.Settings]);
 		try
 		{
 			Till.Until(() => CheckoutCore.Hardware.Connections.GetProcessState("easyctep.py") == IO_Tools.SubprocessState.Started, "the terminal");
@@ -39,8 +39,8 @@ public class CardPaymentTests
 			Till.Click(Till.Shown<ReceiptFinishWindow>(), "CloseButton");
 			Till.Until(() => Till.PlatformReceipts(Server).Any(Receipt => (string?)Receipt["order_type"] == "EFTTRANSFER"), "the transfer receipt");
 
-			Till.Press(Main, "Croissant");
-			Till.Press(Main, "Totaal");
+			Sale.Press(Main, "Croissant");
+			Sale.Press(Main, "Totaal");
 
 			// Refused by the card: closing the window books nothing.
 			var Window = Paying(Main, "113");
@@ -74,7 +74,7 @@ public class CardPaymentTests
 		}
 		finally
 		{
-			Till.CloseAll();
+			Sale.Done();
 		}
 	}
 }
@@ -99,15 +99,15 @@ public class FinishScreenTests
 		using var Printer = new Device("printer.py", "ReceiptPrinter", "IO_Drivers.ReceiptPrinters.EscPos");
 		Printer.Settings.ReceiptFunctionsReceipt = true;
 		var Spool = Directory.CreateTempSubdirectory("spool").FullName;
-		var Main = await Sale.Started(1, Printer.Settings, DocumentPrinter(Spool));
+		var Main = await Sale.Started(1, [Printer.Settings, DocumentPrinter(Spool)]);
 		try
 		{
 			Till.Until(() => CheckoutCore.Hardware.Connections.GetProcessState("printer.py") == IO_Tools.SubprocessState.Started, "the printer");
-			Till.Press(Main, "Croissant");
-			Till.Press(Main, "Totaal");
+			Sale.Press(Main, "Croissant");
+			Sale.Press(Main, "Totaal");
 			Till.Type(Main, "130");
 			var Order = Sale.Order().order_receiptNumber;
-			Till.Press(Main, "Contant");
+			Sale.Press(Main, "Contant");
 			var Finish = Till.Shown<ReceiptFinishWindow>();
 			Printer.WaitFor("Croissant");
 			Till.Click(Finish, "PrintReceipt");
@@ -134,7 +134,7 @@ public class FinishScreenTests
 			Till.Click(Finish, "CloseButton");
 
 			// The Ticket button prints the last receipt again; its barcode opens it.
-			Till.Press(Main, "Ticket");
+			Sale.Press(Main, "Ticket");
 			Printer.WaitFor("Croissant");
 			Till.Type(Main, "263" + DateTime.Now.ToString("yyMMdd") + Order.PadLeft(4, '0') + Platform.PlatformAPI.DeviceId().ToString("000") + "\n");
 			var Details = Till.Shown<ReceiptDetailsWindow>();
@@ -144,7 +144,7 @@ public class FinishScreenTests
 		}
 		finally
 		{
-			Till.CloseAll();
+			Sale.Done();
 		}
 	}
 }
@@ -159,11 +159,11 @@ public class DrawerTests
 		using var Kitchen = new Device("printer.py", "ReceiptPrinter", "IO_Drivers.ReceiptPrinters.EscPos");
 		Printer.Settings.ReceiptFunctionsReceipt = Printer.Settings.ReceiptFunctionsCashDrawer = Kitchen.Settings.ReceiptFunctionsReceipt = true;
 		Kitchen.Settings.DeviceId = Kitchen.Settings.Description = "kitchen";
-		var Main = await Sale.Started(1, Printer.Settings, Kitchen.Settings);
+		var Main = await Sale.Started(1, [Printer.Settings, Kitchen.Settings]);
 		try
 		{
 			Till.Until(() => CheckoutCore.Hardware.Connections.GetProcessState("kitchen") == IO_Tools.SubprocessState.Started, "the printers");
-			Till.Press(Main, "Lade");
+			Sale.Press(Main, "Lade");
 			Printer.WaitFor("drawer open");
 			var Open = Till.Shown<OpenDrawerWindow>();
 			Printer.Type("close");
@@ -173,11 +173,11 @@ public class DrawerTests
 			Assert.True(Drawer.order_drawerTime > 0);
 
 			// Two printers print receipts: the cashier picks the one with the drawer.
-			Till.Press(Main, "Croissant");
-			Till.Press(Main, "Totaal");
+			Sale.Press(Main, "Croissant");
+			Sale.Press(Main, "Totaal");
 			Till.Type(Main, "200");
 			var Order = Sale.Order().order_receiptNumber;
-			Till.Press(Main, "Contant");
+			Sale.Press(Main, "Contant");
 			var Choice = Till.Shown<HardwareSelectWindow>();
 			Choice.FindControl<DataGrid>("Devices")!.SelectedIndex = 0;
 			Till.Click(Choice, "SelectButton");
@@ -190,7 +190,7 @@ public class DrawerTests
 		}
 		finally
 		{
-			Till.CloseAll();
+			Sale.Done();
 		}
 	}
 }

@@ -1,5 +1,8 @@
 using System.Diagnostics;
+using System.Reflection;
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.VisualTree;
@@ -18,16 +21,45 @@ namespace Till.Tests;
 /// <summary>A till started on the seed with a cashier logged in, and what its receipt holds.</summary>
 public static class Sale
 {
-	/// <summary>The main screen as a restart leaves it: the account logged in, a fresh receipt.</summary>
-	public static async Task<MainWindow> Started(int Account = 1, params HardwareDeviceObject[] Hardware)
+	/// <summary>The main screen as a restart leaves it: the account logged in (0: none), a fresh receipt.</summary>
+	public static async Task<MainWindow> Started(int Account = 1, HardwareDeviceObject[]? Hardware = null, Action<MainWindow>? BeforeShow = null)
 	{
-		await Till.Configured(new SettingsObject { DeviceDescription = "Kassa 1", ConfigurationId = 1, SaleZoneId = 1, Hardware = [.. Hardware] });
+		await Till.Configured(new SettingsObject { DeviceDescription = "Kassa 1", ConfigurationId = 1, SaleZoneId = 1, Hardware = [.. Hardware ?? []] });
 		Receipts.Reset();
 		CurrentState.SetAccountId(Account);
 		var Main = new MainWindow();
+		BeforeShow?.Invoke(Main);
 		Main.Show();
-		Till.Until(() => Main.GetVisualDescendants().OfType<Button>().Any(Slot => Slot.Classes.Contains("Active")), "the receipt on screen");
+		if (Account > 0)
+		{
+			OnScreen(Main);
+		}
 		return Main;
+	}
+
+	/// <summary>Closes the till, logs out and leaves no receipt (open, unsynced or in training) to the next test.</summary>
+	public static void Done()
+	{
+		CurrentState.SetAccountId(0);
+		Till.CloseAll();
+		if (Receipts.TrainingModeActive)
+		{
+			Receipts.ToggleTrainingMode();
+		}
+		Directory.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), AppDomain.CurrentDomain.FriendlyName, "Receipts"), true);
+	}
+
+	/// <summary>Presses a POS button once the drawn screen has it (a layer just opened is not drawn yet).</summary>
+	public static void Press(MainWindow Main, string Text)
+	{
+		Till.Until(() =>
+		{
+			AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+			var Button = Main.GetVisualDescendants().OfType<ThemeButton>().FirstOrDefault(Button => Button.Text == Text && Button.IsEffectivelyVisible);
+			var Point = Button?.TranslatePoint(new Point(Button.Bounds.Width / 2, Button.Bounds.Height / 2), Main);
+			return Point != null && (Main.InputHitTest(Point.Value) as Visual)?.GetSelfAndVisualAncestors().Contains(Button) == true;
+		}, Text);
+		Till.Press(Main, Text);
 	}
 
 	public static OrdersDAO Order() => Receipts.LoadReceipt(Receipts.FetchActiveReceipts().SelectedReceipt);
@@ -39,10 +71,23 @@ public static class Sale
 
 	public static void Select(MainWindow Main, Predicate<ReceiptLine> Which)
 	{
+		// The receipt selects its last line a moment after it is drawn: the choice must stay.
 		var Grid = Main.FindControl<ThemeReceipt>("ReceiptLines")!.GetVisualDescendants().OfType<DataGrid>().First();
-		Till.Until(() => Grid.ItemsSource!.Cast<ReceiptLine>().Any(Line => Which(Line)), "the line on the receipt");
-		Grid.SelectedIndex = Grid.ItemsSource!.Cast<ReceiptLine>().ToList().FindIndex(Which);
+		var Kept = 0;
+		Till.Until(() =>
+		{
+			if (Grid.SelectedItem is ReceiptLine Line && Which(Line))
+			{
+				return ++Kept > 10;
+			}
+			Kept = 0;
+			Grid.SelectedIndex = Grid.ItemsSource!.Cast<ReceiptLine>().ToList().FindIndex(Which);
+			return false;
+		}, "the line selected");
 	}
+
+	/// <summary>Waits until the main screen shows the receipt the store has selected.</summary>
+	public static void OnScreen(MainWindow Main) => Till.Until(() => Main.GetVisualDescendants().OfType<Button>().Any(Slot => Slot.Classes.Contains("Active") && (string?)Slot.Tag == Receipts.FetchActiveReceipts().SelectedReceipt), "the receipt on screen");
 
 	public static double Total() => Order().order_totals.total_pay ?? 0;
 
@@ -133,7 +178,7 @@ public class ArticleJobTests
 		var Main = await Sale.Started();
 		try
 		{
-			Till.Press(Main, "Zoeken");
+			Sale.Press(Main, "Zoeken");
 			var Search = Till.Shown<SearchArticlesWindow>();
 			Assert.Equal(6, Search.Results.Columns.Count);
 			var Keywords = Search.FindControl<TextBox>("Keywords")!;
@@ -144,7 +189,7 @@ public class ArticleJobTests
 			Till.Click(Search, "AddButton");
 			Till.Until(() => Sale.Lines().Any(Line => Line.rule_description == "Croissant"), "the croissant");
 
-			Till.Press(Main, "Info");
+			Sale.Press(Main, "Info");
 			Till.Type(Main, "5412345000013\n");
 			var Info = Till.Shown<ArticleInfoWindow>();
 			Assert.Equal(("Boerenbrood wit", "Brood & banket"), (Till.Text(Info, "Description"), Till.Text(Info, "Department")));
@@ -153,7 +198,7 @@ public class ArticleJobTests
 		}
 		finally
 		{
-			Till.CloseAll();
+			Sale.Done();
 		}
 	}
 }
@@ -168,7 +213,7 @@ public class LineWindowTests
 		try
 		{
 			// The cake asks two descriptions, both required.
-			Till.Press(Main, "Taart");
+			Sale.Press(Main, "Taart");
 			var Descriptions = Till.Shown<DescriptionsWindow>();
 			Sale.Fill(Descriptions, "Happy birthday");
 			Till.Click(Descriptions, "Continue");
@@ -180,7 +225,7 @@ public class LineWindowTests
 
 			// Two USB sticks ask a serial each.
 			Till.Type(Main, "2x");
-			Till.Press(Main, "Usb-stick");
+			Sale.Press(Main, "Usb-stick");
 			var Serials = Till.Shown<SerialsWindow>();
 			Sale.Fill(Serials, "SN-1");
 			Till.Click(Serials, "Continue");
@@ -191,7 +236,7 @@ public class LineWindowTests
 			Assert.Equal(["SN-1", "SN-2"], Sale.Lines()[1].rule_serials.Select(Serial => Serial.serial_serial));
 
 			// "Diversen" asks its price, its own description and one optional description.
-			Till.Press(Main, "Diversen");
+			Sale.Press(Main, "Diversen");
 			var Price = Till.Shown<OpenPriceWindow>();
 			Till.Keypad(Price, "1250");
 			Till.Click(Price, "Enter");
@@ -203,14 +248,14 @@ public class LineWindowTests
 			Assert.Equal(("Batterijen", 12.50), (Sale.Lines()[2].rule_description, Sale.Lines()[2].rule_total));
 
 			// An open price for an article, then a text line.
-			Till.Press(Main, "Open prijs");
-			Till.Press(Main, "Diverse artikelen");
+			Sale.Press(Main, "Open prijs");
+			Sale.Press(Main, "Diverse artikelen");
 			Price = Till.Shown<OpenPriceWindow>();
 			Till.Keypad(Price, "350");
 			Till.Click(Price, "Enter");
 			Till.Until(() => Sale.Lines().Count == 4, "the open price");
 			Assert.Equal(3.50, Sale.Lines()[3].rule_total);
-			Till.Press(Main, "Tekstregel");
+			Sale.Press(Main, "Tekstregel");
 			var Text = Till.Shown<TextRuleWindow>();
 			Sale.Fill(Text, "Levering vrijdag");
 			Till.Click(Text, "Continue");
@@ -219,7 +264,7 @@ public class LineWindowTests
 		}
 		finally
 		{
-			Till.CloseAll();
+			Sale.Done();
 		}
 	}
 }
@@ -232,13 +277,13 @@ public class WeightTests
 		using var Server = new PlatformServerFixture();
 		using var Scale = new Device("scale.py", "WeightScale", "IO_Drivers.WeightScales.Dialog06");
 		Scale.Settings.WeightUnitId = 2;
-		var Main = await Sale.Started(1, Scale.Settings);
+		var Main = await Sale.Started(1, [Scale.Settings]);
 		try
 		{
 			Till.Until(() => Connections.GetProcessState("scale.py") == IO_Tools.SubprocessState.Started, "the scale");
 			Scale.Type("1.255");
 			Scale.WaitFor("plate");
-			Till.Press(Main, "Kaas jong");
+			Sale.Press(Main, "Kaas jong");
 			Till.Until(() => Sale.Lines().Count == 1, "the weighed cheese");
 			// 1.255 kg on the plate less the article's tare.
 			Assert.Equal(1.25, Sale.Lines()[0].rule_weight);
@@ -246,13 +291,13 @@ public class WeightTests
 			// Still moving: the cashier weighs by hand and cancels.
 			Scale.Type("~0.800");
 			Scale.WaitFor("plate");
-			Till.Press(Main, "Kaas jong");
+			Sale.Press(Main, "Kaas jong");
 			Assert.Equal("Het gewicht is nog niet stabiel.", Sale.Answer<Confirm>("NoButton"));
 			Till.Click(Till.Shown<ManualWeightWindow>(), "Cancel");
 
 			// No answer within five seconds: the window gives up and the weight is typed.
 			Scale.Stop();
-			Till.Press(Main, "Kaas jong");
+			Sale.Press(Main, "Kaas jong");
 			Assert.Equal("De weegschaal antwoordt niet.", Sale.Answer<Confirm>("NoButton"));
 			var Manual = Till.Shown<ManualWeightWindow>();
 			Till.Keypad(Manual, "500");
@@ -262,7 +307,7 @@ public class WeightTests
 		}
 		finally
 		{
-			Till.CloseAll();
+			Sale.Done();
 		}
 	}
 }
@@ -277,71 +322,71 @@ public class DiscountAndCorrectionTests
 		try
 		{
 			Till.Type(Main, "3x");
-			Till.Press(Main, "Croissant");
-			Till.Press(Main, "Boerenbrood");
+			Sale.Press(Main, "Croissant");
+			Sale.Press(Main, "Boerenbrood");
 			Till.Until(() => Sale.Total() == 7.10, "3 croissants and a bread");
 
 			Sale.Select(Main, "Croissant");
-			Till.Press(Main, "Korting 10%");
+			Sale.Press(Main, "Korting 10%");
 			Till.Until(() => Sale.Total() == 6.71, "10 % off the croissants");
 
 			// The manager's layer: 0.20 off the bread, then 1.51 off the receipt, both typed in their window.
-			Till.Press(Main, "Beheer");
+			Sale.Press(Main, "Beheer");
 			Sale.Select(Main, "Boerenbrood wit");
-			Till.Press(Main, "Korting bedrag");
+			Sale.Press(Main, "Korting bedrag");
 			var Discount = Till.Shown<ManualDiscountWindow>();
 			Till.Keypad(Discount, "20");
 			Till.Click(Discount, "Continue");
 			Till.Until(() => Sale.Total() == 6.51, "0.20 off the bread");
-			Till.Press(Main, "Ticketkorting bedrag");
+			Sale.Press(Main, "Ticketkorting bedrag");
 			Discount = Till.Shown<ManualDiscountWindow>();
 			Till.Keypad(Discount, "151");
 			Till.Click(Discount, "Continue");
 			Till.Until(() => Sale.Total() == 5.00, "1.51 off the receipt");
-			Till.Press(Main, "Sluiten");
+			Sale.Press(Main, "Sluiten");
 			Assert.False(Main.GetVisualDescendants().OfType<ThemeOverlay>().Any(Overlay => Overlay.IsVisible));
 			Assert.Equal(("AMOUNT", 1.51), (Sale.Order().order_discountType, Sale.Order().order_discountAmount));
 
 			Till.Type(Main, "10");
-			Till.Press(Main, "Ticketkorting");
+			Sale.Press(Main, "Ticketkorting");
 			Till.Until(() => Sale.Order().order_discountType == "PERCENTAGE", "10 % off the receipt");
 			Assert.Equal(10, Sale.Order().order_discountAmount);
 
 			Sale.Select(Main, "Boerenbrood wit");
-			Till.Press(Main, "Correctie");
+			Sale.Press(Main, "Correctie");
 			Till.Until(() => Sale.Lines().Single(Line => Line.rule_description == "Boerenbrood wit").rule_amount == 0, "the bread corrected");
 
-			Till.Press(Main, "Horecaprijs");
+			Sale.Press(Main, "Horecaprijs");
 			Till.Until(() => Sale.Order().order_pricelevel == 2, "the horeca prices");
 			// 3 croissants at 1.10, 10 % off the line and 10 % off the receipt.
 			Assert.Equal(2.67, Sale.Total());
 
 			// Subtotal, total and a payment, each corrected again.
-			Till.Press(Main, "Subtotaal");
+			Sale.Press(Main, "Subtotaal");
 			Sale.Select(Main, Line => Line.rule_type == ReceiptLineType.Subtotal);
-			Till.Press(Main, "Correctie");
+			Sale.Press(Main, "Correctie");
 			Till.Until(() => Sale.Order().order_parts.Last().part_locked == "N", "the subtotal corrected");
-			Till.Press(Main, "Totaal");
+			Sale.Press(Main, "Totaal");
 			Sale.Select(Main, Line => Line.rule_type == ReceiptLineType.Total);
-			Till.Press(Main, "Correctie");
+			Sale.Press(Main, "Correctie");
 			Till.Until(() => Sale.Order().order_locked == "N", "the total corrected");
-			Till.Press(Main, "Totaal");
+			Sale.Press(Main, "Totaal");
 			Till.Type(Main, "100");
-			Till.Press(Main, "Contant");
+			Sale.Press(Main, "Contant");
 			Till.Until(() => Sale.Order().order_payments.Count == 1, "a payment of 1.00");
 			Sale.Select(Main, Line => Line.rule_type == ReceiptLineType.Payment);
-			Till.Press(Main, "Correctie");
+			Sale.Press(Main, "Correctie");
 			Till.Until(() => Sale.Order().order_payments.Count == 0, "the payment corrected");
 
 			// Cancelling asks first; the cancelled receipt is finished and a new one started.
 			var Cancelled = Sale.Order().order_receiptNumber;
-			Till.Press(Main, "Annuleren");
+			Sale.Press(Main, "Annuleren");
 			Assert.Equal("Het hele ticket annuleren?", Sale.Answer<Confirm>("YesButton"));
 			Till.Until(() => Receipts.LoadReceipt(Cancelled).order_cancelled == "Y" && Sale.Order().order_receiptNumber != Cancelled, "the cancelled receipt");
 		}
 		finally
 		{
-			Till.CloseAll();
+			Sale.Done();
 		}
 	}
 }
@@ -355,13 +400,13 @@ public class DepositTests
 		var Main = await Sale.Started();
 		try
 		{
-			Till.Press(Main, "Leeggoed");
-			Till.Press(Main, "Flesje");
+			Sale.Press(Main, "Leeggoed");
+			Sale.Press(Main, "Flesje");
 			Till.Until(() => Sale.Total() == 0.10, "a bottle's deposit");
 			Assert.False(Main.GetVisualDescendants().OfType<ThemeOverlay>().Any(Overlay => Overlay.IsVisible));
 
-			Till.Press(Main, "Leeggoed");
-			Till.Press(Main, "Leeggoed zoeken");
+			Sale.Press(Main, "Leeggoed");
+			Sale.Press(Main, "Leeggoed zoeken");
 			var Search = Till.Shown<SearchDepositWindow>();
 			var Keywords = Search.FindControl<TextBox>("Keywords")!;
 			Keywords.Text = "bak";
@@ -370,8 +415,8 @@ public class DepositTests
 			Till.Click(Search, "AddButton");
 			Till.Until(() => Sale.Total() == 4.00, "a crate's deposit");
 
-			Till.Press(Main, "Leeggoed");
-			Till.Press(Main, "Vrije retour");
+			Sale.Press(Main, "Leeggoed");
+			Sale.Press(Main, "Vrije retour");
 			var Price = Till.Shown<OpenPriceWindow>();
 			Till.Keypad(Price, "150");
 			Till.Click(Price, "Enter");
@@ -379,7 +424,7 @@ public class DepositTests
 		}
 		finally
 		{
-			Till.CloseAll();
+			Sale.Done();
 		}
 	}
 }

@@ -30,32 +30,35 @@ public class ScreenTests
 		using var Scanner = new Device("scanner.py", "BarcodeScanner", "IO_Drivers.BarcodeScanners.Datalogic");
 		Scanner.Settings.ScannerFunctionsArticles = Scanner.Settings.ScannerFunctionsAccountIdentify = true;
 		// Tom Janssens, a cashier, is logged in.
-		var Main = await Sale.Started(2, Scanner.Settings);
+		var Main = await Sale.Started(2, [Scanner.Settings]);
 		try
 		{
-			Till.Press(Main, "Beheer");
+			Sale.Press(Main, "Beheer");
 			Assert.Equal("Manager vereist", Till.Text(Till.Shown<Confirm>(), "TitleText"));
 			Sale.Answer<Confirm>("YesButton");
 			LogIn("1234");
 			Till.Until(() => LayerOpen(Main), "the manager's layer");
-			Till.Press(Main, "Sluiten");
+			Sale.Press(Main, "Sluiten");
+			Till.Until(() => !LayerOpen(Main), "the layer closed");
 			// The receipt has its manager now: no question the second time.
-			Till.Press(Main, "Beheer");
+			Sale.Press(Main, "Beheer");
 			Till.Until(() => LayerOpen(Main), "the manager's layer");
-			Till.Press(Main, "Sluiten");
+			Sale.Press(Main, "Sluiten");
+			Till.Until(() => !LayerOpen(Main), "the layer closed");
 
 			// On the next receipt the manager scans the badge instead.
 			Till.Click(Main.FindControl<ThemeReceipt>("ReceiptLines")!.GetVisualDescendants().OfType<Button>().First(Button => Button.Name == "SlotAdd"));
 			Till.Until(() => Receipts.FetchActiveReceipts().ActiveReceipts.Count == 2, "a new receipt");
+			Sale.OnScreen(Main);
 			Scanner.WaitFor("enabled");
-			Till.Press(Main, "Beheer");
+			Sale.Press(Main, "Beheer");
 			Till.Shown<Confirm>();
 			Scanner.Type("F2690000000018");
 			Till.Until(() => LayerOpen(Main), "the manager's layer");
 		}
 		finally
 		{
-			Till.CloseAll();
+			Sale.Done();
 		}
 	}
 
@@ -68,7 +71,7 @@ public class ScreenTests
 		{
 			var Slots = Main.FindControl<ThemeReceipt>("ReceiptLines")!;
 			Button Slot(int Index) => Slots.GetVisualDescendants().OfType<StackPanel>().First(Panel => Panel.Name == "SlotButtons").Children.OfType<Button>().ElementAt(Index);
-			Till.Press(Main, "Croissant");
+			Sale.Press(Main, "Croissant");
 			var First = Sale.Order().order_receiptNumber;
 			for (var Count = 2; Count <= 5; Count++)
 			{
@@ -80,31 +83,36 @@ public class ScreenTests
 			Till.Until(() => Slots.GetVisualDescendants().OfType<StackPanel>().First(Panel => Panel.Name == "SlotButtons").Children.Count == 5, "five slots");
 			Till.Click(Slot(0));
 			Till.Until(() => Sale.Order().order_receiptNumber == First, "the first receipt again");
+			Sale.OnScreen(Main);
 			Assert.Equal("Croissant", Sale.Lines().Single().rule_description);
 
 			// Training receipts are kept apart while the header says so.
-			Till.Press(Main, "Beheer");
-			Till.Press(Main, "Opleiding");
+			Sale.Press(Main, "Beheer");
+			Sale.Press(Main, "Opleiding");
 			Till.Until(() => Main.FindControl<Grid>("MainHeader")!.Classes.Contains("TrainingModeActive"), "training mode");
 			Till.Until(() => Sale.Order().order_training == "Y", "a training receipt");
-			Till.Press(Main, "Opleiding");
+			Sale.Press(Main, "Opleiding");
 			Till.Until(() => Sale.Order().order_receiptNumber == First, "the receipts again");
-			Till.Press(Main, "Sluiten");
+			Sale.Press(Main, "Sluiten");
 
 			// The lock screen takes the cashier's PIN, and opens by itself after the idle time.
-			Till.Press(Main, "Vergrendelen");
+			Sale.Press(Main, "Vergrendelen");
 			LogIn("1234");
-			typeof(MainWindow).GetField("LastUserInteraction", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(Main, DateTime.Now.AddMinutes(-MainWindow.Configuration.config_autoBlock));
+			var LastInteraction = typeof(MainWindow).GetField("LastUserInteraction", BindingFlags.NonPublic | BindingFlags.Instance)!;
+			LastInteraction.SetValue(Main, DateTime.Now.AddMinutes(-MainWindow.Configuration.config_autoBlock));
+			Till.Shown<LoginWindow>();
+			// The cashier is back (the main screen would get the focus).
+			LastInteraction.SetValue(Main, DateTime.Now);
 			LogIn("1234");
 
-			Till.Press(Main, "Afmelden");
+			Sale.Press(Main, "Afmelden");
 			Till.Until(() => Till.Text(Main, "CurrentAccount") == "Niet aangemeld", "the logout");
 			LogIn("1234");
 			Till.Until(() => Till.Text(Main, "CurrentAccount") == "Marie Peeters", "the login");
 		}
 		finally
 		{
-			Till.CloseAll();
+			Sale.Done();
 		}
 	}
 }

@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Text;
 using Avalonia;
@@ -151,6 +152,18 @@ public static class Till
 		}
 		Connections.Stop();
 		Dispatcher.UIThread.RunJobs();
+		// A till has one main screen for its whole life: a closed one stays subscribed to the
+		// scanner and keeps its auto-lock thread. It must take no scan of a later test and never
+		// lock (a dialog over a closed window blocks the UI thread).
+		var Scanned = typeof(CheckoutCore.Hardware.Implementations.BarcodeScanners).GetField("BarcodeScanned", BindingFlags.NonPublic | BindingFlags.Static)!;
+		foreach (var Handler in ((Delegate?)Scanned.GetValue(null))?.GetInvocationList() ?? [])
+		{
+			if (Handler.Target is MainWindow Main && !Main.IsVisible)
+			{
+				typeof(MainWindow).GetField("LastUserInteraction", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(Main, DateTime.MaxValue);
+				Scanned.SetValue(null, Delegate.Remove((Delegate?)Scanned.GetValue(null), Handler));
+			}
+		}
 	}
 }
 
