@@ -27,6 +27,13 @@ namespace Frontoffice
             ArticleIdProperty.Changed.AddClassHandler<ArticleSearchBox>((Box, Args) => Box.LoadArticle());
         }
 
+        public ArticleSearchBox()
+        {
+            // A click on the box opens the search; the text box marks the pointer events it
+            // handles itself, so the handler also takes handled ones.
+            AddHandler(PointerReleasedEvent, HandlePointerPressed, Avalonia.Interactivity.RoutingStrategies.Bubble, true);
+        }
+
         public void HandlePointerPressed(object Sender, PointerReleasedEventArgs E)
         {
             OpenSearchPopup();

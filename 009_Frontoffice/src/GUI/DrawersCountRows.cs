@@ -46,9 +46,10 @@ namespace Frontoffice.GUI
 		}
 
 		/// <summary>
-		/// A row per expected total (Tag = the total): [0] the typed amount "Total&lt;n&gt;", [1]
-		/// what is counted, [2] what is expected, [3] the difference. The currency's own row is
-		/// counted with the coins, so its input stays hidden.
+		/// A row per expected total (Tag = the total): [0] the typed digits "Total&lt;n&gt;"
+		/// (hidden), [1] what is counted, [2] what is expected, [3] the difference. A payment
+		/// method's counted box takes the keypad into its digits; the currency's row is counted
+		/// with the coins.
 		/// </summary>
 		private void GenerateTotals(List<DrawersRecordTotals> Totals)
 		{
@@ -59,23 +60,27 @@ namespace Frontoffice.GUI
 				string Label = Total.total_paymentMethodId > 0 ? PaymentMethods.FetchMethod(Total.total_paymentMethodId).method_description : Currencies.GetCurrency().currency_description;
 
 				TextBox Input = InputBox("Total" + Idx);
-				Input.IsVisible = Total.total_paymentMethodId > 0;
-				Input.KeyUp += (Sender, Args) => TotalAmountUpdate(Input);
+				Input.IsVisible = false;
+				TextBox Counted = new TextBox { IsReadOnly = true, Focusable = Total.total_paymentMethodId > 0, Width = 120 };
+				Counted.GotFocus += (Sender, Args) => CurrentInput = Input;
 
 				StackPanel Row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 5, Tag = Total };
 				Row.Children.Add(new TextBlock { Text = Label, Width = 150, VerticalAlignment = VerticalAlignment.Center });
 				Row.Children.Add(Input);
-				Row.Children.Add(new TextBox { IsReadOnly = true, Focusable = false, Width = 120 });
+				Row.Children.Add(Counted);
 				Row.Children.Add(new TextBox { IsReadOnly = true, Focusable = false, Width = 120, Text = Currencies.Format(Total.total_amountExpected, false) });
 				Row.Children.Add(new TextBox { IsReadOnly = true, Focusable = false, Width = 120 });
 				TotalList.Children.Add(Row);
 			}
 		}
 
-		/// <summary>A digit box that becomes the keypad's target when it gets the focus.</summary>
+		/// <summary>
+		/// A digit box that becomes the keypad's target when it gets the focus; keys reach it
+		/// through the window's key handler only.
+		/// </summary>
 		private TextBox InputBox(string Name)
 		{
-			TextBox Box = new TextBox { Name = Name, Width = 100 };
+			TextBox Box = new TextBox { Name = Name, Width = 100, IsReadOnly = true };
 			Box.GotFocus += (Sender, Args) => CurrentInput = Box;
 			return Box;
 		}

@@ -305,12 +305,19 @@ namespace Frontoffice.GUI
                 // detached in CloseWindow.
                 CashDrawers.DrawerClosed += AutoCloseWindow;
                 Drawer.OpenDrawer(true);
+
+                // A printer's drawer kicks with the printer's next write, as on the main screen.
+                if (Drawer is IReceiptPrinter Printer)
+                {
+                    Printer.Write();
+                }
             }
         }
 
         private void AutoCloseWindow(object Sender, DrawerEventArgs Args)
         {
-            CloseWindow(true);
+            // The drawer reports from its driver's thread; the window closes on the UI thread.
+            Avalonia.Threading.Dispatcher.UIThread.Post(() => CloseWindow(true));
         }
 
         public void CancelPayment(object Sender, RoutedEventArgs Args)
