@@ -21,6 +21,7 @@ public static class BackOffice
 	public static async Task<MainWindow> Open(SettingsObject? Settings = null)
 	{
 		await Till.Configured(Settings ?? new SettingsObject { DeviceDescription = "Kassa 1", ConfigurationId = 1, SaleZoneId = 1 });
+		CurrentState.SetAccountId(0);
 		var Main = new MainWindow();
 		Main.Show();
 		var Login = Till.Shown<LoginWindow>();
@@ -29,6 +30,13 @@ public static class BackOffice
 		Till.Until(() => Till.Text(Main, "CurrentAccount") == "Marie Peeters", "the login");
 		Till.Until(() => Main.GetVisualDescendants().OfType<Button>().Any(Slot => Slot.Classes.Contains("Active")), "the receipt on screen");
 		return Main;
+	}
+
+	/// <summary>Closes the till and logs the cashier out, so the next test starts at the login.</summary>
+	public static void Done()
+	{
+		Till.CloseAll();
+		CurrentState.SetAccountId(0);
 	}
 
 	/// <summary>Sells the typed barcodes, paid in cash with the amount in cents; the receipt reaches the platform.</summary>
@@ -140,7 +148,7 @@ public class HistoryAndReportTests
 		}
 		finally
 		{
-			Till.CloseAll();
+			BackOffice.Done();
 		}
 	}
 }
@@ -247,7 +255,7 @@ public class DrawerAndInvoiceTests
 		}
 		finally
 		{
-			Till.CloseAll();
+			BackOffice.Done();
 		}
 	}
 }
