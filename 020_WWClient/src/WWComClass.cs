@@ -383,7 +383,7 @@ namespace WWClient
             String ReceiveString = this.WWService.GetLastTransaction(TerminalID);
             // The service reports this failure as text beginning "Error : " (8 characters). That
             // text is rethrown whole as the exception message.
-            if ((ReceiveString.Substring(0, 8).Contains("Error : ")))
+            if (ReceiveString.StartsWith("Error : "))
             {
                 throw new Exception(ReceiveString);
             }

@@ -322,6 +322,10 @@ namespace WWService
                 catch (Exception ex)
                 {
                     LogError("Transaction failed " + ex.Message + " trace : " + ex.StackTrace);
+                    // The sale never reached the terminal: it ends in error and frees the terminal.
+                    ActualTransac.Message = ex.Message;
+                    ActualTransac.SetStatus(TransacStatus.Error);
+                    ActualTransac = null;
                 }
                 // Restarted even if sending threw, so the 10 second spacing also applies after a
                 // failed send.

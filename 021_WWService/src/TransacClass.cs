@@ -92,16 +92,14 @@ namespace WWService
         internal void SetBanksysTransaction(SaleResult pSaleResult)
         {
             TerminalResultInfo = pSaleResult;
-            // Sets Status directly, bypassing SetStatus, so no log entry or termination time is
-            // written here.
             if (TerminalResultInfo.error() != null && TerminalResultInfo.error().code() != 0)
             {
-                Status = TransacStatus.Error;
                 Message = TerminalResultInfo.error().description();
+                SetStatus(TransacStatus.Error);
             }
             else
             {
-                Status = TransacStatus.Ok;
+                SetStatus(TransacStatus.Ok);
             }
         }
 
