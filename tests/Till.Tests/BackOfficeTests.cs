@@ -62,6 +62,9 @@ public static class BackOffice
 			Till.Press(Main, "Beheer");
 		}
 		Till.Until(Shown, "the manager layer");
+		// Hit testing uses the rendered scene: the opened layer is drawn before it is pressed.
+		AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+		Dispatcher.UIThread.RunJobs();
 		Till.Press(Main, Button);
 	}
 
@@ -77,6 +80,8 @@ public static class BackOffice
 	/// <summary>Clicks the control with the mouse, as a cashier taps it.</summary>
 	public static void Tap(Window Window, Control Control)
 	{
+		AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+		Dispatcher.UIThread.RunJobs();
 		var Point = Control.TranslatePoint(new Point(Control.Bounds.Width / 2, Control.Bounds.Height / 2), Window)!.Value;
 		Window.MouseDown(Point, MouseButton.Left);
 		Window.MouseUp(Point, MouseButton.Left);

@@ -351,8 +351,8 @@ public class ArticleStickerWindow : WindowHelper
         sb.Append(AddFakeNumber(eanCode));
         sb.Append(eanCode);
         double sum = 0;
-        // Weights alternate 1,3 from the left and the final character is left out of the sum.
-        for (int i = 0; i < sb.ToString().Length - 1; i++)
+        // Weights alternate 1,3 from the left over every digit of the body.
+        for (int i = 0; i < sb.ToString().Length; i++)
         {
             int n = Convert.ToInt32(sb[i].ToString());
             sum += i % 2 == 0 ? n : 3 * n;

@@ -2,6 +2,7 @@ using AvaloniaTools;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
+using Avalonia.Threading;
 
 namespace Frontoffice.GUI;
 
@@ -19,8 +20,9 @@ public class AwaitDatabaseWindow : WindowHelper
 
     private void ExitApplication()
     {
-        // Does not unsubscribe, so the handler stays attached after closing.
-        Close(false);
+        // The sync ends on its own thread; the window closes on the UI thread.
+        Platform.DatabaseSync.OnSyncFinished -= ExitApplication;
+        Dispatcher.UIThread.Post(() => Close(false));
     }
 
     private void CancelRequest(object Sender, RoutedEventArgs Args)

@@ -573,7 +573,8 @@ namespace Frontoffice.GUI
             DeviceObject.TCPHostname               = PortDetails_TCPHostname.Text;
             DeviceObject.TCPPort                   = Parsers.ParseInt(PortDetails_TCPPort.Text);
             DeviceObject.PrintingPrinter           = ComboBoxHelper.GetSelectedItem(PortDetails_PrintingPrinter);
-            DeviceObject.CTEPConnectionType        = ComboBoxHelper.GetSelectedItem(PortDetails_CTEPConnectionType);
+            // The CTEP connection type is chosen by tag, as EditDevice selects it.
+            DeviceObject.CTEPConnectionType        = ComboBoxHelper.GetSelectedTag(PortDetails_CTEPConnectionType);
             DeviceObject.CTEPRS232Port             = ComboBoxHelper.GetSelectedItem(PortDetails_CTEPRS232Port);
             DeviceObject.CTEPTCPPort               = Parsers.ParseInt(PortDetails_CTEPTCPPort.Text);
             
