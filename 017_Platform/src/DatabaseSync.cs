@@ -96,12 +96,13 @@ namespace Platform {
                 // tables against this file.
                 SafeFileWrite.SafeFileWrite.WriteAllText(GetPopulationFile(), DatabaseStructure.ToString());
 
-                OnSyncFinished?.Invoke();
-
                 if (Force) {
                     Database.CommitTransaction();
                     InTransaction = false;
                 }
+
+                // Listeners reload from the database, so they are told once the data is committed.
+                OnSyncFinished?.Invoke();
 
                 Callback(DatabaseSyncProgress.Complete, "", 100);
             }
