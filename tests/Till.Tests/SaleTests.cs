@@ -186,7 +186,7 @@ public class ArticleJobTests
 			Keywords.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyUpEvent, Key = Key.S });
 			Assert.Equal("Croissant", Assert.Single(Search.Results.ItemsSource!.Cast<ArticlesSimplifiedDAO>()).article_description);
 			Search.Results.SelectedIndex = 0;
-			Till.Click(Search, "AddButton");
+			Till.Click(Search, "Select");
 			Till.Until(() => Sale.Lines().Any(Line => Line.rule_description == "Croissant"), "the croissant");
 
 			Sale.Press(Main, "Info");
