@@ -175,7 +175,7 @@ public class OrderHandlerTests
         Add(Receipt, 1);
         Receipt.Total();
 
-        var Error = Assert.Throws<CheckoutException>(() => Receipt.AddPayment(PaymentMethods.FetchMethod(2), 5.00, null, true, null, Accounts.FetchAccount(1)));
+        var Error = Assert.Throws<CheckoutException>(() => Receipt.AddPayment(PaymentMethods.FetchMethod(3), 5.00, null, true, null, Accounts.FetchAccount(1)));
         Assert.Equal("PAYMENT_MAXAMOUNT", Error.Code);
         Assert.False(Receipt.HasPayments());
         Assert.Equal(3.20, Totals(Receipt).total_remaining);

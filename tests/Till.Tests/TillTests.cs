@@ -35,7 +35,17 @@ public class TillApp
 		Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("till-tests").FullName);
 	}
 
-	public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+	// Each test sets the platform up anew. The clock thread of an earlier test's main screen (one
+	// per main screen, it never ends) may make the UI dispatcher in between, before the headless
+	// one is there: such a dispatcher runs no loop, so it is made again.
+	public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions())
+		.AfterPlatformServicesSetup(_ =>
+		{
+			if (!Dispatcher.UIThread.SupportsRunLoops)
+			{
+				typeof(Dispatcher).GetMethod("ResetForUnitTests", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, null);
+			}
+		});
 }
 
 /// <summary>Drives the till's windows as a cashier does: buttons, keys and the screens that open.</summary>
@@ -146,6 +156,10 @@ public static class Till
 
 	public static void CloseAll()
 	{
+		// A sync still running goes on with this test's UI thread, which the next test no longer
+		// runs: it would never end and hold back every later one.
+		var ReceiptSync = (SemaphoreSlim)typeof(Receipts).GetField("SyncLock", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+		Until(() => ReceiptSync.CurrentCount == 1 && !DatabaseSynchronisation.IsSyncing, "the syncs");
 		foreach (var Window in Opened.Where(Window => Window.IsVisible).Reverse().ToList())
 		{
 			Window.Close();
