@@ -10,8 +10,14 @@ public class AdyenTests
     const string Merchant = "TestShop";
 
     [ModuleInitializer]
-    internal static void FreshConfig() =>
+    internal static void FreshConfig()
+    {
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("adyen-tests").FullName);
+        // Each wrapper call holds a pool thread until its callback (Taskhelper): on a machine with
+        // few cores a new one may start later than the stand-in shopper takes to present the card,
+        // and the tender's events would pass before the test listens.
+        ThreadPool.SetMinThreads(32, 32);
+    }
 
     static async Task<(AdyenPosLibrary, AdyenPosDevice)> Ready()
     {
