@@ -10,8 +10,14 @@ using Xunit;
 public class CTEPTerminalTests
 {
     [ModuleInitializer]
-    internal static void FreshHome() =>
+    internal static void FreshHome()
+    {
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("ctep-tests-").FullName);
+        // The plug-in and these tests block pool threads while they wait: on a machine with few
+        // cores the disconnect handler's task could start after the stand-in terminal has
+        // reconnected, a second later, and then wait for a connection that already came.
+        ThreadPool.SetMinThreads(32, 32);
+    }
 
     sealed class Host : IDisposable
     {

@@ -37,16 +37,11 @@ public static class Sale
 		return Main;
 	}
 
-	/// <summary>Closes the till, logs out and leaves no receipt (open, unsynced or in training) to the next test.</summary>
+	/// <summary>Closes the till and logs out.</summary>
 	public static void Done()
 	{
 		CurrentState.SetAccountId(0);
 		Till.CloseAll();
-		if (Receipts.TrainingModeActive)
-		{
-			Receipts.ToggleTrainingMode();
-		}
-		Directory.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), AppDomain.CurrentDomain.FriendlyName, "Receipts"), true);
 	}
 
 	/// <summary>Presses a POS button once the drawn screen has it (a layer just opened is not drawn yet).</summary>

@@ -166,6 +166,15 @@ public static class Till
 		}
 		Connections.Stop();
 		Dispatcher.UIThread.RunJobs();
+		// No receipt (open, unsynced or in training) is left to the next test and its platform.
+		if (Receipts.TrainingModeActive)
+		{
+			Receipts.ToggleTrainingMode();
+		}
+		if (Directory.Exists(DataFile("Receipts")))
+		{
+			Directory.Delete(DataFile("Receipts"), true);
+		}
 		// A till has one main screen for its whole life: a closed one stays subscribed to the
 		// scanner and keeps its auto-lock thread. It must take no scan of a later test and never
 		// lock (a dialog over a closed window blocks the UI thread).
