@@ -164,18 +164,9 @@ public class DrawerAndInvoiceTests
 	public async Task AnInvoiceIsPaidInCashAndTheDrawerIsCounted()
 	{
 		using var Server = new PlatformServerFixture();
-		using var Pty = new PtyPair();
-		using var Printer = new DeviceStandIn("printer.py", Pty.DeviceSide);
-		var Main = await BackOffice.Open(new SettingsObject
-		{
-			DeviceDescription = "Kassa 1", ConfigurationId = 1, SaleZoneId = 1,
-			Hardware = [new CheckoutCore.Hardware.HardwareDeviceObject
-			{
-				DeviceId = "printer", DeviceType = "ReceiptPrinter", Driver = "IO_Drivers.ReceiptPrinters.EscPos", ConnectionType = "RS232",
-				RS232Port = Pty.PosSide, RS232Baudrate = 9600, RS232Databits = 8, RS232Stopbits = 1, RS232Parity = "NONE",
-				ReceiptFunctionsReceipt = true, ReceiptFunctionsCashDrawer = true
-			}]
-		});
+		using var Printer = new Device("printer.py", "ReceiptPrinter", "IO_Drivers.ReceiptPrinters.EscPos");
+		Printer.Settings.ReceiptFunctionsReceipt = Printer.Settings.ReceiptFunctionsCashDrawer = true;
+		var Main = await BackOffice.Open(new SettingsObject { DeviceDescription = "Kassa 1", ConfigurationId = 1, SaleZoneId = 1, Hardware = [Printer.Settings] });
 		try
 		{
 			BackOffice.SellInCash(Main, Server, "5412345000013\n", "2000");
@@ -262,39 +253,5 @@ public class DrawerAndInvoiceTests
 		{
 			BackOffice.Done();
 		}
-	}
-}
-
-/// <summary>A device stand-in of stubs/Devices on a pty's device side; its reports are read line by line.</summary>
-public sealed class DeviceStandIn : IDisposable
-{
-	readonly System.Diagnostics.Process Process;
-
-	public DeviceStandIn(string Script, string DeviceSide)
-	{
-		var Info = new System.Diagnostics.ProcessStartInfo("python3") { RedirectStandardInput = true, RedirectStandardOutput = true };
-		Info.ArgumentList.Add(Path.Combine(Suite.Root, "stubs", "Devices", Script));
-		Info.ArgumentList.Add(DeviceSide);
-		Process = System.Diagnostics.Process.Start(Info)!;
-		WaitFor("ready");
-	}
-
-	public void Type(string Line)
-	{
-		Process.StandardInput.WriteLine(Line);
-		Process.StandardInput.Flush();
-	}
-
-	/// <summary>Reads report lines until one starts with the text, running the UI meanwhile.</summary>
-	public void WaitFor(string Start)
-	{
-		var Found = Task.Run(() => { string? Line; while ((Line = Process.StandardOutput.ReadLine()) != null && !Line.StartsWith(Start)) { } });
-		Till.Until(() => Found.IsCompleted, "the device to report " + Start);
-	}
-
-	public void Dispose()
-	{
-		Process.Kill();
-		Process.WaitForExit();
 	}
 }

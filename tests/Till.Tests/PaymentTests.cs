@@ -109,9 +109,9 @@ public class FinishScreenTests
 			var Order = Sale.Order().order_receiptNumber;
 			Sale.Press(Main, "Contant");
 			var Finish = Till.Shown<ReceiptFinishWindow>();
-			Printer.WaitFor("Croissant");
+			Printer.WaitFor("|    1 Croissant");
 			Till.Click(Finish, "PrintReceipt");
-			Printer.WaitFor("Croissant");
+			Printer.WaitFor("|    1 Croissant");
 
 			Till.Click(Finish, "ChangeCustomerButton");
 			Till.Click(CustomerTests.Recognised(Till.Shown<RelationWindow>(), "BE0412345614"), "SaveButton");
@@ -135,7 +135,7 @@ public class FinishScreenTests
 
 			// The Ticket button prints the last receipt again; its barcode opens it.
 			Sale.Press(Main, "Ticket");
-			Printer.WaitFor("Croissant");
+			Printer.WaitFor("|    1 Croissant");
 			Till.Type(Main, "263" + DateTime.Now.ToString("yyMMdd") + Order.PadLeft(4, '0') + Platform.PlatformAPI.DeviceId().ToString("000") + "\n");
 			var Details = Till.Shown<ReceiptDetailsWindow>();
 			Assert.Equal(Order, Till.Text(Details, "ReceiptNumber"));

@@ -134,17 +134,11 @@ public sealed class Device : IDisposable
 		Script.StandardInput.Flush();
 	}
 
-	/// <summary>Reads the device's report lines until one holds the text (the UI keeps running meanwhile).</summary>
-	public string WaitFor(string Start)
+	/// <summary>Reads the device's report lines until one starts with the text (the UI keeps running meanwhile).</summary>
+	public void WaitFor(string Start)
 	{
-		var Found = Task.Run(() =>
-		{
-			string? Line;
-			while ((Line = Script.StandardOutput.ReadLine()) != null && !Line.Contains(Start)) { }
-			return Line ?? "";
-		});
+		var Found = Task.Run(() => { string? Line; while ((Line = Script.StandardOutput.ReadLine()) != null && !Line.StartsWith(Start)) { } });
 		Till.Until(() => Found.IsCompleted, "the device to report " + Start);
-		return Found.Result;
 	}
 
 	/// <summary>The device goes silent (its line stays).</summary>
