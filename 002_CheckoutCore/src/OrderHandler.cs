@@ -646,7 +646,8 @@ namespace CheckoutCore
 
             foreach (OrdersRulesDiscountsDAO Discount in Rule.rule_discounts.Where(Discount => Discount.discount_deleted != "Y"))
             {
-                double Off = DiscountOn(Nett, Discount.discount_type, Discount.discount_value ?? 0);
+                // Rounded once, so the discount shown and the line's price agree.
+                double Off = Math.Round(DiscountOn(Nett, Discount.discount_type, Discount.discount_value ?? 0), D);
                 Nett -= Off;
                 Discount.discount_discount = Math.Round(Off * Factor, D);
                 Discount.discount_total = Math.Round((Discount.discount_discount ?? 0) * Amount, D);

@@ -234,7 +234,8 @@ namespace Frontoffice
 
         /// <summary>
         /// A finished receipt for a card payment made without a sale (the payment method's
-        /// manual transaction), of type EFTTRANSFER.
+        /// manual transaction), of type EFTTRANSFER. Returns the receipt as it stood before the
+        /// payment: the till gives back what the payment is over its remaining.
         /// </summary>
         public static OrdersDAO CreateManualTransactionReceipt(PaymentMethodsDAO Method, double Amount, EFTResponseDetails Details)
         {
@@ -242,13 +243,14 @@ namespace Frontoffice
             {
                 ReceiptsInfo Info = Read<ReceiptsInfo>(InfoName());
                 string Number = NewReceipt(Info);
+                OrdersDAO Unpaid = Read<OrdersDAO>(Number);
                 Receipt Transaction = new Receipt(Number);
                 Transaction.AddPayment(Method, Amount, null, true, Details, CurrentAccount);
                 OrdersDAO Order = Transaction.GetOrder();
                 Order.order_type = "EFTTRANSFER";
                 Write(Number, Order);
                 FinalizeReceipt(Number);
-                return Read<OrdersDAO>(Number);
+                return Unpaid;
             }
         }
 

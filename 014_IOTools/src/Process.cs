@@ -255,16 +255,6 @@ namespace IO_Tools {
 				((System.Diagnostics.Process)Sender).OutputDataReceived -= WriteAwaiter;
 			};
 
-			var HexWriteString = Convert.BytesToHexString(Buffer);
-			Subprocess.OutputDataReceived += WriteAwaiter;
-			Subprocess.StandardInput.WriteLine(HexWriteString);
-			Subprocess.StandardInput.Flush();
-			var Delivered = await WriteTaskCompletionSource.Task;
-			if (!Delivered) {
-				// Resends without limit for as long as the helper does not confirm.
-				return await WriteBuffer(Buffer, AwaitBytes, AwaitTimeout, TerminationByte);
-			}
-			if (AwaitBytes == 0) { return new byte[0]; }
 			var AwaitResponse = new byte[0];
 			var AwaitTaskCompletionSource = new TaskCompletionSource();
 
@@ -286,7 +276,20 @@ namespace IO_Tools {
 				AwaitTaskCompletionSource.TrySetResult();
 			};
 
-			Subprocess.OutputDataReceived += ResponseAwaiter;
+			// The device may answer before the helper prints its SEND line, so the answer is listened
+			// for before the write.
+			if (AwaitBytes != 0) { Subprocess.OutputDataReceived += ResponseAwaiter; }
+			var HexWriteString = Convert.BytesToHexString(Buffer);
+			Subprocess.OutputDataReceived += WriteAwaiter;
+			Subprocess.StandardInput.WriteLine(HexWriteString);
+			Subprocess.StandardInput.Flush();
+			var Delivered = await WriteTaskCompletionSource.Task;
+			if (!Delivered) {
+				Subprocess.OutputDataReceived -= ResponseAwaiter;
+				// Resends without limit for as long as the helper does not confirm.
+				return await WriteBuffer(Buffer, AwaitBytes, AwaitTimeout, TerminationByte);
+			}
+			if (AwaitBytes == 0) { return new byte[0]; }
 
 			// When the timeout fires, whatever has arrived so far is returned, which may be empty.
 			// A zero timeout cancels immediately.

@@ -77,7 +77,9 @@ namespace Platform
             Control Calendar = DatePickerPopup.Child;
             DatePickerPopup.Host?.SetChild(null);
             DatePickerPopup.Child = null;
-            NoneButton = new Button { Content = this.FindResource("CalendarDatePicker_None"), HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch };
+            // The button takes no focus: the text box losing it would close the popup before the
+            // click completes.
+            NoneButton = new Button { Content = this.FindResource("CalendarDatePicker_None"), HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch, Focusable = false };
             NoneButton.Click += SelectNoneDate;
             DatePickerPopup.Child = new StackPanel { Children = { Calendar, NoneButton } };
             DatePickerPopup.Host?.SetChild(DatePickerPopup.Child);

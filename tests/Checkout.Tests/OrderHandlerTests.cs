@@ -87,6 +87,11 @@ public class OrderHandlerTests
         Assert.Equal(15.00, Lines[2].rule_total);
         Receipt.RemoveOrderDiscount();
         Assert.Equal(2.60 + 1.17 + 15.00 + 3.90, Totals(Receipt).total_total!.Value, 2);
+
+        // 10 % of 4.75 is 0.475: the discount shown, the line's price and the total agree on 0.48.
+        var Open = Receipt.AddArticle(Articles.FetchArticle(8), 1, 0, [], [], 4.75);
+        Receipt.ManualDiscount(Open, 1, 1, "PERCENTAGE", 10);
+        Assert.Equal((0.48, 4.27, 0.48), (Open.rule_discounts.Single().discount_discount!.Value, Open.rule_nett!.Value, Open.rule_manualDiscounts!.Value));
     }
 
     [Fact]

@@ -122,6 +122,19 @@ public class HistoryAndReportTests
 			var Found = BackOffice.Rows<CheckoutCore.DAO.OrdersDAO[]>(Results);
 			Assert.Equal(Number, Found.Single().order_receiptNumber);
 
+			// The button under the calendar clears the date again.
+			var Picker = History.FindControl<Platform.CalendarDatePicker>("Timestamp")!;
+			Picker.GetVisualDescendants().OfType<TextBox>().First().Focus();
+			var Popup = Picker.GetVisualDescendants().OfType<Avalonia.Controls.Primitives.Popup>().First();
+			Till.Until(() => Popup.IsOpen && Popup.Child is StackPanel, "the calendar");
+			var None = ((StackPanel)Popup.Child!).Children.OfType<Button>().Single();
+			Till.Until(() => { AvaloniaHeadlessPlatform.ForceRenderTimerTick(); return None.Bounds.Width > 0; }, "the none button");
+			var Root = TopLevel.GetTopLevel(None)!;
+			var Point = None.TranslatePoint(new Point(None.Bounds.Width / 2, None.Bounds.Height / 2), Root)!.Value;
+			Root.MouseDown(Point, MouseButton.Left);
+			Root.MouseUp(Point, MouseButton.Left);
+			Till.Until(() => Picker.SelectedDate == null, "the cleared date");
+
 			// A customer no receipt has: nothing found.
 			History.FindControl<TextBox>("Customer")!.Text = "Claes";
 			Till.Click(History, "Search");
@@ -136,6 +149,11 @@ public class HistoryAndReportTests
 			var Details = Till.Shown<ReceiptDetailsWindow>();
 			Assert.Equal(Number, Till.Text(Details, "ReceiptNumber"));
 			Assert.Equal("Marie Peeters", Till.Text(Details, "Account"));
+			Till.Until(() =>
+			{
+				AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+				return Details.GetVisualDescendants().OfType<TextBlock>().Any(Block => Block.Name == "TotalAmount" && Block.Text == "€ 5,80" && Block.Bounds.Width > 0);
+			}, "the receipt's total shown");
 			Till.Click(Details, "CloseButton");
 			Till.Click(History, "Close");
 

@@ -36,7 +36,9 @@ public class CardPaymentTests
 			// Before a total, the card method takes a transaction of its own: a receipt of its own.
 			Paying(Main, "500", false);
 			Terminal.WaitFor("approved SALE 500");
-			Till.Click(Till.Shown<ReceiptFinishWindow>(), "CloseButton");
+			var Transfer = Till.Shown<ReceiptFinishWindow>();
+			Assert.Equal("€ 5,00", Till.Text(Transfer, "ReturnAmount"));
+			Till.Click(Transfer, "CloseButton");
 			Till.Until(() => Till.PlatformReceipts(Server).Any(Receipt => (string?)Receipt["order_type"] == "EFTTRANSFER"), "the transfer receipt");
 
 			Sale.Press(Main, "Croissant");

@@ -88,6 +88,7 @@ public class SettingsTests
 			Settings.DeviceDescription.Text = "Kassa toonbank";
 			Till.Click(Settings, "Save");
 			Till.Until(() => !Settings.IsVisible, "the saved settings");
+			Till.Until(() => !Main.GetVisualDescendants().OfType<Frontoffice.GUI.Theme.ThemeOverlay>().Any(Overlay => Overlay.IsVisible), "the closed manager layer");
 			Assert.Equal("Kassa toonbank", Platform.Settings.FetchSettings().DeviceDescription);
 			var Registered = JsonNode.Parse(File.ReadAllText(Path.Combine(Server.StateFolder, "devices.json")))!.AsObject().Single().Value!;
 			Assert.Equal("Kassa toonbank", (string?)Registered["description"]);

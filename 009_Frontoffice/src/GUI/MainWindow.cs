@@ -162,6 +162,12 @@ public class MainWindow: WindowHelper
         {
             Canvas.Children.Remove(Element);
         }
+
+        // An open layer closes too: its buttons are drawn again only when it is opened.
+        foreach (ThemeOverlay Overlay in Canvas.GetVisualDescendants().OfType<ThemeOverlay>())
+        {
+            Overlay.IsVisible = false;
+        }
     }
 
     /// <summary>
