@@ -34,17 +34,10 @@ namespace CheckoutCore.Hardware
 
 		public static async Task Start(List<HardwareDeviceObject> Devices)
 		{
-			// Devices are started one after another, each awaited before the next begins; a device
-			// that cannot be started (unknown driver or connection) does not keep the others off.
+			// Devices are started one after another, each awaited before the next begins.
 			foreach (HardwareDeviceObject Device in Devices)
 			{
-				try
-				{
-					await StartDevice (Device);
-				} catch (Exception Ex)
-				{
-					System.Console.WriteLine("{0} - Device {1} was not started: {2}", DateTime.Now, Device.DeviceId, Ex.Message);
-				}
+				await StartDevice (Device);
 			}
 		}
 
