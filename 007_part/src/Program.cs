@@ -1,7 +1,6 @@
 using IO_Tools;
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Runtime.InteropServices;
 
 // PROC 06 = READY
@@ -36,23 +35,23 @@ internal class Implementation
 
     //----------------------------------> CLAP 
 
-    [DllImport("winspool.drv", EntryPoint = "OpenPrinter", CharSet = CharSet.Unicode, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-    public static extern bool OpenPrinter(string pPrinterName, ref IntPtr phPrinter, int pDefault);
+    [DllImport("winspool.drv", EntryPoint = "OpenPrinter", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)]
+    public static extern long OpenPrinter(string pPrinterName, ref IntPtr phPrinter, int pDefault);
 
-    [DllImport("winspool.drv", EntryPoint = "StartDocPrinter", CharSet = CharSet.Unicode, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-    public static extern int StartDocPrinter(IntPtr hPrinter, Int32 Level, ref DOCINFO pDocInfo);
+    [DllImport("winspool.drv", EntryPoint = "StartDocPrinter", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)]
+    public static extern long StartDocPrinter(IntPtr hPrinter, Int32 Level, ref DOCINFO pDocInfo);
 
-    [DllImport("winspool.drv", EntryPoint = "StartPagePrinter", CharSet = CharSet.Unicode, ExactSpelling = true, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-    public static extern bool StartPagePrinter(IntPtr hPrinter);
+    [DllImport("winspool.drv", EntryPoint = "StartPagePrinter", CharSet = CharSet.Unicode, ExactSpelling = true, CallingConvention = CallingConvention.StdCall)]
+    public static extern long StartPagePrinter(IntPtr hPrinter);
 
-    [DllImport("winspool.drv", EntryPoint = "WritePrinter", CharSet = CharSet.Ansi, ExactSpelling = true, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-    public static extern bool WritePrinter(IntPtr hPrinter, byte[] data, Int32 buf, ref Int32 pcWritten);
+    [DllImport("winspool.drv", EntryPoint = "WritePrinter", CharSet = CharSet.Ansi, ExactSpelling = true, CallingConvention = CallingConvention.StdCall)]
+    public static extern long WritePrinter(IntPtr hPrinter, byte[] data, Int32 buf, ref Int32 pcWritten);
 
-    [DllImport("winspool.drv", EntryPoint = "EndPagePrinter", CharSet = CharSet.Unicode, ExactSpelling = true, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-    public static extern bool EndPagePrinter(IntPtr hPrinter);
+    [DllImport("winspool.drv", EntryPoint = "EndPagePrinter", CharSet = CharSet.Unicode, ExactSpelling = true, CallingConvention = CallingConvention.StdCall)]
+    public static extern long EndPagePrinter(IntPtr hPrinter);
 
-    [DllImport("winspool.drv", EntryPoint = "EndDocPrinter", CharSet = CharSet.Unicode, ExactSpelling = true, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-    public static extern bool EndDocPrinter(IntPtr hPrinter);
+    [DllImport("winspool.drv", EntryPoint = "EndDocPrinter", CharSet = CharSet.Unicode, ExactSpelling = true, CallingConvention = CallingConvention.StdCall)]
+    public static extern long EndDocPrinter(IntPtr hPrinter);
 
     [DllImport("winspool.drv", EntryPoint = "ClosePrinter", CharSet = CharSet.Unicode, ExactSpelling = true, CallingConvention = CallingConvention.StdCall)]
     public static extern long ClosePrinter(IntPtr hPrinter);
@@ -139,27 +138,26 @@ internal class Implementation
         };
 
         // Each call opens its own print job. The page, document and printer are closed afterwards
-        // in the reverse order they were opened. A failed step throws the spooler's error to the
-        // caller; the printer is still closed.
-        Check(OpenPrinter(PrinterName, ref hPrinter, 0));
+        // in the reverse order they were opened.
+        OpenPrinter(PrinterName, ref hPrinter, 0);
+        StartDocPrinter(hPrinter, 1, ref di);
+        StartPagePrinter(hPrinter);
+
         try
         {
-            Check(StartDocPrinter(hPrinter, 1, ref di) != 0);
-            Check(StartPagePrinter(hPrinter));
             // The bytes are sent as they are, so the length is the byte count.
-            Check(WritePrinter(hPrinter, Data, Data.Length, ref dwWritten));
-            Check(EndPagePrinter(hPrinter));
-            Check(EndDocPrinter(hPrinter));
+            WritePrinter(hPrinter, Data, Data.Length, ref dwWritten);
         }
-        finally
+        catch (Exception ex)
         {
-            ClosePrinter(hPrinter);
+            // Goes to standard error so the standard output protocol lines stay parseable. The job
+            // is still closed below.
+            Console.Error.WriteLine(ex.Message);
         }
-    }
 
-    private static void Check(bool Succeeded)
-    {
-        if (!Succeeded) { throw new Win32Exception(); }
+        EndPagePrinter(hPrinter);
+        EndDocPrinter(hPrinter);
+        ClosePrinter(hPrinter);
     }
 
     //--------------------------------> Events

@@ -6,7 +6,7 @@
  * The printers are the folders under the directory named by the environment variable
  * WINSPOOL_DIR. A document becomes one file job<NNNNNN> in its printer's folder holding exactly
  * the bytes written, and shows up there whole once EndDocPrinter closes it. Failures return
- * FALSE/0 and leave the reason in errno, which .NET reads as the last error.
+ * FALSE/0 and leave the reason in errno.
  */
 #include <dirent.h>
 #include <errno.h>

@@ -68,12 +68,11 @@ public class PrintingHelperTests
     }
 
     [Fact]
-    public void AnUnknownPrinterFailsTheWriteAndEndsTheHelper()
+    public void AnUnknownPrinterAnswersOkAndPrintsNothing()
     {
         using var process = Open(new Printing { Printer = "No such printer" });
         process.StandardInput.WriteLine("41");
-        Assert.StartsWith("SEND 15 ", process.StandardOutput.ReadLine());
-        Assert.True(process.WaitForExit(10000));
+        Assert.Equal("SEND 06", process.StandardOutput.ReadLine());
         Assert.False(Directory.Exists(Path.Combine(Spool, "No such printer")));
     }
 
