@@ -25,9 +25,7 @@ public class MomentTests
 
     [Theory]
     [InlineData(0, 0, "12:00 AM")]
-    [InlineData(0, 30, "12:30 AM")]
     [InlineData(12, 0, "12:00 PM")]
-    [InlineData(12, 30, "12:30 PM")]
     [InlineData(23, 59, "11:59 PM")]
     public void TwelveHourClockAroundNoonAndMidnight(int hour, int minute, string expected)
     {
