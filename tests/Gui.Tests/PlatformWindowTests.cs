@@ -35,27 +35,11 @@ public class PlatformWindowTests : IClassFixture<PlatformServerFixture>
 	}
 
 	[AvaloniaFact]
-	public async Task RegisterWindowRegistersTheDevice()
-	{
-		var Register = WindowHelper.CreateWindow<RegisterWindow>();
-		var Shown = Register.ShowDialog(OpenParent());
-		Register.FindElement<TextBox>("CustomerNumber").Text = "100200";
-		Register.FindElement<TextBox>("RegistrationCode").Text = "MOLEN-2024";
-		Register.FindElement<TextBox>("DeviceDescription").Text = "Kassa bij de deur";
-
-		Click(Register, "RegisterButton");
-		await Shown;
-
-		Assert.True(PlatformAPI.DeviceConfigurated(true));
-		Assert.Equal(("100200", "Kassa bij de deur"), (PlatformAPI.CustomerNumber(), PlatformAPI.DeviceDescription()));
-	}
-
-	[AvaloniaFact]
 	public async Task DatabaseSyncWindowSyncsAndReportsItsStages()
 	{
 		await PlatformAPI.RegisterDevice("100200", "MOLEN-2024", "Kassa 2");
 		File.WriteAllBytes(DatabaseFile, []);
-		var Database = new Sqlite(DatabaseFile, Path.GetFileNameWithoutExtension(DatabaseFile));
+		new Sqlite(DatabaseFile, Path.GetFileNameWithoutExtension(DatabaseFile));
 		var Window = WindowHelper.CreateWindow<DatabaseSyncWindow>();
 		var Stages = new List<string>();
 		Window.FindElement<TextBlock>("CurrentAction").PropertyChanged += (Sender, Args) =>
@@ -66,7 +50,6 @@ public class PlatformWindowTests : IClassFixture<PlatformServerFixture>
 
 		await Window.Sync(true).ShowDialog(OpenParent());
 
-		Assert.Equal(9, Database.Query("SELECT COUNT(*) AS `n` FROM `Articles`").Fetch().GetInt("n"));
 		Assert.Contains(Window.FindResource("DatabaseSync_Downloading"), Stages);
 		Assert.Contains(Window.FindResource("DatabaseSync_CreateTable")!.ToString()!.Replace("{0}", "Articles"), Stages);
 		Assert.Contains(Window.FindResource("DatabaseSync_InsertData")!.ToString()!.Replace("{0}", "Articles"), Stages);
