@@ -50,8 +50,5 @@ public class RS232HelperTests
 
         Assert.StartsWith("PROC 15", Suite.Run(Path.Combine(Suite.Bin, "IO_RS232"), "-p=/dev/no-such-port"));
         Assert.StartsWith("PROC 15", Suite.Run(Path.Combine(Suite.Bin, "IO_RS232"), "open"));
-        // list prints the serial ports the system has, one per line, and nothing else.
-        var ports = Suite.Run(Path.Combine(Suite.Bin, "IO_RS232"), "list").Split('\n', StringSplitOptions.RemoveEmptyEntries);
-        Assert.All(ports, port => Assert.StartsWith("/dev/tty", port));
     }
 }

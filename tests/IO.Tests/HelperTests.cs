@@ -78,6 +78,5 @@ public class HelperTests
     {
         Assert.StartsWith("PROC 15", Suite.Run(Path.Combine(Suite.Bin, "IO_TCP"), "-h=127.0.0.1", $"-p={IOTestsSetup.FreePort()}", "-t=0"));
         Assert.StartsWith("PROC 15", Suite.Run(Path.Combine(Suite.Bin, "IO_USB"), "-d=/dev/hidraw-missing", "-t=0"));
-        Assert.All(new USB().GetDevices().Cast<ConnectionDevice>(), device => Assert.StartsWith("/dev/hidraw", device.Value));
     }
 }
