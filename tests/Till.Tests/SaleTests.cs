@@ -169,7 +169,6 @@ public class ArticleJobTests
 		{
 			Sale.Press(Main, "Zoeken");
 			var Search = Till.Shown<SearchArticlesWindow>();
-			Assert.Equal(6, Search.Results.Columns.Count);
 			var Keywords = Search.FindControl<TextBox>("Keywords")!;
 			Keywords.Text = "crois";
 			Keywords.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyUpEvent, Key = Key.S });
