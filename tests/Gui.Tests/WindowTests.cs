@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Runtime.CompilerServices;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
@@ -10,10 +11,20 @@ using Platform.GUI;
 using Platform.GUI.Messages;
 using Xunit;
 
+// The windows run in the till's own application (App.axaml with all its includes), headless.
+[assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(Frontoffice.App))]
+
 namespace Gui.Tests;
 
 public class WindowTests
 {
+	[ModuleInitializer]
+	internal static void FreshConfigFolder()
+	{
+		// %APPDATA% (device registration, XAML overrides) lives in a fresh folder per run.
+		Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("gui-tests").FullName);
+	}
+
 	internal static WindowHelper OpenParent()
 	{
 		var Parent = new WindowHelper();

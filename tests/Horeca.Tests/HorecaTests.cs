@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
@@ -13,11 +14,24 @@ using Platform;
 using Platform.GUI.Messages;
 using Xunit;
 
+// The windows run in the till's own application (App.axaml with all its includes), headless.
+[assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(Frontoffice.App))]
+// The client's ports are fixed (UDP 6001 and 5091, TCP 5092): one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Horeca.Tests;
 
 /// <summary>The Horeca panel of the till's settings, driven through its windows as SettingsWindow opens them.</summary>
 public class HorecaTests(HorecaHostFixture Host, PlatformServerFixture Server) : IClassFixture<HorecaHostFixture>, IClassFixture<PlatformServerFixture>
 {
+	[ModuleInitializer]
+	internal static void FreshConfigFolder()
+	{
+		Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("horeca-tests").FullName);
+		// Discovery goes to the host stand-in on this machine, nowhere else.
+		Environment.SetEnvironmentVariable("UDP_BROADCAST_ADDRESS", "127.0.0.1");
+	}
+
 	/// <summary>As SettingsWindow.DiscoverHorecaHosts: a HostDiscoveryRequest, then the first HostDiscovery reply.</summary>
 	static async Task<HorecaHostDetails> Discover()
 	{
