@@ -4,7 +4,7 @@ namespace Platform;
 
 public class CurrentStateObject
 {
-	public int AccountId { get; set; }
+    public int AccountId { get; set; }
 }
 
 /// <summary>
@@ -13,20 +13,20 @@ public class CurrentStateObject
 /// </summary>
 public static class CurrentState
 {
-	static string StateFile()
-	{
-		return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), AppDomain.CurrentDomain.FriendlyName, "CurrentState.json");
-	}
+    static string StateFile()
+    {
+        return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), AppDomain.CurrentDomain.FriendlyName, "CurrentState.json");
+    }
 
-	public static CurrentStateObject FetchCurrentState()
-	{
-		return File.Exists(StateFile()) ? JsonConvert.DeserializeObject<CurrentStateObject>(File.ReadAllText(StateFile())) ?? new() : new();
-	}
+    public static CurrentStateObject FetchCurrentState()
+    {
+        return File.Exists(StateFile()) ? JsonConvert.DeserializeObject<CurrentStateObject>(File.ReadAllText(StateFile())) ?? new() : new();
+    }
 
-	public static void SetAccountId(int AccountId)
-	{
-		var State = FetchCurrentState();
-		State.AccountId = AccountId;
-		SafeFileWrite.SafeFileWrite.WriteAllText(StateFile(), JsonConvert.SerializeObject(State));
-	}
+    public static void SetAccountId(int AccountId)
+    {
+        var State = FetchCurrentState();
+        State.AccountId = AccountId;
+        SafeFileWrite.SafeFileWrite.WriteAllText(StateFile(), JsonConvert.SerializeObject(State));
+    }
 }
