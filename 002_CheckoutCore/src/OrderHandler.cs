@@ -19,9 +19,9 @@ namespace CheckoutCore
     {
         protected OrdersDAO Order { get; set; }
 
-        public OrderHandler(OrdersDAO order)
+        public OrderHandler(OrdersDAO Order)
         {
-            Order = order;
+            this.Order = Order;
         }
 
         // ------------------------------------------------------------------------------
