@@ -81,13 +81,16 @@ public class SettingsTests
 			DatabaseSync.IsSyncing = false;
 			Assert.True(Settings.IsVisible);
 
-			// The name is required; a new one is also the device's name at the platform.
+			// The name is required; a new one is also the device's name at the platform. Dark mode
+			// darkens the dialogs' cards as well, under their light text.
 			Settings.DeviceDescription.Text = "";
 			Till.Click(Settings, "Save");
 			BackOffice.Ok("Vul de naam van de kassa in.");
 			Settings.DeviceDescription.Text = "Kassa toonbank";
+			Choose(Combo(Settings, "DarkMode"), "ON");
 			Till.Click(Settings, "Save");
 			Till.Until(() => !Settings.IsVisible, "the saved settings");
+			Till.Until(() => ((Avalonia.Media.ISolidColorBrush)Main.FindResource("ThemeCardBrush")!).Color.R < 0x80, "dark cards in dark mode");
 			Assert.Equal("Kassa toonbank", Platform.Settings.FetchSettings().DeviceDescription);
 			var Registered = JsonNode.Parse(File.ReadAllText(Path.Combine(Server.StateFolder, "devices.json")))!.AsObject().Single().Value!;
 			Assert.Equal("Kassa toonbank", (string?)Registered["description"]);
