@@ -33,8 +33,8 @@ public class DriverTests
         var driver = await Started(new CD5220(), new RS232 { Port = pty.PosSide });
         try
         {
-            driver.Update("Kaas Gouda jong 100 gram", "Totaal  12.50");
-            display.WaitFor(line => line == "[Kaas Gouda jong 100 ][Totaal  12.50       ]");
+            driver.Update("Kaas Gouda jong 100 gram", "Totaal  € 12,50");
+            display.WaitFor(line => line == "[Kaas Gouda jong 100 ][Totaal  € 12,50     ]");
         }
         finally
         {

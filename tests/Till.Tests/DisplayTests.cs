@@ -62,7 +62,7 @@ public class DisplayTests
 			Till.Until(() => Display.CustomerDisplayState == CustomerDisplayStates.Receipt, "the receipt on the display");
 			var Lines = Display.FindControl<ThemeReceipt>("ReceiptLines")!;
 			Till.Until(() => Lines.GetVisualDescendants().OfType<DataGrid>().FirstOrDefault()?.ItemsSource?.Cast<ReceiptLine>().Any(Line => Line.rule_description == "Boerenbrood wit") == true, "the bread on the display");
-			Pole.WaitFor("[Boerenbro...");
+			Pole.WaitFor("[Boerenbro...  € 3,20][Subtotaal     € 3,20]");
 
 			Sale.Select(Main, "Boerenbrood wit");
 			var Image = Display.FindControl<Image>("ArticleImage")!;

@@ -1,16 +1,24 @@
+using System.Text;
 using IO_Drivers.Interfaces;
 using IO_Tools.ConnectionTypes;
 
 namespace IO_Drivers.CustomerDisplays;
 
 /// <summary>
-/// A two-line customer (pole) display speaking the CD5220 command set: ESC Q A and ESC Q B, then
-/// the text and CR, write the upper and the lower line. Field: LineWidth (characters per line,
-/// default 20).
+/// A two-line customer (pole) display speaking the CD5220 command set: ESC t 19 selects code page
+/// PC858 (with the euro sign), ESC Q A and ESC Q B, then the text and CR, write the upper and the
+/// lower line. Field: LineWidth (characters per line, default 20).
 /// </summary>
 public class CD5220 : Driver, ICustomerDisplay
 {
     private Task LastWrite = Task.CompletedTask;
+    private static readonly Encoding TextEncoding;
+
+    static CD5220()
+    {
+        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+        TextEncoding = Encoding.GetEncoding(858);
+    }
 
     public CD5220()
     {
@@ -39,8 +47,8 @@ public class CD5220 : Driver, ICustomerDisplay
     /// </summary>
     public void Update(string Line1, string Line2)
     {
-        var Data = Combine((byte)0x1B, (byte)0x51, (byte)0x41, Fit(Line1), (byte)0x0D,
-            (byte)0x1B, (byte)0x51, (byte)0x42, Fit(Line2), (byte)0x0D);
+        var Data = Combine((byte)0x1B, (byte)0x74, (byte)19, (byte)0x1B, (byte)0x51, (byte)0x41, TextEncoding.GetBytes(Fit(Line1)), (byte)0x0D,
+            (byte)0x1B, (byte)0x51, (byte)0x42, TextEncoding.GetBytes(Fit(Line2)), (byte)0x0D);
         LastWrite = LastWrite.ContinueWith(_ => WriteBuffer(Data)).Unwrap();
     }
 
