@@ -117,13 +117,13 @@ public class StickerTests
 			Stickers("Boerenbrood wit", "2");
 			Till.Until(() => File.Exists(Path.Combine(Spool, "Etiket", "job000002")), "two labels");
 			Assert.Equal(Job(1), Job(2));
-			Assert.Equal(["Boerenbrood wit", "3.2", "2680000000019", "\f"], Job(1).Split('\n'));
+			Assert.Equal(["Boerenbrood wit", "€ 3,20", "2680000000019", "\f"], Job(1).Split('\n'));
 
 			// The cheese by weight: 1250 g, the scale label code with the grams and that price.
 			Stickers("Kaas Gouda jong", "1250");
 			Till.Until(() => File.Exists(Path.Combine(Spool, "Etiket", "job000003")), "the cheese label");
 			Assert.Contains("2100010012500", Job(3));
-			Assert.StartsWith("Kaas Gouda jong\n18.625\n1.250kg x 14.90 p/kg", Job(3));
+			Assert.StartsWith("Kaas Gouda jong\n€ 18,62\n1.250kg x 14.90 p/kg", Job(3));
 			Till.Click(Search, "Cancel");
 		}
 		finally
