@@ -105,7 +105,10 @@ public static class InvoiceFunctions
 			var All = Invoices(Call);
 			var Year = "F" + DateTime.Now.Year;
 			var Count = All.Count(Other => ((string?)Other!["order_invoiceNumber"])?.StartsWith(Year + "-") == true);
-			var Amount = (double?)Receipt["order_totals"]?["total_payRounded"] ?? (double?)Receipt["order_totals"]?["total_pay"] ?? 0;
+			// What the receipt came to: its total, cash-rounded only by the payment that settled it
+			// with a rounding method (payment_rounded).
+			var Rounded = (Receipt["order_payments"] as JsonArray ?? new JsonArray()).OfType<JsonObject>().Where(Payment => (string?)Payment["payment_success"] != "N").Sum(Payment => (double?)Payment["payment_rounded"] ?? 0);
+			var Amount = Math.Round(((double?)Receipt["order_totals"]?["total_pay"] ?? 0) + Rounded, 2);
 			Receipt["order_invoiceNumber"] = $"{Year}-{Count + 1:0000}";
 			Receipt["order_invoiceDate"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
 			Receipt["order_invoiceAmount"] = Amount;

@@ -103,11 +103,13 @@ public class FinishScreenTests
 		try
 		{
 			Till.Until(() => CheckoutCore.Hardware.Connections.GetProcessState("printer.py") == IO_Tools.SubprocessState.Started, "the printer");
+			// A croissant and milk with its deposit, 2,69 paid by card: the invoice is not cash-rounded.
 			Sale.Press(Main, "Croissant");
+			Till.Type(Main, "5412345000099\n");
 			Sale.Press(Main, "Totaal");
-			Till.Type(Main, "130");
+			Till.Type(Main, "269");
 			var Order = Sale.Order().order_receiptNumber;
-			Sale.Press(Main, "Contant");
+			Sale.Press(Main, "Bancontact");
 			var Finish = Till.Shown<ReceiptFinishWindow>();
 			Printer.WaitFor("|    1 Croissant");
 			Till.Click(Finish, "PrintReceipt");
@@ -123,6 +125,7 @@ public class FinishScreenTests
 			var Invoice = File.ReadAllText(Directory.GetFiles(Office)[0], System.Text.Encoding.Latin1);
 			Assert.StartsWith("%PDF", Invoice);
 			Assert.Contains("Brasserie Het Pleintje", Invoice);
+			Assert.Contains("Totaal 2.69", Invoice);
 
 			Till.Click(Finish, "MailInvoiceButton");
 			var Address = Till.Shown<MailAddressWindow>();
