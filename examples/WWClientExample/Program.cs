@@ -13,8 +13,7 @@ Console.WriteLine("AddTerminal " + Port + ": " + Client.AddTerminal(Port, "Examp
 // The terminal connects in to the port the service listens on; wait until the service lists it.
 string Terminal = null;
 for (int i = 0; i < 60 && Terminal == null; i++, Thread.Sleep(500))
-    Terminal = Client.GetTerminalList().Split('\n').Select(l => l.Trim().Split('*'))
-        .FirstOrDefault(p => p.Length == 2 && p[1] == "Example")?[0];
+    Terminal = Client.GetTerminalInfo().FirstOrDefault(t => t.Port == Port && !string.IsNullOrEmpty(t.Terminal))?.Terminal;
 if (Terminal == null)
 {
     Console.WriteLine("No terminal connected on port " + Port);
