@@ -1,5 +1,5 @@
-using System.Text;
 using IO_Drivers.Interfaces;
+using IO_Drivers.ReceiptPrinters;
 using IO_Tools.ConnectionTypes;
 
 namespace IO_Drivers.CustomerDisplays;
@@ -12,13 +12,6 @@ namespace IO_Drivers.CustomerDisplays;
 public class CD5220 : Driver, ICustomerDisplay
 {
     private Task LastWrite = Task.CompletedTask;
-    private static readonly Encoding TextEncoding;
-
-    static CD5220()
-    {
-        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-        TextEncoding = Encoding.GetEncoding(858);
-    }
 
     public CD5220()
     {
@@ -47,8 +40,8 @@ public class CD5220 : Driver, ICustomerDisplay
     /// </summary>
     public void Update(string Line1, string Line2)
     {
-        var Data = Combine((byte)0x1B, (byte)0x74, (byte)19, (byte)0x1B, (byte)0x51, (byte)0x41, TextEncoding.GetBytes(Fit(Line1)), (byte)0x0D,
-            (byte)0x1B, (byte)0x51, (byte)0x42, TextEncoding.GetBytes(Fit(Line2)), (byte)0x0D);
+        var Data = Combine((byte)0x1B, (byte)0x74, (byte)19, (byte)0x1B, (byte)0x51, (byte)0x41, EscPos.TextEncoding.GetBytes(Fit(Line1)), (byte)0x0D,
+            (byte)0x1B, (byte)0x51, (byte)0x42, EscPos.TextEncoding.GetBytes(Fit(Line2)), (byte)0x0D);
         LastWrite = LastWrite.ContinueWith(_ => WriteBuffer(Data)).Unwrap();
     }
 

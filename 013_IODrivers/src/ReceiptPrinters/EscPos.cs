@@ -17,7 +17,8 @@ public class EscPos : Driver, IReceiptPrinter, ICashDrawer
     private int Width = 1;
     private int Height = 1;
     private bool ListenToDrawer;
-    private static readonly Encoding TextEncoding;
+    /// <summary>Code page PC858 (ESC t 19), which the line display (CD5220) uses as well.</summary>
+    internal static readonly Encoding TextEncoding;
 
     static EscPos()
     {
