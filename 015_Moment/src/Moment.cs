@@ -7,6 +7,7 @@ namespace Moment {
     public class Moment {
         static Locale CurrentLocale = new Locale();
         private DateTime DateTime;
+        private bool Valid = true;
 
         private string ReplaceShortCuts(string Format) {
             // Longer shortcuts are replaced first; doing "L" before "LL" would turn "LL" into two
@@ -50,51 +51,53 @@ namespace Moment {
         /// <param name="PhpDate"></param>
         /// <returns></returns>
         public static string ConvertPhpDateToMoment(string PhpDate) {
-            //Day
-            PhpDate = PhpDate.Replace("d", "DD"); //Day of month with leading 0
-            PhpDate = PhpDate.Replace("D", "ddd");//Day name
-            PhpDate = PhpDate.Replace("j", "D");  //Day of month without leading 0
-            PhpDate = PhpDate.Replace("l", "dddd");//Day name full
-            PhpDate = PhpDate.Replace("N", "E");  //Day of week
-            PhpDate = PhpDate.Replace("S", "o");  //English ordinal suffix
-            PhpDate = PhpDate.Replace("w", "e");  //Day of week
-            PhpDate = PhpDate.Replace("z", "DDD"); //Day of year
-            PhpDate = PhpDate.Replace("W", "W");  //Week of year
-            //Month
-            PhpDate = PhpDate.Replace("F", "MMMM");//Month name full
-            PhpDate = PhpDate.Replace("m", "MM"); //Month leading 0
-            PhpDate = PhpDate.Replace("M", "MMM");//Month name
-            PhpDate = PhpDate.Replace("n", "M");  //Month no leading 0
-            PhpDate = PhpDate.Replace("t", "");   //Amount of days in month
-            //Year
-            PhpDate = PhpDate.Replace("L", "");   //Leap year
-            PhpDate = PhpDate.Replace("o", "YYYY");//ISO-8601 Year
-            PhpDate = PhpDate.Replace("Y", "YYYY");//4-Digit year
-            PhpDate = PhpDate.Replace("y", "YY"); //2-Digit year
-            //AM/PM
-            PhpDate = PhpDate.Replace("a", "a");  //am/pm
-            PhpDate = PhpDate.Replace("A", "A");  //AM/PM
-            //Time
-            PhpDate = PhpDate.Replace("B", "");   //Swatch time
-            PhpDate = PhpDate.Replace("g", "h");  //12-hour format no leading 0
-            PhpDate = PhpDate.Replace("G", "H");  //24-hour format no leading 0
-            PhpDate = PhpDate.Replace("h", "hh"); //12-hour format with leading 0
-            PhpDate = PhpDate.Replace("H", "HH"); //24-hour format with leading 0
-            PhpDate = PhpDate.Replace("i", "mm"); //Minutes leading 0
-            PhpDate = PhpDate.Replace("s", "ss"); //Seconds leading 0
-            PhpDate = PhpDate.Replace("u", "SSS");//Microseconds
-            PhpDate = PhpDate.Replace("e", "zz"); //Timezone identifier
-            PhpDate = PhpDate.Replace("I", "");   //Daylight savings time
-            PhpDate = PhpDate.Replace("O", "");   //Difference to GMT
-            PhpDate = PhpDate.Replace("P", "");   //Difference to GMT with colons
-            PhpDate = PhpDate.Replace("T", "");   //Timezone abbreviation
-            PhpDate = PhpDate.Replace("Z", "");   //Timezone offset in seconds
-            //Full dates
-            PhpDate = PhpDate.Replace("c", "");   //ISO-8601
-            PhpDate = PhpDate.Replace("r", "");   //RFC 2822
-            PhpDate = PhpDate.Replace("U", "X");   //UNIX
-
-            return PhpDate;
+            // Each PHP letter is converted once, so no later mapping rewrites an earlier output.
+            return string.Concat(PhpDate.Select(Letter => Letter switch {
+                //Day
+                'd' => "DD", //Day of month with leading 0
+                'D' => "ddd", //Day name
+                'j' => "D", //Day of month without leading 0
+                'l' => "dddd", //Day name full
+                'N' => "E", //Day of week
+                'S' => "o", //English ordinal suffix
+                'w' => "e", //Day of week
+                'z' => "DDD", //Day of year
+                'W' => "W", //Week of year
+                //Month
+                'F' => "MMMM", //Month name full
+                'm' => "MM", //Month leading 0
+                'M' => "MMM", //Month name
+                'n' => "M", //Month no leading 0
+                't' => "", //Amount of days in month
+                //Year
+                'L' => "", //Leap year
+                'o' => "YYYY", //ISO-8601 Year
+                'Y' => "YYYY", //4-Digit year
+                'y' => "YY", //2-Digit year
+                //AM/PM
+                'a' => "a", //am/pm
+                'A' => "A", //AM/PM
+                //Time
+                'B' => "", //Swatch time
+                'g' => "h", //12-hour format no leading 0
+                'G' => "H", //24-hour format no leading 0
+                'h' => "hh", //12-hour format with leading 0
+                'H' => "HH", //24-hour format with leading 0
+                'i' => "mm", //Minutes leading 0
+                's' => "ss", //Seconds leading 0
+                'u' => "SSS", //Microseconds
+                'e' => "zz", //Timezone identifier
+                'I' => "", //Daylight savings time
+                'O' => "", //Difference to GMT
+                'P' => "", //Difference to GMT with colons
+                'T' => "", //Timezone abbreviation
+                'Z' => "", //Timezone offset in seconds
+                //Full dates
+                'c' => "", //ISO-8601
+                'r' => "", //RFC 2822
+                'U' => "X", //UNIX
+                _ => Letter.ToString()
+            }));
         }
 
         /// <summary>
@@ -215,18 +218,21 @@ namespace Moment {
                 //AM/PM
                 Parse(ref Format, Timestamp, "A", (Value) => {
                     // Runs after all hour tokens so Hour already holds the 12-hour value; 3 PM
-                    // becomes 15, while 12 AM stays 12.
-                    Hour += Value.Equals("PM") && Hour < 12 ? 12 : 0;
+                    // becomes 15, and 12 AM becomes 0.
+                    Hour = Hour % 12 + (Value.Equals("PM") ? 12 : 0);
                 });
 
                 Parse(ref Format, Timestamp, "a", (Value) => {
-                    Hour += Value.Equals("pm") && Hour < 12 ? 12 : 0;
+                    Hour = Hour % 12 + (Value.Equals("pm") ? 12 : 0);
                 });
                 //AM/PM
 
                 DateTime = new DateTime(Year, Month, Day, Hour, Minute, Second);
             } catch (Exception) {
+                // A timestamp that does not match the format still gives now, as before, and
+                // IsValid tells the caller that parsing failed.
                 DateTime = DateTime.Now;
+                Valid = false;
             }
         }
 
@@ -240,17 +246,34 @@ namespace Moment {
                     break;
                 }
 
-                // The value is read from Timestamp at the same offset where the token sits in
-                // Format, so fixed-width tokens and literal separators must line up character by
-                // character; a short Timestamp throws here and the constructor falls back to now.
-                string Extracted = Timestamp.Substring(Position, Part.Length);
+                // Literal characters of Format stand for themselves in Timestamp, and each run of
+                // letters before the token stands for one value there (digits, then letters),
+                // whatever its length: "D MMMM" reads "21 December" and "Do" reads "21st". A token
+                // inside a longer run of letters ("YYYYMMDD") is read at its own width. A short
+                // Timestamp throws here and the constructor falls back to now.
+                int Offset = 0;
+                for (int Index = 0; Index < Position; ) {
+                    int RunEnd = Index;
+                    while (RunEnd < Format.Length && char.IsLetter(Format[RunEnd])) RunEnd++;
+                    if (RunEnd == Index) { Index++; Offset++; continue; }
+                    if (RunEnd > Position) { Offset += Position - Index; break; }
+                    Offset = ValueEnd(Timestamp, Offset);
+                    Index = RunEnd;
+                }
+                bool OwnRun = (Position == 0 || !char.IsLetter(Format[Position - 1])) && (Position + Part.Length == Format.Length || !char.IsLetter(Format[Position + Part.Length]));
+                string Extracted = Timestamp.Substring(Offset, OwnRun ? ValueEnd(Timestamp, Offset) - Offset : Part.Length);
 
                 // The matched token is overwritten with X of equal length so later, shorter tokens
-                // (YY after YYYY, M after MM) cannot match the same span, and offsets of the rest
-                // of Format stay aligned with Timestamp.
+                // (YY after YYYY, M after MM) cannot match the same span.
                 Format = Format.Substring(0, Position) + new string('X', Part.Length) + Format.Substring(Position + Part.Length);
                 Callback(Extracted);
             }
+        }
+
+        private static int ValueEnd(string Timestamp, int Start) {
+            while (Start < Timestamp.Length && char.IsDigit(Timestamp[Start])) Start++;
+            while (Start < Timestamp.Length && char.IsLetter(Timestamp[Start])) Start++;
+            return Start;
         }
 
         /// <summary>
@@ -359,6 +382,13 @@ namespace Moment {
         }
 
         /// <summary>
+        /// False when the timestamp given to the constructor did not match its format
+        /// </summary>
+        public bool IsValid() {
+            return Valid;
+        }
+
+        /// <summary>
         /// Conversions
         /// </summary>
         /// <returns></returns>
@@ -371,8 +401,8 @@ namespace Moment {
 
             //Years
             Replace(ref Format, "YYYY", DateTime.Year, 4);
-            // Years before 2000 give a negative value, e.g. 1999 gives "-1".
-            Replace(ref Format, "YY", DateTime.Year - 2000, 2);
+            // The last two digits of the year, e.g. 1999 gives "99".
+            Replace(ref Format, "YY", DateTime.Year % 100, 2);
             Replace(ref Format, "Y", DateTime.Year, 4);
             Replace(ref Format, "y", DateTime.Year, 4);
 

@@ -32,4 +32,24 @@ public class MomentTests
         var date = new Moment.Moment(new DateTime(2026, 1, 1, hour, minute, 0));
         Assert.Equal(expected, date.ToString("hh:mm A"));
     }
+
+    [Theory]
+    [InlineData("21st December 2026 9:05 pm", "Do MMMM YYYY h:mm a", "2026-12-21 21:05")]
+    [InlineData("5 March 2026 12:30 AM", "D MMMM YYYY hh:mm A", "2026-03-05 00:30")]
+    [InlineData("2026-3-24 12:30 PM", "YYYY-M-DD h:mm A", "2026-03-24 12:30")]
+    public void ParsesNamesOrdinalsAndShortTokens(string timestamp, string format, string expected)
+    {
+        var parsed = new Moment.Moment(timestamp, format);
+        Assert.True(parsed.IsValid());
+        Assert.Equal(expected, parsed.GetDateTime().ToString("yyyy-MM-dd HH:mm"));
+    }
+
+    [Fact]
+    public void ParseFailureIsToldAndTwoDigitYearsAndPhpFormatsConvert()
+    {
+        Assert.False(new Moment.Moment("24-12", "YYYY-MM-DD").IsValid());
+        Assert.Equal("99 05", new Moment.Moment(new DateTime(1999, 1, 1)).ToString("YY") + " " + new Moment.Moment(new DateTime(2105, 1, 1)).ToString("YY"));
+        Assert.Equal("DD-MM-YYYY HH:mm:ss", Moment.Moment.ConvertPhpDateToMoment("d-m-Y H:i:s"));
+        Assert.Equal("dddd Do MMMM YYYY", Moment.Moment.ConvertPhpDateToMoment("l jS F Y"));
+    }
 }
