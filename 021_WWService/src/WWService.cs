@@ -81,16 +81,16 @@ namespace WWService
                     ((BasicHttpBinding)Binding).MessageEncoding = WSMessageEncoding.Text;
 
                     ServiceMetadataBehavior ServMetaBehaviour = serviceHost.Description.Behaviors.Find<ServiceMetadataBehavior>();
+                    // A behavior the config file already gave is used as it is; only a new one is added.
                     if (ServMetaBehaviour == null)
                     {
                         ServMetaBehaviour = new ServiceMetadataBehavior();
+                        serviceHost.Description.Behaviors.Add(ServMetaBehaviour);
                     }
 
                     // HttpGetEnabled publishes the service metadata by HTTP GET on the base
                     // address.
                     ServMetaBehaviour.HttpGetEnabled = true;
-
-                    serviceHost.Description.Behaviors.Add(ServMetaBehaviour);
 
                     serviceHost.AddServiceEndpoint("IMetadataExchange", MetadataExchangeBindings.CreateMexHttpBinding(),"mex");
                     serviceHost.AddServiceEndpoint(typeof(IWWWCF), Binding, ServiceBaseAdress);
