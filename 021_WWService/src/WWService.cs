@@ -284,6 +284,14 @@ namespace WWService
 
             string listFile = Program.InstallDir + @"port.list";
 
+            // Until the terminal loader has run (a start that failed before it), TerminalList does
+            // not hold the saved terminals, so the port list is kept as it is.
+            if (ThreadProcess == null)
+            {
+                WriteInfoLog("Service Closed\n Port list kept in " + listFile, 1);
+                return;
+            }
+
             if (File.Exists(listFile))
             {
                 File.Delete(listFile);

@@ -14,12 +14,13 @@ public class WWServiceTests
         public readonly string Folder, EventLog;
         Process process;
 
-        public Service()
+        public Service(string portList = null)
         {
             Folder = Directory.CreateTempSubdirectory("wwservice-").FullName;
             EventLog = Path.Combine(Folder, "eventlog");
             foreach (var file in Directory.GetFiles(Path.Combine(Suite.Bin, "WWService")).Where(f => f.EndsWith(".exe") || f.EndsWith(".dll")))
                 File.Copy(file, Path.Combine(Folder, Path.GetFileName(file)));
+            if (portList != null) File.WriteAllText(Path.Combine(Folder, "port.list"), portList);
             Start();
         }
 
@@ -128,5 +129,19 @@ public class WWServiceTests
         service.Start();
         Assert.Equal([port1 + "*Till 1", port2 + "*Till 2"], Connect().GetPortListened());
         Assert.True(service.Stop());
+    }
+
+    [Fact]
+    public void AStartThatFailsKeepsThePortList()
+    {
+        var blocker = new TcpListener(IPAddress.Any, 6127);
+        blocker.Start();
+        try
+        {
+            using var service = new Service("4001*Counter 2\n");
+            Assert.True(Eventually(() => Directory.Exists(service.EventLog) && Directory.GetFiles(service.EventLog, "*.log", SearchOption.AllDirectories).Any(f => File.ReadAllText(f).Contains("Service Closed")), closed => closed), "the failed start closed the service");
+            Assert.Equal("4001*Counter 2\n", File.ReadAllText(Path.Combine(service.Folder, "port.list")));
+        }
+        finally { blocker.Stop(); }
     }
 }
