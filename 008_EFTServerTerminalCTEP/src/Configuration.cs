@@ -30,11 +30,12 @@ namespace EFTServer.Terminal.CTEP
 
     public bool Equals(Configuration other)
     {
-      // Equality checks the base settings, RequestId and only the number of acquirer ids, with a
-      // null list counted as zero.
+      // Equality checks the base settings, RequestId, DeviceLogging and only the number of
+      // acquirer ids, with a null list counted as zero, as GetHashCode does.
       return base.Equals(other) &&
         (other != null) &&
         RequestId.Equals(other.RequestId) &&
+        DeviceLogging.Equals(other.DeviceLogging) &&
         ((AcquirerIds?.Count ?? 0).Equals(other.AcquirerIds?.Count ?? 0));
     }
 
