@@ -7,7 +7,6 @@ namespace Moment {
     public class Moment {
         static Locale CurrentLocale = new Locale();
         private DateTime DateTime;
-        private bool Valid = true;
 
         private string ReplaceShortCuts(string Format) {
             // Longer shortcuts are replaced first; doing "L" before "LL" would turn "LL" into two
@@ -229,10 +228,7 @@ namespace Moment {
 
                 DateTime = new DateTime(Year, Month, Day, Hour, Minute, Second);
             } catch (Exception) {
-                // A timestamp that does not match the format still gives now, as before, and
-                // IsValid tells the caller that parsing failed.
                 DateTime = DateTime.Now;
-                Valid = false;
             }
         }
 
@@ -379,13 +375,6 @@ namespace Moment {
         /// <returns></returns>
         public TimeSpan Diff(Moment OtherDateTime) {
             return GetDateTime() - OtherDateTime.GetDateTime();
-        }
-
-        /// <summary>
-        /// False when the timestamp given to the constructor did not match its format
-        /// </summary>
-        public bool IsValid() {
-            return Valid;
         }
 
         /// <summary>

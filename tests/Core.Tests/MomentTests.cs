@@ -40,14 +40,12 @@ public class MomentTests
     public void ParsesNamesOrdinalsAndShortTokens(string timestamp, string format, string expected)
     {
         var parsed = new Moment.Moment(timestamp, format);
-        Assert.True(parsed.IsValid());
         Assert.Equal(expected, parsed.GetDateTime().ToString("yyyy-MM-dd HH:mm"));
     }
 
     [Fact]
-    public void ParseFailureIsToldAndTwoDigitYearsAndPhpFormatsConvert()
+    public void TwoDigitYearsAndPhpFormatsConvert()
     {
-        Assert.False(new Moment.Moment("24-12", "YYYY-MM-DD").IsValid());
         Assert.Equal("99 05", new Moment.Moment(new DateTime(1999, 1, 1)).ToString("YY") + " " + new Moment.Moment(new DateTime(2105, 1, 1)).ToString("YY"));
         Assert.Equal("DD-MM-YYYY HH:mm:ss", Moment.Moment.ConvertPhpDateToMoment("d-m-Y H:i:s"));
         Assert.Equal("dddd Do MMMM YYYY", Moment.Moment.ConvertPhpDateToMoment("l jS F Y"));
