@@ -1,8 +1,10 @@
+using System.Runtime.CompilerServices;
 using System.Text;
 using CheckoutCore.DAO;
 using CheckoutCore.DataHandlers;
 using CheckoutCore.Hardware;
 using CheckoutCore.Hardware.Implementations;
+using IO_Drivers;
 using IO_Drivers.Interfaces;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -64,5 +66,58 @@ public class ReceiptPrintTests(SeedDatabase Seed)
             Connections.Stop();
         }
         Assert.Empty(CashDrawers.FetchCashDrawers());
+    }
+
+    /// <summary>Keeps each printer call: text as it is, any other call as {Name:Value}.</summary>
+    class CallPrinter : IReceiptPrinter
+    {
+        public readonly StringBuilder Out = new();
+        void Call(object? Value = null, [CallerMemberName] string Name = "") => Out.Append($"{{{Name}:{Value}}}");
+        public void Reset() => Call();
+        public void Logo() => Call();
+        public void UploadLogo(string Path) { }
+        public void Font(ReceiptFont Font) => Call(Font);
+        public int GetLineWidth(ReceiptFont Font) => Font == ReceiptFont.FONT_A ? 12 : 16;
+        public void Align(ReceiptTextAlign Align) => Call(Align);
+        public void Bold(bool Enable) => Call(Enable);
+        public void Underline(bool Enable) => Call(Enable);
+        public void Italic(bool Enable) => Call(Enable);
+        public void Inverse(bool Enable) => Call(Enable);
+        public void Color(ReceiptColor Color) => Call(Color);
+        public void CharWidth(int Width) => Call(Width);
+        public void CharHeight(int Height) => Call(Height);
+        public void Barcode(BarcodeType Type, string Code, int Width, int Height) => Call(Code);
+        public void Image(string Path, int Width, int Height) => Call(Path);
+        public void Cut() => Call();
+        public void Text(string Text) => Out.Append(Text);
+        public void Write() { }
+    }
+
+    /// <summary>The seed's receipt document with other markup.</summary>
+    class Layout : ReceiptParser
+    {
+        public Layout(string Xml, IReceiptPrinter Printer) : base(1, Printer) => Document.document_xml = Xml;
+    }
+
+    static string Print(string Xml, object Data)
+    {
+        var Printer = new CallPrinter();
+        new Layout(Xml, Printer).Parse(new Dataset(JObject.FromObject(Data)));
+        return Printer.Out.ToString();
+    }
+
+    [Fact]
+    public void EveryTopLevelNodeOfALayoutIsPrinted()
+    {
+        var Out = Print("<text>A {{ n }}</text><ds-if statement=\"n &gt; 1\"><text>B</text></ds-if><text>C</text>", new { n = 2 });
+        Assert.Equal("{Reset:}A 2\nB\nC\n", Out);
+    }
+
+    [Fact]
+    public void InlineStylesEndWithTheirNodeAndCellsKeepTheLineFont()
+    {
+        var Out = Print("<text>[b][dw]Total</text><text>Next</text><line font=\"b\"><cell width=\"auto\">Cell</cell></line>", new { });
+        Assert.Contains("Total\n{Bold:False}{CharWidth:1}Next\n", Out);
+        Assert.EndsWith("{Font:FONT_B}Cell            \n", Out);
     }
 }

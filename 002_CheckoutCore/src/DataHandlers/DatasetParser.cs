@@ -24,9 +24,9 @@ namespace CheckoutCore.DataHandlers
             // top-level nodes still loads. Any '&' not already starting an entity like "&amp;" or
             // "&#38;" is escaped first, otherwise LoadXml would throw on bare ampersands.
             Document.LoadXml("<xml>" + new Regex("&(?![a-zA-Z]{2,6};|#[0-9]{2,4};)").Replace(this.Document.document_xml, "&amp;") + "</xml>");
-            // Parsing starts at the first child of the synthetic root, so only nodes inside that
-            // first child are visited.
-            ParseChildNodes(Document.DocumentElement.FirstChild);
+            // Parsing starts at the synthetic root, so every top-level node is visited like a
+            // nested one.
+            ParseChildNodes(Document.DocumentElement);
         }
 
         private void ParseChildNodes(XmlNode Node)

@@ -174,50 +174,65 @@ namespace CheckoutCore.DataHandlers
                             if (MatchIndex < Matches.Count)
                             {
                                 // Unknown tags such as one with extra text inside the brackets do
-                                // nothing.
+                                // nothing. The cached state follows each tag, so the next node
+                                // sends what it needs.
                                 switch(Matches[MatchIndex].Value.ToLower())
                                 {
                                     case "[b]":
                                         Printer.Bold(true);
+                                        CurrentBold = true;
                                         break;
                                     case "[/b]":
                                         Printer.Bold(false);
+                                        CurrentBold = false;
                                         break;
                                     case "[i]":
                                         Printer.Italic(true);
+                                        CurrentItalic = true;
                                         break;
                                     case "[/i]":
                                         Printer.Italic(false);
+                                        CurrentItalic = false;
                                         break;
                                     case "[u]":
                                         Printer.Underline(true);
+                                        CurrentUnderLine = true;
                                         break;
                                     case "[/u]":
                                         Printer.Underline(false);
+                                        CurrentUnderLine = false;
                                         break;
                                     case "[r]":
                                         Printer.Inverse(true);
+                                        CurrentInverse = true;
                                         break;
                                     case "[/r]":
                                         Printer.Inverse(false);
+                                        CurrentInverse = false;
                                         break;
                                     case "[dw]":
                                         Printer.CharWidth(2);
+                                        CurrentCharWidth = 2;
                                         break;
                                     case "[/dw]":
                                         Printer.CharWidth(1);
+                                        CurrentCharWidth = 1;
                                         break;
                                     case "[dh]":
                                         Printer.CharHeight(2);
+                                        CurrentCharHeight = 2;
                                         break;
                                     case "[/dh]":
                                         Printer.CharHeight(1);
+                                        CurrentCharHeight = 1;
                                         break;
                                     case "[red]":
                                         Printer.Color(ReceiptColor.RED);
+                                        CurrentColor = ReceiptColor.RED;
                                         break;
                                     case "[/red]":
                                         Printer.Color(ReceiptColor.BLACK);
+                                        CurrentColor = ReceiptColor.BLACK;
                                         break;
                                 }
                             }
@@ -260,11 +275,11 @@ namespace CheckoutCore.DataHandlers
 
         /// <summary>
         /// Cell is true inside a line, where alignment is done by padding, so the printer alignment
-        /// is left alone.
+        /// is left alone, and a cell without a font keeps the line's font its width was measured in.
         /// </summary>
         private void HandleDisplay(XmlNode Node, bool Cell)
         {
-            HandleFont(Node, ReceiptFont.FONT_A);
+            HandleFont(Node, Cell ? FetchFontFromAttribute(Node.ParentNode) : ReceiptFont.FONT_A);
             if (!Cell)
             {
                 HandleAlign(Node, ReceiptTextAlign.LEFT);
