@@ -48,7 +48,7 @@ namespace CheckoutCore {
 				this.ForceSequential();
 				if (this.Sequential) {
 					int Index = this.SequentialIndex;
-					if (Index < ((JArray)this.Data).Count) {
+					if (Index + 1 < ((JArray)this.Data).Count) {
 						this.SequentialIndex++;
 						return true;
 					}
@@ -150,23 +150,23 @@ namespace CheckoutCore {
 					// element 0.
 					if (this.ActiveRepeatLoops[Variable].Data.Count > this.ActiveRepeatLoops[Variable].Index + 1) {
 						this.ActiveRepeatLoops[Variable].Index++; // Increment
-						// Writes the current element into the dataset under the loop variable, so
-						// paths like "item.name" resolve against it.
-						this.Data[Variable] = this.ActiveRepeatLoops[Variable].Data[this.ActiveRepeatLoops[Variable].Index]; // Set sub-dataset component
-						if(this.Data[Variable].GetType() == typeof(JObject)) { // Set meta properties for JSON Object loops
+						// Writes the current element into the current record under the loop
+						// variable, so paths like "item.name" resolve against it.
+						this.GetUsableData()[Variable] = this.ActiveRepeatLoops[Variable].Data[this.ActiveRepeatLoops[Variable].Index]; // Set sub-dataset component
+						if(this.GetUsableData()[Variable].GetType() == typeof(JObject)) { // Set meta properties for JSON Object loops
 							// The meta values are 1-based: the first element gets __index 1, __odd
 							// "Y" and __even "N".
 							bool Odd = ((this.ActiveRepeatLoops[Variable].Index + 1) % 2) != 0;
-							this.Data[Variable]["__index"] = this.ActiveRepeatLoops[Variable].Index + 1;
-							this.Data[Variable]["__odd"] = Odd ? "Y" : "N";
-							this.Data[Variable]["__even"] = !Odd ? "Y" : "N";
+							this.GetUsableData()[Variable]["__index"] = this.ActiveRepeatLoops[Variable].Index + 1;
+							this.GetUsableData()[Variable]["__odd"] = Odd ? "Y" : "N";
+							this.GetUsableData()[Variable]["__even"] = !Odd ? "Y" : "N";
 						}
 						return true;
 					} else { // Unset if out of bounds
 						this.ActiveRepeatLoops.Remove(Variable);
 						// When the loop is exhausted it is removed and the variable is set to
 						// null, so later lookups of it find nothing.
-						this.Data[Variable] = null;
+						this.GetUsableData()[Variable] = null;
 					}
 				}
 				return false;
@@ -202,7 +202,7 @@ namespace CheckoutCore {
 					StatementComponents[C] = StatementComponents[C].Replace("===", "==").Replace("!==", "!=");
 					bool IsParameter = new string[]{"==", "!=", ">", "<", ">=", "<=", "&&", "||"}.Contains(StatementComponents[C]);
 					// Counts comparison and logical operators. With none present, any non-empty,
-					// non-null, non-numeric result counts as true without evaluation.
+					// non-null, non-false, non-numeric result counts as true without evaluation.
 					Score += IsParameter ? 1 : 0;
 					if (!IsParameter) {
 						// Anything that is not an operator, a quoted literal, a digit-only number,
@@ -222,7 +222,7 @@ namespace CheckoutCore {
 					}
 				}
 				Statement = String.Join(" ", StatementComponents).Trim();
-				if (Statement.Length == 0 || Statement == "null" || Statement == "\"\"") {
+				if (Statement.Length == 0 || Statement == "null" || Statement == "\"\"" || Statement == "false" || Statement == "!true") {
 					return false;
 				}
 				double Numeric = 0.0;
@@ -247,9 +247,13 @@ namespace CheckoutCore {
 			}
 
 			private string CreateStatementParameter(object Item) {
-				// Get also answers counts ("x.length") as numbers and lists or objects as containers.
+				// Get also answers counts ("x.length") as numbers, a negated path ("-x") as the
+				// number's text and lists or objects as containers.
 				if (Item is JContainer) {
 					return QuoteLiteral(Item.ToString());
+				}
+				if (Item is string Text && double.TryParse(Text, NumberStyles.Float, CultureInfo.InvariantCulture, out _)) {
+					return Text;
 				}
 				JValue Value = Item == null || Item is JValue ? (JValue)Item : new JValue(Item);
 				if (Value == null) {

@@ -120,4 +120,19 @@ public class ReceiptPrintTests(SeedDatabase Seed)
         Assert.Contains("Total\n{Bold:False}{CharWidth:1}Next\n", Out);
         Assert.EndsWith("{Font:FONT_B}Cell            \n", Out);
     }
+
+    [Fact]
+    public void ADatasetReadsFalseAndNegatedNumbersAndWalksItsRecordsAndLists()
+    {
+        var Data = new Dataset(JObject.Parse("{\"paid\": false, \"total\": 2.5, \"lines\": [{\"name\": \"Brood\"}]}"));
+        Assert.False(Data.EvalStatement("paid"));
+        Assert.False(Data.EvalStatement("false"));
+        Assert.True(Data.EvalStatement("-total < 0"));
+        Assert.True(Data.NextDataset());
+        Data.Repeat("lines", "line");
+        Assert.True(Data.Next("line"));
+        Assert.Equal("Brood", (string)Data.Get("line.name"));
+        Assert.False(Data.Next("line"));
+        Assert.False(Data.NextDataset());
+    }
 }
