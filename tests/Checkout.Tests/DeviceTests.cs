@@ -65,3 +65,39 @@ public class ScannerTests
         }
     }
 }
+
+[Collection("Devices")]
+public class UnregisterTests
+{
+    class HandDrawer : IO_Drivers.CashDrawers.EscPosDrawer
+    {
+        public void Open() => DrawerOpenedReceived();
+    }
+
+    [Fact]
+    public void AnUnregisteredScannerOrDrawerRaisesNothing()
+    {
+        var Scanner = new IO_Drivers.BarcodeScanners.Datalogic();
+        var ScannerDevice = new HardwareDeviceObject { DeviceId = "hand-scanner", ScannerFunctionsArticles = true };
+        var Drawer = new HandDrawer();
+        var DrawerDevice = new HardwareDeviceObject { DeviceId = "hand-drawer" };
+        int Scans = 0, Opens = 0;
+        BarcodeScanners.BarcodeScanned += (Sender, Args) => Scans += Args.Device == ScannerDevice ? 1 : 0;
+        CashDrawers.DrawerOpened += (Sender, Args) => Opens += Args.Device == DrawerDevice ? 1 : 0;
+        BarcodeScanners.EnableScanner(ScanType.Article);
+        BarcodeScanners.RegisterBarcodeScanner(ScannerDevice, Scanner);
+        CashDrawers.RegisterCashDrawer(DrawerDevice, Drawer);
+        void ScanAndOpen()
+        {
+            Scanner.DatalogicResponse(Scanner, new() { Buffer = "F5412345000013"u8.ToArray() });
+            Drawer.Open();
+        }
+        ScanAndOpen();
+        BarcodeScanners.UnregisterBarcodeScanner(ScannerDevice);
+        CashDrawers.UnregisterCashDrawer(DrawerDevice);
+        ScanAndOpen();
+        BarcodeScanners.DisableScanner(ScanType.Article);
+        Assert.Equal(1, Scans);
+        Assert.Equal(1, Opens);
+    }
+}

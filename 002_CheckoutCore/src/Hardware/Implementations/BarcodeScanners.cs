@@ -9,6 +9,7 @@ namespace CheckoutCore.Hardware.Implementations
 	{
 		public HardwareDeviceObject Device;
 		public Driver Scanner;
+		public IO_Drivers.BarcodeScannedEventHandler Handler;
 
 		public IO_Drivers.Interfaces.IBarcodeScanner GetScanner()
 		{
@@ -39,23 +40,22 @@ namespace CheckoutCore.Hardware.Implementations
 		{
 			// Each scan is tagged with the configured device so filtering can use its function
 			// flags.
-			Scanner.BarcodeScanned += (object Sender, IO_Drivers.BarcodeScannedEventArgs Args) =>
+			IO_Drivers.BarcodeScannedEventHandler Handler = (object Sender, IO_Drivers.BarcodeScannedEventArgs Args) =>
 			{
 				ProcessScannedBarcode(Sender, Device, Args);
 			};
+			Scanner.BarcodeScanned += Handler;
 
 			RegisteredBarcodeScanners.TryAdd(Device.DeviceId, new RegisteredBarcodeScanner {
 				Device = Device,
-				Scanner = Scanner
+				Scanner = Scanner,
+				Handler = Handler
 			});
 		}
 
 		public static void UnregisterBarcodeScanner (HardwareDeviceObject Device)
 		{
-			RegisteredBarcodeScanners[Device.DeviceId].Scanner.BarcodeScanned -= (object Sender, IO_Drivers.BarcodeScannedEventArgs Args) =>
-			{
-				ProcessScannedBarcode(Sender, Device, Args);
-			};
+			RegisteredBarcodeScanners[Device.DeviceId].Scanner.BarcodeScanned -= RegisteredBarcodeScanners[Device.DeviceId].Handler;
 
 			try
 			{

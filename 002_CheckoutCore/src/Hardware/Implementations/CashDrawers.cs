@@ -9,6 +9,8 @@ namespace CheckoutCore.Hardware.Implementations
 	{
 		public HardwareDeviceObject Device;
 		public Driver Drawer;
+		public IO_Drivers.DrawerOpenedEventHandler Opened;
+		public IO_Drivers.DrawerClosedEventHandler Closed;
 
 		public IO_Drivers.Interfaces.ICashDrawer GetDrawer()
 		{
@@ -32,13 +34,14 @@ namespace CheckoutCore.Hardware.Implementations
 		public static void RegisterCashDrawer (HardwareDeviceObject Device, Driver Drawer)
 		{
 			// Only the first drawer per DeviceId is kept, yet the event handlers below are
-			// attached for every call.
-			RegisteredCashDrawers.TryAdd(Device.DeviceId, new RegisteredCashDrawer { Device = Device, Drawer = Drawer });
+			// attached for every call; the kept entry holds its handlers to detach them.
+			RegisteredCashDrawer Registered = new RegisteredCashDrawer { Device = Device, Drawer = Drawer };
+			RegisteredCashDrawers.TryAdd(Device.DeviceId, Registered);
 
-			Drawer.DrawerOpened += (Object Sender, EventArgs Args) => {
+			Drawer.DrawerOpened += Registered.Opened = (Object Sender, EventArgs Args) => {
 				HandleDrawerOpened(Sender, Device, Args);
 			};
-			Drawer.DrawerClosed += (Object Sender, EventArgs Args) => {
+			Drawer.DrawerClosed += Registered.Closed = (Object Sender, EventArgs Args) => {
 				HandleDrawerClosed(Sender, Device, Args);
 			};
 		}
@@ -49,12 +52,8 @@ namespace CheckoutCore.Hardware.Implementations
 
 			if (Drawer.Drawer != null)
 			{
-				Drawer.Drawer.DrawerOpened -= (Object Sender, EventArgs Args) => {
-					HandleDrawerOpened(Sender, Device, Args);
-				};
-				Drawer.Drawer.DrawerClosed -= (Object Sender, EventArgs Args) => {
-					HandleDrawerClosed(Sender, Device, Args);
-				};
+				Drawer.Drawer.DrawerOpened -= Drawer.Opened;
+				Drawer.Drawer.DrawerClosed -= Drawer.Closed;
 			}
 
 			try
