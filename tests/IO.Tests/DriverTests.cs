@@ -133,4 +133,15 @@ public class DriverTests
             driver.Stop();
         }
     }
+
+    [Fact]
+    public void TheDatalogicScannerTrimsOnlyTheLabelIdentifier()
+    {
+        var scanner = new IO_Drivers.BarcodeScanners.Datalogic();
+        var scans = new List<(BarcodeType, string)>();
+        scanner.BarcodeScanned += (_, args) => scans.Add((args.Type, args.Barcode));
+        scanner.DatalogicResponse(scanner, new IO_Tools.ProcessDataReceivedEventArgs { Buffer = "%A123B"u8.ToArray() });
+        scanner.DatalogicResponse(scanner, new IO_Tools.ProcessDataReceivedEventArgs { Buffer = "FF12345670"u8.ToArray() });
+        Assert.Equal([(BarcodeType.CodaBar, "A123B"), (BarcodeType.EAN_8, "12345670")], scans);
+    }
 }

@@ -50,6 +50,7 @@ public class Datalogic : Driver, IBarcodeScanner
         }
         else if (Buffer.Substring(0, 1) == "%")
         {
+            NumberOfCharsToTrim = 1;
             ScanType = BarcodeType.CodaBar;
         }
         else if (Buffer.Substring(0, 1) == "&")
