@@ -19,7 +19,8 @@ namespace CTEPDotNetLib
 
     /// <summary>
     /// Does nothing when no native service is held. fae receives the pointer before delete frees
-    /// it, so it never sees freed memory.
+    /// it, so it never sees freed memory, and the pointer is cleared so a second dispose frees
+    /// nothing.
     /// </summary>
     private unsafe void releaseUnmanagedService()
     {
@@ -28,6 +29,7 @@ namespace CTEPDotNetLib
         return;
       Module1.fae(unmanagedServicePtr);
       Module1.delete((void*) unmanagedServicePtr, 8U);
+      this._myService = null;
     }
 
     public unsafe void stopService()

@@ -94,4 +94,12 @@ public class CTEPTerminalTests
         Assert.Equal("Bedrag" + "20.00EUR".PadLeft(32), lines[sales + 7]);
         Assert.Equal("Transacties" + "2".PadLeft(27), lines[sales + 8]);
     }
+
+    [Fact]
+    public void AServiceDisposedTwiceFreesItsNativeHalfOnce()
+    {
+        var service = new CTEPDotNetLib.Service(9001, null, null);
+        service.Dispose();
+        service.Dispose();
+    }
 }
