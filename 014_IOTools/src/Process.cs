@@ -49,6 +49,7 @@ namespace IO_Tools {
 		protected bool HasOwnProcess = false;
 		private string LastError = "";
 		private DateTime LastCrash = DateTime.Now;
+		private Object? CrashedProcess = null;
 		/// <summary>
 		/// Returns once the helper reports PROC success or the state becomes Crashed. There is no
 		/// timeout for a helper that never answers.
@@ -112,6 +113,9 @@ namespace IO_Tools {
 		/// </summary>
 		private void HandleCrash(Object Sender, EventArgs Args) {
 			if (CurrentState.Equals(SubprocessState.Killed)) { return; }
+			// Every stderr line of a helper and the end of its stderr come here: only the first of
+			// them for the running helper restarts it.
+			if (Sender != null && (Sender != Subprocess || Interlocked.Exchange(ref CrashedProcess, Sender) == Sender)) { return; }
 			var CrashDelta = DateTime.Now - LastCrash;
 			LastCrash = DateTime.Now;
 			UpdateCurrentState(SubprocessState.Crashed, LastError);
@@ -129,12 +133,12 @@ namespace IO_Tools {
 		/// </summary>
 		private void HandleErrorData(Object Sender, DataReceivedEventArgs Args) {
 			try {
-				Subprocess.Kill();
+				((System.Diagnostics.Process)Sender).Kill();
 			} catch (Exception Err) {
 
 			}
 			LastError = Args.Data ?? "";
-			HandleCrash(null, null);
+			HandleCrash(Sender, null);
 		}
 
 		/// <summary>
@@ -262,7 +266,7 @@ namespace IO_Tools {
 			ResponseAwaiter = (object Sender, DataReceivedEventArgs Args) => {
 				var Out = Args.Data ?? "";
 				if (Out.Length < 4) { return; }
-				if (Out.Substring(0, 4) != "RECV" || Out.Length <= 5) { return; }
+				if (Out.Substring(0, 4) != "RECV" || Out.Length < 7) { return; }
 				// Skips "RECV 06 ", assuming a successful status; hex with no separators still
 				// parses.
 				Out = Out.Substring(7);

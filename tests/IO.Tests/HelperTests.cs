@@ -102,4 +102,41 @@ public class HelperTests
         Assert.StartsWith("PROC 15", Suite.Run(Path.Combine(Suite.Bin, "IO_TCP"), "-h=127.0.0.1", $"-p={IOTestsSetup.FreePort()}", "-t=0"));
         Assert.StartsWith("PROC 15", Suite.Run(Path.Combine(Suite.Bin, "IO_USB"), "-d=/dev/hidraw-missing", "-t=0"));
     }
+
+    sealed class Shell(string script) : IConnectionType
+    {
+        public System.Collections.IEnumerable GetDevices() => Array.Empty<object>();
+        public string GetIdentifier() => "shell";
+        public System.Diagnostics.ProcessStartInfo GetProcess() => new("sh", ["-c", script]);
+    }
+
+    [Fact]
+    public async Task AHelperWritingErrorsIsRestartedOnce()
+    {
+        var starts = Path.GetTempFileName();
+        // The first helper answers a write with two lines on standard error and waits to be killed.
+        var helper = new IO_Tools.Process { Connection = new Shell($"echo >> {starts}; echo 'PROC 06'; read l; " +
+            $"if [ $(wc -l < {starts}) = 1 ]; then echo a >&2; echo b >&2; exec sleep 60; fi; exec cat") };
+        var states = new List<IO_Tools.SubprocessState>();
+        var restarted = new TaskCompletionSource();
+        helper.StateChange += (_, e) =>
+        {
+            lock (states) states.Add(e.State);
+            if (e.State == IO_Tools.SubprocessState.Started && states.Count > 2) restarted.TrySetResult();
+        };
+        await helper.Start().WaitAsync(TimeSpan.FromSeconds(20));
+        try
+        {
+            _ = helper.WriteBuffer([0x41]);
+            await restarted.Task.WaitAsync(TimeSpan.FromSeconds(30));
+            await Task.Delay(1000);
+            lock (states) Assert.Equal([IO_Tools.SubprocessState.Starting, IO_Tools.SubprocessState.Started, IO_Tools.SubprocessState.Crashed,
+                IO_Tools.SubprocessState.Starting, IO_Tools.SubprocessState.Started], states);
+            Assert.Equal(2, File.ReadAllLines(starts).Length);
+        }
+        finally
+        {
+            helper.Stop();
+        }
+    }
 }
