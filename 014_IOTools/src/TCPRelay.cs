@@ -33,7 +33,7 @@ namespace IO_Tools {
 			Listener.Start();
 			while (true) {
 				var Client = Listener.AcceptTcpClient();
-				ConnectedClients.Add(Client);
+				lock (ConnectedClients) { ConnectedClients.Add(Client); }
 				ThreadPool.QueueUserWorkItem(ClientConnection, Client);
 			}
 		}
@@ -42,32 +42,37 @@ namespace IO_Tools {
 			var Client = (TcpClient)Sender!;
 			var ClientStream = Client.GetStream();
 			while (true) {
-				// Spins without sleeping while the client is idle, and never exits even after the
-				// client disconnects.
+				// Waits while the client is idle; readable with nothing to read means the client has
+				// disconnected, and it is closed.
 				if (Client.Available > 0) {
 					var Buffer = new byte[Client.Available];
-					ClientStream.Read(Buffer,0,Client.Available);
+					var Count = ClientStream.Read(Buffer,0,Buffer.Length);
 					DataReceived?.Invoke(Client, new TCPRelayDataReceivedEventArgs() {
-						Buffer = Buffer
+						Buffer = Buffer[..Count]
 					});
+				} else if (Client.Client.Poll(-1, SelectMode.SelectRead) && Client.Available == 0) {
+					break;
 				}
 			}
+			Client.Close();
 		}
 
 		public void Write(byte[] Buffer) {
 			// Disconnected clients are removed in place, and x-- keeps the index on the next
-			// entry.
-			for (int x = 0; x < ConnectedClients.Count(); x++) {
-				if (ConnectedClients[x].Connected) {
-					try {
-						var Stream = ConnectedClients[x].GetStream();
-						Stream.Write(Buffer);
-						Stream.Flush();
-					} catch (Exception Err) {
+			// entry. The lock keeps a client connecting meanwhile out of the list until then.
+			lock (ConnectedClients) {
+				for (int x = 0; x < ConnectedClients.Count(); x++) {
+					if (ConnectedClients[x].Connected) {
+						try {
+							var Stream = ConnectedClients[x].GetStream();
+							Stream.Write(Buffer);
+							Stream.Flush();
+						} catch (Exception Err) {
+						}
+					} else {
+						ConnectedClients.RemoveAt(x);
+						x--;
 					}
-				} else {
-					ConnectedClients.RemoveAt(x);
-					x--;
 				}
 			}
 		}

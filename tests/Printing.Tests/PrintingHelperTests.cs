@@ -97,6 +97,10 @@ public class PrintingHelperTests
             for (int i = 0; i < 100 && Jobs(printer).Length == 0; i++)
                 await Task.Delay(100);
             Assert.Equal(new[] { new byte[] { 0x1B, 0x40, 0xC3, 0x0A } }, Jobs(printer));
+            // A client that disconnects is closed in turn.
+            var stream = client.GetStream();
+            client.Client.Shutdown(SocketShutdown.Send);
+            Assert.Equal(0, await stream.ReadAsync(new byte[1]).AsTask().WaitAsync(TimeSpan.FromSeconds(10)));
         }
         finally
         {
