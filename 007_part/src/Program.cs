@@ -138,15 +138,16 @@ internal class Implementation
         };
 
         // Each call opens its own print job. The page, document and printer are closed afterwards
-        // in the reverse order they were opened.
-        OpenPrinter(PrinterName, ref hPrinter, 0);
-        StartDocPrinter(hPrinter, 1, ref di);
-        StartPagePrinter(hPrinter);
+        // in the reverse order they were opened; a step the spooler refuses fails the job once
+        // the printer is closed.
+        bool Printed = OpenPrinter(PrinterName, ref hPrinter, 0) != 0;
+        Printed &= StartDocPrinter(hPrinter, 1, ref di) != 0;
+        Printed &= StartPagePrinter(hPrinter) != 0;
 
         try
         {
             // The bytes are sent as they are, so the length is the byte count.
-            WritePrinter(hPrinter, Data, Data.Length, ref dwWritten);
+            Printed &= WritePrinter(hPrinter, Data, Data.Length, ref dwWritten) != 0;
         }
         catch (Exception ex)
         {
@@ -155,9 +156,10 @@ internal class Implementation
             Console.Error.WriteLine(ex.Message);
         }
 
-        EndPagePrinter(hPrinter);
-        EndDocPrinter(hPrinter);
+        Printed &= EndPagePrinter(hPrinter) != 0;
+        Printed &= EndDocPrinter(hPrinter) != 0;
         ClosePrinter(hPrinter);
+        if (!Printed) { throw new Exception("The printer " + PrinterName + " did not take the job"); }
     }
 
     //--------------------------------> Events

@@ -68,11 +68,12 @@ public class PrintingHelperTests
     }
 
     [Fact]
-    public void AnUnknownPrinterAnswersOkAndPrintsNothing()
+    public void AnUnknownPrinterFailsTheWriteAndEndsTheHelper()
     {
         using var process = Open(new Printing { Printer = "No such printer" });
         process.StandardInput.WriteLine("41");
-        Assert.Equal("SEND 06", process.StandardOutput.ReadLine());
+        Assert.Equal("SEND 15 The printer No such printer did not take the job", process.StandardOutput.ReadLine());
+        Assert.True(process.WaitForExit(10000));
         Assert.False(Directory.Exists(Path.Combine(Spool, "No such printer")));
     }
 
