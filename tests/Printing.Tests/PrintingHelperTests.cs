@@ -68,11 +68,12 @@ public class PrintingHelperTests
     }
 
     [Fact]
-    public void AnUnknownPrinterAnswersOkAndPrintsNothing()
+    public void AnUnknownPrinterFailsTheWriteAndEndsTheHelper()
     {
         using var process = Open(new Printing { Printer = "No such printer" });
         process.StandardInput.WriteLine("41");
-        Assert.Equal("SEND 06", process.StandardOutput.ReadLine());
+        Assert.Equal("SEND 15 The printer No such printer did not take the job", process.StandardOutput.ReadLine());
+        Assert.True(process.WaitForExit(10000));
         Assert.False(Directory.Exists(Path.Combine(Spool, "No such printer")));
     }
 
@@ -97,6 +98,10 @@ public class PrintingHelperTests
             for (int i = 0; i < 100 && Jobs(printer).Length == 0; i++)
                 await Task.Delay(100);
             Assert.Equal(new[] { new byte[] { 0x1B, 0x40, 0xC3, 0x0A } }, Jobs(printer));
+            // A client that disconnects is closed in turn.
+            var stream = client.GetStream();
+            client.Client.Shutdown(SocketShutdown.Send);
+            Assert.Equal(0, await stream.ReadAsync(new byte[1]).AsTask().WaitAsync(TimeSpan.FromSeconds(10)));
         }
         finally
         {
