@@ -13,7 +13,7 @@ namespace Frontoffice
     public class ArticleSearchBox : TextBox
     {
         public static readonly StyledProperty<int> ArticleIdProperty =
-            AvaloniaProperty.Register<GUI.Theme.ThemeReceipt, int>(nameof(ArticleId));
+            AvaloniaProperty.Register<ArticleSearchBox, int>(nameof(ArticleId));
         public int ArticleId
         {
             get => GetValue(ArticleIdProperty);

@@ -95,3 +95,14 @@ public class DisplayTests
 		}
 	}
 }
+
+public class ThemePropertyTests
+{
+	[AvaloniaFact]
+	public void TheSearchBoxAndTheReceiptCellsOwnTheirProperties()
+	{
+		// The property registry finds each by its name on the control that has it.
+		Assert.Same(ArticleSearchBox.ArticleIdProperty, AvaloniaPropertyRegistry.Instance.FindRegistered(typeof(ArticleSearchBox), "ArticleId"));
+		Assert.Same(ReceiptCell.TypeProperty, AvaloniaPropertyRegistry.Instance.FindRegistered(typeof(ReceiptCell), "Type"));
+	}
+}

@@ -15,7 +15,7 @@ namespace Frontoffice.GUI.Theme;
 public class ReceiptCell : TextBlock
 {
     public static readonly StyledProperty<ReceiptLineType> TypeProperty =
-        AvaloniaProperty.Register<ThemeReceipt, ReceiptLineType>(nameof(Type), ReceiptLineType.Rule);
+        AvaloniaProperty.Register<ReceiptCell, ReceiptLineType>(nameof(Type), ReceiptLineType.Rule);
 
     public ReceiptLineType Type
     {
