@@ -81,6 +81,60 @@ public class CardPaymentTests
 	}
 }
 
+public class CardWindowTests
+{
+	/// <summary>A terminal that refuses its first sale after one and a half seconds, then never answers.</summary>
+	sealed class SilentTerminal(string? Window) : IO_Drivers.Interfaces.IEFTTerminal
+	{
+		int Sales;
+		public string? CustomWindow() => Window;
+		public int Timeout() => 3;
+		public bool SupportNegativeTransactions() => false;
+		public void CancelCurrentTransaction() { }
+		public void Transaction(double Amount, IO_Drivers.Interfaces.TransactionResponse Response, IO_Drivers.Interfaces.TransactionEvent Event)
+		{
+			if (Sales++ == 0)
+			{
+				Task.Delay(1500).ContinueWith(_ => Response(new IO_Drivers.Interfaces.EFTResponseDetails { StatusCode = IO_Drivers.Interfaces.EFTStatusCode.HostError }));
+			}
+		}
+	}
+
+	[AvaloniaFact]
+	public async Task ATerminalsOwnWindowIsFoundAndARetryCountsDownAnew()
+	{
+		using var Server = new PlatformServerFixture();
+		await Till.Configured(new Platform.SettingsObject { DeviceDescription = "Kassa 1", ConfigurationId = 1, SaleZoneId = 1 });
+		// The terminal names its window type; the till runs from another folder.
+		var Folder = Environment.CurrentDirectory;
+		Environment.CurrentDirectory = Path.GetTempPath();
+		EFTTransactionWindow Window;
+		try
+		{
+			Window = (EFTTransactionWindow)MainWindow.CreateEFTTransactionWindow(1.00, new SilentTerminal(typeof(EFTTransactionWindow).FullName));
+		}
+		finally
+		{
+			Environment.CurrentDirectory = Folder;
+		}
+		Window.Show();
+		try
+		{
+			Till.Until(() => Window.FindControl<Button>("Retry")!.IsVisible, "the refusal");
+			// Retried at once, while the refused sale's countdown still sleeps: the new sale gets
+			// the terminal's whole timeout.
+			var Retried = System.Diagnostics.Stopwatch.StartNew();
+			Till.Click(Window, "Retry");
+			Till.Until(() => Till.Text(Window, "TransactionStatus") == "De terminal antwoordt niet op tijd", "the timeout");
+			Assert.True(Retried.Elapsed >= TimeSpan.FromSeconds(2.9), "timed out after " + Retried.Elapsed);
+		}
+		finally
+		{
+			Till.CloseAll();
+		}
+	}
+}
+
 public class FinishScreenTests
 {
 	static HardwareDeviceObject DocumentPrinter(string Spool)

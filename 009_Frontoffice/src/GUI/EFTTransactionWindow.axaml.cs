@@ -39,6 +39,11 @@ namespace Frontoffice.GUI
         /// It is what stops the countdown once a result arrives.
         /// </summary>
         private bool WaitingForResult = true;
+        /// <summary>
+        /// Counts the attempts, so a countdown of an earlier attempt (still asleep when Retry
+        /// starts the next) ends instead of counting on.
+        /// </summary>
+        private int Attempt;
 
         public EFTTransactionWindow()
         {
@@ -87,7 +92,8 @@ namespace Frontoffice.GUI
             Icon.Kind = MaterialIconKind.CreditCardWireless;
 
             // The countdown runs on its own thread because it sleeps one second per tick.
-            new Thread(HandleTimeout).Start();
+            int CurrentAttempt = ++Attempt;
+            new Thread(() => HandleTimeout(CurrentAttempt)).Start();
             TerminalConnection.Transaction(TerminalAmount, TransactionResponse, TransactionEvent);
         }
 
@@ -137,12 +143,12 @@ namespace Frontoffice.GUI
         /// Counts down from the terminal timeout in seconds. For example, with a 60 s timeout, 45 s
         /// left gives (60-45)/0.6 = 25 percent.
         /// </summary>
-        private void HandleTimeout()
+        private void HandleTimeout(int CountdownAttempt)
         {
             int SecondsRemaining = TerminalConnection.Timeout();
             double PerPercentage = (TerminalConnection.Timeout() / 100d);
 
-            while (SecondsRemaining > 0 && WaitingForResult)
+            while (SecondsRemaining > 0 && WaitingForResult && CountdownAttempt == Attempt)
             {
                 Dispatcher.UIThread.InvokeAsync(() =>
                 {
@@ -157,7 +163,7 @@ namespace Frontoffice.GUI
 
             // If no answer came before the countdown ran out, a TimeOut result is reported the
             // same way a terminal failure is.
-            if (WaitingForResult) TransactionResponse(new EFTResponseDetails { StatusCode = EFTStatusCode.TimeoutExpiration });
+            if (WaitingForResult && CountdownAttempt == Attempt) TransactionResponse(new EFTResponseDetails { StatusCode = EFTStatusCode.TimeoutExpiration });
         }
 
         /// <summary>

@@ -2508,7 +2508,16 @@ public class MainWindow: WindowHelper
             foreach (string DllFile in Directory.GetFiles(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), "*.dll"))
             {
                 // Load the assembly
-                Type DllType = System.Reflection.Assembly.LoadFrom(Path.GetFileName(DllFile)).GetType(CustomWindow);
+                Type DllType;
+                try
+                {
+                    DllType = System.Reflection.Assembly.LoadFrom(DllFile).GetType(CustomWindow);
+                }
+                catch (BadImageFormatException)
+                {
+                    // A native DLL holds no window types
+                    continue;
+                }
 
                 if (DllType != null)
                 {
