@@ -28,14 +28,22 @@ public class CardPaymentTests
 		using var Terminal = new Device("easyctep.py", "EFTTerminal", "IO_Drivers.EFTTerminals.EasyCTEP");
 		Terminal.Settings.PaymentMethodId = 2;
 		Terminal.Settings.AdditionalFields["TerminalID"] = "1234567";
-		var Main = await Sale.Started(1, [Terminal.Settings]);
+		using var Printer = new Device("printer.py", "ReceiptPrinter", "IO_Drivers.ReceiptPrinters.EscPos");
+		Printer.Settings.ReceiptFunctionsReceipt = true;
+		// Receipts are not printed by themselves here.
+		var Configurations = Path.Combine(Server.StateFolder, "tables", "POSConfigurations.json");
+		File.WriteAllText(Configurations, File.ReadAllText(Configurations).Replace("\"config_autoPrintReceipt\": \"Y\"", "\"config_autoPrintReceipt\": \"N\""));
+		var Main = await Sale.Started(1, [Terminal.Settings, Printer.Settings]);
 		try
 		{
 			Till.Until(() => CheckoutCore.Hardware.Connections.GetProcessState("easyctep.py") == IO_Tools.SubprocessState.Started, "the terminal");
+			Till.Until(() => CheckoutCore.Hardware.Connections.GetProcessState("printer.py") == IO_Tools.SubprocessState.Started, "the printer");
 
-			// Before a total, the card method takes a transaction of its own: a receipt of its own.
+			// Before a total, the card method takes a transaction of its own: a receipt of its own,
+			// always printed.
 			Paying(Main, "500", false);
 			Terminal.WaitFor("approved SALE 500");
+			Printer.WaitFor("cut");
 			var Transfer = Till.Shown<ReceiptFinishWindow>();
 			Assert.Equal("€ 5,00", Till.Text(Transfer, "ReturnAmount"));
 			Till.Click(Transfer, "CloseButton");

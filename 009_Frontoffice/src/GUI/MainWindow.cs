@@ -2780,7 +2780,7 @@ public class MainWindow: WindowHelper
     private async Task HandlePrintLastFinalizedReceipt()
     {
         // Print the receipt
-        OrdersDAO PrintOrder = Receipt.GetOrder();
+        OrdersDAO PrintOrder = Receipts.LoadReceipt(LastFinishedReceiptNumber);
 
         // Check if we need to open the drawer and print the receipt or simply print it
         // URP - Bridge cards and accounts
