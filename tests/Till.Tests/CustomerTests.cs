@@ -64,8 +64,18 @@ public class CustomerTests
 			Till.Click(Till.Shown<RelationWindow>(), "AnonymousButton");
 			Till.Until(() => Sale.Order().order_vatType == "INCLUDE" && Sale.Order().order_relationId == -1, "the customer removed");
 
-			// A known customer who buys on account, recognised by the VAT number.
+			// A private customer, recognised by the e-mail address: the receipt shows the full name.
 			Sale.Press(Main, "Croissant");
+			Sale.Press(Main, "Klant");
+			var Private = Till.Shown<RelationWindow>();
+			Enter(Private, "person_mailaddress", "jan.desmet@mail.example");
+			Till.Click(Till.Shown<FoundRelationsWindow>(), "SelectButton");
+			Till.Until(() => Private.Relation.relation_relationId == 2, "the private customer");
+			Till.Click(Private, "SaveButton");
+			var Lines = Main.FindControl<Frontoffice.GUI.Theme.ThemeReceipt>("ReceiptLines")!;
+			Till.Until(() => Lines.GetVisualDescendants().OfType<DataGrid>().First().ItemsSource!.Cast<Frontoffice.GUI.Theme.ReceiptLine>().Any(Line => Line.rule_description == "Jan De Smet"), "the customer's name");
+
+			// A known customer who buys on account, recognised by the VAT number.
 			Sale.Press(Main, "Klant");
 			Till.Click(Recognised(Till.Shown<RelationWindow>(), "BE0412345614"), "SaveButton");
 			Till.Until(() => Sale.Order().order_relationId == 1, "the known customer");

@@ -873,7 +873,7 @@ public partial class ThemeReceipt : TemplatedControl {
     } else {
       AddLine(new ReceiptLine {
         rule_type = ReceiptLineType.Text,
-        rule_description = (Order.order_invoiceFirstname + " " + ((Order.order_invoiceFirstname ?? "").Length > 0 ? Order.order_invoiceFirstname + " " : "") + Order.order_invoiceLastname).Trim()
+        rule_description = (Order.order_invoiceFirstname + " " + ((Order.order_invoiceInsertion ?? "").Length > 0 ? Order.order_invoiceInsertion + " " : "") + Order.order_invoiceLastname).Trim()
       });
     }
   }
