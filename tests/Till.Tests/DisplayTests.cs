@@ -99,10 +99,12 @@ public class DisplayTests
 public class ThemePropertyTests
 {
 	[AvaloniaFact]
-	public void TheSearchBoxAndTheReceiptCellsOwnTheirProperties()
+	public void TheSearchBoxTheReceiptCellsOverlaysAndButtonGridsOwnTheirProperties()
 	{
 		// The property registry finds each by its name on the control that has it.
 		Assert.Same(ArticleSearchBox.ArticleIdProperty, AvaloniaPropertyRegistry.Instance.FindRegistered(typeof(ArticleSearchBox), "ArticleId"));
 		Assert.Same(ReceiptCell.TypeProperty, AvaloniaPropertyRegistry.Instance.FindRegistered(typeof(ReceiptCell), "Type"));
+		Assert.Same(ThemeOverlay.TemplateNameProperty, AvaloniaPropertyRegistry.Instance.FindRegistered(typeof(ThemeOverlay), "TemplateName"));
+		Assert.Same(ThemeButtonGrid.LayerProperty, AvaloniaPropertyRegistry.Instance.FindRegistered(typeof(ThemeButtonGrid), "Layer"));
 	}
 }

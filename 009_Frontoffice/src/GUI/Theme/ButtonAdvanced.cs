@@ -20,7 +20,7 @@ public class ThemeButtonGrid : Grid
 {
 
     public static readonly StyledProperty<int> LayerProperty =
-        AvaloniaProperty.Register<ThemeButton, int>(nameof(Layer));
+        AvaloniaProperty.Register<ThemeButtonGrid, int>(nameof(Layer));
 
     public int Layer
     {
@@ -29,7 +29,7 @@ public class ThemeButtonGrid : Grid
     }
 
     public static readonly StyledProperty<string> ElementProperty =
-        AvaloniaProperty.Register<ThemeButton, string>(nameof(Element), string.Empty);
+        AvaloniaProperty.Register<ThemeButtonGrid, string>(nameof(Element), string.Empty);
 
     public string Element
     {
@@ -38,7 +38,7 @@ public class ThemeButtonGrid : Grid
     }
 
     public static readonly StyledProperty<int> HorizontalButtonsProperty =
-        AvaloniaProperty.Register<ThemeButton, int>(nameof(HorizontalButtons));
+        AvaloniaProperty.Register<ThemeButtonGrid, int>(nameof(HorizontalButtons));
 
     public int HorizontalButtons
     {
@@ -47,7 +47,7 @@ public class ThemeButtonGrid : Grid
     }
 
     public static readonly StyledProperty<int> VerticalButtonsPoperty =
-        AvaloniaProperty.Register<ThemeButton, int>(nameof(VerticalButtons));
+        AvaloniaProperty.Register<ThemeButtonGrid, int>(nameof(VerticalButtons));
 
     public int VerticalButtons
     {

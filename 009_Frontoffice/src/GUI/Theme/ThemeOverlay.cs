@@ -13,7 +13,7 @@ namespace Frontoffice.GUI.Theme;
 public class ThemeOverlay : ContentControl
 {
     public static readonly StyledProperty<string> TemplateNameProperty =
-            AvaloniaProperty.Register<ThemeReceipt, string>(nameof(TemplateName));
+            AvaloniaProperty.Register<ThemeOverlay, string>(nameof(TemplateName));
 
     public string TemplateName
     {
@@ -22,7 +22,7 @@ public class ThemeOverlay : ContentControl
     }
 
     public static readonly StyledProperty<bool> AutoCloseProperty =
-        AvaloniaProperty.Register<ThemeReceipt, bool>(nameof(AutoClose));
+        AvaloniaProperty.Register<ThemeOverlay, bool>(nameof(AutoClose));
 
     public bool AutoClose
     {
