@@ -28,14 +28,22 @@ public class CardPaymentTests
 		using var Terminal = new Device("easyctep.py", "EFTTerminal", "IO_Drivers.EFTTerminals.EasyCTEP");
 		Terminal.Settings.PaymentMethodId = 2;
 		Terminal.Settings.AdditionalFields["TerminalID"] = "1234567";
-		var Main = await Sale.Started(1, [Terminal.Settings]);
+		using var Printer = new Device("printer.py", "ReceiptPrinter", "IO_Drivers.ReceiptPrinters.EscPos");
+		Printer.Settings.ReceiptFunctionsReceipt = true;
+		// Receipts are not printed by themselves here.
+		var Configurations = Path.Combine(Server.StateFolder, "tables", "POSConfigurations.json");
+		File.WriteAllText(Configurations, File.ReadAllText(Configurations).Replace("\"config_autoPrintReceipt\": \"Y\"", "\"config_autoPrintReceipt\": \"N\""));
+		var Main = await Sale.Started(1, [Terminal.Settings, Printer.Settings]);
 		try
 		{
 			Till.Until(() => CheckoutCore.Hardware.Connections.GetProcessState("easyctep.py") == IO_Tools.SubprocessState.Started, "the terminal");
+			Till.Until(() => CheckoutCore.Hardware.Connections.GetProcessState("printer.py") == IO_Tools.SubprocessState.Started, "the printer");
 
-			// Before a total, the card method takes a transaction of its own: a receipt of its own.
+			// Before a total, the card method takes a transaction of its own: a receipt of its own,
+			// always printed.
 			Paying(Main, "500", false);
 			Terminal.WaitFor("approved SALE 500");
+			Printer.WaitFor("cut");
 			var Transfer = Till.Shown<ReceiptFinishWindow>();
 			Assert.Equal("€ 5,00", Till.Text(Transfer, "ReturnAmount"));
 			Till.Click(Transfer, "CloseButton");
@@ -77,6 +85,60 @@ public class CardPaymentTests
 		finally
 		{
 			Sale.Done();
+		}
+	}
+}
+
+public class CardWindowTests
+{
+	/// <summary>A terminal that refuses its first sale after one and a half seconds, then never answers.</summary>
+	sealed class SilentTerminal(string? Window) : IO_Drivers.Interfaces.IEFTTerminal
+	{
+		int Sales;
+		public string? CustomWindow() => Window;
+		public int Timeout() => 3;
+		public bool SupportNegativeTransactions() => false;
+		public void CancelCurrentTransaction() { }
+		public void Transaction(double Amount, IO_Drivers.Interfaces.TransactionResponse Response, IO_Drivers.Interfaces.TransactionEvent Event)
+		{
+			if (Sales++ == 0)
+			{
+				Task.Delay(1500).ContinueWith(_ => Response(new IO_Drivers.Interfaces.EFTResponseDetails { StatusCode = IO_Drivers.Interfaces.EFTStatusCode.HostError }));
+			}
+		}
+	}
+
+	[AvaloniaFact]
+	public async Task ATerminalsOwnWindowIsFoundAndARetryCountsDownAnew()
+	{
+		using var Server = new PlatformServerFixture();
+		await Till.Configured(new Platform.SettingsObject { DeviceDescription = "Kassa 1", ConfigurationId = 1, SaleZoneId = 1 });
+		// The terminal names its window type; the till runs from another folder.
+		var Folder = Environment.CurrentDirectory;
+		Environment.CurrentDirectory = Path.GetTempPath();
+		EFTTransactionWindow Window;
+		try
+		{
+			Window = (EFTTransactionWindow)MainWindow.CreateEFTTransactionWindow(1.00, new SilentTerminal(typeof(EFTTransactionWindow).FullName));
+		}
+		finally
+		{
+			Environment.CurrentDirectory = Folder;
+		}
+		Window.Show();
+		try
+		{
+			Till.Until(() => Window.FindControl<Button>("Retry")!.IsVisible, "the refusal");
+			// Retried at once, while the refused sale's countdown still sleeps: the new sale gets
+			// the terminal's whole timeout.
+			var Retried = System.Diagnostics.Stopwatch.StartNew();
+			Till.Click(Window, "Retry");
+			Till.Until(() => Till.Text(Window, "TransactionStatus") == "De terminal antwoordt niet op tijd", "the timeout");
+			Assert.True(Retried.Elapsed >= TimeSpan.FromSeconds(2.9), "timed out after " + Retried.Elapsed);
+		}
+		finally
+		{
+			Till.CloseAll();
 		}
 	}
 }
