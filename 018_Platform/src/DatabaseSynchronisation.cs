@@ -13,12 +13,12 @@ namespace Platform
         public static event SyncStateCallback SyncStateChanged;
 
         /// <summary>
-        /// Polls every 100 ms on a pool thread until the running sync clears the flag. Two callers
-        /// can both pass the wait before either sets the flag.
+        /// Polls every 100 ms on a pool thread until the running sync clears the flag. The flag is
+        /// tested and set in one step, so only one waiting caller passes.
         /// </summary>
         static async Task AwaitSyncComplete()
         {
-            if (!Syncing)
+            if (!Interlocked.Exchange(ref Syncing, true))
             {
                 return;
             }
@@ -26,7 +26,7 @@ namespace Platform
             await Task.Run(
                 () =>
                 {
-                    while (Syncing)
+                    while (Interlocked.Exchange(ref Syncing, true))
                     {
                         Thread.Sleep(100);
                     }

@@ -56,6 +56,38 @@ public class PlatformWindowTests : IClassFixture<PlatformServerFixture>
 	}
 
 	[AvaloniaFact]
+	public async Task SyncsThatWaitedForARunningSyncRunOneAfterTheOther()
+	{
+		await PlatformAPI.RegisterDevice("100200", "MOLEN-2024", "Kassa 4");
+		File.WriteAllBytes(DatabaseFile, []);
+		new Sqlite(DatabaseFile, Path.GetFileNameWithoutExtension(DatabaseFile));
+		int Running = 0, Most = 0;
+		var Hold = new ManualResetEventSlim();
+		SyncEvent Started = () => { Most = Math.Max(Most, Interlocked.Increment(ref Running)); Hold.Wait(); };
+		SyncEvent Finished = () => Interlocked.Decrement(ref Running);
+		DatabaseSync.BeforeSyncStart += Started;
+		DatabaseSync.OnSyncFinished += Finished;
+		try
+		{
+			// The first sync is held while two more start on the UI thread and wait for it; the UI
+			// thread stays busy until both have seen it end.
+			var First = Task.Run(() => DatabaseSynchronisation.SyncDatabase(false));
+			SpinWait.SpinUntil(() => Running == 1, 30000);
+			var Waiting = new[] { DatabaseSynchronisation.SyncDatabase(false), DatabaseSynchronisation.SyncDatabase(false) };
+			Hold.Set();
+			First.Wait();
+			Thread.Sleep(500);
+			await Task.WhenAll(Waiting);
+			Assert.Equal(1, Most);
+		}
+		finally
+		{
+			DatabaseSync.BeforeSyncStart -= Started;
+			DatabaseSync.OnSyncFinished -= Finished;
+		}
+	}
+
+	[AvaloniaFact]
 	public async Task AwaitAPIWindowGivesTheReplyOrAlertsAndGivesMinusOne()
 	{
 		await PlatformAPI.RegisterDevice("100200", "MOLEN-2024", "Kassa 3");
