@@ -124,6 +124,10 @@ public class StickerTests
 			Till.Until(() => File.Exists(Path.Combine(Spool, "Etiket", "job000003")), "the cheese label");
 			Assert.Contains("2100010012500", Job(3));
 			Assert.StartsWith("Kaas Gouda jong\n€ 18,62\n1.250kg x 14.90 p/kg", Job(3));
+			// 1001 g, which the kilos do not give back exactly in floating point: still whole grams.
+			Stickers("Kaas Gouda jong", "1001");
+			Till.Until(() => File.Exists(Path.Combine(Spool, "Etiket", "job000004")), "the second cheese label");
+			Assert.Contains("2100010010018", Job(4));
 			Till.Click(Search, "Cancel");
 		}
 		finally

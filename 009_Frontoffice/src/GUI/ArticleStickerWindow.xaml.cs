@@ -175,9 +175,9 @@ public class ArticleStickerWindow : WindowHelper
 
             // The amount of kilos
             double Kilos = GetWeightAmount();
-            // Weight goes in as grams padded to 6 digits, e.g. 1.25 kg gives "001250"; a
-            // fractional gram or 1000 kg and over breaks the 12-digit length the checksum expects.
-            CopiedModel.article_barcode += (Kilos * 1000).ToString().PadLeft(6, '0');
+            // Weight goes in as whole grams padded to 6 digits, e.g. 1.25 kg gives "001250"; 1000 kg
+            // and over breaks the 12-digit length the checksum expects.
+            CopiedModel.article_barcode += (Kilos * 1000).ToString("0").PadLeft(6, '0');
 
             // Uses the per-kilo price from the original article, before the copy's prices are
             // multiplied below.
