@@ -161,6 +161,8 @@ public class HistoryAndReportTests
 			BackOffice.Manage(Main, "Dagrapport");
 			var Report = Till.Shown<ReportWindow>();
 			var Grid = Report.FindControl<DataGrid>("Report")!;
+			// Fewer rows fit than the report has: the rows shown still get their styles.
+			Grid.MaxHeight = 60;
 			Till.Until(() => Grid.ItemsSource != null, "the report");
 			var Rows = BackOffice.Rows<List<ReportRecord>>(Grid);
 			Assert.Equal(["Brood & banket", "Voeding", "Totaal"], Rows.Select(Row => Row.department_description));
@@ -168,6 +170,11 @@ public class HistoryAndReportTests
 			Assert.Equal(0, Rows[0].department_saleZones["zone_2"]);
 			Assert.Equal(5.80 + Rows[1].department_total, Rows[2].department_total, 2);
 			Assert.Equal(4, Grid.Columns.Count);
+			Till.Until(() =>
+			{
+				AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+				return Grid.GetVisualDescendants().OfType<DataGridCell>().Any(Cell => Cell.Classes.Contains("EmptyCurrency"));
+			}, "the empty amounts marked");
 		}
 		finally
 		{

@@ -105,7 +105,9 @@ namespace Frontoffice.GUI
         // same formatter as the converter.
         String Empty = Currencies.Format(0d);
         DataGridRow[] Rows = Report.GetVisualDescendants().OfType<DataGridRow>().ToArray();
-        if (Rows.Length == Records.Count)
+        // Only the rows that fit are realized, from the first one on, so the styling starts once
+        // any row is shown; the totals row is the last one only when every row fits.
+        if (Rows.Length > 0)
         {
           Int32 RowId = 1;
           foreach (DataGridRow Row in Rows)
