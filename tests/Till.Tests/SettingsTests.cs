@@ -38,6 +38,11 @@ public class SettingsTests
 			BackOffice.Manage(Main, "Instellingen");
 			var Settings = Till.Shown<SettingsWindow>();
 			Assert.False(Settings.FindControl<Border>("HorecaSettings")!.IsVisible);
+			// Opening a Horeca host while none is selected does nothing (the host list is the
+			// window's once the Horeca module is licensed).
+			typeof(SettingsWindow).GetField("HorecaHosts", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.SetValue(Settings, Settings.FindControl<DataGrid>("HorecaHosts"));
+			Settings.HandleHorecaHostWindow(Settings, new Avalonia.Interactivity.RoutedEventArgs());
+			Avalonia.Threading.Dispatcher.UIThread.RunJobs();
 
 			// A plain sync, then a full one that also resets the open receipts.
 			Settings.LastDatabaseSync.Text = "";
@@ -87,6 +92,13 @@ public class SettingsTests
 			Till.Click(Settings, "Save");
 			BackOffice.Ok("Vul de naam van de kassa in.");
 			Settings.DeviceDescription.Text = "Kassa toonbank";
+			// A refused rename shows the platform's message.
+			var DevicesFile = Path.Combine(Server.StateFolder, "devices.json");
+			var Known = File.ReadAllText(DevicesFile);
+			File.WriteAllText(DevicesFile, "{}");
+			Till.Click(Settings, "Save");
+			BackOffice.Ok("This device is not registered with the platform");
+			File.WriteAllText(DevicesFile, Known);
 			Choose(Combo(Settings, "DarkMode"), "ON");
 			Till.Click(Settings, "Save");
 			Till.Until(() => !Settings.IsVisible, "the saved settings");

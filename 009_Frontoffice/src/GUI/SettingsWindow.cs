@@ -219,8 +219,8 @@ public class SettingsWindow : WindowHelper
 		CurrentSettings.DarkMode = ((object)((Control)(ComboBoxItem)((SelectingItemsControl)DarkMode).SelectedItem).Tag).ToString();
 		try
 		{
-			// Each exception message is a resource key that the catch block resolves into the text
-			// shown in the alert.
+			// The checks throw resource keys that the catch block resolves into the text shown in
+			// the alert; any other failure shows its own message.
 			if (CurrentSettings.DeviceDescription.Equals(""))
 			{
 				throw new Exception("Settings_POS_Exception_CheckoutName");
@@ -246,7 +246,7 @@ public class SettingsWindow : WindowHelper
 		}
 		catch (Exception ex)
 		{
-			((WindowHelper)WindowHelper.CreateWindow<Alert>().WithMessage(((object)ResourceNodeExtensions.FindResource((IResourceHost)(object)this, (object)ex.Message)).ToString())).ShowDialog((WindowHelper)(object)this);
+			((WindowHelper)WindowHelper.CreateWindow<Alert>().WithMessage(((object)ResourceNodeExtensions.FindResource((IResourceHost)(object)this, (object)ex.Message) as string ?? ex.Message))).ShowDialog((WindowHelper)(object)this);
 		}
 	}
 
@@ -394,7 +394,7 @@ public class SettingsWindow : WindowHelper
 
 	public async void HandleHorecaHostWindow(object Sender, RoutedEventArgs Args)
 	{
-		HorecaHostRecord SelectedHost = (HorecaHostRecord)HorecaHosts.SelectedItem;
+		HorecaHostRecord SelectedHost = (HorecaHostRecord?)HorecaHosts.SelectedItem ?? default;
 		if (!(SelectedHost.Type == "HOST"))
 		{
 			return;
