@@ -381,6 +381,7 @@ namespace Frontoffice.GUI
                             DriverFields.Children.Add(new CheckBox
                             {
                                 Name = DriverField.Name,
+                                IsChecked = Value is true,
                                 Content = new TextBlock
                                 {
                                     Text = this.FindResource("DriverFields_"+DriverDetails.Value+"_"+DriverField.Name)!.ToString()!
