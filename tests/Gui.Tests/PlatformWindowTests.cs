@@ -20,6 +20,11 @@ public class PlatformWindowTests : IClassFixture<PlatformServerFixture>
 	public PlatformWindowTests()
 	{
 		PlatformAPI.AppCredentials("YOUR_APP_ID", "YOUR_APP_SECRET");
+		if (!Database.Database.ConnectionExists(Path.GetFileNameWithoutExtension(DatabaseFile)))
+		{
+			File.WriteAllBytes(DatabaseFile, []);
+			new Sqlite(DatabaseFile, Path.GetFileNameWithoutExtension(DatabaseFile));
+		}
 	}
 
 	static async Task<T> Until<T>(Func<T?> Value) where T : class
@@ -38,8 +43,6 @@ public class PlatformWindowTests : IClassFixture<PlatformServerFixture>
 	public async Task DatabaseSyncWindowSyncsAndReportsItsStages()
 	{
 		await PlatformAPI.RegisterDevice("100200", "MOLEN-2024", "Kassa 2");
-		File.WriteAllBytes(DatabaseFile, []);
-		new Sqlite(DatabaseFile, Path.GetFileNameWithoutExtension(DatabaseFile));
 		var Window = WindowHelper.CreateWindow<DatabaseSyncWindow>();
 		var Stages = new List<string>();
 		Window.FindElement<TextBlock>("CurrentAction").PropertyChanged += (Sender, Args) =>
@@ -59,8 +62,6 @@ public class PlatformWindowTests : IClassFixture<PlatformServerFixture>
 	public async Task SyncsThatWaitedForARunningSyncRunOneAfterTheOther()
 	{
 		await PlatformAPI.RegisterDevice("100200", "MOLEN-2024", "Kassa 4");
-		File.WriteAllBytes(DatabaseFile, []);
-		new Sqlite(DatabaseFile, Path.GetFileNameWithoutExtension(DatabaseFile));
 		int Running = 0, Most = 0;
 		var Hold = new ManualResetEventSlim();
 		SyncEvent Started = () => { Most = Math.Max(Most, Interlocked.Increment(ref Running)); Hold.Wait(); };
