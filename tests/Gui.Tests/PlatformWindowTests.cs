@@ -20,6 +20,11 @@ public class PlatformWindowTests : IClassFixture<PlatformServerFixture>
 	public PlatformWindowTests()
 	{
 		PlatformAPI.AppCredentials("YOUR_APP_ID", "YOUR_APP_SECRET");
+		if (!Database.Database.ConnectionExists(Path.GetFileNameWithoutExtension(DatabaseFile)))
+		{
+			File.WriteAllBytes(DatabaseFile, []);
+			new Sqlite(DatabaseFile, Path.GetFileNameWithoutExtension(DatabaseFile));
+		}
 	}
 
 	static async Task<T> Until<T>(Func<T?> Value) where T : class
@@ -38,8 +43,6 @@ public class PlatformWindowTests : IClassFixture<PlatformServerFixture>
 	public async Task DatabaseSyncWindowSyncsAndReportsItsStages()
 	{
 		await PlatformAPI.RegisterDevice("100200", "MOLEN-2024", "Kassa 2");
-		File.WriteAllBytes(DatabaseFile, []);
-		new Sqlite(DatabaseFile, Path.GetFileNameWithoutExtension(DatabaseFile));
 		var Window = WindowHelper.CreateWindow<DatabaseSyncWindow>();
 		var Stages = new List<string>();
 		Window.FindElement<TextBlock>("CurrentAction").PropertyChanged += (Sender, Args) =>
@@ -53,6 +56,36 @@ public class PlatformWindowTests : IClassFixture<PlatformServerFixture>
 		Assert.Contains(Window.FindResource("DatabaseSync_Downloading"), Stages);
 		Assert.Contains(Window.FindResource("DatabaseSync_CreateTable")!.ToString()!.Replace("{0}", "Articles"), Stages);
 		Assert.Contains(Window.FindResource("DatabaseSync_InsertData")!.ToString()!.Replace("{0}", "Articles"), Stages);
+	}
+
+	[AvaloniaFact]
+	public async Task SyncsThatWaitedForARunningSyncRunOneAfterTheOther()
+	{
+		await PlatformAPI.RegisterDevice("100200", "MOLEN-2024", "Kassa 4");
+		int Running = 0, Most = 0;
+		var Hold = new ManualResetEventSlim();
+		SyncEvent Started = () => { Most = Math.Max(Most, Interlocked.Increment(ref Running)); Hold.Wait(); };
+		SyncEvent Finished = () => Interlocked.Decrement(ref Running);
+		DatabaseSync.BeforeSyncStart += Started;
+		DatabaseSync.OnSyncFinished += Finished;
+		try
+		{
+			// The first sync is held while two more start on the UI thread and wait for it; the UI
+			// thread stays busy until both have seen it end.
+			var First = Task.Run(() => DatabaseSynchronisation.SyncDatabase(false));
+			SpinWait.SpinUntil(() => Running == 1, 30000);
+			var Waiting = new[] { DatabaseSynchronisation.SyncDatabase(false), DatabaseSynchronisation.SyncDatabase(false) };
+			Hold.Set();
+			First.Wait();
+			Thread.Sleep(500);
+			await Task.WhenAll(Waiting);
+			Assert.Equal(1, Most);
+		}
+		finally
+		{
+			DatabaseSync.BeforeSyncStart -= Started;
+			DatabaseSync.OnSyncFinished -= Finished;
+		}
 	}
 
 	[AvaloniaFact]
