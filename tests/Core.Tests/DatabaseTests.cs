@@ -38,4 +38,37 @@ public class DatabaseTests
 
         Assert.Throws<SqliteException>(() => db.Query("SELECT * FROM `Missing`"));
     }
+
+    static Sqlite Open()
+    {
+        var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db");
+        File.WriteAllBytes(file, []);
+        return new Sqlite(file, Path.GetFileNameWithoutExtension(file));
+    }
+
+    static int Count(Sqlite db, string Table) => db.Query("SELECT COUNT(*) AS `n` FROM `" + Table + "`").Fetch().GetInt("n");
+
+    [Fact]
+    public void TablesReadBackTheirStructureAndAFailedRebuildKeepsTheRows()
+    {
+        var db = Open();
+        var structure = new TableStructure
+        {
+            ["shop"] = new() { ColumnName = "shop", DataType = "INTEGER", PrimaryKey = true, Default = "" },
+            ["code"] = new() { ColumnName = "code", DataType = "TEXT", PrimaryKey = true, Default = "" },
+            ["name"] = new() { ColumnName = "name", DataType = "TEXT", Default = "-" },
+            ["old"] = new() { ColumnName = "old", DataType = "TEXT", Default = "", Deleted = true },
+        };
+        db.CreateOrUpdateTable("Codes", structure);
+        Assert.True(structure.Equals(db.GetTableStructure("Codes")));
+
+        // Making name unique fails on the rows that share it: the table stays as it was.
+        db.Query("INSERT INTO `Codes` (`shop`, `code`) VALUES (1, 'A'), (1, 'B')");
+        var unique = new TableStructure();
+        foreach (var column in structure)
+            unique[column.Key] = column.Value with { Unique = column.Key == "name" };
+        Assert.Throws<SqliteException>(() => db.CreateOrUpdateTable("Codes", unique));
+        Assert.True(structure.Equals(db.GetTableStructure("Codes")));
+        Assert.Equal(2, Count(db, "Codes"));
+    }
 }

@@ -275,7 +275,8 @@ namespace Database.Drivers
 			// when read back.
 			TableSql = TableSql.Replace("','", "ESCAPEDCOMMASIGN");
 
-			foreach(var Column in TableSql.Split(","))
+			// Commas inside parentheses, as in PRIMARY KEY(`a`,`b`), do not end a column.
+			foreach(var Column in Regex.Split(TableSql, ",(?![^(]*\\))"))
 			{
 				if(Column.Contains("PRIMARY KEY("))
 					continue;
@@ -302,7 +303,7 @@ namespace Database.Drivers
 						AutoIncrement = Parts.Contains("AUTOINCREMENT"),
 						Unique = Parts.Contains("UNIQUE"),
 						Default = Default,
-						Deleted = Parts.Contains("-- DELETED")
+						Deleted = Parts.Contains("/*DELETED*/")
 					}
 				);
 			}
@@ -325,24 +326,37 @@ namespace Database.Drivers
 				TableStructure CurrentStructure = this.GetTableStructure(Table);
 				if(!CurrentStructure.Equals(Structure))
 				{
-					//Rename
-					this.Query("DROP TABLE IF EXISTS `__" + Table + "`");
-					// A leftover "__Table" from an interrupted rebuild is dropped first so the
-					// rename cannot collide.
-					this.Query("ALTER TABLE `" + Table + "` RENAME TO `__" + Table + "`");
+					// The rebuild is one savepoint (it nests in a running transaction): a failing
+					// step puts the table back as it was, rows included.
+					this.Query("SAVEPOINT `__" + Table + "`");
+					try
+					{
+						//Rename
+						this.Query("DROP TABLE IF EXISTS `__" + Table + "`");
+						// A leftover "__Table" from an interrupted rebuild is dropped first so the
+						// rename cannot collide.
+						this.Query("ALTER TABLE `" + Table + "` RENAME TO `__" + Table + "`");
 
-					//Create
-					this.CreateTable(Table, Structure);
+						//Create
+						this.CreateTable(Table, Structure);
 
-					//Copy
-					var Columns = CurrentStructure.Keys.ToArray().Intersect(Structure.Keys.ToArray()).ToArray();
-					// Only columns present in both layouts are copied; removed columns lose their
-					// data and new ones get defaults.
-					if(Columns.Length > 0)
-						this.Query("INSERT INTO `" + Table + "` (`" + String.Join("`,`", Columns) + "`) SELECT `" + String.Join("`,`", Columns) + "` FROM `__" + Table + "`");
+						//Copy
+						var Columns = CurrentStructure.Keys.ToArray().Intersect(Structure.Keys.ToArray()).ToArray();
+						// Only columns present in both layouts are copied; removed columns lose their
+						// data and new ones get defaults.
+						if(Columns.Length > 0)
+							this.Query("INSERT INTO `" + Table + "` (`" + String.Join("`,`", Columns) + "`) SELECT `" + String.Join("`,`", Columns) + "` FROM `__" + Table + "`");
 
-					//Drop
-					this.Query("DROP TABLE IF EXISTS `__" + Table + "`");
+						//Drop
+						this.Query("DROP TABLE IF EXISTS `__" + Table + "`");
+						this.Query("RELEASE `__" + Table + "`");
+					}
+					catch(Exception)
+					{
+						this.Query("ROLLBACK TO `__" + Table + "`");
+						this.Query("RELEASE `__" + Table + "`");
+						throw;
+					}
 				}
 			}
 		}
@@ -362,7 +376,7 @@ namespace Database.Drivers
 					+ (Row.Unique ? " UNIQUE" : "")
 					+ (Row.AutoIncrement ? " PRIMARY KEY AUTOINCREMENT" : "")
 					+ (Default.Length > 0 ? " DEFAULT " + Default : "")
-					+ (Row.Deleted ? "-- DELETED " : "")
+					+ (Row.Deleted ? " /*DELETED*/" : "")
 					+ ",";
 
 				// AUTOINCREMENT columns already carry an inline PRIMARY KEY, so they are left out
