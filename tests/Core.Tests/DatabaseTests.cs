@@ -71,4 +71,19 @@ public class DatabaseTests
         Assert.True(structure.Equals(db.GetTableStructure("Codes")));
         Assert.Equal(2, Count(db, "Codes"));
     }
+
+    [Fact]
+    public void ImportBackupRestoresTheExportedRows()
+    {
+        var db = Open();
+        db.Query("CREATE TABLE `Counts` (`n` INTEGER)");
+        db.Query("INSERT INTO `Counts` VALUES (1)");
+        var backup = db.ExportBackup();
+        db.Query("INSERT INTO `Counts` VALUES (2)");
+
+        db.ImportBackup(backup);
+        Assert.Equal(1, Count(db, "Counts"));
+        db.Query("INSERT INTO `Counts` VALUES (3)");
+        Assert.Equal(2, Count(db, "Counts"));
+    }
 }

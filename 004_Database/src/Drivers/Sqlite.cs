@@ -54,8 +54,9 @@ namespace Database.Drivers
 			// --- IF function
 			this.Connection.CreateFunction<object, object, object, object>("IF", (object Check, object True, object False) => this.If(Check, True, False));
 
-			//Register connection as database
-			Database.RegisterConnection(this, Identifier);
+			//Register connection as database (a reopen by ImportBackup is registered already)
+			if(!Database.ConnectionExists(Identifier) || Database.Connection(Identifier) != this)
+				Database.RegisterConnection(this, Identifier);
 
 			// Switches the file to write-ahead logging so readers are not blocked by a writer.
 			new SqliteCommand("PRAGMA journal_mode=WAL;Version=3;Pooling=True;Max Pool Size=100;", this.Connection).ExecuteNonQuery();
@@ -442,11 +443,12 @@ namespace Database.Drivers
 		{
 			// The live file is overwritten while closed, then reopened under the same identifier.
 			this.Connection.Close();
+			// A pooled connection would keep the file and its write-ahead log open under the copy.
+			SqliteConnection.ClearPool(this.Connection);
 
 			System.IO.File.Copy(Path, this.DeterminateDatabasePath(this.DatabasePath), true);
 
-			// Reopening registers the identifier again, which throws because it is still
-			// registered from the first open.
+			// Reopening keeps this instance registered under its identifier.
 			this.OpenDatabase(this.DatabasePath, this.DatabaseIndentifier);
 		}
 	}
