@@ -26,7 +26,12 @@ namespace Database
       if(Record == null)
         return false;
 
-      return Record.Read();
+      // The reader is closed once it runs out of rows.
+      if(Record.Read())
+        return true;
+
+      Record.Close();
+      return false;
     }
 
     /// <summary>
@@ -53,8 +58,7 @@ namespace Database
     }
 
     /// <summary>
-    /// Returns a fresh default instance when there is no row; the reader is closed only when a row
-    /// was found.
+    /// Returns a fresh default instance when there is no row; the reader is closed either way.
     /// </summary>
     public T? Fetch<T>()
     {
@@ -65,11 +69,12 @@ namespace Database
         return Obj;
       }
 
+      Record.Close();
       return ( T? )Activator.CreateInstance(typeof(T));
     }
 
     /// <summary>
-    /// Drains the reader; an empty result gives an empty array. The reader is not closed here.
+    /// Drains and closes the reader; an empty result gives an empty array.
     /// </summary>
     public IDictionary<string, object>[] FetchAll()
     {
@@ -84,6 +89,7 @@ namespace Database
         }
         Results.Add(Result);
       }
+      Record.Close();
       return Results.ToArray();
     }
 
@@ -102,6 +108,7 @@ namespace Database
         Results.Add(Result);
       }
 
+      this.Record.Close();
       return Results;
     }
 

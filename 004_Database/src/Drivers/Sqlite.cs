@@ -98,9 +98,8 @@ namespace Database.Drivers
 		// --- NOW & CURDATE function
 		string Now()
 		{
-			// Hour is not zero-padded, so 9 AM gives "2024-01-05 9:05:00" and text sorting of
-			// these values can misorder.
-			return DateTime.Now.ToString("yyyy-MM-dd H:mm:ss");
+			// Zero-padded like stored timestamps, so text comparison and sorting keep time order.
+			return DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
 		}
 
     string CurDate()
