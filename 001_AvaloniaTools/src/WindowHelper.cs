@@ -160,8 +160,8 @@ namespace AvaloniaTools
             ParentWindow = Parent;
             Parent.ChildWindow = this;
 
-            Parent.Classes.Add("OpenedModal");
-            if (Parent.IsVisible && Dispatcher.UIThread.CheckAccess())
+            Dispatcher.UIThread.Invoke(() => Parent.Classes.Add("OpenedModal"));
+            if (Dispatcher.UIThread.CheckAccess() && Parent.IsVisible)
             {
                 await base.ShowDialog(Parent);
                 Parent.Classes.Remove("OpenedModal");
@@ -175,8 +175,8 @@ namespace AvaloniaTools
                 {
                     while (!Parent.IsVisible)
                     {
-                        // This sleep runs on the UI thread, which keeps it blocked while it waits.
-                        Thread.Sleep(100);
+                        // Waits without blocking the UI thread, so the parent can be shown.
+                        await Task.Delay(100);
                     }
                     
                     await base.ShowDialog(Parent);
@@ -197,8 +197,8 @@ namespace AvaloniaTools
             ParentWindow = Parent;
             Parent.ChildWindow = this;
 
-            Parent.Classes.Add("OpenedModal");
-            if (Parent.IsVisible && Dispatcher.UIThread.CheckAccess())
+            Dispatcher.UIThread.Invoke(() => Parent.Classes.Add("OpenedModal"));
+            if (Dispatcher.UIThread.CheckAccess() && Parent.IsVisible)
             {
                 T Result = await base.ShowDialog<T>(Parent);
                 Parent.Classes.Remove("OpenedModal");
@@ -212,7 +212,7 @@ namespace AvaloniaTools
                 {
                     while (!Parent.IsVisible)
                     {
-                        Thread.Sleep(100);
+                        await Task.Delay(100);
                     }
                     
                     T Result = await base.ShowDialog<T>(Parent);

@@ -62,6 +62,35 @@ public class WindowTests
 	}
 
 	[AvaloniaFact]
+	public async Task DialogsWaitForTheirParentsAndOpenFromOtherThreads()
+	{
+		foreach (var OtherThread in new[] { false, true })
+		{
+			var (Parent, Owner) = (new WindowHelper(), new WindowHelper());
+			if (OtherThread) { Parent.Show(); Owner.Show(); }
+			var Shown = WindowHelper.CreateWindow<Alert>().WithMessage("Printer offline");
+			var Asked = WindowHelper.CreateWindow<Confirm>().WithMessage("Doorgaan?");
+			var Closed = OtherThread ? Task.Run(() => Shown.ShowDialog(Parent)) : Shown.ShowDialog(Parent);
+			var Answer = OtherThread ? Task.Run(() => Asked.ShowDialog<bool>(Owner)) : Asked.ShowDialog<bool>(Owner);
+
+			// On the UI thread a dialog waits for its parent to be shown, without blocking it.
+			Dispatcher.UIThread.RunJobs();
+			Parent.Show();
+			Owner.Show();
+			for (var Tries = 0; !(Shown.IsVisible && Asked.IsVisible); Tries++)
+			{
+				Assert.True(Tries < 200, "the dialogs did not open");
+				await Task.Delay(50);
+				Dispatcher.UIThread.RunJobs();
+			}
+			Click(Shown, "OkButton");
+			Click(Asked, "YesButton");
+			await Closed;
+			Assert.True(await Answer);
+		}
+	}
+
+	[AvaloniaFact]
 	public async Task ConfirmGivesTrueForTheFirstButtonAndFalseForTheSecond()
 	{
 		var Parent = OpenParent();
