@@ -170,6 +170,13 @@ public class WindowTests
 	}
 
 	[Fact]
+	public void EmptyConverterShowsADashForNoValue()
+	{
+		Avalonia.Data.Converters.IValueConverter Converter = new AvaloniaTools.Converters.Empty();
+		Assert.Equal(["-", "-", "Brood"], new[] { null, "", "Brood" }.Select(Value => Converter.Convert(Value, typeof(string), null, CultureInfo.InvariantCulture)));
+	}
+
+	[Fact]
 	public void ParseDoubleReadsDotAndCommaAlikeInAnyCulture()
 	{
 		var Culture = CultureInfo.CurrentCulture;

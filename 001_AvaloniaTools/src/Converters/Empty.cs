@@ -8,8 +8,8 @@ namespace AvaloniaTools.Converters
     {
         public new object Convert(object Value, Type TargetType, object Parameter, CultureInfo Culture)
         {
-            // Null or empty text is shown as "-"; a null Value throws.
-            return string.IsNullOrEmpty(Value.ToString()) ? "-" : Value;
+            // Null or empty text is shown as "-".
+            return string.IsNullOrEmpty(Value?.ToString()) ? "-" : Value;
         }
     }
 }
