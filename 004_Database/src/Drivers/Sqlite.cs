@@ -54,8 +54,9 @@ namespace Database.Drivers
 			// --- IF function
 			this.Connection.CreateFunction<object, object, object, object>("IF", (object Check, object True, object False) => this.If(Check, True, False));
 
-			//Register connection as database
-			Database.RegisterConnection(this, Identifier);
+			//Register connection as database (a reopen by ImportBackup is registered already)
+			if(!Database.ConnectionExists(Identifier) || Database.Connection(Identifier) != this)
+				Database.RegisterConnection(this, Identifier);
 
 			// Switches the file to write-ahead logging so readers are not blocked by a writer.
 			new SqliteCommand("PRAGMA journal_mode=WAL;Version=3;Pooling=True;Max Pool Size=100;", this.Connection).ExecuteNonQuery();
@@ -97,9 +98,8 @@ namespace Database.Drivers
 		// --- NOW & CURDATE function
 		string Now()
 		{
-			// Hour is not zero-padded, so 9 AM gives "2024-01-05 9:05:00" and text sorting of
-			// these values can misorder.
-			return DateTime.Now.ToString("yyyy-MM-dd H:mm:ss");
+			// Zero-padded like stored timestamps, so text comparison and sorting keep time order.
+			return DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
 		}
 
     string CurDate()
@@ -275,7 +275,8 @@ namespace Database.Drivers
 			// when read back.
 			TableSql = TableSql.Replace("','", "ESCAPEDCOMMASIGN");
 
-			foreach(var Column in TableSql.Split(","))
+			// Commas inside parentheses, as in PRIMARY KEY(`a`,`b`), do not end a column.
+			foreach(var Column in Regex.Split(TableSql, ",(?![^(]*\\))"))
 			{
 				if(Column.Contains("PRIMARY KEY("))
 					continue;
@@ -302,7 +303,7 @@ namespace Database.Drivers
 						AutoIncrement = Parts.Contains("AUTOINCREMENT"),
 						Unique = Parts.Contains("UNIQUE"),
 						Default = Default,
-						Deleted = Parts.Contains("-- DELETED")
+						Deleted = Parts.Contains("/*DELETED*/")
 					}
 				);
 			}
@@ -325,24 +326,37 @@ namespace Database.Drivers
 				TableStructure CurrentStructure = this.GetTableStructure(Table);
 				if(!CurrentStructure.Equals(Structure))
 				{
-					//Rename
-					this.Query("DROP TABLE IF EXISTS `__" + Table + "`");
-					// A leftover "__Table" from an interrupted rebuild is dropped first so the
-					// rename cannot collide.
-					this.Query("ALTER TABLE `" + Table + "` RENAME TO `__" + Table + "`");
+					// The rebuild is one savepoint (it nests in a running transaction): a failing
+					// step puts the table back as it was, rows included.
+					this.Query("SAVEPOINT `__" + Table + "`");
+					try
+					{
+						//Rename
+						this.Query("DROP TABLE IF EXISTS `__" + Table + "`");
+						// A leftover "__Table" from an interrupted rebuild is dropped first so the
+						// rename cannot collide.
+						this.Query("ALTER TABLE `" + Table + "` RENAME TO `__" + Table + "`");
 
-					//Create
-					this.CreateTable(Table, Structure);
+						//Create
+						this.CreateTable(Table, Structure);
 
-					//Copy
-					var Columns = CurrentStructure.Keys.ToArray().Intersect(Structure.Keys.ToArray()).ToArray();
-					// Only columns present in both layouts are copied; removed columns lose their
-					// data and new ones get defaults.
-					if(Columns.Length > 0)
-						this.Query("INSERT INTO `" + Table + "` (`" + String.Join("`,`", Columns) + "`) SELECT `" + String.Join("`,`", Columns) + "` FROM `__" + Table + "`");
+						//Copy
+						var Columns = CurrentStructure.Keys.ToArray().Intersect(Structure.Keys.ToArray()).ToArray();
+						// Only columns present in both layouts are copied; removed columns lose their
+						// data and new ones get defaults.
+						if(Columns.Length > 0)
+							this.Query("INSERT INTO `" + Table + "` (`" + String.Join("`,`", Columns) + "`) SELECT `" + String.Join("`,`", Columns) + "` FROM `__" + Table + "`");
 
-					//Drop
-					this.Query("DROP TABLE IF EXISTS `__" + Table + "`");
+						//Drop
+						this.Query("DROP TABLE IF EXISTS `__" + Table + "`");
+						this.Query("RELEASE `__" + Table + "`");
+					}
+					catch(Exception)
+					{
+						this.Query("ROLLBACK TO `__" + Table + "`");
+						this.Query("RELEASE `__" + Table + "`");
+						throw;
+					}
 				}
 			}
 		}
@@ -362,7 +376,7 @@ namespace Database.Drivers
 					+ (Row.Unique ? " UNIQUE" : "")
 					+ (Row.AutoIncrement ? " PRIMARY KEY AUTOINCREMENT" : "")
 					+ (Default.Length > 0 ? " DEFAULT " + Default : "")
-					+ (Row.Deleted ? "-- DELETED " : "")
+					+ (Row.Deleted ? " /*DELETED*/" : "")
 					+ ",";
 
 				// AUTOINCREMENT columns already carry an inline PRIMARY KEY, so they are left out
@@ -428,11 +442,12 @@ namespace Database.Drivers
 		{
 			// The live file is overwritten while closed, then reopened under the same identifier.
 			this.Connection.Close();
+			// A pooled connection would keep the file and its write-ahead log open under the copy.
+			SqliteConnection.ClearPool(this.Connection);
 
 			System.IO.File.Copy(Path, this.DeterminateDatabasePath(this.DatabasePath), true);
 
-			// Reopening registers the identifier again, which throws because it is still
-			// registered from the first open.
+			// Reopening keeps this instance registered under its identifier.
 			this.OpenDatabase(this.DatabasePath, this.DatabaseIndentifier);
 		}
 	}
