@@ -146,27 +146,28 @@ namespace CheckoutCore {
 
 			public bool Next(string Variable) {
 				if (this.ActiveRepeatLoops.ContainsKey(Variable)) {
+					dynamic Dataset = this.GetUsableData();
 					// Index starts at -1 (assumed from RepeatLoop), so the first Next selects
 					// element 0.
 					if (this.ActiveRepeatLoops[Variable].Data.Count > this.ActiveRepeatLoops[Variable].Index + 1) {
 						this.ActiveRepeatLoops[Variable].Index++; // Increment
 						// Writes the current element into the current record under the loop
 						// variable, so paths like "item.name" resolve against it.
-						this.GetUsableData()[Variable] = this.ActiveRepeatLoops[Variable].Data[this.ActiveRepeatLoops[Variable].Index]; // Set sub-dataset component
-						if(this.GetUsableData()[Variable].GetType() == typeof(JObject)) { // Set meta properties for JSON Object loops
+						Dataset[Variable] = this.ActiveRepeatLoops[Variable].Data[this.ActiveRepeatLoops[Variable].Index]; // Set sub-dataset component
+						if(Dataset[Variable].GetType() == typeof(JObject)) { // Set meta properties for JSON Object loops
 							// The meta values are 1-based: the first element gets __index 1, __odd
 							// "Y" and __even "N".
 							bool Odd = ((this.ActiveRepeatLoops[Variable].Index + 1) % 2) != 0;
-							this.GetUsableData()[Variable]["__index"] = this.ActiveRepeatLoops[Variable].Index + 1;
-							this.GetUsableData()[Variable]["__odd"] = Odd ? "Y" : "N";
-							this.GetUsableData()[Variable]["__even"] = !Odd ? "Y" : "N";
+							Dataset[Variable]["__index"] = this.ActiveRepeatLoops[Variable].Index + 1;
+							Dataset[Variable]["__odd"] = Odd ? "Y" : "N";
+							Dataset[Variable]["__even"] = !Odd ? "Y" : "N";
 						}
 						return true;
 					} else { // Unset if out of bounds
 						this.ActiveRepeatLoops.Remove(Variable);
 						// When the loop is exhausted it is removed and the variable is set to
 						// null, so later lookups of it find nothing.
-						this.GetUsableData()[Variable] = null;
+						Dataset[Variable] = null;
 					}
 				}
 				return false;
