@@ -40,8 +40,6 @@ namespace Platform
 
             try
             {
-                Syncing = true;
-
                 // The callback sleeps 10 ms on each progress report, which slows the sync but
                 // gives event handlers room to keep up.
                 await DatabaseSync.Sync(
