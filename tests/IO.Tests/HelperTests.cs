@@ -53,19 +53,11 @@ public class HelperTests
         }
     }
 
-    /// <summary>A helper whose device answers before the helper confirms the write, as IO_RS232's serial thread can.</summary>
-    sealed class AnswerFirst : IConnectionType
-    {
-        public System.Collections.IEnumerable GetDevices() => Array.Empty<object>();
-        public string GetIdentifier() => "answer-first";
-        public System.Diagnostics.ProcessStartInfo GetProcess() =>
-            new("sh", ["-c", "echo 'PROC 06'; while read line; do echo 'RECV 06 12'; echo 'SEND 06'; done"]);
-    }
-
     [Fact]
     public async Task DeviceDataBeforeTheSendLineIsTheAnswer()
     {
-        var (helper, _) = await Start(new AnswerFirst());
+        // The device answers before the helper confirms the write, as IO_RS232's serial thread can.
+        var (helper, _) = await Start(new Shell("echo 'PROC 06'; while read line; do echo 'RECV 06 12'; echo 'SEND 06'; done"));
         try
         {
             Assert.Equal(new byte[] { 0x12 }, await helper.WriteBuffer([0x10, 0x04, 0x01], 1, 1000));
