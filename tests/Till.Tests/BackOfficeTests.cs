@@ -196,7 +196,7 @@ public class DrawerAndInvoiceTests
 		{
 			BackOffice.SellInCash(Main, Server, "5412345000013\n", "2000");
 			Printer.WaitFor("drawer open");
-			Printer.Type("close");
+			Printer.CloseDrawer();
 			Printer.WaitFor("drawer closed");
 
 			// An open invoice of 17,50 paid with 20,00 in cash: 2,50 back; the window closes when
@@ -219,7 +219,7 @@ public class DrawerAndInvoiceTests
 			Till.Click(Payment, "AddPaymentButton");
 			Printer.WaitFor("drawer open");
 			Assert.True(Payment.CloseButton.IsVisible);
-			Printer.Type("close");
+			Printer.CloseDrawer();
 			Till.Until(() => !Payment.IsVisible, "the window closing with the drawer");
 			Till.Until(() => BackOffice.Rows<List<UnpayedInvoiceRecord>>(List).Count == 1, "the list without the paid invoice");
 			Till.Click(Invoices, "Close");

@@ -233,7 +233,7 @@ public class DrawerTests
 			Sale.Press(Main, "Lade");
 			Printer.WaitFor("drawer open");
 			var Open = Till.Shown<OpenDrawerWindow>();
-			Printer.Type("close");
+			Printer.CloseDrawer();
 			Till.Until(() => !Open.IsVisible, "the drawer closed");
 			var Drawer = Frontoffice.Receipts.LoadReceipt(Frontoffice.Receipts.FetchActiveReceipts().LastReceiptNo.ToString());
 			Assert.Equal(("DRAWER", "FINAL"), (Drawer.order_type, Drawer.order_state));
@@ -251,7 +251,7 @@ public class DrawerTests
 			Printer.WaitFor("drawer open");
 			var Finish = Till.Shown<ReceiptFinishWindow>();
 			Till.Until(() => !Finish.FindControl<Button>("CloseButton")!.IsEnabled, "the open drawer");
-			Printer.Type("close");
+			Printer.CloseDrawer();
 			Till.Until(() => !Finish.IsVisible, "the finish screen closing by itself");
 			Assert.True(Frontoffice.Receipts.LoadReceipt(Order).order_drawerTime > 0);
 		}

@@ -9,6 +9,7 @@ using Avalonia.VisualTree;
 using AvaloniaTools;
 using CheckoutCore.DAO;
 using CheckoutCore.Hardware;
+using CheckoutCore.Hardware.Implementations;
 using Frontoffice;
 using Frontoffice.GUI;
 using Frontoffice.GUI.Theme;
@@ -112,6 +113,7 @@ public sealed class Device : IDisposable
 	readonly PtyPair Pty = new();
 	readonly Process Script;
 	public readonly HardwareDeviceObject Settings;
+	int Opens;
 
 	public Device(string Script, string DeviceType, string Driver)
 	{
@@ -125,6 +127,24 @@ public sealed class Device : IDisposable
 			DeviceId = Script, DeviceType = DeviceType, Driver = Driver, Description = Script, ConnectionType = "RS232",
 			RS232Port = Pty.PosSide, RS232Baudrate = 9600, RS232Databits = 8, RS232Stopbits = 1, RS232Parity = "NONE"
 		};
+		CashDrawers.DrawerOpened += Opened;
+	}
+
+	void Opened(object Sender, DrawerEventArgs Args)
+	{
+		if (Args.Device.DeviceId == Settings.DeviceId)
+			Interlocked.Increment(ref Opens);
+	}
+
+	/// <summary>
+	/// Shuts the kicked drawer once the till has read it open from the sensor: a drawer shut before
+	/// the till's first look is one it still waits to see open.
+	/// </summary>
+	public void CloseDrawer()
+	{
+		Till.Until(() => Opens > 0, "the till to see the drawer open");
+		Interlocked.Decrement(ref Opens);
+		Type("close");
 	}
 
 	/// <summary>What a person does at the device.</summary>
@@ -153,6 +173,7 @@ public sealed class Device : IDisposable
 
 	public void Dispose()
 	{
+		CashDrawers.DrawerOpened -= Opened;
 		Stop();
 		Pty.Dispose();
 	}
