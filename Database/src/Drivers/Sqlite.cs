@@ -11,7 +11,7 @@ namespace Database.Drivers
 		: Connection
 	{
 		string DatabasePath;
-		string DatabaseIndentifier;
+		string DatabaseIdentifier;
 		SqliteConnection Connection;
 		private ReaderWriterLockSlim Lock = new ReaderWriterLockSlim();
 
@@ -30,7 +30,7 @@ namespace Database.Drivers
 		void OpenDatabase( string FilePath, string Identifier )
 		{
 			this.DatabasePath = FilePath;
-			this.DatabaseIndentifier = Identifier;
+			this.DatabaseIdentifier = Identifier;
 
 			// ":MEMORY:" maps to a shared-cache in-memory database, so every connection opened
 			// this way shares the same data.
@@ -65,7 +65,7 @@ namespace Database.Drivers
 		//Sleep
 		int Sleep( int Milliseconds )
 		{
-			System.Threading.Thread.Sleep(Milliseconds);
+			Thread.Sleep(Milliseconds);
 			// Returns the requested delay so SLEEP can be selected like a value.
 			return Milliseconds;
 		}
@@ -121,7 +121,7 @@ namespace Database.Drivers
 			if(File.Exists(FilePath))
 				return FilePath;
 
-			FilePath = System.IO.Path.Combine(
+			FilePath = Path.Combine(
 				Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
 				AppDomain.CurrentDomain.FriendlyName,
 				FilePath
@@ -129,7 +129,7 @@ namespace Database.Drivers
 
 			// Creates any folders named inside FilePath too, so a relative "data/x.db" gets its
 			// "data" folder.
-			Directory.CreateDirectory(System.IO.Path.GetDirectoryName(FilePath));
+			Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
 
 			return FilePath;
 		}
@@ -217,7 +217,7 @@ namespace Database.Drivers
 
 				if(Retry)
 				{
-					System.Threading.Thread.Sleep(25);
+					Thread.Sleep(25);
 					// Sql already holds the :paramN names, so the retry finds no "?" and binds no
 					// parameters.
 					return this.Query(Sql, Params);
@@ -427,7 +427,7 @@ namespace Database.Drivers
 		//Backup
 		public string ExportBackup()
 		{
-			var BackupPath = System.IO.Path.GetTempPath() + System.Guid.NewGuid().ToString() + ".db";
+			var BackupPath = Path.GetTempPath() + Guid.NewGuid().ToString() + ".db";
 			SqliteConnection Backup = new SqliteConnection("Data Source=" + BackupPath);
 
 			// Online copy of the open database into a new temp file whose path is returned to the
@@ -445,10 +445,10 @@ namespace Database.Drivers
 			// A pooled connection would keep the file and its write-ahead log open under the copy.
 			SqliteConnection.ClearPool(this.Connection);
 
-			System.IO.File.Copy(Path, this.DeterminateDatabasePath(this.DatabasePath), true);
+			File.Copy(Path, this.DeterminateDatabasePath(this.DatabasePath), true);
 
 			// Reopening keeps this instance registered under its identifier.
-			this.OpenDatabase(this.DatabasePath, this.DatabaseIndentifier);
+			this.OpenDatabase(this.DatabasePath, this.DatabaseIdentifier);
 		}
 	}
 }
