@@ -64,9 +64,9 @@ namespace Database
     {
       if(Record.Read())
       {
-        T Obj = this.Fill<T>();
+        T Result = this.Fill<T>();
         Record.Close();
-        return Obj;
+        return Result;
       }
 
       Record.Close();
@@ -104,8 +104,7 @@ namespace Database
 
       while(this.Record.Read())
       {
-        T Result = Fill<T>(Conversion);
-        Results.Add(Result);
+        Results.Add(Fill<T>(Conversion));
       }
 
       this.Record.Close();
