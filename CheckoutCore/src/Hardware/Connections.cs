@@ -131,7 +131,7 @@ namespace CheckoutCore.Hardware
 			}
 			if (Driver is IEFTTerminal)
 			{
-				EFTTerminals.RegisterEFTTErminal(Device, Driver);
+				EFTTerminals.RegisterEFTTerminal(Device, Driver);
 			}
 			if (Driver is IReceiptPrinter)
 			{

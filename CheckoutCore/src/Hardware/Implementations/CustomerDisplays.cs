@@ -41,7 +41,7 @@ namespace CheckoutCore.Hardware.Implementations
 		/// <summary>
 		/// Returns every registered customer display.
 		/// </summary>
-		public static RegisteredCustomerDisplay[] FetchWeightScales()
+		public static RegisteredCustomerDisplay[] FetchCustomerDisplays()
 		{
 			return RegisteredCustomerDisplays.Values.ToArray();
 		}

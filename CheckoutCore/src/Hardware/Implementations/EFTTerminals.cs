@@ -28,7 +28,7 @@ namespace CheckoutCore.Hardware.Implementations
         /// <summary>
         /// A repeated DeviceId keeps the earlier terminal, since TryAdd does not overwrite.
         /// </summary>
-        public static void RegisterEFTTErminal(HardwareDeviceObject Device, Driver Terminal)
+        public static void RegisterEFTTerminal(HardwareDeviceObject Device, Driver Terminal)
         {
             RegisteredEFTTerminals.TryAdd(Device.DeviceId, new RegisteredEFTTerminal() { Device = Device, Terminal = Terminal, }); ;
         }
