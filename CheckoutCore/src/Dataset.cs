@@ -95,7 +95,7 @@ namespace CheckoutCore {
 				try {
 					// A leading '-' asks for the negated value. Only Float and Integer tokens are
 					// negated; any other type is returned unchanged.
-					bool PrefixLength = Property[0] == '-';
+					bool Negated = Property[0] == '-';
 					Property = Property.TrimStart('-');
 					dynamic Dataset = this.GetUsableData();
 					if (Property == null) {
@@ -107,7 +107,7 @@ namespace CheckoutCore {
 						if (Properties.Last() == "length") {
 							Properties = Properties.Take(Properties.Length - 1).ToArray();
 							return ((JArray)this.GetDeepProperty(Dataset, Properties)).Count;
-						} else if (PrefixLength == false) {
+						} else if (Negated == false) {
 							return this.GetDeepProperty(Dataset, Properties);
 						} else {
 							JValue Value = this.GetDeepProperty(Dataset, Properties);
@@ -297,8 +297,8 @@ namespace CheckoutCore {
 			}
 
 			public string Join(string Value, string[] Args) {
-				string Seperator = Args.Length > 0 ? Args[0] : ", ";
-				return String.Join(Seperator, ((JArray)this.Get(Value)).Select(Item => Item.ToString()));
+				string Separator = Args.Length > 0 ? Args[0] : ", ";
+				return String.Join(Separator, ((JArray)this.Get(Value)).Select(Item => Item.ToString()));
 			}
 			
 			private string[] FetchDefaultCurrency() {
