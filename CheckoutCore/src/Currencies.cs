@@ -231,7 +231,7 @@ namespace CheckoutCore
             string FormattedAmount = Amount.ToString("C", new System.Globalization.NumberFormatInfo()
             {
                 CurrencySymbol = "",
-                CurrencyDecimalDigits = System.Convert.ToInt32(CurrencyRecord.currency_decimals),
+                CurrencyDecimalDigits = CurrencyRecord.currency_decimals,
                 CurrencyDecimalSeparator = CurrencyRecord.currency_decimalSeperator,
                 CurrencyGroupSeparator = CurrencyRecord.currency_thousandSeperator,
                 CurrencyNegativePattern = 1

@@ -195,7 +195,7 @@ namespace CheckoutCore.DAO
                 // the verification flags and title, "Y" for VAT liability, 1 for the price level
                 // and 0 for the ids. The fields of the returned record are therefore non-null,
                 // except relation_companyname, which is copied as it stands and can be null.
-                RelationsDAO relation = new RelationsDAO
+                return new RelationsDAO
                 {
                     relation_relationId = 0,
                     relation_companyname = order_invoiceCompanyname,
@@ -222,8 +222,6 @@ namespace CheckoutCore.DAO
                     address_state = order_invoiceState ?? "",
                     address_countryId = order_invoiceCountryId ?? 0,
                 };
-
-                return relation;
             }
         }
         
