@@ -74,7 +74,7 @@ namespace CheckoutCore.Hardware
 			await Driver.Start ();
 		}
 
-		public static IO_Drivers.Driver? CreateInstance(String Driver)
+		public static Driver? CreateInstance(String Driver)
 		{
 			// Every dll beside the executing assembly is searched for the type name; the first
 			// file that defines it wins. Files that fail to load are skipped.
@@ -105,7 +105,7 @@ namespace CheckoutCore.Hardware
 			RegisteredConnections[DeviceId].State = State;
 			RegisteredConnections[DeviceId].LastErrorMessage = Message;
 
-			System.Console.WriteLine("{3} - State for device {0} has changed to {1} with reason: {2}", DeviceId, State, Message, DateTime.Now);
+			Console.WriteLine("{3} - State for device {0} has changed to {1} with reason: {2}", DeviceId, State, Message, DateTime.Now);
 		}
 
 		/// <summary>

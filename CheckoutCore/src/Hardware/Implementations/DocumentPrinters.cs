@@ -18,7 +18,7 @@ namespace CheckoutCore.Hardware.Implementations
         {
             // TryAdd keeps the first registration for a DeviceId; registering the same id again is
             // ignored and does not replace the printer.
-            RegisteredDocumentPrinters.TryAdd(Device.DeviceId, new RegisteredDocumentPrinter() { Device = Device, Printer = Printer, }); ;
+            RegisteredDocumentPrinters.TryAdd(Device.DeviceId, new RegisteredDocumentPrinter() { Device = Device, Printer = Printer, });
         }
 
         public static void UnregisterDocumentPrinter(HardwareDeviceObject Device)

@@ -30,7 +30,7 @@ namespace CheckoutCore.Hardware.Implementations
         /// </summary>
         public static void RegisterEFTTerminal(HardwareDeviceObject Device, Driver Terminal)
         {
-            RegisteredEFTTerminals.TryAdd(Device.DeviceId, new RegisteredEFTTerminal() { Device = Device, Terminal = Terminal, }); ;
+            RegisteredEFTTerminals.TryAdd(Device.DeviceId, new RegisteredEFTTerminal() { Device = Device, Terminal = Terminal, });
         }
 
         public static void UnregisterEFTTerminal(HardwareDeviceObject Device)

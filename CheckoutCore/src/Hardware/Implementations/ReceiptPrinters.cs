@@ -31,7 +31,7 @@ namespace CheckoutCore.Hardware.Implementations
         /// </summary>
         public static void RegisterReceiptPrinter(HardwareDeviceObject Device, Driver Printer)
         {
-            RegisteredReceiptPrinters.TryAdd(Device.DeviceId, new RegisteredReceiptPrinter() { Device = Device, Printer = Printer, }); ;
+            RegisteredReceiptPrinters.TryAdd(Device.DeviceId, new RegisteredReceiptPrinter() { Device = Device, Printer = Printer, });
             // This runs even when TryAdd ignored a duplicate DeviceId.
             if (Printer is ICashDrawer && Device.ReceiptFunctionsCashDrawer)
             {

@@ -30,7 +30,7 @@ namespace CheckoutCore.Hardware.Implementations
         /// </summary>
         public static void RegisterStickerPrinter(HardwareDeviceObject Device, Driver Printer)
         {
-            RegisteredStickerPrinters.TryAdd(Device.DeviceId, new RegisteredStickerPrinter() { Device = Device, Printer = Printer, }); ;
+            RegisteredStickerPrinters.TryAdd(Device.DeviceId, new RegisteredStickerPrinter() { Device = Device, Printer = Printer, });
         }
 
         public static void UnregisterStickerPrinter(HardwareDeviceObject Device)

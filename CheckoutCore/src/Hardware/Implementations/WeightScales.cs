@@ -30,7 +30,7 @@ namespace CheckoutCore.Hardware.Implementations
         /// </summary>
         public static void RegisterWeightScale(HardwareDeviceObject Device, Driver Scale)
         {
-            RegisteredWeightScales.TryAdd(Device.DeviceId, new RegisteredWeightScale() { Device = Device, Scale = Scale, }); ;
+            RegisteredWeightScales.TryAdd(Device.DeviceId, new RegisteredWeightScale() { Device = Device, Scale = Scale, });
         }
 
         public static void UnregisterWeightScale(HardwareDeviceObject Device)
