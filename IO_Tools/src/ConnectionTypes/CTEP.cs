@@ -10,7 +10,7 @@ namespace IO_Tools.ConnectionTypes {
 		public string CertificationFile = "";
 		public int TCPRelay = 0;
 
-		private string GetExecuteablePath() {
+		private string GetExecutablePath() {
 			return "IO_CTEP";
 		}
 
@@ -23,7 +23,7 @@ namespace IO_Tools.ConnectionTypes {
 			ListProcessStartInfo.RedirectStandardError = true;
 			ListProcessStartInfo.RedirectStandardOutput = true;
 			ListProcessStartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-			ListProcessStartInfo.FileName = GetExecuteablePath();
+			ListProcessStartInfo.FileName = GetExecutablePath();
 			ListProcessStartInfo.Arguments = "list";
 
 			var ListProcess = new System.Diagnostics.Process();
@@ -50,7 +50,7 @@ namespace IO_Tools.ConnectionTypes {
 		/// </summary>
 		public ProcessStartInfo GetProcess() {
 			var StartProcessInfo = new ProcessStartInfo();
-			StartProcessInfo.FileName = GetExecuteablePath();
+			StartProcessInfo.FileName = GetExecutablePath();
 			StartProcessInfo.ArgumentList.Add($"-c={ConnectionType}");
 			StartProcessInfo.ArgumentList.Add($"-p={Port}");
 			StartProcessInfo.ArgumentList.Add($"-f={CertificationFile}");

@@ -8,7 +8,7 @@ namespace IO_Tools.ConnectionTypes {
 	public class Printing : IConnectionType {
 		public string Printer = "";
 		public int TCPRelay = 0;
-		private string GetExecuteablePath() {
+		private string GetExecutablePath() {
 			return $"IO_Printing";
 		}
 
@@ -22,7 +22,7 @@ namespace IO_Tools.ConnectionTypes {
 			ListProcessStartInfo.RedirectStandardError = true;
 			ListProcessStartInfo.RedirectStandardOutput = true;
 			ListProcessStartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-			ListProcessStartInfo.FileName = GetExecuteablePath();
+			ListProcessStartInfo.FileName = GetExecutablePath();
 			ListProcessStartInfo.Arguments = "list";
 
 			var ListProcess = new System.Diagnostics.Process();
@@ -49,7 +49,7 @@ namespace IO_Tools.ConnectionTypes {
 		/// </summary>
 		public ProcessStartInfo GetProcess() {
 			var StartProcessInfo = new ProcessStartInfo();
-			StartProcessInfo.FileName = GetExecuteablePath();
+			StartProcessInfo.FileName = GetExecutablePath();
 			StartProcessInfo.ArgumentList.Add("open");
 			StartProcessInfo.ArgumentList.Add($"-p={Printer}");
 			StartProcessInfo.ArgumentList.Add($"-t={TCPRelay}");

@@ -12,7 +12,7 @@ namespace IO_Tools.ConnectionTypes {
 		public string Parity = "NONE";
 		public int TCPRelay = 0;
 
-		private string GetExecuteablePath() {
+		private string GetExecutablePath() {
 			return "IO_RS232";
 		}
 
@@ -25,7 +25,7 @@ namespace IO_Tools.ConnectionTypes {
 			ListProcessStartInfo.RedirectStandardError = true;
 			ListProcessStartInfo.RedirectStandardOutput = true;
 			ListProcessStartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-			ListProcessStartInfo.FileName = GetExecuteablePath();
+			ListProcessStartInfo.FileName = GetExecutablePath();
 			ListProcessStartInfo.Arguments = "list";
 
 			var ListProcess = new System.Diagnostics.Process();
@@ -52,7 +52,7 @@ namespace IO_Tools.ConnectionTypes {
 		/// </summary>
 		public ProcessStartInfo GetProcess() {
 			var StartProcessInfo = new ProcessStartInfo();
-			StartProcessInfo.FileName = GetExecuteablePath();
+			StartProcessInfo.FileName = GetExecutablePath();
 			StartProcessInfo.ArgumentList.Add($"-p={Port}");
 			StartProcessInfo.ArgumentList.Add($"-b={Baudrate}");
 			StartProcessInfo.ArgumentList.Add($"-a={Databits}");

@@ -14,7 +14,7 @@ namespace IO_Tools.ConnectionTypes {
 			return new List<ConnectionDevice>();
 		}
 
-		private string GetExecuteablePath() {
+		private string GetExecutablePath() {
 			return "IO_TCP";
 		}
 
@@ -23,7 +23,7 @@ namespace IO_Tools.ConnectionTypes {
 		/// </summary>
 		public ProcessStartInfo GetProcess() {
 			var StartProcessInfo = new ProcessStartInfo();
-			StartProcessInfo.FileName = GetExecuteablePath();
+			StartProcessInfo.FileName = GetExecutablePath();
 			StartProcessInfo.ArgumentList.Add($"-h={Hostname}");
 			StartProcessInfo.ArgumentList.Add($"-p={Port}");
 			StartProcessInfo.ArgumentList.Add($"-t={TCPRelay}");

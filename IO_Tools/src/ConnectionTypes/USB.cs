@@ -10,7 +10,7 @@ namespace IO_Tools.ConnectionTypes {
 		/// </summary>
 		public string Device = "";
 		public int TCPRelay = 0;
-		private string GetExecuteablePath() {
+		private string GetExecutablePath() {
 			return "IO_USB";
 		}
 
@@ -23,7 +23,7 @@ namespace IO_Tools.ConnectionTypes {
 			ListProcessStartInfo.RedirectStandardError = true;
 			ListProcessStartInfo.RedirectStandardOutput = true;
 			ListProcessStartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-			ListProcessStartInfo.FileName = GetExecuteablePath();
+			ListProcessStartInfo.FileName = GetExecutablePath();
 			ListProcessStartInfo.Arguments = "list";
 
 			var ListProcess = new System.Diagnostics.Process();
