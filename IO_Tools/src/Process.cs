@@ -205,7 +205,7 @@ namespace IO_Tools {
 		/// </summary>
 		public static byte[] Combine(params Object[] Input) {
 			var CombinedData = new MemoryStream();
-			var FinalMemoryWriter = new System.IO.BinaryWriter(CombinedData);
+			var FinalMemoryWriter = new BinaryWriter(CombinedData);
 
 			foreach (var Item in Input) {
 				if (Item.GetType() == typeof(Byte[])) {
