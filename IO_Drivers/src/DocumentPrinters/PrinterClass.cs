@@ -24,7 +24,7 @@ public class PrinterClass : DocumentPrinter, IDocumentPrinter
     /// </summary>
     public void PrintPDFDocument(string File)
     {
-        if (Connection is Printing printedDriver)
+        if (Connection is Printing PrintingConnection)
         {
             ProcessStartInfo StartInfo = new ProcessStartInfo();
             StartInfo.RedirectStandardError = true; 
@@ -32,7 +32,7 @@ public class PrinterClass : DocumentPrinter, IDocumentPrinter
             StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
             StartInfo.FileName = "PDFPrint";
             StartInfo.ArgumentList.Add("print");
-            StartInfo.ArgumentList.Add("-p=" + printedDriver.Printer);
+            StartInfo.ArgumentList.Add("-p=" + PrintingConnection.Printer);
             StartInfo.ArgumentList.Add("-f=" + File);
             StartInfo.RedirectStandardError = true; 
             StartInfo.RedirectStandardOutput = true;
