@@ -347,9 +347,9 @@ public class VIC : Driver, IEFTTerminal
         // Every STX, ETX or DLE byte in the body gets a DLE placed before it, so those bytes
         // cannot be mistaken for framing.
         byte[] DLEChars = new byte[] { 0x02, 0x03, 0x10 };
-        int AmountCount = Message.Sum(Byte => DLEChars.Contains(Byte) ? 1 : 0);
-        if (AmountCount == 0) return Message;
-        byte[] NewMessage = new byte[Message.Length + AmountCount];
+        int EscapeCount = Message.Sum(Byte => DLEChars.Contains(Byte) ? 1 : 0);
+        if (EscapeCount == 0) return Message;
+        byte[] NewMessage = new byte[Message.Length + EscapeCount];
         int BytePos = 0;
         foreach (byte Byte in Message)
         {
