@@ -73,7 +73,7 @@ public class EasyCTEP : Driver, IEFTTerminal
                 });
             }
         }
-        catch (System.Exception)
+        catch (Exception)
         {
             // Ignored
         }
@@ -115,7 +115,7 @@ public class EasyCTEP : Driver, IEFTTerminal
     {
         // Amount is sent in hundredths, rounded to the nearest unit: 12.345 becomes 1234
         // (Math.Round rounds halves to even), 12.35 becomes 1235.
-        var AmountInt = (int) System.Math.Round(Amount * 100);
+        var AmountInt = (int) Math.Round(Amount * 100);
         var RequestAsBytes = IO_Tools.Process.Combine(
             0x1B, Request, GetTerminalId(), TransactionId.ToString().PadLeft(10, '0'), AmountInt.ToString().PadLeft(10, '0'));
         WriteBuffer(RequestAsBytes);
