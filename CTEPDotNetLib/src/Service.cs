@@ -11,7 +11,7 @@ namespace CTEPDotNetLib
     /// <summary>
     /// Stays null until the first addService call, and readers treat null as no services.
     /// </summary>
-    private static List<Service> _services = (List<Service>) null;
+    private static List<Service> _services = null;
     private static object lockObj = new object();
     private IServiceListener _serviceListener;
     private IServiceNotificationsListener _serviceNotificationsListener;
@@ -28,7 +28,7 @@ namespace CTEPDotNetLib
       if (unmanagedServicePtr == null)
         return;
       Module1.fae(unmanagedServicePtr);
-      Module1.delete((void*) unmanagedServicePtr, 8U);
+      Module1.delete(unmanagedServicePtr, 8U);
       this._myService = null;
     }
 
@@ -113,12 +113,12 @@ namespace CTEPDotNetLib
     /// </summary>
     public Terminal getTerminal(string terminalIdentifier)
     {
-      foreach (Terminal terminal in (IEnumerable<Terminal>) this.getConnectedTerminals())
+      foreach (Terminal terminal in this.getConnectedTerminals())
       {
         if (terminal.identifier() == terminalIdentifier)
           return terminal;
       }
-      return (Terminal) null;
+      return null;
     }
 
     public static ReadOnlyCollection<Service> getServices()
@@ -153,7 +153,7 @@ namespace CTEPDotNetLib
     public void Dispose()
     {
       this.Dispose(true);
-      GC.SuppressFinalize((object) this);
+      GC.SuppressFinalize(this);
     }
   }
 }
