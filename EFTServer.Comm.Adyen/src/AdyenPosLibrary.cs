@@ -6,7 +6,7 @@ namespace EFTServer.Comm.Adyen
 {
     public partial class AdyenPosLibrary
     {
-        private global::Adyen.POS _pos;
+        private POS _pos;
         private readonly PosHelper _posHelper;
         /// <summary>
         /// Raised for every terminal state change the library reports, wrapped in a new
@@ -24,7 +24,7 @@ namespace EFTServer.Comm.Adyen
         /// <summary>
         /// Library callback; the state arrives by ref as the COM signature requires.
         /// </summary>
-        private void PedStateChange(global::Adyen.PedDevice device, ref string state)
+        private void PedStateChange(PedDevice device, ref string state)
         {
             if (OnDeviceStateChanged != null)
             {

@@ -49,7 +49,7 @@ namespace EFTServer.Comm.Adyen
             actOnPrintReceipt(new AdyenPosReceipts(receiptsobj));
         }
 
-        private void TenderFinalCallback(PedDevice pedobj, Tender tenderObj, global::Adyen.FinalResponse finalObj)
+        private void TenderFinalCallback(PedDevice pedobj, Tender tenderObj, FinalResponse finalObj)
         {
             var actOnCompleted = this.OnCompleted;
             if (actOnCompleted is null) return;

@@ -30,7 +30,7 @@ namespace EFTServer.Comm.Adyen
         /// Adds one option per set flag, named exactly as the enum member, so member names must
         /// match the library's option strings.
         /// </summary>
-        public static global::Adyen.TenderOption SetTenderOption (this global::Adyen.TenderOption comTenderOptions, GiftcardOptions tenderOptions)
+        public static TenderOption SetTenderOption (this TenderOption comTenderOptions, GiftcardOptions tenderOptions)
         {
             foreach (GiftcardOptions tenderOption in Enum.GetValues(typeof(GiftcardOptions)))
             {
@@ -45,7 +45,7 @@ namespace EFTServer.Comm.Adyen
             return comTenderOptions;
         }
 
-        public static global::Adyen.TenderOption SetTenderOption(this global::Adyen.TenderOption comTenderOptions, TransactionOptions tenderOptions)
+        public static TenderOption SetTenderOption(this TenderOption comTenderOptions, TransactionOptions tenderOptions)
         {
             foreach (TransactionOptions tenderOption in Enum.GetValues(typeof(TransactionOptions)))
             {
@@ -131,7 +131,7 @@ namespace EFTServer.Comm.Adyen
         /// Keys and values are cast to string, so non-string COM values throw, and a repeated key
         /// throws on Add.
         /// </summary>
-        public static Dictionary<string, string> ToDictionary(this global::Adyen.AdditionalData additionalDataCom)
+        public static Dictionary<string, string> ToDictionary(this AdditionalData additionalDataCom)
         {
             var count = additionalDataCom.Count();
             var additionalData = new Dictionary<string, string>(count);
@@ -148,7 +148,7 @@ namespace EFTServer.Comm.Adyen
             return additionalData;
         }
 
-        public static global::Adyen.AdditionalData SetData(this global::Adyen.AdditionalData additionalDataCom, Dictionary<string, string> additionalDataDict)
+        public static AdditionalData SetData(this AdditionalData additionalDataCom, Dictionary<string, string> additionalDataDict)
         {
             // Positions are written from 1 in the dictionary's enumeration order.
             int position = 1;
