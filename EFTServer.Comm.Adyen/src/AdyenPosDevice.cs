@@ -74,8 +74,8 @@ namespace EFTServer.Comm.Adyen
             {
                 // Every value is converted with ToString, so a null from the library throws
                 // NullReferenceException here.
-                object id = null, brand = null, type = null, snr = null, hw = null, os = null, jo_api = null;
-                _deviceObj.GetTerminalInfo(ref id, ref brand, ref type, ref snr, ref hw, ref os, ref jo_api);
+                object id = null, brand = null, type = null, snr = null, hw = null, os = null, api = null;
+                _deviceObj.GetTerminalInfo(ref id, ref brand, ref type, ref snr, ref hw, ref os, ref api);
                 return new TerminalInfoClass
                 {
                     Id = id.ToString(),
@@ -84,7 +84,7 @@ namespace EFTServer.Comm.Adyen
                     Snr = snr.ToString(),
                     Hw = hw.ToString(),
                     OS = os.ToString(),
-                    Api = jo_api.ToString()
+                    Api = api.ToString()
                 };
             }
         }

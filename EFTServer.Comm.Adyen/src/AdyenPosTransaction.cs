@@ -56,15 +56,14 @@ namespace EFTServer.Comm.Adyen
             if (tenderObj != this._tenderObj) return;
 
             // Both values are COM out-parameters and stay null if the library fills nothing.
-            object refusalReason = null, jo_refusal = null;
-            finalObj.GetFinalResult(ref jo_refusal, ref refusalReason);
+            object refusalReason = null, authCode = null;
+            finalObj.GetFinalResult(ref authCode, ref refusalReason);
             // A null refusal reason becomes an empty string, so completion always carries a
             // non-null reason.
             var refusalReasonToStr = refusalReason != null ? refusalReason.ToString() : "";
 
             var response = finalObj.GetResponseHeader();
-            var progressInfo = response.ToProgressInfo(refusalReasonToStr);
-            actOnCompleted(progressInfo);
+            actOnCompleted(response.ToProgressInfo(refusalReasonToStr));
         }
 
         private void TenderProgressCallback(PedDevice pedobj, Tender tenderobj, ResponseHdr headerObj)

@@ -73,18 +73,18 @@ namespace EFTServer.Comm.Adyen
             {
                 object indent = null, lineText = null, lineValue = null, lineStyle = null;
                 receiptLines.GetReceiptLine(i, ref indent, ref lineText, ref lineValue, ref lineStyle);
-                var jo_lineText = lineText != null ? lineText.ToString() : "";
-                var jo_lineValue = lineValue != null ? lineValue.ToString() : "";
+                var lineTextStr = lineText != null ? lineText.ToString() : "";
+                var lineValueStr = lineValue != null ? lineValue.ToString() : "";
 
-                jo_lineText = FixUTF8(jo_lineText);
-                jo_lineValue = FixUTF8(jo_lineValue);
+                lineTextStr = FixUTF8(lineTextStr);
+                lineValueStr = FixUTF8(lineValueStr);
 
                 // PadRight never truncates, so a text longer than the remaining width makes the
                 // line wider than 40.
-                var lineString = jo_lineText.PadRight(lineCharacters - jo_lineValue.Length, ' ') + jo_lineValue;
+                var lineString = lineTextStr.PadRight(lineCharacters - lineValueStr.Length, ' ') + lineValueStr;
                 // Bold markers are added only for emphasized lines with both text and value; other
                 // styles are dropped.
-                if (lineStyle != null && jo_lineText.Length > 0 && jo_lineValue.Length > 0 && lineStyle.ToString() == "Emphasis") //Ne folosim de acest <B>
+                if (lineStyle != null && lineTextStr.Length > 0 && lineValueStr.Length > 0 && lineStyle.ToString() == "Emphasis") //Ne folosim de acest <B>
                     lineString = "<B>" + lineString + "<N>";
                 result.Add(lineString);
             }
@@ -103,8 +103,8 @@ namespace EFTServer.Comm.Adyen
 
         public static TransactionProgressInfo ToProgressInfo(this ResponseHdr headerObj, string refusalReasonToStr = null)
         {
-            object tenderState = null, hasSignatureData = null, hasReceiptData = null, jo_tenderReceiptType = null;
-            headerObj.GetTenderState(ref tenderState, ref hasSignatureData, ref hasReceiptData, ref jo_tenderReceiptType);
+            object tenderState = null, hasSignatureData = null, hasReceiptData = null, tenderReceiptType = null;
+            headerObj.GetTenderState(ref tenderState, ref hasSignatureData, ref hasReceiptData, ref tenderReceiptType);
             var dict = headerObj.GetAdditionalData().ToDictionary();
 
             var progressInfo = new TransactionProgressInfo
