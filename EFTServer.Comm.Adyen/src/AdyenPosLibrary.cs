@@ -52,10 +52,10 @@ namespace EFTServer.Comm.Adyen
                 logging = loggingString[0].ToString() ?? "";
 
             }
-            int i_initFlags = _pos.GetInitFlags(logging, (int)InitLibraryFlag.AllPrintersOn, displayDebugConsole ? 1 : 0);
+            int initFlags = _pos.GetInitFlags(logging, (int)InitLibraryFlag.AllPrintersOn, displayDebugConsole ? 1 : 0);
 
             // The environment selector is 1 for test and 2 otherwise.
-            int initLibraryResult = _pos.InitLibrary(executeInTestEnviroment ? 1 : 2, "", appName, i_initFlags, "");
+            int initLibraryResult = _pos.InitLibrary(executeInTestEnviroment ? 1 : 2, "", appName, initFlags, "");
             switch (initLibraryResult)
             {
                 case 0:
