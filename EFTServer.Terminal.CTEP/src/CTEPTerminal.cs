@@ -258,16 +258,15 @@ namespace EFTServer.Terminal.CTEP
                             : CardType.Unknown;
                         if (cardType == CardType.Unknown)
                         {
-                            var cardTBrand = lastTransaction.CardBrand;
-                            if (cardTBrand != CardBrandIdentifier.NotAvailable)
+                            var cardBrand = lastTransaction.CardBrand;
+                            if (cardBrand != CardBrandIdentifier.NotAvailable)
                             {
-                                cardType = ParseCardBrand(cardTBrand);
+                                cardType = ParseCardBrand(cardBrand);
                             }
                         }
 
                         var resultCode = lastTransaction.IsSuccess ? TransactionResultEnum.Success : TransactionResultEnum.Failed;
-                        var message = "";
-                        return new TransactionResult(resultCode, message, lastTransaction.MerchantReference,
+                        return new TransactionResult(resultCode, "", lastTransaction.MerchantReference,
                             receipts: receipt, cardType: cardType);
                     }
                     catch (Exception e)
@@ -573,15 +572,15 @@ namespace EFTServer.Terminal.CTEP
                     OnDisplayMessage?.Invoke(this, Translate(progress), null, button);
                 }
                 ;
-            transaction.OnCompleted = result2 =>
+            transaction.OnCompleted = transactionResult =>
             {
-                WriteToLog("OnCompleted: " + result2.IsSuccess);
-                ctepResult = result2;
-                AddAcquirerId(result2.AcquirerId);
-                result.Result = result2.IsSuccess ? TransactionResultEnum.Success : TransactionResultEnum.Failed;
-                result.Message = !string.IsNullOrWhiteSpace(result2.MerchantText) ? result2.MerchantText : result2.CTEPError;
-                var cardHolderReceiptText = result2.Receipts.CardHolderReceipt;
-                var merchantReceiptText = result2.Receipts.MerchantReceipt;
+                WriteToLog("OnCompleted: " + transactionResult.IsSuccess);
+                ctepResult = transactionResult;
+                AddAcquirerId(transactionResult.AcquirerId);
+                result.Result = transactionResult.IsSuccess ? TransactionResultEnum.Success : TransactionResultEnum.Failed;
+                result.Message = !string.IsNullOrWhiteSpace(transactionResult.MerchantText) ? transactionResult.MerchantText : transactionResult.CTEPError;
+                var cardHolderReceiptText = transactionResult.Receipts.CardHolderReceipt;
+                var merchantReceiptText = transactionResult.Receipts.MerchantReceipt;
                 var receipts = new List<EFTReceipt>();
                 if (cardHolderReceiptText != null && cardHolderReceiptText.Count > 0)
                 {
@@ -601,13 +600,13 @@ namespace EFTServer.Terminal.CTEP
                 result.Receipts = receipts;
                 // Here the lookup also uses the card name, unlike the AID-only lookup that
                 // SendReprint uses.
-                result.CardType = result2.AID != null ? CardTypeHelper.GetCardInfo(result2.AID, result2.CardName) : CardType.Unknown;
+                result.CardType = transactionResult.AID != null ? CardTypeHelper.GetCardInfo(transactionResult.AID, transactionResult.CardName) : CardType.Unknown;
                 if (result.CardType == CardType.Unknown)
                 {
-                    var cardTBrand = result2.CardBrand;
-                    if (cardTBrand != CardBrandIdentifier.NotAvailable)
+                    var cardBrand = transactionResult.CardBrand;
+                    if (cardBrand != CardBrandIdentifier.NotAvailable)
                     {
-                        result.CardType = ParseCardBrand(cardTBrand);
+                        result.CardType = ParseCardBrand(cardBrand);
                     }
                 }
 
@@ -722,24 +721,24 @@ namespace EFTServer.Terminal.CTEP
 
             try
             {
-                var getLastTransaction = _device.GetLastTransactionResult().Result;
+                var lastTransaction = _device.GetLastTransactionResult().Result;
                 // This reply means the device was not ready for the query. The request is tried
                 // once more after 5 seconds, and the second answer is used whatever it is.
-                if (getLastTransaction.CTEPError?.Contains("Rejected - Unexpected message") ?? false)
+                if (lastTransaction.CTEPError?.Contains("Rejected - Unexpected message") ?? false)
                 {
                     Thread.Sleep(5000);
-                    getLastTransaction = _device.GetLastTransactionResult().Result;
+                    lastTransaction = _device.GetLastTransactionResult().Result;
                 }
 
                 // The recovered result counts only if it belongs to the transaction in flight,
                 // matched by the text of its SaleSystemActionIdentifier (two identifier objects are
                 // never the same object). Any other last transaction is reported as failed, so a
                 // past payment is never credited to this sale.
-                if (getLastTransaction.SaleSystemActionIdentifier?.ToString() == _transaction.SaleSystemActionIdentifier?.ToString())
+                if (lastTransaction.SaleSystemActionIdentifier?.ToString() == _transaction.SaleSystemActionIdentifier?.ToString())
                 {
                     // After each completion, WaitingCommand is raised by hand, so the progress
                     // handler behaves as it would after a normal end.
-                    transaction.OnCompleted.Invoke(getLastTransaction);
+                    transaction.OnCompleted.Invoke(lastTransaction);
                     transaction.OnProgress.Invoke(CTEPTerminalEvents.WaitingCommand);
                 }
                 else
@@ -767,9 +766,9 @@ namespace EFTServer.Terminal.CTEP
         /// <summary>
         /// Several brands share one CardType, and unlisted brands map to Unknown.
         /// </summary>
-        private CardType ParseCardBrand(CardBrandIdentifier cb)
+        private CardType ParseCardBrand(CardBrandIdentifier cardBrand)
         {
-            switch (cb)
+            switch (cardBrand)
             {
                 case CardBrandIdentifier.CarteBleueParticuliereDebit:
                 case CardBrandIdentifier.CarteBleuePublic:
