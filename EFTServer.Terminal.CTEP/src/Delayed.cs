@@ -5,7 +5,7 @@ namespace EFTServer.Terminal.CTEP
 {
   public class Delayed
   {
-    private System.Timers.Timer _timer = new System.Timers.Timer();
+    private Timer _timer = new Timer();
     private Action _action;
 
     public void Call(Action action, int delay)
@@ -15,7 +15,7 @@ namespace EFTServer.Terminal.CTEP
       // timer.
       if (!_timer.Enabled)
       {
-        _timer = new System.Timers.Timer(delay)
+        _timer = new Timer(delay)
         {
           AutoReset = false
         };
