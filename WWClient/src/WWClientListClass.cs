@@ -28,13 +28,13 @@ namespace WWClient
             }
 
             WWComClass TargetClient = null;
-            foreach (KeyValuePair<string, WWClient.WWComClass> WWClient in ClientList)
+            foreach (KeyValuePair<string, WWComClass> WWClient in ClientList)
             {
                 // Compares the endpoint an existing client was made for with ServiceEndpoint. If
                 // several clients match, the last one found is reused.
                 if (WWClient.Value.ServiceEndpoint == ServiceEndpoint)
                 {
-                    TargetClient = (WWComClass)WWClient.Value;
+                    TargetClient = WWClient.Value;
                 }
             }
 

@@ -24,7 +24,7 @@ namespace WWClient
         public Exception LoadBindingException = null;
 
         public bool BindingFile = false;
-        internal System.ServiceModel.EndpointAddress Endpoint;
+        internal EndpointAddress Endpoint;
         internal string ServiceEndpoint;
 
         /// <summary>
@@ -69,7 +69,7 @@ namespace WWClient
             }
         }
 
-        public static void LogWsHttpBindingConfig(System.ServiceModel.WSHttpBinding pWs)
+        public static void LogWsHttpBindingConfig(WSHttpBinding pWs)
         {
             Log("binding SecurityMode : " + pWs.Security.Mode.ToString());
 
@@ -273,7 +273,7 @@ namespace WWClient
             }
 
 
-            String[] rTerminalsInfo = this.WWService.GetAllTerminalInfo() as string[];
+            String[] rTerminalsInfo = this.WWService.GetAllTerminalInfo();
             List<TerminalInfoClass> rListInfo = new List<TerminalInfoClass>();
             // One serialized TerminalInfoClass per element. An empty reply gives an empty array.
             for (int i = 0; i < rTerminalsInfo.Length; i++)
@@ -359,7 +359,7 @@ namespace WWClient
             {
                 throw new Exception("WWService connection faulted");
             }
-            return (string[])this.WWService.GetTransactionInfo(pID);
+            return this.WWService.GetTransactionInfo(pID);
         }
 
         public StatusReponseClass RemoveTransaction(string pID)
