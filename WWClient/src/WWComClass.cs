@@ -247,8 +247,7 @@ namespace WWClient
                 throw new Exception("WWService connection faulted");
             }
 
-            StatusReponseClass tStatus = new StatusReponseClass();
-           return  Serializing.LoadSerializedObject<StatusReponseClass>(tStatus,this.WWService.NewTransac(pAmount, pTerminal, pTicketText));
+           return  Serializing.LoadSerializedObject<StatusReponseClass>(new StatusReponseClass(),this.WWService.NewTransac(pAmount, pTerminal, pTicketText));
         }
 
         public StatusReponseClass GetTransacStatus(string pID)
@@ -259,8 +258,7 @@ namespace WWClient
                 throw new Exception("WWService connection faulted");
             }
 
-            StatusReponseClass tStatus = new StatusReponseClass();
-            return Serializing.LoadSerializedObject<StatusReponseClass>(tStatus, this.WWService.GetTransacStatus(pID));
+            return Serializing.LoadSerializedObject<StatusReponseClass>(new StatusReponseClass(), this.WWService.GetTransacStatus(pID));
            
         }
 
@@ -292,9 +290,7 @@ namespace WWClient
             {
                 throw new Exception("WWService connection faulted");
             }
-            string rResult = this.WWService.GetTransactionReponse(pID);
-              
-            return Serializing.LoadSerializedObject<TransactionReponseClass>(new TransactionReponseClass(), rResult);
+            return Serializing.LoadSerializedObject<TransactionReponseClass>(new TransactionReponseClass(), this.WWService.GetTransactionReponse(pID));
 
         }
 
