@@ -204,10 +204,10 @@ namespace WWService
         {
             try
             {
-                if ((result as RetailTransactionResult).error() != null && (result as RetailTransactionResult).error().code() != CTEPErrorCode.None)
+                if (result.error() != null && result.error().code() != CTEPErrorCode.None)
                 {
                     ActualTransac.SetStatus(TransacStatus.Error);
-                    ActualTransac.Message = (result as RetailTransactionResult).error().description();
+                    ActualTransac.Message = result.error().description();
                     Log("" + ActualTransac.Id + " | " + ActualTransac.ActionIdentifier.ToString() + " " + TransacStatus.Error.ToString() + " : " + ActualTransac.Message);
                 }
                 else
@@ -337,7 +337,7 @@ namespace WWService
         {
             SaleSystemActionIdentifier mNextId = new SaleSystemActionIdentifier(0x01, 0x02, 0x03,saleSystemActionIdentifierNexLastByte);
             // The byte cast makes 255 + 1 wrap to 0 instead of overflowing.
-            saleSystemActionIdentifierNexLastByte = (byte)(saleSystemActionIdentifierNexLastByte + (byte)1);
+            saleSystemActionIdentifierNexLastByte = (byte)(saleSystemActionIdentifierNexLastByte + 1);
             return mNextId;
         }
 
@@ -379,9 +379,9 @@ namespace WWService
         }
         public void OnCardInfoResult(RequestCardInfoResult result)
         {
-            if ((result as RetailTransactionResult).error() != null && (result as RetailTransactionResult).error().code() != CTEPErrorCode.None)
+            if (result.error() != null && result.error().code() != CTEPErrorCode.None)
             {
-                Log("Card Info transaction failed: " + (result as RetailTransactionResult).error().description() + "\r\n");
+                Log("Card Info transaction failed: " + result.error().description() + "\r\n");
             }
             else
             {

@@ -52,12 +52,12 @@ namespace WWService
             // The authorized amount goes through its string form to get a double, so parsing
             // follows the current culture.
             Amount = Double.Parse((LastTransac as SaleResult).authorizedAmount().ToString());
-            Terminal = (LastTransac as RetailTransactionResult).terminalIdentifier();
-            TransacReceived = (LastTransac as RetailTransactionResult).timeStamp();
-            if ((LastTransac as RetailTransactionResult).error() != null && (LastTransac as RetailTransactionResult).error().code() != CTEPErrorCode.None)
+            Terminal = LastTransac.terminalIdentifier();
+            TransacReceived = LastTransac.timeStamp();
+            if (LastTransac.error() != null && LastTransac.error().code() != CTEPErrorCode.None)
             {
                 Status = TransacStatus.Error;
-                Message = (LastTransac as RetailTransactionResult).error().description();
+                Message = LastTransac.error().description();
             }
             else
             {
@@ -92,7 +92,7 @@ namespace WWService
         internal void SetBanksysTransaction(SaleResult pSaleResult)
         {
             TerminalResultInfo = pSaleResult;
-            if (TerminalResultInfo.error() != null && TerminalResultInfo.error().code() != 0)
+            if (TerminalResultInfo.error() != null && TerminalResultInfo.error().code() != CTEPErrorCode.None)
             {
                 Message = TerminalResultInfo.error().description();
                 SetStatus(TransacStatus.Error);
