@@ -42,7 +42,7 @@ namespace WWService
         /// Last byte of the sale system action identifier; incremented per sale and wraps from 255
         /// back to 0, so identifiers repeat after 256 sales.
         /// </summary>
-        private byte saleSystemActionIdentifierNexLastByte=0;
+        private byte saleSystemActionIdentifierNextLastByte=0;
         private Terminal oTerminal=null;
         public Terminal Terminal
         {
@@ -299,7 +299,7 @@ namespace WWService
 
                 // The identifier is assigned before sending so VerifyLastTransaction can match it
                 // after a reconnect.
-                pTransac.ActionIdentifier =getNexSaleSystemActionIdentifier();
+                pTransac.ActionIdentifier =getNextSaleSystemActionIdentifier();
 
                 if (String.IsNullOrEmpty(pTransac.TicketMessage))
                 {
@@ -333,11 +333,11 @@ namespace WWService
             }
         }
 
-        private SaleSystemActionIdentifier getNexSaleSystemActionIdentifier()
+        private SaleSystemActionIdentifier getNextSaleSystemActionIdentifier()
         {
-            SaleSystemActionIdentifier mNextId = new SaleSystemActionIdentifier(0x01, 0x02, 0x03,saleSystemActionIdentifierNexLastByte);
+            SaleSystemActionIdentifier mNextId = new SaleSystemActionIdentifier(0x01, 0x02, 0x03,saleSystemActionIdentifierNextLastByte);
             // The byte cast makes 255 + 1 wrap to 0 instead of overflowing.
-            saleSystemActionIdentifierNexLastByte = (byte)(saleSystemActionIdentifierNexLastByte + 1);
+            saleSystemActionIdentifierNextLastByte = (byte)(saleSystemActionIdentifierNextLastByte + 1);
             return mNextId;
         }
 

@@ -12,14 +12,14 @@ namespace WWService
     /// </summary>
     public class TransacClass
     {
-        private readonly Guid n;
-        public Guid Id { get { return n; } }
+        private readonly Guid _Id;
+        public Guid Id { get { return _Id; } }
         public String Client { get; }
         public double Amount { get; }
         public String Message { get; set; }
         public String Terminal { get; }
         public DateTime? TransacReceived { get; private set; }
-        public DateTime? TranscacTerminate { get; private set; }
+        public DateTime? TransacTerminate { get; private set; }
         public SaleResult TerminalResultInfo { get; internal set; }
         public SaleSystemActionIdentifier ActionIdentifier { get; internal set; }
         public SaleTransaction SaleTransaction { get; internal set; }
@@ -29,7 +29,7 @@ namespace WWService
         public TransacClass(String pClient ,double pAmount,String pTerminal ,String pTicketMessage)
         {
             // Each new request gets a fresh unique Id used in logs and ticket text.
-            n = Guid.NewGuid();
+            _Id = Guid.NewGuid();
             Client = pClient;
             Amount = pAmount;
             Status = TransacStatus.Waiting;
@@ -47,7 +47,7 @@ namespace WWService
         {
             // new Guid() is the all-zero Guid, so every transaction built this way shares the same
             // Id.
-            n = new Guid();
+            _Id = new Guid();
             Client = "";
             // The authorized amount goes through its string form to get a double, so parsing
             // follows the current culture.
@@ -85,7 +85,7 @@ namespace WWService
                 case TransacStatus.Ok:
                 case TransacStatus.OkMsg:
                 case TransacStatus.Error:
-                    TranscacTerminate = DateTime.Now;
+                    TransacTerminate = DateTime.Now;
                     break;
             }
         }
@@ -107,7 +107,7 @@ namespace WWService
         {
             TransactionReponseClass oRetour = new TransactionReponseClass();
             oRetour.TransacReceived = this.TransacReceived;
-            oRetour.TransacTerminate = this.TranscacTerminate;
+            oRetour.TransacTerminate = this.TransacTerminate;
             // Error replies carry empty card and ticket fields; other non-final states return only
             // the timestamps.
             if (Status == TransacStatus.Error)

@@ -246,7 +246,7 @@ namespace WWService
             {
                 try
                 {
-                    var t = trm.GetLastTranscation();
+                    var t = trm.GetLastTransaction();
 
                     var TransactionReponseInfo = new TransactionReponseClass();
 
@@ -263,7 +263,7 @@ namespace WWService
                     TransactionReponseInfo.SignatureRequired = t.TerminalResultInfo.signatureRequired();
 
                     TransactionReponseInfo.TransacReceived = t.TransacReceived;
-                    TransactionReponseInfo.TransacTerminate = t.TranscacTerminate;
+                    TransactionReponseInfo.TransacTerminate = t.TransacTerminate;
 
                     return WWTransac.Serializing.SerializeObject(TransactionReponseInfo);
 

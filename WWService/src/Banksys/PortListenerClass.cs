@@ -66,7 +66,7 @@ namespace WWService.Banksys
             return Banksys.GetActualTransaction();
         }
 
-        public TransacClass GetLastTranscation()
+        public TransacClass GetLastTransaction()
         {
             Banksys.GetLastTransaction();
 
