@@ -66,9 +66,9 @@ namespace WWService
             service = new Service(ListenPort, this, this);
             // Certification mode is switched on only when certification.txt exists in the common
             // documents folder; without that file the library defaults apply.
-            if (System.IO.File.Exists(System.IO.Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments), "certification.txt")))
+            if (System.IO.File.Exists(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments), "certification.txt")))
             {
-                service.enableCertificationMode(System.Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments), "selfcertification.txt");
+                service.enableCertificationMode(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments), "selfcertification.txt");
                 service.setCurrencyCode("EUR");
                 service.setCardRecognitionTimeout(45);
                 service.setCardInfoTrailingRequestTimeout(20);
@@ -118,7 +118,7 @@ namespace WWService
                 timePass.Start();
                 while ( !IsConnected && timePass.Elapsed.TotalSeconds <= 90)
                 {
-                    System.Threading.Thread.Sleep(100);
+                    Thread.Sleep(100);
                 }
                 if (IsConnected)
                 {

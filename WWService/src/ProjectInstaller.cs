@@ -16,7 +16,7 @@ namespace WWService
     /// Lets installutil discover this installer in the assembly.
     /// </summary>
     [RunInstaller(true)]
-    public class ProjectInstaller : System.Configuration.Install.Installer
+    public class ProjectInstaller : Installer
     {
         private ServiceProcessInstaller process;
         private ServiceInstaller service;
@@ -60,7 +60,7 @@ namespace WWService
                 }
                 Console.WriteLine(cError);
                 // The error log is written next to the installed assembly.
-                System.IO.File.WriteAllText(cPath+ "\\Installerror.log", cError);
+                File.WriteAllText(cPath+ "\\Installerror.log", cError);
             }
         }
         private void Service_AfterInstall(object sender, InstallEventArgs e)
@@ -81,7 +81,7 @@ namespace WWService
                 String cPath = cPathAssembly.Substring(0, nChar);
                 // The viewer is launched only if it sits in the same folder as the service
                 // assembly.
-                if (System.IO.File.Exists(cPath + "\\WWView.exe"))
+                if (File.Exists(cPath + "\\WWView.exe"))
                 {
                     Process.Start(cPath + "\\WWView.exe");
                 }

@@ -66,7 +66,7 @@ namespace WWService
             List<string> lstReponse = new List<string>();
             
             for(int i = 0; i < arr.Length; i++)
-                lstReponse.Add(WWTransac.Serializing.SerializeObject(arr[i].GetTerminalInfo()));
+                lstReponse.Add(Serializing.SerializeObject(arr[i].GetTerminalInfo()));
             
             return lstReponse.ToArray();
         }
@@ -74,7 +74,7 @@ namespace WWService
         #region TRANSAC
         public string ServiceVersion()
         {
-            return System.Reflection.Assembly.GetEntryAssembly().GetName().Version.ToString();
+            return Assembly.GetEntryAssembly().GetName().Version.ToString();
         }
 
 
@@ -98,14 +98,14 @@ namespace WWService
                 SR.StatusCode = -1;
                 SR.Status = "Error";
                 SR.Description = "Terminal Error";
-                return WWTransac.Serializing.SerializeObject(SR);
+                return Serializing.SerializeObject(SR);
             }
             if (pValue <= 0)
             {
                 SR.StatusCode = 0;
                 SR.Status = "Error";
                 SR.Description = "Invalid Amount";
-                return WWTransac.Serializing.SerializeObject(SR);
+                return Serializing.SerializeObject(SR);
             }
 
             if (trm.GetActualTransaction() != null)
@@ -113,7 +113,7 @@ namespace WWService
                 SR.StatusCode = -7;
                 SR.Status = "Error";
                 SR.Description = "Rejected, Transaction already running on Terminal";
-                return WWTransac.Serializing.SerializeObject(SR);
+                return Serializing.SerializeObject(SR);
 
             }
 
@@ -124,7 +124,7 @@ namespace WWService
             SR.StatusCode = 1;
             SR.Status = "OK";
             SR.Description = TR.Id.ToString();
-            return WWTransac.Serializing.SerializeObject(SR);
+            return Serializing.SerializeObject(SR);
         }
 
         public string RemoveTransac(string pID)
@@ -139,7 +139,7 @@ namespace WWService
                 StatusReponse.Status = "Unknow";
                 StatusReponse.Description = "Invalid Transac ID, may be this ID is ended ?";
 
-                return WWTransac.Serializing.SerializeObject(StatusReponse);
+                return Serializing.SerializeObject(StatusReponse);
 
             }
 
@@ -161,7 +161,7 @@ namespace WWService
                 }
             }
 
-            return WWTransac.Serializing.SerializeObject(StatusReponse);
+            return Serializing.SerializeObject(StatusReponse);
 
         }
 
@@ -177,7 +177,7 @@ namespace WWService
                 StatusReponse.Status = "Unknow";
                 StatusReponse.Description = "Invalid Transac ID, may be this ID is ended ?";
 
-                return WWTransac.Serializing.SerializeObject(StatusReponse);
+                return Serializing.SerializeObject(StatusReponse);
 
             }
 
@@ -235,7 +235,7 @@ namespace WWService
 
             }
 
-            return WWTransac.Serializing.SerializeObject(StatusReponse);
+            return Serializing.SerializeObject(StatusReponse);
         }
 
         public string GetLastTransaction(string pTerminal)
@@ -265,7 +265,7 @@ namespace WWService
                     TransactionReponseInfo.TransacReceived = t.TransacReceived;
                     TransactionReponseInfo.TransacTerminate = t.TransacTerminate;
 
-                    return WWTransac.Serializing.SerializeObject(TransactionReponseInfo);
+                    return Serializing.SerializeObject(TransactionReponseInfo);
 
                 }
                 catch (Exception e)
@@ -342,7 +342,7 @@ namespace WWService
             var transac = WWService.TransacList.Find(x => x.Id.ToString() == pID);
 
             if (transac != null)
-                return WWTransac.Serializing.SerializeObject(transac.GetTransactionReponse());
+                return Serializing.SerializeObject(transac.GetTransactionReponse());
 
             return "";
         }
