@@ -46,7 +46,7 @@ namespace WWService
             {
                 WriteInfoLog("OnStart Service", 1);
                 var HttpBaseAddress = new Uri(string.Format("http://{0}:6127/", Environment.MachineName));
-                var ServiceBaseAdress = new Uri(string.Format("http://{0}:6127/WWService/", Environment.MachineName));
+                var ServiceBaseAddress = new Uri(string.Format("http://{0}:6127/WWService/", Environment.MachineName));
 
                 serviceHost = new ServiceHost(typeof(WWWCF), HttpBaseAddress);
 
@@ -63,7 +63,7 @@ namespace WWService
                         // the entry is missing or invalid, the constructor throws and the same
                         // fallback path runs.
                         Binding = new WSHttpBinding("WWServiceBinding");
-                        serviceHost.AddServiceEndpoint(typeof(IWWWCF), Binding, ServiceBaseAdress);
+                        serviceHost.AddServiceEndpoint(typeof(IWWWCF), Binding, ServiceBaseAddress);
                     }
                     else
                     {
@@ -93,7 +93,7 @@ namespace WWService
                     ServMetaBehaviour.HttpGetEnabled = true;
 
                     serviceHost.AddServiceEndpoint("IMetadataExchange", MetadataExchangeBindings.CreateMexHttpBinding(),"mex");
-                    serviceHost.AddServiceEndpoint(typeof(IWWWCF), Binding, ServiceBaseAdress);
+                    serviceHost.AddServiceEndpoint(typeof(IWWWCF), Binding, ServiceBaseAddress);
 
                     
                 }
