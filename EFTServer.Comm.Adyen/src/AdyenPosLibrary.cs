@@ -6,7 +6,7 @@ namespace EFTServer.Comm.Adyen
 {
     public partial class AdyenPosLibrary
     {
-        private global::Adyen.POS _pos;
+        private POS _pos;
         private readonly PosHelper _posHelper;
         /// <summary>
         /// Raised for every terminal state change the library reports, wrapped in a new
@@ -24,7 +24,7 @@ namespace EFTServer.Comm.Adyen
         /// <summary>
         /// Library callback; the state arrives by ref as the COM signature requires.
         /// </summary>
-        private void PedStateChange(global::Adyen.PedDevice device, ref string state)
+        private void PedStateChange(PedDevice device, ref string state)
         {
             if (OnDeviceStateChanged != null)
             {
@@ -52,10 +52,10 @@ namespace EFTServer.Comm.Adyen
                 logging = loggingString[0].ToString() ?? "";
 
             }
-            int i_initFlags = _pos.GetInitFlags(logging, (int)InitLibraryFlag.AllPrintersOn, displayDebugConsole ? 1 : 0);
+            int initFlags = _pos.GetInitFlags(logging, (int)InitLibraryFlag.AllPrintersOn, displayDebugConsole ? 1 : 0);
 
             // The environment selector is 1 for test and 2 otherwise.
-            int initLibraryResult = _pos.InitLibrary(executeInTestEnviroment ? 1 : 2, "", appName, i_initFlags, "");
+            int initLibraryResult = _pos.InitLibrary(executeInTestEnviroment ? 1 : 2, "", appName, initFlags, "");
             switch (initLibraryResult)
             {
                 case 0:

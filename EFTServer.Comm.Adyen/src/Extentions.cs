@@ -30,7 +30,7 @@ namespace EFTServer.Comm.Adyen
         /// Adds one option per set flag, named exactly as the enum member, so member names must
         /// match the library's option strings.
         /// </summary>
-        public static global::Adyen.TenderOption SetTenderOption (this global::Adyen.TenderOption comTenderOptions, GiftcardOptions tenderOptions)
+        public static TenderOption SetTenderOption (this TenderOption comTenderOptions, GiftcardOptions tenderOptions)
         {
             foreach (GiftcardOptions tenderOption in Enum.GetValues(typeof(GiftcardOptions)))
             {
@@ -45,7 +45,7 @@ namespace EFTServer.Comm.Adyen
             return comTenderOptions;
         }
 
-        public static global::Adyen.TenderOption SetTenderOption(this global::Adyen.TenderOption comTenderOptions, TransactionOptions tenderOptions)
+        public static TenderOption SetTenderOption(this TenderOption comTenderOptions, TransactionOptions tenderOptions)
         {
             foreach (TransactionOptions tenderOption in Enum.GetValues(typeof(TransactionOptions)))
             {
@@ -73,18 +73,18 @@ namespace EFTServer.Comm.Adyen
             {
                 object indent = null, lineText = null, lineValue = null, lineStyle = null;
                 receiptLines.GetReceiptLine(i, ref indent, ref lineText, ref lineValue, ref lineStyle);
-                var jo_lineText = lineText != null ? lineText.ToString() : "";
-                var jo_lineValue = lineValue != null ? lineValue.ToString() : "";
+                var lineTextStr = lineText != null ? lineText.ToString() : "";
+                var lineValueStr = lineValue != null ? lineValue.ToString() : "";
 
-                jo_lineText = FixUTF8(jo_lineText);
-                jo_lineValue = FixUTF8(jo_lineValue);
+                lineTextStr = FixUTF8(lineTextStr);
+                lineValueStr = FixUTF8(lineValueStr);
 
                 // PadRight never truncates, so a text longer than the remaining width makes the
                 // line wider than 40.
-                var lineString = jo_lineText.PadRight(lineCharacters - jo_lineValue.Length, ' ') + jo_lineValue;
+                var lineString = lineTextStr.PadRight(lineCharacters - lineValueStr.Length, ' ') + lineValueStr;
                 // Bold markers are added only for emphasized lines with both text and value; other
                 // styles are dropped.
-                if (lineStyle != null && jo_lineText.Length > 0 && jo_lineValue.Length > 0 && lineStyle.ToString() == "Emphasis") //Ne folosim de acest <B>
+                if (lineStyle != null && lineTextStr.Length > 0 && lineValueStr.Length > 0 && lineStyle.ToString() == "Emphasis") //Ne folosim de acest <B>
                     lineString = "<B>" + lineString + "<N>";
                 result.Add(lineString);
             }
@@ -103,8 +103,8 @@ namespace EFTServer.Comm.Adyen
 
         public static TransactionProgressInfo ToProgressInfo(this ResponseHdr headerObj, string refusalReasonToStr = null)
         {
-            object tenderState = null, hasSignatureData = null, hasReceiptData = null, jo_tenderReceiptType = null;
-            headerObj.GetTenderState(ref tenderState, ref hasSignatureData, ref hasReceiptData, ref jo_tenderReceiptType);
+            object tenderState = null, hasSignatureData = null, hasReceiptData = null, tenderReceiptType = null;
+            headerObj.GetTenderState(ref tenderState, ref hasSignatureData, ref hasReceiptData, ref tenderReceiptType);
             var dict = headerObj.GetAdditionalData().ToDictionary();
 
             var progressInfo = new TransactionProgressInfo
@@ -131,7 +131,7 @@ namespace EFTServer.Comm.Adyen
         /// Keys and values are cast to string, so non-string COM values throw, and a repeated key
         /// throws on Add.
         /// </summary>
-        public static Dictionary<string, string> ToDictionary(this global::Adyen.AdditionalData additionalDataCom)
+        public static Dictionary<string, string> ToDictionary(this AdditionalData additionalDataCom)
         {
             var count = additionalDataCom.Count();
             var additionalData = new Dictionary<string, string>(count);
@@ -148,7 +148,7 @@ namespace EFTServer.Comm.Adyen
             return additionalData;
         }
 
-        public static global::Adyen.AdditionalData SetData(this global::Adyen.AdditionalData additionalDataCom, Dictionary<string, string> additionalDataDict)
+        public static AdditionalData SetData(this AdditionalData additionalDataCom, Dictionary<string, string> additionalDataDict)
         {
             // Positions are written from 1 in the dictionary's enumeration order.
             int position = 1;

@@ -42,7 +42,7 @@ namespace WWService
         /// Last byte of the sale system action identifier; incremented per sale and wraps from 255
         /// back to 0, so identifiers repeat after 256 sales.
         /// </summary>
-        private byte saleSystemActionIdentifierNexLastByte=0;
+        private byte saleSystemActionIdentifierNextLastByte=0;
         private Terminal oTerminal=null;
         public Terminal Terminal
         {
@@ -66,9 +66,9 @@ namespace WWService
             service = new Service(ListenPort, this, this);
             // Certification mode is switched on only when certification.txt exists in the common
             // documents folder; without that file the library defaults apply.
-            if (System.IO.File.Exists(System.IO.Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments), "certification.txt")))
+            if (System.IO.File.Exists(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments), "certification.txt")))
             {
-                service.enableCertificationMode(System.Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments), "selfcertification.txt");
+                service.enableCertificationMode(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments), "selfcertification.txt");
                 service.setCurrencyCode("EUR");
                 service.setCardRecognitionTimeout(45);
                 service.setCardInfoTrailingRequestTimeout(20);
@@ -118,7 +118,7 @@ namespace WWService
                 timePass.Start();
                 while ( !IsConnected && timePass.Elapsed.TotalSeconds <= 90)
                 {
-                    System.Threading.Thread.Sleep(100);
+                    Thread.Sleep(100);
                 }
                 if (IsConnected)
                 {
@@ -204,10 +204,10 @@ namespace WWService
         {
             try
             {
-                if ((result as RetailTransactionResult).error() != null && (result as RetailTransactionResult).error().code() != CTEPErrorCode.None)
+                if (result.error() != null && result.error().code() != CTEPErrorCode.None)
                 {
                     ActualTransac.SetStatus(TransacStatus.Error);
-                    ActualTransac.Message = (result as RetailTransactionResult).error().description();
+                    ActualTransac.Message = result.error().description();
                     Log("" + ActualTransac.Id + " | " + ActualTransac.ActionIdentifier.ToString() + " " + TransacStatus.Error.ToString() + " : " + ActualTransac.Message);
                 }
                 else
@@ -299,7 +299,7 @@ namespace WWService
 
                 // The identifier is assigned before sending so VerifyLastTransaction can match it
                 // after a reconnect.
-                pTransac.ActionIdentifier =getNexSaleSystemActionIdentifier();
+                pTransac.ActionIdentifier =getNextSaleSystemActionIdentifier();
 
                 if (String.IsNullOrEmpty(pTransac.TicketMessage))
                 {
@@ -333,11 +333,11 @@ namespace WWService
             }
         }
 
-        private SaleSystemActionIdentifier getNexSaleSystemActionIdentifier()
+        private SaleSystemActionIdentifier getNextSaleSystemActionIdentifier()
         {
-            SaleSystemActionIdentifier mNextId = new SaleSystemActionIdentifier(0x01, 0x02, 0x03,saleSystemActionIdentifierNexLastByte);
+            SaleSystemActionIdentifier mNextId = new SaleSystemActionIdentifier(0x01, 0x02, 0x03,saleSystemActionIdentifierNextLastByte);
             // The byte cast makes 255 + 1 wrap to 0 instead of overflowing.
-            saleSystemActionIdentifierNexLastByte = (byte)(saleSystemActionIdentifierNexLastByte + (byte)1);
+            saleSystemActionIdentifierNextLastByte = (byte)(saleSystemActionIdentifierNextLastByte + 1);
             return mNextId;
         }
 
@@ -379,9 +379,9 @@ namespace WWService
         }
         public void OnCardInfoResult(RequestCardInfoResult result)
         {
-            if ((result as RetailTransactionResult).error() != null && (result as RetailTransactionResult).error().code() != CTEPErrorCode.None)
+            if (result.error() != null && result.error().code() != CTEPErrorCode.None)
             {
-                Log("Card Info transaction failed: " + (result as RetailTransactionResult).error().description() + "\r\n");
+                Log("Card Info transaction failed: " + result.error().description() + "\r\n");
             }
             else
             {
