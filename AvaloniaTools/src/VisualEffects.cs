@@ -23,23 +23,23 @@ namespace AvaloniaTools
             // 0.02.
             Task Task = new Task(() =>
             {
-                double CurrentOpcity = 0;
+                double CurrentOpacity = 0;
                 
                 // This is posted without waiting, so the loop may start with the initial value of
                 // 0 before this read runs.
                 Dispatcher.UIThread.InvokeAsync(() =>
                 {
-                    CurrentOpcity = Element.Opacity;
+                    CurrentOpacity = Element.Opacity;
                 });
                 
-                while (CurrentOpcity < 1)
+                while (CurrentOpacity < 1)
                 {
                     Dispatcher.UIThread.InvokeAsync(() =>
                     {
                             // Integer division: Milliseconds below 10 divide by zero, and 25 ms
                             // gives a step of 1/2.
                             Element.Opacity += 1d / (Milliseconds / 10);
-                            CurrentOpcity = Element.Opacity;
+                            CurrentOpacity = Element.Opacity;
                     });
                     
                     Thread.Sleep(10);
@@ -63,19 +63,19 @@ namespace AvaloniaTools
             // This mirrors FadeIn, stepping opacity down until it reaches 0 or less.
             Task Task = new Task(() =>
             {
-                double CurrentOpcity = 1;
+                double CurrentOpacity = 1;
                 
                 Dispatcher.UIThread.InvokeAsync(() =>
                 {
-                    CurrentOpcity = Element.Opacity;
+                    CurrentOpacity = Element.Opacity;
                 });
             
-                while (CurrentOpcity > 0)
+                while (CurrentOpacity > 0)
                 {
                     Dispatcher.UIThread.InvokeAsync(() =>
                     {
                         Element.Opacity -= 1d / (Milliseconds / 10);
-                        CurrentOpcity = Element.Opacity;
+                        CurrentOpacity = Element.Opacity;
                     });
                     
                     Thread.Sleep(10);

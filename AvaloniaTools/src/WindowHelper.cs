@@ -62,8 +62,7 @@ namespace AvaloniaTools
 
         public static T CreateWindow<T>(string Xaml)
         {
-            string XamlFolder = GetXamlFolder();
-            return CreateWindow<T>(Xaml, XamlFolder);
+            return CreateWindow<T>(Xaml, GetXamlFolder());
         }
 
         public static T CreateWindow<T>(string Xaml, string BaseFolder)
@@ -132,7 +131,7 @@ namespace AvaloniaTools
                 return Path;
             }
             
-            Path = System.IO.Path.Combine(System.IO.Path.Combine(System.IO.Path.Combine(Directory.GetCurrentDirectory()), "XAML"), XamlFile + ".xaml");
+            Path = System.IO.Path.Combine(System.IO.Path.Combine(Directory.GetCurrentDirectory(), "XAML"), XamlFile + ".xaml");
             if (File.Exists(Path))
             {
                 return Path;
@@ -146,7 +145,7 @@ namespace AvaloniaTools
         /// </summary>
         private static string GetXamlFolder()
         {
-            return System.IO.Path.Combine(System.IO.Path.Combine(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), AppDomain.CurrentDomain.FriendlyName), "XAML"));
+            return Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), AppDomain.CurrentDomain.FriendlyName), "XAML");
         }
 
         /// <summary>

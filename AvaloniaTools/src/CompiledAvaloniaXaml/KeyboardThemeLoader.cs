@@ -28,9 +28,9 @@ namespace CompiledAvaloniaXaml
         /// </summary>
         public static Styles CreateKeyboardStyles(IServiceProvider sp)
         {
-            Styles _ = new Styles();
-            PopulateStyles(sp, _);
-            return _;
+            Styles styles = new Styles();
+            PopulateStyles(sp, styles);
+            return styles;
         }
 
         public static void PopulateStyles(IServiceProvider sp, Styles rootObject)
@@ -62,9 +62,9 @@ namespace CompiledAvaloniaXaml
         /// </summary>
         public static ResourceDictionary CreateDarkTheme(IServiceProvider sp)
         {
-            ResourceDictionary _ = new ResourceDictionary();
-            PopulateDarkTheme(sp, _);
-            return _;
+            ResourceDictionary theme = new ResourceDictionary();
+            PopulateDarkTheme(sp, theme);
+            return theme;
         }
 
         public static void PopulateLightTheme(IServiceProvider sp, ResourceDictionary rootObject)
@@ -81,9 +81,9 @@ namespace CompiledAvaloniaXaml
 
         public static ResourceDictionary CreateLightTheme(IServiceProvider sp)
         {
-            ResourceDictionary _ = new ResourceDictionary();
-            PopulateLightTheme(sp, _);
-            return _;
+            ResourceDictionary theme = new ResourceDictionary();
+            PopulateLightTheme(sp, theme);
+            return theme;
         }
     }
 }
