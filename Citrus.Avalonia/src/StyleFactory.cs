@@ -117,7 +117,7 @@ namespace CompiledAvaloniaXaml {
             AddDynamicBrush("TimePickerFlyoutPresenterHighlightFill", "ThemeAccentColor", 0.4);
 
             style.Resources.Add("ThemeControlTransparentBrush", new SolidColorBrush {
-                Color = Color.FromUInt32(16777215u)
+                Color = Colors.Transparent
             });
             style.Resources.Add("ThemeBorderThickness", new Thickness(1.0, 1.0, 1.0, 1.0));
             style.Resources.Add("ThemeDisabledOpacity", 0.5);
