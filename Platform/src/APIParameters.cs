@@ -11,5 +11,4 @@ namespace Platform;
 /// </summary>
 public class APIParameters : List<object>
 {
-	public APIParameters() : base() {}
 }

@@ -24,9 +24,8 @@ namespace Platform
         /// <returns>Stream of the file</returns>
         public static Stream GetLocalFileStream(string HashFile)
         {
-            var path = GetLocalFilePath(HashFile);
             // Throws if the download failed and no file exists; caller disposes the stream.
-            return File.OpenRead(path);
+            return File.OpenRead(GetLocalFilePath(HashFile));
         }
 
 
