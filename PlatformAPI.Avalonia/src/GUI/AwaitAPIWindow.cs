@@ -18,7 +18,7 @@ namespace Platform.GUI
 
         public string ExceptionMessage { get; set; }
 
-        CancellationTokenSource Token = new();
+        CancellationTokenSource TokenSource = new();
 
         public AwaitAPIWindow()
         {
@@ -56,11 +56,11 @@ namespace Platform.GUI
                     {
                         // A response of integer -1 is never passed to Close, so the dialog stays
                         // open for it; -1 is the value this window returns on failure or cancel.
-                        JToken Response = (dynamic) await PlatformAPI.Request(Func, Parameters, Timeout, Token.Token);
+                        JToken Response = await PlatformAPI.Request(Func, Parameters, Timeout, TokenSource.Token);
 
                         if (Response.Type != JTokenType.Integer || Response.ToObject<int>() != -1)
                         {
-                            Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => Close((JToken) Response));
+                            Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => Close(Response));
                         }
                     }
 
@@ -116,7 +116,7 @@ namespace Platform.GUI
             // Cancelling the token reaches the request through the token passed to
             // PlatformAPI.Request; it is never reset, so it applies to every request on this
             // window.
-            Token.Cancel();
+            TokenSource.Cancel();
         }
     }
 }

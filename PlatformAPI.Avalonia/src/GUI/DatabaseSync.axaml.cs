@@ -58,7 +58,7 @@ namespace Platform.GUI
             new Thread(async () =>
             {
                 try { await DatabaseSynchronisation.SyncDatabase(Force); Dispatcher.UIThread.InvokeAsync(() => this.Close()); }
-                catch (Exception Exception) { Dispatcher.UIThread.InvokeAsync(async () => { await CreateWindow<Messages.Alert>().WithMessage((string)this.FindResource("DatabaseSync_Exception")).WithException(Exception).ShowDialog(this); this.Close(); }); }
+                catch (Exception Exception) { Dispatcher.UIThread.InvokeAsync(async () => { await CreateWindow<Alert>().WithMessage((string)this.FindResource("DatabaseSync_Exception")).WithException(Exception).ShowDialog(this); this.Close(); }); }
             }).Start();
             // Returns this so the caller can chain ShowDialog.
             return this;
