@@ -14,7 +14,7 @@ public class AwaitHostWindow : WindowHelper {
 	public string AwaitMessage { get; set; } 
 	public string? ExceptionMessage { get; set; } 
 	
-	private readonly  CancellationTokenSource		Token = new CancellationTokenSource();
+	private readonly  CancellationTokenSource		TokenSource = new CancellationTokenSource();
 
 
 	public AwaitHostWindow() {
@@ -41,7 +41,7 @@ public class AwaitHostWindow : WindowHelper {
 		// the rest runs off the UI thread, so Close is marshalled back.
 		new Thread(async () => {
 			try {
-				JToken	Response = await HorecaHostConnection.HostRequest(Host, Endpoint, Method, Parameters, Timeout, Token.Token);
+				JToken	Response = await HorecaHostConnection.HostRequest(Host, Endpoint, Method, Parameters, Timeout, TokenSource.Token);
 				
 				// A reply that is the integer -1 does not close the window, so that value never
 				// reaches the caller as a normal reply.
@@ -78,6 +78,6 @@ public class AwaitHostWindow : WindowHelper {
 	}
 
 	void CancelRequest(object Sender, RoutedEventArgs Args) {
-		Token.Cancel();
+		TokenSource.Cancel();
 	}
 }

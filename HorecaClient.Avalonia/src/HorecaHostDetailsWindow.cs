@@ -82,12 +82,12 @@ namespace HorecaClient.GUI{
             LastDatabaseSync.Text=this.FindResource("HorecaHosts_Details_Database_LastSync").ToString().Replace("{0}",new Moment.Moment(Timestamp,"YYYY-MM-DD HH:mm:ss").ToString("LL HH:mm:ss"));
         }
 
-        public async void SyncDatabase(object Sender, global::Avalonia.Interactivity.RoutedEventArgs Args){
+        public async void SyncDatabase(object Sender, Avalonia.Interactivity.RoutedEventArgs Args){
             await CreateWindow<DatabaseSyncWindow>().Sync(WindowHostDetails,false).ShowDialog(this);
             await UpdateLastDatabaseSync();
         }
 
-        public async void ForceSyncDatabase(object Sender, global::Avalonia.Interactivity.RoutedEventArgs Args){
+        public async void ForceSyncDatabase(object Sender, Avalonia.Interactivity.RoutedEventArgs Args){
             // A forced sync runs only after the user confirms; cancelling leaves the label
             // untouched.
             if(await CreateWindow<Confirm>().WithMessage(this.FindResource("HorecaHosts_Details_Database_ForceSync_Confirm").ToString()).ShowDialog<bool>(this)){
@@ -96,7 +96,7 @@ namespace HorecaClient.GUI{
             }
         }
 
-        public async void Save(object Sender, global::Avalonia.Interactivity.RoutedEventArgs Args){
+        public async void Save(object Sender, Avalonia.Interactivity.RoutedEventArgs Args){
             // An empty description is rejected before any request is sent.
             if(HostDescription.Text==null || HostDescription.Text.Length==0){
                 CreateWindow<Alert>().WithMessage(this.FindResource("HorecaHost_Register_Exception").ToString()).ShowDialog(this);
@@ -119,7 +119,7 @@ namespace HorecaClient.GUI{
             }
         }
 
-        private void Close(object Sender, global::Avalonia.Interactivity.RoutedEventArgs Args){
+        private void Close(object Sender, Avalonia.Interactivity.RoutedEventArgs Args){
             Close(false);
         }
 

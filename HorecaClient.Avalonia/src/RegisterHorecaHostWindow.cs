@@ -89,11 +89,11 @@ public class RegisterHorecaHostWindow : WindowHelper
       // Close the dialog with the registered description as result.
       Close(DeviceDescription.Text);
     }
-    catch (Exception eq)
+    catch (Exception Exception)
     {
       // Any failure, network or host-side, is reported in an alert owned by this dialog, and the
       // user can retry or cancel.
-      await WindowHelper.CreateWindow<Platform.GUI.Messages.Alert>().WithException(eq).ShowDialog(this);
+      await WindowHelper.CreateWindow<Platform.GUI.Messages.Alert>().WithException(Exception).ShowDialog(this);
     }
   }
 
