@@ -15,9 +15,4 @@ public class HorecaEvents : UDPEvents.UDPEvents
     public event HorecaHostDatabaseSync OnHostDatabaseSync;
     public event HorecaHostDiscovery OnHostDiscovery;
     public event HorecaHostDiscoveryRequest OnHostDiscoveryRequest;
-
-    public HorecaEvents()
-        : base()
-    {
-    }
 }

@@ -10,9 +10,4 @@ public class HorecaHostDatabaseSyncEventArgs : EventArgs
 
     public string Table { get; set; }
     public int Percentage { get; set; }
-
-    public HorecaHostDatabaseSyncEventArgs()
-        : base()
-    {
-    }
 }

@@ -9,9 +9,4 @@ public class HostDiscoveryArgs : EventArgs
     public string PhysicialAddress { get; set; }
     public bool Registered { get; set; }
     public string Description { get; set; }
-
-    public HostDiscoveryArgs()
-        : base()
-    {
-    }
 }
