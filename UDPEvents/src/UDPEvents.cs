@@ -82,9 +82,9 @@ public class UDPEvents
 
             Console.WriteLine(Event.GetRaiseMethod());
 
-            foreach(Delegate del in ((Delegate)GetType().GetField(Event.Name, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.FlattenHierarchy | BindingFlags.Instance).GetValue(this)).GetInvocationList())
+            foreach(Delegate Handler in ((Delegate)GetType().GetField(Event.Name, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.FlattenHierarchy | BindingFlags.Instance).GetValue(this)).GetInvocationList())
             {
-                Invoker.Invoke(del, new object[] { this, DeserialisedJSON });    
+                Invoker.Invoke(Handler, new object[] { this, DeserialisedJSON });    
             }
 
         }
