@@ -46,13 +46,13 @@ public class ThemeButtonGrid : Grid
         set => SetValue(HorizontalButtonsProperty, value);
     }
 
-    public static readonly StyledProperty<int> VerticalButtonsPoperty =
+    public static readonly StyledProperty<int> VerticalButtonsProperty =
         AvaloniaProperty.Register<ThemeButtonGrid, int>(nameof(VerticalButtons));
 
     public int VerticalButtons
     {
-        get => GetValue(VerticalButtonsPoperty);
-        set => SetValue(VerticalButtonsPoperty, value);
+        get => GetValue(VerticalButtonsProperty);
+        set => SetValue(VerticalButtonsProperty, value);
     }
 
     protected override Type StyleKeyOverride => typeof(Grid);
@@ -61,7 +61,7 @@ public class ThemeButtonGrid : Grid
     {
         // Class handlers, registered once: a size change regenerates the grid it happened on.
         HorizontalButtonsProperty.Changed.AddClassHandler<ThemeButtonGrid>((Grid, Args) => Grid.GenerateGrid());
-        VerticalButtonsPoperty.Changed.AddClassHandler<ThemeButtonGrid>((Grid, Args) => Grid.GenerateGrid());
+        VerticalButtonsProperty.Changed.AddClassHandler<ThemeButtonGrid>((Grid, Args) => Grid.GenerateGrid());
     }
 
     /// <summary>
