@@ -20,7 +20,7 @@ namespace Frontoffice.GUI.Theme
     public class ThemeButton : TemplatedControl
     {
 
-        public static readonly StyledProperty<IBrush> ColorProperty = AvaloniaProperty.Register<ThemeButton, IBrush>("Color" , Avalonia.Media.Brushes.Transparent);
+        public static readonly StyledProperty<IBrush> ColorProperty = AvaloniaProperty.Register<ThemeButton, IBrush>("Color" , Brushes.Transparent);
 
         public IBrush Color
         {
@@ -92,7 +92,7 @@ namespace Frontoffice.GUI.Theme
             private set => SetValue(HasTextProperty, value);
         }
 
-        public static readonly StyledProperty<MaterialIconKind> IconProperty = AvaloniaProperty.Register<ThemeButton, MaterialIconKind>("Icon", defaultValue: Material.Icons.MaterialIconKind.Box);
+        public static readonly StyledProperty<MaterialIconKind> IconProperty = AvaloniaProperty.Register<ThemeButton, MaterialIconKind>("Icon", defaultValue: MaterialIconKind.Box);
 
         public MaterialIconKind Icon
         {
@@ -199,9 +199,9 @@ namespace Frontoffice.GUI.Theme
                 // cached for later presses.
                 for (StyledElement Control = Parent; Control != null; Control = Control.Parent)
                 {
-                    if (Control is MainWindow @MainWindow)
+                    if (Control is MainWindow Window)
                     {
-                        MainWindowReference = @MainWindow;
+                        MainWindowReference = Window;
                         break;
                     }
                 }
@@ -218,9 +218,9 @@ namespace Frontoffice.GUI.Theme
             {
                 for (StyledElement Control = Parent; Control != null; Control = Control.Parent)
                 {
-                    if (Control is ThemeOverlay @ThemeOverlay)
+                    if (Control is ThemeOverlay Overlay)
                     {
-                        OverlayReference = @ThemeOverlay;
+                        OverlayReference = Overlay;
                         break;
                     }
                 }
@@ -234,7 +234,7 @@ namespace Frontoffice.GUI.Theme
             }
         }
 
-        private void OnPointerReleased(object Sender , PointerReleasedEventArgs Agrs)
+        private void OnPointerReleased(object Sender , PointerReleasedEventArgs Args)
         {
             // Disabled buttons ignore pointer events, so a reset button neither shows pressed nor
             // fires.
@@ -320,13 +320,13 @@ namespace Frontoffice.GUI.Theme
                 if(RawIcon.Contains("mdi") || RawIcon.Contains("-"))
                 {
                     string[] Strings = RawIcon.ToLower().Replace("mdi", "").Trim(new char[] { ' ', '-' }).Split("-");
-                    for(Int32 I = 0; I < @Strings.Length; I++)
+                    for(Int32 I = 0; I < Strings.Length; I++)
                     {
                         // Assumes no empty parts; a double dash gives an empty part that throws
                         // and falls back to Box.
-                        @Strings[I] = Char.ToUpper(@Strings[I][0]) + @Strings[I].Substring(1);
+                        Strings[I] = Char.ToUpper(Strings[I][0]) + Strings[I].Substring(1);
                     }
-                    RawIcon = string.Join("", @Strings);
+                    RawIcon = string.Join("", Strings);
                 }
                 // Case-sensitive parse, so a plain name without dashes must already match the enum
                 // spelling.
