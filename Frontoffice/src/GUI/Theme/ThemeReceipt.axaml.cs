@@ -134,7 +134,7 @@ public partial class ThemeReceipt : TemplatedControl {
   public static readonly RoutedEvent<RoutedEventArgs> AddSlotEvent =
       RoutedEvent.Register<OnScreenKeyBoard, RoutedEventArgs>(nameof(AddSlot), RoutingStrategies.Bubble);
 
-  private void SlotAdd_Click(Object O, RoutedEventArgs EventArgs) {
+  private void SlotAdd_Click(Object Sender, RoutedEventArgs EventArgs) {
     RaiseEvent(new RoutedEventArgs { RoutedEvent = AddSlotEvent });
   }
 
@@ -153,11 +153,11 @@ public partial class ThemeReceipt : TemplatedControl {
   /// Triggers when a receipt line has been selected
   /// </summary>
   public event EventHandler<SelectLineRoutedEventArgs> SelectedLine {
-    add { AddHandler(SelectedLineProperty, value); }
-    remove { RemoveHandler(SelectedLineProperty, value); }
+    add { AddHandler(SelectedLineEvent, value); }
+    remove { RemoveHandler(SelectedLineEvent, value); }
   }
 
-  public static readonly RoutedEvent<SelectLineRoutedEventArgs> SelectedLineProperty =
+  public static readonly RoutedEvent<SelectLineRoutedEventArgs> SelectedLineEvent =
       RoutedEvent.Register<OnScreenKeyBoard, SelectLineRoutedEventArgs>(nameof(SelectedLine), RoutingStrategies.Bubble);
 
   #endregion
@@ -197,7 +197,7 @@ public partial class ThemeReceipt : TemplatedControl {
     // SelectedIndex is read after SelectCompleteRule, so it reports the rule row of the group, not
     // the row that was clicked.
     RaiseEvent(new SelectLineRoutedEventArgs {
-      RoutedEvent = SelectedLineProperty,
+      RoutedEvent = SelectedLineEvent,
       LineDetails = GetSelection(),
       SelectedIndex = ReceiptLines!.SelectedIndex
     });
@@ -218,7 +218,7 @@ public partial class ThemeReceipt : TemplatedControl {
 
     // Fix center alignment issue
     foreach (var Header in ReceiptLines.GetVisualDescendants().OfType<DataGridColumnHeader>().ToArray()) {
-      Header.GetVisualDescendants().OfType<Grid>().DoForEach(Grid => Grid.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch);
+      Header.GetVisualDescendants().OfType<Grid>().DoForEach(Grid => Grid.HorizontalAlignment = HorizontalAlignment.Stretch);
     }
 
     // Determine all visible columns
@@ -690,7 +690,7 @@ public partial class ThemeReceipt : TemplatedControl {
           Conditional += Rule.rule_systemDiscountX.ToString() + " " + Rule.rule_systemDiscountTypeXUnit;
           break;
         case "PRICE":
-          Conditional += Currencies.Format((Double)Rule.rule_systemDiscountX.GetValueOrDefault()) + " " + Rule.rule_systemDiscountTypeXUnit;
+          Conditional += Currencies.Format(Rule.rule_systemDiscountX.GetValueOrDefault()) + " " + Rule.rule_systemDiscountTypeXUnit;
           break;
       }
     }
