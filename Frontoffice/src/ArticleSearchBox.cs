@@ -31,10 +31,10 @@ namespace Frontoffice
         {
             // A click on the box opens the search; the text box marks the pointer events it
             // handles itself, so the handler also takes handled ones.
-            AddHandler(PointerReleasedEvent, HandlePointerPressed, Avalonia.Interactivity.RoutingStrategies.Bubble, true);
+            AddHandler(PointerReleasedEvent, HandlePointerReleased, Avalonia.Interactivity.RoutingStrategies.Bubble, true);
         }
 
-        public void HandlePointerPressed(object Sender, PointerReleasedEventArgs E)
+        public void HandlePointerReleased(object Sender, PointerReleasedEventArgs E)
         {
             OpenSearchPopup();
         }
@@ -70,14 +70,14 @@ namespace Frontoffice
                 if (Current is WindowHelper Window)
                 {
                     SearchWindow = WindowHelper.CreateWindow<GUI.SearchArticlesWindow>().WidthNoneButton();
-                    int? Dialog = await SearchWindow.ShowDialog<int?>(Window);
+                    int? ChosenArticleId = await SearchWindow.ShowDialog<int?>(Window);
                     // Cleared before the result is applied so a later press can open a new dialog.
                     SearchWindow = null;
                     // A null result means the dialog closed without a choice, and the current
                     // article stays as it is.
-                    if (Dialog.HasValue)
+                    if (ChosenArticleId.HasValue)
                     {
-                        ArticleId = Dialog.Value;
+                        ArticleId = ChosenArticleId.Value;
                     }
                     return;
                 }
