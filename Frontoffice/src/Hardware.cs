@@ -103,7 +103,7 @@ namespace Frontoffice
         /// Returns the registered scale entry itself rather than a driver, so callers can still
         /// read its device information.
         /// </summary>
-        public static async Task<CheckoutCore.Hardware.Implementations.RegisteredWeightScale?> FetchWeightScale(int UnitId, WindowHelper Parent)
+        public static async Task<RegisteredWeightScale?> FetchWeightScale(int UnitId, WindowHelper Parent)
         {
             RegisteredWeightScale[] Scales = WeightScales.FetchWeightScales(UnitId);
             if (Scales.Length == 0)

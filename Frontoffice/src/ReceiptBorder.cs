@@ -23,13 +23,13 @@ namespace Frontoffice
 
         void AddInputRule()
         {
-            var p = new StackPanel() { Orientation = Orientation.Horizontal };
-            p.Children.Add(new TextBlock() { Text = Application.Current.FindResource("ReceiptBorder_Input").ToString() });
-            p.Children.Add(new TextBlock() { Name = "InputRule" });
-            Grid.SetColumn(p, 0);
+            var InputPanel = new StackPanel() { Orientation = Orientation.Horizontal };
+            InputPanel.Children.Add(new TextBlock() { Text = Application.Current.FindResource("ReceiptBorder_Input").ToString() });
+            InputPanel.Children.Add(new TextBlock() { Name = "InputRule" });
+            Grid.SetColumn(InputPanel, 0);
             // Row 2 is the last, Auto-sized row.
-            Grid.SetRow(p, 2);
-            Grid.Children.Add(p);
+            Grid.SetRow(InputPanel, 2);
+            Grid.Children.Add(InputPanel);
         }
     }
 }

@@ -14,7 +14,7 @@ public class StorageImage: IValueConverter
     /// </summary>
     public object? Convert(object? Value, Type TargetType, object? Parameter, CultureInfo Culture)
     {
-        return new Avalonia.Media.Imaging.Bitmap(Platform.Storage.GetLocalFileStream(Value.ToString()));
+        return new Bitmap(Platform.Storage.GetLocalFileStream(Value.ToString()));
     }
 
     public object? ConvertBack(object? Value, Type TargetType, object? Parameter, CultureInfo Culture)
