@@ -872,11 +872,11 @@ public class MainWindow: WindowHelper
 
     private void AddReadArticleToRule()
     {
-        string OpenPriceInInputRule = "[" + this.FindResource("InputRule_ReadArticle")?.ToString() + "]";
+        string ReadArticleInInputRule = "[" + this.FindResource("InputRule_ReadArticle")?.ToString() + "]";
 
-        if (!InputRule.Contains(OpenPriceInInputRule))
+        if (!InputRule.Contains(ReadArticleInInputRule))
         {
-            InputRule += OpenPriceInInputRule;
+            InputRule += ReadArticleInInputRule;
             UpdateInputRuleDisplay();
         }
     }
@@ -2482,12 +2482,12 @@ public class MainWindow: WindowHelper
 
             // Check if the payment allows over payments
             double OverPayedAmount = (Amount - TransactionOrder.order_totals.total_remainingRounded.GetValueOrDefault());
-            int PayedBackAmount = await CreateWindow<ReceiptFinishWindow>().ForReceipt(Receipts.LoadReceipt(TransactionOrder.order_receiptNumber)).WithReturnAmount(OverPayedAmount).ShowDialog<int>(this);
+            int DrawerTimeout = await CreateWindow<ReceiptFinishWindow>().ForReceipt(Receipts.LoadReceipt(TransactionOrder.order_receiptNumber)).WithReturnAmount(OverPayedAmount).ShowDialog<int>(this);
 
             // The finish window returns the drawer time. Only values above 0 are stored.
-            if (PayedBackAmount > 0)
+            if (DrawerTimeout > 0)
             {
-                Receipts.UpdateDrawerTime(TransactionOrder.order_receiptNumber, PayedBackAmount);
+                Receipts.UpdateDrawerTime(TransactionOrder.order_receiptNumber, DrawerTimeout);
             }
 
             Receipts.SyncReceipts();
@@ -2505,13 +2505,13 @@ public class MainWindow: WindowHelper
         if (CustomWindow != null)
         {
             // Search through all dlls for this specific name
-            foreach (string DllFile in Directory.GetFiles(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), "*.dll"))
+            foreach (string DllFile in Directory.GetFiles(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "*.dll"))
             {
                 // Load the assembly
                 Type DllType;
                 try
                 {
-                    DllType = System.Reflection.Assembly.LoadFrom(DllFile).GetType(CustomWindow);
+                    DllType = Assembly.LoadFrom(DllFile).GetType(CustomWindow);
                 }
                 catch (BadImageFormatException)
                 {
