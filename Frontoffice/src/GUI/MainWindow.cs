@@ -53,7 +53,7 @@ public class MainWindow: WindowHelper
 
     public static SettingsObject CurrentSettings;
 
-    private Platform.GUI.Messages.Confirm AwaitManagerScan;
+    private Confirm AwaitManagerScan;
 
     // Last entered input rule. Used by the = button in case the user wants to repeat the action
     private InputRuleDetails PreviousInput;
@@ -402,7 +402,7 @@ public class MainWindow: WindowHelper
         if (Receipts.FetchActiveReceipts().ActiveReceipts.Count == 5)
         {
             // Show a messagebox to inform the user
-            CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("Slots_Max_Reached").ToString()).ShowDialog(this);
+            CreateWindow<Alert>().WithMessage(this.FindResource("Slots_Max_Reached").ToString()).ShowDialog(this);
         }
         else
         {
@@ -462,7 +462,7 @@ public class MainWindow: WindowHelper
         }
         catch (Exception Exception)
         {
-            CreateWindow<Platform.GUI.Messages.Alert>().WithException(Exception).ShowDialog(this);
+            CreateWindow<Alert>().WithException(Exception).ShowDialog(this);
         }
     }
 
@@ -639,7 +639,7 @@ public class MainWindow: WindowHelper
                 // AwaitManagerScan stays set while the dialog is open. HandleScannedBarcode uses
                 // it to route a scanned manager token to ConfirmInput and then closes this dialog
                 // with false.
-                AwaitManagerScan = CreateWindow<Platform.GUI.Messages.Confirm>();
+                AwaitManagerScan = CreateWindow<Confirm>();
                 if (await AwaitManagerScan.WithTitle(this.FindResource("Manager_Required").ToString()).WithMessage(this.FindResource("Manager_Required_Info").ToString()).WithButtonTexts(this.FindResource("Manager_Required_Login").ToString(), this.FindResource("Cancel").ToString()).ShowDialog<bool>(this))
                 {
                     // Ask for login
@@ -807,13 +807,13 @@ public class MainWindow: WindowHelper
                     OpenCashKeeperManager();
                     break;
                 default:
-                    await CreateWindow<Platform.GUI.Messages.Alert>().WithMessage("There is no implementation for the POS function \"" + Action + "\"").ShowDialog(this);
+                    await CreateWindow<Alert>().WithMessage("There is no implementation for the POS function \"" + Action + "\"").ShowDialog(this);
                     break;
             }
         }
         catch (Exception Exception)
         {
-            await CreateWindow<Platform.GUI.Messages.Alert>().WithException(Exception).ShowDialog(this);
+            await CreateWindow<Alert>().WithException(Exception).ShowDialog(this);
         }
     }
 
@@ -962,7 +962,7 @@ public class MainWindow: WindowHelper
         else if (Barcode.StartsWith("266"))
         {
             // Customer
-            await CreateWindow<Platform.GUI.Messages.Message>().WithMessage("Customer cards are not supported yet.").ShowDialog(this);
+            await CreateWindow<Message>().WithMessage("Customer cards are not supported yet.").ShowDialog(this);
         }
         else if (Barcode.StartsWith("269"))
         {
@@ -1014,7 +1014,7 @@ public class MainWindow: WindowHelper
         {
             if (!AllowRead)
             {
-                CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("InputRule_ReadNotAllowed").ToString()).ShowDialog(this);
+                CreateWindow<Alert>().WithMessage(this.FindResource("InputRule_ReadNotAllowed").ToString()).ShowDialog(this);
                 CurrentInput.Valid = false;
                 return CurrentInput;
             }
@@ -1040,7 +1040,7 @@ public class MainWindow: WindowHelper
             // an alert.
             if (!FromConfirm || CurrentInput.Return || CurrentInput.OpenPrice)
             {
-                (CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("InputRule_Exception").ToString())).ShowDialog(this);
+                (CreateWindow<Alert>().WithMessage(this.FindResource("InputRule_Exception").ToString())).ShowDialog(this);
                 CurrentInput.Valid = false;
                 return CurrentInput;
             }
@@ -1082,7 +1082,7 @@ public class MainWindow: WindowHelper
         // "do nothing".
         if (CurrentInput.Amount == 0)
         {
-            (CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("Input_Exception").ToString())).ShowDialog(this);
+            (CreateWindow<Alert>().WithMessage(this.FindResource("Input_Exception").ToString())).ShowDialog(this);
             CurrentInput.Valid = false;
             return CurrentInput;
         }
@@ -1164,7 +1164,7 @@ public class MainWindow: WindowHelper
             }
             catch (Exception Exception)
             {
-                await CreateWindow<Platform.GUI.Messages.Alert>().WithException(Exception).ShowDialog(this);
+                await CreateWindow<Alert>().WithException(Exception).ShowDialog(this);
             }
         }
     }
@@ -1261,7 +1261,7 @@ public class MainWindow: WindowHelper
         }
         catch (Exception Exception)
         {
-            await CreateWindow<Platform.GUI.Messages.Alert>().WithException(Exception).ShowDialog(this);
+            await CreateWindow<Alert>().WithException(Exception).ShowDialog(this);
         }
     }
 
@@ -1289,7 +1289,7 @@ public class MainWindow: WindowHelper
         if (Receipt.order_receiptNumber == null || Receipt.order_state != "FINAL")
         {
             // For sure not an existing receipt
-            CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("Receipt_NotFound").ToString()).ShowDialog(this);
+            CreateWindow<Alert>().WithMessage(this.FindResource("Receipt_NotFound").ToString()).ShowDialog(this);
             return;
         }
 
@@ -1306,14 +1306,14 @@ public class MainWindow: WindowHelper
             if (Account.account_accountId == 0)
             {
                 // No account for the specified id's
-                await CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("ScannedBarcode_Employee_NotFound").ToString()).ShowDialog(this);
+                await CreateWindow<Alert>().WithMessage(this.FindResource("ScannedBarcode_Employee_NotFound").ToString()).ShowDialog(this);
                 return;
             }
 
             // Check if this employee has the correct authorization for the account
             if (!Account.account_levels.Contains("MANAGER"))
             {
-                await CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("ScannedBarcode_Employee_NoManager").ToString()).ShowDialog(this);
+                await CreateWindow<Alert>().WithMessage(this.FindResource("ScannedBarcode_Employee_NoManager").ToString()).ShowDialog(this);
                 return;
             }
 
@@ -1328,7 +1328,7 @@ public class MainWindow: WindowHelper
         }
         catch (Exception Exception)
         {
-            await CreateWindow<Platform.GUI.Messages.Alert>().WithException(Exception).ShowDialog(this);
+            await CreateWindow<Alert>().WithException(Exception).ShowDialog(this);
         }
     }
 
@@ -1397,7 +1397,7 @@ public class MainWindow: WindowHelper
         // Without a configured CashKeeper terminal the manager window is never opened.
         if (EFTTerminals.FetchEFTTerminals(typeof(IO_Drivers.EFTTerminals.CashKeeper)).Length == 0)
         {
-            CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("EFTTerminal_No_CashKeeper").ToString()).ShowDialog(this);
+            CreateWindow<Alert>().WithMessage(this.FindResource("EFTTerminal_No_CashKeeper").ToString()).ShowDialog(this);
             return;
         }
 
@@ -1444,7 +1444,7 @@ public class MainWindow: WindowHelper
                 if (Relation.relation_vatLiable == "N" && Location.location_intraCommunity == "Y")
                 {
                     // Ask if the intracommunity option should be applied
-                    IntracommunityApplied = await CreateWindow<Platform.GUI.Messages.Confirm>().WithMessage(this.FindResource("Receipt_ConfirmIntraCommunity").ToString()).ShowDialog<bool>(this);
+                    IntracommunityApplied = await CreateWindow<Confirm>().WithMessage(this.FindResource("Receipt_ConfirmIntraCommunity").ToString()).ShowDialog<bool>(this);
                 }
 
                 Receipt.SetRelation(Relation, Configuration.config_pricelevel, IntracommunityApplied);
@@ -1509,7 +1509,7 @@ public class MainWindow: WindowHelper
             }
 
             // The process of auto-weighing failed, ask the user what to do
-            var AskManual = await CreateWindow<Platform.GUI.Messages.Confirm>()
+            var AskManual = await CreateWindow<Confirm>()
                 .WithMessage(this.FindResource("Weight_AutoFailure_" + Message.ToString()).ToString())
                 .WithButtonTexts(this.FindResource("Weight_AutoFailureTryAgain").ToString(), this.FindResource("Weight_AutoFailureManual").ToString())
                 .ShowDialog<bool>(this);
@@ -1557,7 +1557,7 @@ public class MainWindow: WindowHelper
         }
         else
         {
-            await CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("InputRule_UnknownArticleBarcode").ToString()).ShowDialog(this);
+            await CreateWindow<Alert>().WithMessage(this.FindResource("InputRule_UnknownArticleBarcode").ToString()).ShowDialog(this);
         }
     }
 
@@ -1584,7 +1584,7 @@ public class MainWindow: WindowHelper
         {
             // %1 is replaced by the required age and %2 by the date exactly that many years before
             // today, so staff can compare it with a date of birth.
-            if (!await CreateWindow<Platform.GUI.Messages.Confirm>().WithMessage(this.FindResource("InputRule_RequireAge").ToString().Replace("%1", Article.article_requireAge.ToString()).Replace("%2", new Moment.Moment().Subtract(Article.article_requireAge, MomentType.Year).ToString("LL"))).ShowDialog<bool>(this))
+            if (!await CreateWindow<Confirm>().WithMessage(this.FindResource("InputRule_RequireAge").ToString().Replace("%1", Article.article_requireAge.ToString()).Replace("%2", new Moment.Moment().Subtract(Article.article_requireAge, MomentType.Year).ToString("LL"))).ShowDialog<bool>(this))
             {
                 return;
             }
@@ -1644,7 +1644,7 @@ public class MainWindow: WindowHelper
             // Open a window to request the price
             if (Departments.FetchDepartment(Article.article_departmentId).department_allowOpenprice != "Y")
             {
-                await CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("InputRule_ExceptionOpenPriceForDepartment").ToString()).ShowDialog(this);
+                await CreateWindow<Alert>().WithMessage(this.FindResource("InputRule_ExceptionOpenPriceForDepartment").ToString()).ShowDialog(this);
                 return;
             }
 
@@ -1686,7 +1686,7 @@ public class MainWindow: WindowHelper
 
         if (Input.OpenPrice)
         {
-            await CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("InputRule_ExceptionOpenPrice").ToString()).ShowDialog(this);
+            await CreateWindow<Alert>().WithMessage(this.FindResource("InputRule_ExceptionOpenPrice").ToString()).ShowDialog(this);
             return;
         }
 
@@ -1986,7 +1986,7 @@ public class MainWindow: WindowHelper
         // Check if the discount is allowed
         if (Rule.rule_type != "ARTICLE" && Rule.rule_type != "DEPARTMENT")
         {
-            CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("ManualDiscount_NotAllowed").ToString()).ShowDialog(this);
+            CreateWindow<Alert>().WithMessage(this.FindResource("ManualDiscount_NotAllowed").ToString()).ShowDialog(this);
             return;
         }
 
@@ -2047,14 +2047,14 @@ public class MainWindow: WindowHelper
         // Alert the user that the discount has to be below 100
         if (DiscountType == "PERCENTAGE" && DiscountPercentageAmount > 100)
         {
-            CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("ManualDiscount_Percentage100").ToString()).ShowDialog(this);
+            CreateWindow<Alert>().WithMessage(this.FindResource("ManualDiscount_Percentage100").ToString()).ShowDialog(this);
             return;
         }
         
         // Alert the user that the discount may not be over 100%
         if (DiscountType == "AMOUNT" && DiscountAmount > Rule.rule_nett!)
         {
-            CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("ManualDiscount_Amount100").ToString()).ShowDialog(this);
+            CreateWindow<Alert>().WithMessage(this.FindResource("ManualDiscount_Amount100").ToString()).ShowDialog(this);
             return;
         }
 
@@ -2064,7 +2064,7 @@ public class MainWindow: WindowHelper
         // also when the percentage was derived from an amount discount.
         if (DiscountPercentageAmount > Department.department_maxPercentageDiscount && Department.department_maxPercentageDiscount > 0)
         {
-            CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("ManualDiscount_PercentageDepartment").ToString().Replace("%1", Department.department_maxPercentageDiscount.ToString())).ShowDialog(this);
+            CreateWindow<Alert>().WithMessage(this.FindResource("ManualDiscount_PercentageDepartment").ToString().Replace("%1", Department.department_maxPercentageDiscount.ToString())).ShowDialog(this);
             return;
         }
 
@@ -2141,14 +2141,14 @@ public class MainWindow: WindowHelper
         // Alert the user that the discount has to be below 100
         if (DiscountType == "PERCENTAGE" && DiscountPercentageAmount > 100)
         {
-            CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("OrderDiscount_Percentage100").ToString()).ShowDialog(this);
+            CreateWindow<Alert>().WithMessage(this.FindResource("OrderDiscount_Percentage100").ToString()).ShowDialog(this);
             return;
         }
         
         // Alert the user that the discount may not be over 100%
         if (DiscountType == "AMOUNT" && DiscountAmount > Receipt.GetOrder().order_totals.total_remaining)
         {
-            CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("OrderDiscount_Amount100").ToString()).ShowDialog(this);
+            CreateWindow<Alert>().WithMessage(this.FindResource("OrderDiscount_Amount100").ToString()).ShowDialog(this);
             return;
         }
 
@@ -2188,7 +2188,7 @@ public class MainWindow: WindowHelper
         // meaningful here.
         if (Input.Return || Input.OpenPrice || Input.Amount > 1)
         {
-            CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("InputRule_Exception").ToString()).ShowDialog(this);
+            CreateWindow<Alert>().WithMessage(this.FindResource("InputRule_Exception").ToString()).ShowDialog(this);
             return;
         }
 
@@ -2207,7 +2207,7 @@ public class MainWindow: WindowHelper
             }
             else
             {
-                CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("InputRule_OrderNotTotalled").ToString()).ShowDialog(this);
+                CreateWindow<Alert>().WithMessage(this.FindResource("InputRule_OrderNotTotalled").ToString()).ShowDialog(this);
             }
             
             return;
@@ -2221,7 +2221,7 @@ public class MainWindow: WindowHelper
         {
             if (CheckoutCore.Relations.FetchRelation(CurrentOrder.order_relationId ?? 0).relation_paymentOnAccount == "Y")
             {
-                if (!await CreateWindow<Platform.GUI.Messages.Confirm>().WithMessage(this.FindResource("Receipt_ConfirmPaymentForRelationOnAccount").ToString()).ShowDialog<bool>(this))
+                if (!await CreateWindow<Confirm>().WithMessage(this.FindResource("Receipt_ConfirmPaymentForRelationOnAccount").ToString()).ShowDialog<bool>(this))
                 {
                     return;
                 }
@@ -2233,7 +2233,7 @@ public class MainWindow: WindowHelper
         {
             if ((Method.method_allowNegativeTransaction ?? "N") != "Y")
             {
-                CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("InputRule_ExceptionPaymentMethodNegativeNotSupported").ToString()).ShowDialog(this);
+                CreateWindow<Alert>().WithMessage(this.FindResource("InputRule_ExceptionPaymentMethodNegativeNotSupported").ToString()).ShowDialog(this);
                 return;
             }
         }
@@ -2251,7 +2251,7 @@ public class MainWindow: WindowHelper
         if (Terminal == null && CurrentOrder.order_totals.total_remaining < 0 && EFTTerminals.FetchEFTTerminals(MethodId, false).Length > 0)
         {
             // Inform the user that he/she can't handle negative amounts without connected eft terminal
-            CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("InputRule_ExceptionPaymentAmountNegativeNoTerminal").ToString()).ShowDialog(this);
+            CreateWindow<Alert>().WithMessage(this.FindResource("InputRule_ExceptionPaymentAmountNegativeNoTerminal").ToString()).ShowDialog(this);
             return;
         }
 
@@ -2267,7 +2267,7 @@ public class MainWindow: WindowHelper
         if (Method.method_roundingApply == "Y" && Amount != Currencies.Rounding(Amount, Method.method_currencyId))
         {
             // Inform the user that the amount doesn't match the rounding of the payment method
-            CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("InputRule_ExceptionPaymentAmountRounding").ToString()).ShowDialog(this);
+            CreateWindow<Alert>().WithMessage(this.FindResource("InputRule_ExceptionPaymentAmountRounding").ToString()).ShowDialog(this);
             return;
         }
 
@@ -2290,7 +2290,7 @@ public class MainWindow: WindowHelper
         {
             TransactionCost = Receipt.CalculateTransactionCost(Method, Amount);
 
-            if (await CreateWindow<Platform.GUI.Messages.Confirm>().WithMessage(this.FindResource("InputRule_PaymentConfirmTransactionCost").ToString().Replace("%1", Currencies.Format(TransactionCost, Method.method_currencyId))).ShowDialog<bool>(this) == false)
+            if (await CreateWindow<Confirm>().WithMessage(this.FindResource("InputRule_PaymentConfirmTransactionCost").ToString().Replace("%1", Currencies.Format(TransactionCost, Method.method_currencyId))).ShowDialog<bool>(this) == false)
             {
                 return;
             }
@@ -2303,7 +2303,7 @@ public class MainWindow: WindowHelper
             if (Method.method_maxAmountOnTotal == "N" && Amount > Method.method_maxAmount)
             {
                 // Max amount is on payment level
-                CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("InputRule_ExceptionPaymentAmountMaxAmount").ToString().Replace("%1", Currencies.Format(Method.method_maxAmount, Method.method_currencyId))).ShowDialog(this);
+                CreateWindow<Alert>().WithMessage(this.FindResource("InputRule_ExceptionPaymentAmountMaxAmount").ToString().Replace("%1", Currencies.Format(Method.method_maxAmount, Method.method_currencyId))).ShowDialog(this);
                 return;
             }
             else if (Method.method_maxAmountOnTotal == "Y")
@@ -2317,12 +2317,12 @@ public class MainWindow: WindowHelper
                     if (Method.method_maxAmount == 0)
                     {
                         // Do not allow to give a change
-                        CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("InputRule_ExceptionPaymentAmountMaxAmountOnTotalZero").ToString().Replace("%1", Currencies.Format(Method.method_maxAmount, Method.method_currencyId))).ShowDialog(this);
+                        CreateWindow<Alert>().WithMessage(this.FindResource("InputRule_ExceptionPaymentAmountMaxAmountOnTotalZero").ToString().Replace("%1", Currencies.Format(Method.method_maxAmount, Method.method_currencyId))).ShowDialog(this);
                         return;
                     }
                     
                     // Alert the user that he/she can't pay that amount
-                    CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("InputRule_ExceptionPaymentAmountMaxAmountOnTotal").ToString().Replace("%1", Currencies.Format(Method.method_maxAmount, Method.method_currencyId))).ShowDialog(this);
+                    CreateWindow<Alert>().WithMessage(this.FindResource("InputRule_ExceptionPaymentAmountMaxAmountOnTotal").ToString().Replace("%1", Currencies.Format(Method.method_maxAmount, Method.method_currencyId))).ShowDialog(this);
                     return;
                 }
             }
@@ -2334,7 +2334,7 @@ public class MainWindow: WindowHelper
         if (Amount > 0 && RemainingAmount < 0)
         {
             // Inform the user that he/she can't handle negative amounts without connected eft terminal
-            CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("InputRule_ExceptionPaymentAmountNegative").ToString()).ShowDialog(this);
+            CreateWindow<Alert>().WithMessage(this.FindResource("InputRule_ExceptionPaymentAmountNegative").ToString()).ShowDialog(this);
             return;
         }
 
@@ -2348,7 +2348,7 @@ public class MainWindow: WindowHelper
 
             if (Amount == 0)
             {
-                CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("InputRule_ExceptionPaymentAmount").ToString()).ShowDialog(this);
+                CreateWindow<Alert>().WithMessage(this.FindResource("InputRule_ExceptionPaymentAmount").ToString()).ShowDialog(this);
                 // A terminal never receives a zero amount.
                 return;
             }
@@ -2416,7 +2416,7 @@ public class MainWindow: WindowHelper
     {
         if (!Receipt.IsTotalled())
         {
-            CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("InputRule_OrderNotTotalled").ToString()).ShowDialog(this);
+            CreateWindow<Alert>().WithMessage(this.FindResource("InputRule_OrderNotTotalled").ToString()).ShowDialog(this);
             return;
         }
 
@@ -2425,17 +2425,17 @@ public class MainWindow: WindowHelper
         // Check if the relation allows payment on account
         if ((CurrentOrder.order_relationId ?? 0) <= 0)
         {
-            CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("Receipt_OnAccountNoRelation").ToString()).ShowDialog(this);
+            CreateWindow<Alert>().WithMessage(this.FindResource("Receipt_OnAccountNoRelation").ToString()).ShowDialog(this);
             return;
         }
 
         if ((CheckoutCore.Relations.FetchRelation(CurrentOrder.order_relationId ?? 0).relation_paymentOnAccount ?? "N") != "Y")
         {
-            CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("Receipt_OnAccountRelationNotOnAccount").ToString()).ShowDialog(this);
+            CreateWindow<Alert>().WithMessage(this.FindResource("Receipt_OnAccountRelationNotOnAccount").ToString()).ShowDialog(this);
             return;
         }
 
-        if (await CreateWindow<Platform.GUI.Messages.Confirm>().WithMessage(this.FindResource("Receipt_ConfirmOnAccount").ToString()).ShowDialog<bool>(this))
+        if (await CreateWindow<Confirm>().WithMessage(this.FindResource("Receipt_ConfirmOnAccount").ToString()).ShowDialog<bool>(this))
         {
             Receipt.OnAccount();
             HandleReceiptUpdate();
@@ -2606,7 +2606,7 @@ public class MainWindow: WindowHelper
 
         if (Rule.rule_guid == null)
         {
-            await CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("InputRule_NoRuleSelected").ToString()).ShowDialog(this);
+            await CreateWindow<Alert>().WithMessage(this.FindResource("InputRule_NoRuleSelected").ToString()).ShowDialog(this);
         }
 
         return Rule;
@@ -2620,7 +2620,7 @@ public class MainWindow: WindowHelper
 
         if (Payment.payment_guid == null)
         {
-            await CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("InputRule_NoRuleSelected").ToString()).ShowDialog(this);
+            await CreateWindow<Alert>().WithMessage(this.FindResource("InputRule_NoRuleSelected").ToString()).ShowDialog(this);
         }
 
         return Payment;
@@ -2643,7 +2643,7 @@ public class MainWindow: WindowHelper
     {
         if (Receipt.IsTotalled())
         {
-            CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("InputRule_OrderTotalled").ToString()).ShowDialog(this);
+            CreateWindow<Alert>().WithMessage(this.FindResource("InputRule_OrderTotalled").ToString()).ShowDialog(this);
             return true;
         }
 
@@ -2663,11 +2663,11 @@ public class MainWindow: WindowHelper
         // Cancelling is blocked once a payment exists.
         if (Receipt.HasPayments())
         {
-            await CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("Receipt_CancelPayments").ToString()).ShowDialog(this);
+            await CreateWindow<Alert>().WithMessage(this.FindResource("Receipt_CancelPayments").ToString()).ShowDialog(this);
             return;
         }
 
-        if (await CreateWindow<Platform.GUI.Messages.Confirm>().WithMessage(this.FindResource("Receipt_ConfirmCancel").ToString()).ShowDialog<bool>(this))
+        if (await CreateWindow<Confirm>().WithMessage(this.FindResource("Receipt_ConfirmCancel").ToString()).ShowDialog<bool>(this))
         {
             Receipt.Cancel();
             HandleReceiptUpdate();
@@ -2809,7 +2809,7 @@ public class MainWindow: WindowHelper
                 }).Start();
 
                 // Display an alert message (actually do this to prevent returning to the start-screen before the beep has been played)
-                await CreateWindow<Platform.GUI.Messages.Message>().WithMessage(this.FindResource("Receipt_SignatureRequired").ToString()).ShowDialog(this);
+                await CreateWindow<Message>().WithMessage(this.FindResource("Receipt_SignatureRequired").ToString()).ShowDialog(this);
 
                 // Open the cash drawer
                 await OpenDrawer(true);
@@ -2899,7 +2899,7 @@ public class MainWindow: WindowHelper
                     // For sure not an existing receipt
                     Dispatcher.UIThread.InvokeAsync(() =>
                     {
-                        CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(this.FindResource("Receipt_NotFound").ToString()).ShowDialog(this);
+                        CreateWindow<Alert>().WithMessage(this.FindResource("Receipt_NotFound").ToString()).ShowDialog(this);
                     });
 
                     return;
@@ -2922,7 +2922,7 @@ public class MainWindow: WindowHelper
             {
                 await Dispatcher.UIThread.InvokeAsync(async () =>
                 {
-                    await CreateWindow<Platform.GUI.Messages.Alert>().WithException(Exception).ShowDialog(this);
+                    await CreateWindow<Alert>().WithException(Exception).ShowDialog(this);
                 });
             }
         }).Start();
