@@ -2699,10 +2699,10 @@ public class MainWindow: WindowHelper
                 CustomerDisplays.UpdateCustomerDisplay(Rule.rule_description ?? "", "", this.FindResource("Receipt_Subtotal").ToString(), Currencies.Format(Receipt.GetOrder().order_totals.total_remaining.GetValueOrDefault()));
                 break;
             default:
-                string Line2First = Rule.rule_description ?? "";
-                string Line2Second = Currencies.Format(Rule.rule_nett.GetValueOrDefault());
+                string Line1 = Rule.rule_description ?? "";
+                string Amount1 = Currencies.Format(Rule.rule_nett.GetValueOrDefault());
 
-                CustomerDisplays.UpdateCustomerDisplay(Line2First, Line2Second, this.FindResource("Receipt_Subtotal").ToString(), Currencies.Format(Receipt.GetOrder().order_totals.total_remaining.GetValueOrDefault()));
+                CustomerDisplays.UpdateCustomerDisplay(Line1, Amount1, this.FindResource("Receipt_Subtotal").ToString(), Currencies.Format(Receipt.GetOrder().order_totals.total_remaining.GetValueOrDefault()));
                 break;
         }
     }
