@@ -79,15 +79,15 @@ public class SettingsWindow : WindowHelper
 	public SettingsWindow()
 	{
 		AvaloniaXamlLoader.Load(this);
-		LastDatabaseSync = ((WindowHelper)this).FindElement<TextBlock>("LastSyncText");
-		Hardware = ((WindowHelper)this).FindElement<DataGrid>("Hardware");
-		DeviceDescription = ((WindowHelper)this).FindElement<TextBox>("DeviceDescription");
-		Configuration = ((WindowHelper)this).FindElement<ComboBox>("Configuration");
-		SaleZone = ((WindowHelper)this).FindElement<ComboBox>("SaleZone");
-		StartOnBoot = ((WindowHelper)this).FindElement<ComboBox>("StartOnBoot");
-		Fullscreen = ((WindowHelper)this).FindElement<ComboBox>("Fullscreen");
-		OnScreenKeyboard = ((WindowHelper)this).FindElement<ComboBox>("OnScreenKeyboard");
-		DarkMode = ((WindowHelper)this).FindElement<ComboBox>("DarkMode");
+		LastDatabaseSync = FindElement<TextBlock>("LastSyncText");
+		Hardware = FindElement<DataGrid>("Hardware");
+		DeviceDescription = FindElement<TextBox>("DeviceDescription");
+		Configuration = FindElement<ComboBox>("Configuration");
+		SaleZone = FindElement<ComboBox>("SaleZone");
+		StartOnBoot = FindElement<ComboBox>("StartOnBoot");
+		Fullscreen = FindElement<ComboBox>("Fullscreen");
+		OnScreenKeyboard = FindElement<ComboBox>("OnScreenKeyboard");
+		DarkMode = FindElement<ComboBox>("DarkMode");
 		LoadConfigurations();
 		LoadSaleZones();
 		UpdateLastDatabaseSyncTimestamp();
@@ -98,12 +98,12 @@ public class SettingsWindow : WindowHelper
 		ComboBoxHelper.SelectByItem(Configuration, CurrentSettings.ConfigurationId);
 		ComboBoxHelper.SelectByItem(SaleZone, CurrentSettings.SaleZoneId);
 		// Any stored value other than "Y" shows as "N", so the combo always has a matching tag.
-		ComboBoxHelper.SelectByTag(StartOnBoot, (object)((CurrentSettings.StartOnBoot == "Y") ? "Y" : "N"));
-		ComboBoxHelper.SelectByTag(Fullscreen, (object)((CurrentSettings.Fullscreen == "Y") ? "Y" : "N"));
-		ComboBoxHelper.SelectByTag(OnScreenKeyboard, (object)((CurrentSettings.OnScreenKeyBoard == "Y") ? "Y" : "N"));
+		ComboBoxHelper.SelectByTag(StartOnBoot, (CurrentSettings.StartOnBoot == "Y") ? "Y" : "N");
+		ComboBoxHelper.SelectByTag(Fullscreen, (CurrentSettings.Fullscreen == "Y") ? "Y" : "N");
+		ComboBoxHelper.SelectByTag(OnScreenKeyboard, (CurrentSettings.OnScreenKeyBoard == "Y") ? "Y" : "N");
 		// Only "AUTO" and "ON" are kept as stored; every other value is shown and later saved as
 		// "OFF".
-		ComboBoxHelper.SelectByTag(DarkMode, (object)((CurrentSettings.DarkMode == "AUTO" || CurrentSettings.DarkMode == "ON") ? CurrentSettings.DarkMode : "OFF"));
+		ComboBoxHelper.SelectByTag(DarkMode, (CurrentSettings.DarkMode == "AUTO" || CurrentSettings.DarkMode == "ON") ? CurrentSettings.DarkMode : "OFF");
 		CreateHardwareList();
 		// The Horeca panel stays hidden unless the device is configured and the module is
 		// available, and HorecaHosts is only assigned here.
@@ -119,8 +119,8 @@ public class SettingsWindow : WindowHelper
 	/// </summary>
 	public SettingsWindow Initial()
 	{
-		((WindowBase)this).Width = 980.0;
-		((WindowBase)this).Height = 700.0;
+		Width = 980.0;
+		Height = 700.0;
 		IsInitial = true;
 		return this;
 	}
@@ -129,7 +129,7 @@ public class SettingsWindow : WindowHelper
 	{
 		// The resource text holds a "{0}" placeholder that is replaced with the last sync time,
 		// parsed as "YYYY-MM-DD HH:mm:ss" and shown as "LL HH:mm:ss".
-		LastDatabaseSync.Text = ((object)ResourceNodeExtensions.FindResource((IResourceHost)(object)this, (object)"Settings_Database_LastSync")).ToString().Replace("{0}", new Moment.Moment(DatabaseSync.GetLastSyncTimestamp(), "YYYY-MM-DD HH:mm:ss").ToString("LL HH:mm:ss"));
+		LastDatabaseSync.Text = this.FindResource("Settings_Database_LastSync").ToString().Replace("{0}", new Moment.Moment(DatabaseSync.GetLastSyncTimestamp(), "YYYY-MM-DD HH:mm:ss").ToString("LL HH:mm:ss"));
 	}
 
 	public async void SyncDatabase(object Sender, RoutedEventArgs EventArgs)
@@ -144,7 +144,7 @@ public class SettingsWindow : WindowHelper
 
 	public async void ForceSyncDatabase(object Sender, RoutedEventArgs EventArgs)
 	{
-		if (await ((WindowHelper)WindowHelper.CreateWindow<Confirm>().WithMessage(((object)ResourceNodeExtensions.FindResource((IResourceHost)(object)this, (object)"Settings_Database_ForceSync_Confirm")).ToString())).ShowDialog<bool>((WindowHelper)this))
+		if (await WindowHelper.CreateWindow<Confirm>().WithMessage(this.FindResource("Settings_Database_ForceSync_Confirm").ToString()).ShowDialog<bool>(this))
 		{
 			await DatabaseSynchronisation.SyncDatabaseWithWindow(Force: true, this);
 			UpdateLastDatabaseSyncTimestamp();
@@ -171,12 +171,12 @@ public class SettingsWindow : WindowHelper
 	{
 		try
 		{
-			((ItemsControl)Configuration).ItemsSource = (IEnumerable)ComboBoxHelper.GenerateListFromResultset(CheckoutCore.POSConfigurations.FetchAvailableConfigurations(), "config_configId", "config_description", ((object)ResourceNodeExtensions.FindResource((IResourceHost)(object)this, (object)"Select")).ToString());
-			((SelectingItemsControl)Configuration).SelectedIndex = 0;
+			Configuration.ItemsSource = ComboBoxHelper.GenerateListFromResultset(CheckoutCore.POSConfigurations.FetchAvailableConfigurations(), "config_configId", "config_description", this.FindResource("Select").ToString());
+			Configuration.SelectedIndex = 0;
 		}
 		catch (Exception e)
 		{
-			((WindowHelper)WindowHelper.CreateWindow<Alert>().WithException(e)).ShowDialog((WindowHelper)this);
+			WindowHelper.CreateWindow<Alert>().WithException(e).ShowDialog(this);
 		}
 	}
 
@@ -184,39 +184,39 @@ public class SettingsWindow : WindowHelper
 	{
 		try
 		{
-			((ItemsControl)SaleZone).ItemsSource = (IEnumerable)ComboBoxHelper.GenerateListFromResultset(CheckoutCore.SaleZones.FetchSaleZones(), "zone_zoneId", "zone_description", ((object)ResourceNodeExtensions.FindResource((IResourceHost)(object)this, (object)"Select")).ToString());
-			((SelectingItemsControl)SaleZone).SelectedIndex = 0;
+			SaleZone.ItemsSource = ComboBoxHelper.GenerateListFromResultset(CheckoutCore.SaleZones.FetchSaleZones(), "zone_zoneId", "zone_description", this.FindResource("Select").ToString());
+			SaleZone.SelectedIndex = 0;
 		}
 		catch (Exception e)
 		{
-			((WindowHelper)WindowHelper.CreateWindow<Alert>().WithException(e)).ShowDialog((WindowHelper)this);
+			WindowHelper.CreateWindow<Alert>().WithException(e).ShowDialog(this);
 		}
 	}
 
 	private void CreateHardwareList()
 	{
 		// The list is a copy, so the extra "NEW" row is never added to CurrentSettings.Hardware.
-		List<HardwareDeviceObject> list = new List<HardwareDeviceObject>(CurrentSettings.Hardware);
+		List<HardwareDeviceObject> Devices = new List<HardwareDeviceObject>(CurrentSettings.Hardware);
 		// This trailing row with DeviceId "NEW" is how the grid offers adding a device;
 		// HandleEditHardware relies on that id.
-		list.Add(new HardwareDeviceObject
+		Devices.Add(new HardwareDeviceObject
 		{
 			DeviceId = "NEW",
-			DeviceType = ((object)ResourceNodeExtensions.FindResource((IResourceHost)(object)this, (object)"Tree_Add_New")).ToString()
+			DeviceType = this.FindResource("Tree_Add_New").ToString()
 		});
-		Hardware.ItemsSource = list;
+		Hardware.ItemsSource = Devices;
 	}
 
 	public async void Save(object Sender, RoutedEventArgs EventArgs)
 	{
 		CurrentSettings.DeviceDescription = DeviceDescription.Text;
 		// Id 0 stands for "nothing selected" and is rejected further down.
-		CurrentSettings.ConfigurationId = ((Configuration.ItemCount > 0) ? AvaloniaTools.Parsers.ParseInt((object)((ComboBoxItemPair)((SelectingItemsControl)Configuration).SelectedItem).Value) : 0);
-		CurrentSettings.SaleZoneId = ((SaleZone.ItemCount > 0) ? AvaloniaTools.Parsers.ParseInt((object)((ComboBoxItemPair)((SelectingItemsControl)SaleZone).SelectedItem).Value) : 0);
-		CurrentSettings.StartOnBoot = ((object)((Control)(ComboBoxItem)((SelectingItemsControl)StartOnBoot).SelectedItem).Tag).ToString();
-		CurrentSettings.Fullscreen = ((object)((Control)(ComboBoxItem)((SelectingItemsControl)Fullscreen).SelectedItem).Tag).ToString();
-		CurrentSettings.OnScreenKeyBoard = ((object)((Control)(ComboBoxItem)((SelectingItemsControl)OnScreenKeyboard).SelectedItem).Tag).ToString();
-		CurrentSettings.DarkMode = ((object)((Control)(ComboBoxItem)((SelectingItemsControl)DarkMode).SelectedItem).Tag).ToString();
+		CurrentSettings.ConfigurationId = ((Configuration.ItemCount > 0) ? Parsers.ParseInt(((ComboBoxItemPair)Configuration.SelectedItem).Value) : 0);
+		CurrentSettings.SaleZoneId = ((SaleZone.ItemCount > 0) ? Parsers.ParseInt(((ComboBoxItemPair)SaleZone.SelectedItem).Value) : 0);
+		CurrentSettings.StartOnBoot = ((ComboBoxItem)StartOnBoot.SelectedItem).Tag.ToString();
+		CurrentSettings.Fullscreen = ((ComboBoxItem)Fullscreen.SelectedItem).Tag.ToString();
+		CurrentSettings.OnScreenKeyBoard = ((ComboBoxItem)OnScreenKeyboard.SelectedItem).Tag.ToString();
+		CurrentSettings.DarkMode = ((ComboBoxItem)DarkMode.SelectedItem).Tag.ToString();
 		try
 		{
 			// The checks throw resource keys that the catch block resolves into the text shown in
@@ -225,13 +225,11 @@ public class SettingsWindow : WindowHelper
 			{
 				throw new Exception("Settings_POS_Exception_CheckoutName");
 			}
-			int configurationId = CurrentSettings.ConfigurationId;
-			if (configurationId == 0)
+			if (CurrentSettings.ConfigurationId == 0)
 			{
 				throw new Exception("Settings_POS_Exception_Configuration");
 			}
-			configurationId = CurrentSettings.SaleZoneId;
-			if (configurationId == 0)
+			if (CurrentSettings.SaleZoneId == 0)
 			{
 				throw new Exception("Settings_POS_Exception_SaleZone");
 			}
@@ -242,11 +240,11 @@ public class SettingsWindow : WindowHelper
 				await PlatformAPI.UpdateDeviceDescription(DeviceDescription.Text);
 			}
 			Platform.Settings.SaveSettings(CurrentSettings);
-			((Window)this).Close(true);
+			Close(true);
 		}
 		catch (Exception ex)
 		{
-			((WindowHelper)WindowHelper.CreateWindow<Alert>().WithMessage(((object)ResourceNodeExtensions.FindResource((IResourceHost)(object)this, (object)ex.Message) as string ?? ex.Message))).ShowDialog((WindowHelper)(object)this);
+			WindowHelper.CreateWindow<Alert>().WithMessage(this.FindResource(ex.Message) as string ?? ex.Message).ShowDialog(this);
 		}
 	}
 
@@ -258,22 +256,22 @@ public class SettingsWindow : WindowHelper
 			// application.
 			Environment.Exit(0);
 		}
-		((WindowHelper)this).Close((object)false);
+		Close(false);
 	}
 
 	public async void HandleEditHardware(object Sender, RoutedEventArgs Args)
 	{
-		HardwareDeviceObject hardwareDeviceObject = (HardwareDeviceObject)((DataGrid)Hardware).SelectedItem;
-		HardwareDeviceObject editedDevice;
-		if (!hardwareDeviceObject.DeviceId.Equals("NEW"))
+		HardwareDeviceObject SelectedDevice = (HardwareDeviceObject)Hardware.SelectedItem;
+		HardwareDeviceObject EditedDevice;
+		if (!SelectedDevice.DeviceId.Equals("NEW"))
 		{
-			editedDevice = await WindowHelper.CreateWindow<DeviceWindow>().AllDevices(CurrentSettings.Hardware).EditDevice(hardwareDeviceObject).ShowDialog<HardwareDeviceObject>((WindowHelper)this);
+			EditedDevice = await WindowHelper.CreateWindow<DeviceWindow>().AllDevices(CurrentSettings.Hardware).EditDevice(SelectedDevice).ShowDialog<HardwareDeviceObject>(this);
 		}
 		else
 		{
-			editedDevice = await WindowHelper.CreateWindow<DeviceWindow>().AllDevices(CurrentSettings.Hardware).ShowDialog<HardwareDeviceObject>((WindowHelper)this);
+			EditedDevice = await WindowHelper.CreateWindow<DeviceWindow>().AllDevices(CurrentSettings.Hardware).ShowDialog<HardwareDeviceObject>(this);
 		}
-		if (editedDevice == null)
+		if (EditedDevice == null)
 		{
 			return;
 		}
@@ -281,21 +279,21 @@ public class SettingsWindow : WindowHelper
 		// set; otherwise the device is appended as new.
 		for (int index = 0; index < CurrentSettings.Hardware.Count; index++)
 		{
-			if (CurrentSettings.Hardware[index].DeviceId.Equals(editedDevice.DeviceId))
+			if (CurrentSettings.Hardware[index].DeviceId.Equals(EditedDevice.DeviceId))
 			{
-				if (editedDevice.Deleted)
+				if (EditedDevice.Deleted)
 				{
 					CurrentSettings.Hardware.RemoveAt(index);
 				}
 				else
 				{
-					CurrentSettings.Hardware[index] = editedDevice;
+					CurrentSettings.Hardware[index] = EditedDevice;
 				}
 				CreateHardwareList();
 				return;
 			}
 		}
-		CurrentSettings.Hardware.Add(editedDevice);
+		CurrentSettings.Hardware.Add(EditedDevice);
 		CreateHardwareList();
 	}
 
@@ -303,7 +301,7 @@ public class SettingsWindow : WindowHelper
 	{
 		// While a sync runs the user may choose to wait; a true result from that dialog cancels
 		// the exit.
-		if (DatabaseSync.IsSyncing && await ((WindowHelper)WindowHelper.CreateWindow<AwaitDatabaseWindow>()).ShowDialog<bool>((WindowHelper)this))
+		if (DatabaseSync.IsSyncing && await WindowHelper.CreateWindow<AwaitDatabaseWindow>().ShowDialog<bool>(this))
 		{
 			return;
 		}
@@ -318,15 +316,15 @@ public class SettingsWindow : WindowHelper
 		// during start-up.
 		if (!(base.GetParentWindow() is Splash))
 		{
-			((WindowHelper)this).HandleOnScreenKeyboardInitialization(Sender, Args);
+			HandleOnScreenKeyboardInitialization(Sender, Args);
 		}
 	}
 
 	private void InitializeHoreca()
 	{
-		((Visual)((WindowHelper)this).FindElement<Border>("HorecaSettings")).IsVisible = true;
-		HorecaHosts = ((WindowHelper)this).FindElement<DataGrid>("HorecaHosts");
-		HorecaHostsDiscover = ((WindowHelper)this).FindElement<Button>("HorecaHostsDiscover");
+		FindElement<Border>("HorecaSettings").IsVisible = true;
+		HorecaHosts = FindElement<DataGrid>("HorecaHosts");
+		HorecaHostsDiscover = FindElement<Button>("HorecaHostsDiscover");
 		DiscoverHorecaHosts();
 	}
 
@@ -342,7 +340,7 @@ public class SettingsWindow : WindowHelper
 			}
 		};
 		HorecaHosts.ItemsSource = FoundHosts.ToArray();
-		((InputElement)HorecaHostsDiscover).IsEnabled = false;
+		HorecaHostsDiscover.IsEnabled = false;
 		HorecaHostDiscovery handler = delegate(object O, HostDiscoveryArgs Args)
 		{
 			// Discovery events can come from outside the UI thread, so the grid update is
@@ -378,7 +376,7 @@ public class SettingsWindow : WindowHelper
 		}
 		HorecaHosts.ItemsSource = FoundHosts.ToArray();
 		HorecaHosts.SelectedIndex = SelectedHostIndex;
-		((InputElement)HorecaHostsDiscover).IsEnabled = true;
+		HorecaHostsDiscover.IsEnabled = true;
 	}
 
 	private void HandleSelectedHostRecord(object Sender, SelectionChangedEventArgs Args)
@@ -401,18 +399,18 @@ public class SettingsWindow : WindowHelper
 		}
 		// An unregistered host is registered first and gets a database sync before its details
 		// window opens; a null result from registration cancels the whole step.
-		if (!((HostDiscoveryArgs)SelectedHost.HostDetails).Registered)
+		if (!SelectedHost.HostDetails.Registered)
 		{
-			if (await ((WindowHelper)WindowHelper.CreateWindow<RegisterHorecaHostWindow>().ForHost(SelectedHost.HostDetails)).ShowDialog<string>((WindowHelper)this) == null)
+			if (await WindowHelper.CreateWindow<RegisterHorecaHostWindow>().ForHost(SelectedHost.HostDetails).ShowDialog<string>(this) == null)
 			{
 				return;
 			}
 			// The list is refreshed in the background so the registered state shows up, while the
 			// sync dialog runs.
 			DiscoverHorecaHosts();
-			await ((WindowHelper)WindowHelper.CreateWindow<HorecaClient.GUI.DatabaseSyncWindow>().Sync(SelectedHost.HostDetails, true)).ShowDialog((WindowHelper)this);
+			await WindowHelper.CreateWindow<HorecaClient.GUI.DatabaseSyncWindow>().Sync(SelectedHost.HostDetails, true).ShowDialog(this);
 		}
-		if (await ((WindowHelper)WindowHelper.CreateWindow<HorecaHostDetailsWindow>().ForHost(SelectedHost.HostDetails)).ShowDialog<bool>((WindowHelper)this))
+		if (await WindowHelper.CreateWindow<HorecaHostDetailsWindow>().ForHost(SelectedHost.HostDetails).ShowDialog<bool>(this))
 		{
 			DiscoverHorecaHosts();
 		}
