@@ -23,7 +23,7 @@ public class Splash : WindowHelper
 	public Splash()
 	{
 		AvaloniaXamlLoader.Load(this);
-		((WindowHelper)this).FindElement<TextBlock>("AppVersion").Text = "v" + Assembly.GetExecutingAssembly().GetName().Version?.ToString();
+		FindElement<TextBlock>("AppVersion").Text = "v" + Assembly.GetExecutingAssembly().GetName().Version?.ToString();
 		Startup();
 	}
 
@@ -31,7 +31,7 @@ public class Splash : WindowHelper
 	{
 		// The one-second delay lets the splash screen appear before the start-up work begins.
 		await Task.Delay(1000);
-		Moment.Moment.SetLocale((Locale)new nl_NL());
+		Moment.Moment.SetLocale(new nl_NL());
 		new Sqlite("Frontoffice.db");
 		PlatformAPI.AppCredentials("YOUR_APP_ID", "YOUR_APP_SECRET");
 		Alert.NotifyCallAction = delegate
@@ -47,7 +47,7 @@ public class Splash : WindowHelper
 		Driver.AvailabilityCheck = (string Driver) => Driver != "IO_Drivers.EFTTerminals.CashKeeper" || PlatformAPI.ModuleAvailable("CashKeeper");
 		if (!PlatformAPI.DeviceConfigurated(true))
 		{
-			await ((WindowHelper)WindowHelper.CreateWindow<RegisterWindow>()).ShowDialog((WindowHelper)this);
+			await WindowHelper.CreateWindow<RegisterWindow>().ShowDialog(this);
 			// After registering, the local name is taken from the platform so that later settings
 			// show it.
 			Platform.Settings.UpdateDeviceDescription(PlatformAPI.DeviceDescription());
@@ -58,9 +58,9 @@ public class Splash : WindowHelper
 		}
 		// A configuration id of 0 means none has been chosen yet, so the initial settings dialog
 		// is required before the main window opens.
-		if (((object)AvaloniaTools.Parsers.ParseInt((object)Platform.Settings.FetchSettings().ConfigurationId)).Equals(0))
+		if (Parsers.ParseInt(Platform.Settings.FetchSettings().ConfigurationId).Equals(0))
 		{
-			await WindowHelper.CreateWindow<SettingsWindow>().Initial().ShowDialog((WindowHelper)this);
+			await WindowHelper.CreateWindow<SettingsWindow>().Initial().ShowDialog(this);
 		}
 		try
 		{
