@@ -13,7 +13,7 @@ namespace Frontoffice.GUI
     /// </summary>
     public partial class ReceiptDetailsWindow : ReceiptWindow
     {
-        private Frontoffice.GUI.Theme.ThemeReceipt ReceiptLines;
+        private ThemeReceipt ReceiptLines;
         private TextBlock ReceiptNumber;
         private TextBlock DateTime;
         private TextBlock Device;

@@ -33,9 +33,9 @@ namespace Frontoffice.GUI
     {
       AvaloniaXamlLoader.Load(this);
       InitializeButtons();
-      ReturnAmount = FindElement<TextBlock>("ReturnAmount") as TextBlock;
-      CloseCountDown = FindElement<TextBlock>("CloseCountDown") as TextBlock;
-      CloseButton = FindElement<Button>("CloseButton") as Button;
+      ReturnAmount = FindElement<TextBlock>("ReturnAmount");
+      CloseCountDown = FindElement<TextBlock>("CloseCountDown");
+      CloseButton = FindElement<Button>("CloseButton");
       // These are event subscriptions on CashDrawers; UnbindDrawerListener removes them, so it has
       // to run when the window closes or later drawer events still reach this window.
       CashDrawers.DrawerOpened += DrawerOpenedEventReceived;

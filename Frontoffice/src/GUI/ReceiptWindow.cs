@@ -40,10 +40,10 @@ namespace Frontoffice.GUI
     /// </summary>
     protected void InitializeButtons()
     {
-      PrintReceiptButton = FindElement<Button>("PrintReceipt") as Button;
-      ChangeCustomerButton = FindElement<Button>("ChangeCustomerButton") as Button;
-      PrintInvoiceButton = FindElement<Button>("PrintInvoiceButton") as Button;
-      MailInvoiceButton = FindElement<Button>("MailInvoiceButton") as Button;
+      PrintReceiptButton = FindElement<Button>("PrintReceipt");
+      ChangeCustomerButton = FindElement<Button>("ChangeCustomerButton");
+      PrintInvoiceButton = FindElement<Button>("PrintInvoiceButton");
+      MailInvoiceButton = FindElement<Button>("MailInvoiceButton");
       // With no document printer configured, printing an invoice cannot work, so its button is
       // hidden.
       if (DocumentPrinters.FetchDocumentPrinters().Length == 0)
@@ -106,7 +106,7 @@ namespace Frontoffice.GUI
       // The stored print count and the local copy are both bumped before parsing, so the printed
       // receipt shows the count for this print, for example null becomes 1 and 2 becomes 3.
       Receipts.UpdatePrintReceiptCount(Dataset.order_receiptNumber, Dataset.order_deviceId.GetValueOrDefault(), Dataset.order_timestamp);
-      Dataset.order_receiptPrints = Dataset.order_receiptPrints == null ? (Int32?)1 : Dataset.order_receiptPrints + 1;
+      Dataset.order_receiptPrints = Dataset.order_receiptPrints == null ? 1 : Dataset.order_receiptPrints + 1;
       Dataset TranslatedDataset = new Dataset(JObject.FromObject(Dataset));
       ReceiptParser Parser = new ReceiptParser(Dataset.order_receiptLayoutId.GetValueOrDefault(), Printer);
       Parser.Parse(TranslatedDataset);
