@@ -39,7 +39,7 @@ namespace Frontoffice.GUI
     private DataGrid Report;
     private Int32[] RequestSaleZoneIds;
     
-    public ReportWindow() : base()
+    public ReportWindow()
     {
       this.InitializeComponent();
       Report = this.FindElement<DataGrid>("Report");

@@ -20,7 +20,7 @@ namespace Frontoffice.GUI
     public DataGrid Results;
     public Button PrintSticker;
     
-    public SearchArticlesWindow() : base()
+    public SearchArticlesWindow()
     {
       this.InitializeComponent();
       Keywords = this.FindElement<TextBox>("Keywords");
@@ -28,19 +28,19 @@ namespace Frontoffice.GUI
       PrintSticker = this.FindElement<Button>("PrintSticker");
       // The sticker button shows only if at least one LABEL document and one sticker printer
       // exist.
-      PrintSticker.IsVisible = ((IDictionary<String, Object>[])Documents.FetchDocuments("LABEL").FetchAll()).Length > 0 && CheckoutCore.Hardware.Implementations.StickerPrinters.FetchStickerPrinters().Length > 0;
+      PrintSticker.IsVisible = Documents.FetchDocuments("LABEL").FetchAll().Length > 0 && CheckoutCore.Hardware.Implementations.StickerPrinters.FetchStickerPrinters().Length > 0;
       // Columns follow the configured priority order; the binding path is the configured column
       // name itself.
       foreach (POSConfigurationsSearchArticleColumnsDAO Column in MainWindow.Configuration.config_interfaceSearchArticleColumns.OrderBy(Column => Column.column_priority))
       {
         // Columns not listed below use the Empty converter.
-        IValueConverter Converter = new AvaloniaTools.Converters.Empty();
+        IValueConverter Converter = new Empty();
         switch (Column.column_column)
         {
           case "article_pricelevel":
           case "article_deposit":
           case "article_homeCopy":
-            Converter = new Frontoffice.Converters.Currency();
+            Converter = new Currency();
             break;
           case "article_vatPercentage":
             Converter = new Percentage();
@@ -69,7 +69,7 @@ namespace Frontoffice.GUI
     /// Runs on each key event, re-searching with the current keywords; a failure shows an alert and
     /// leaves the previous results.
     /// </summary>
-    public void UpdateArticleResult(Object Sender, global::Avalonia.Input.KeyEventArgs EventArgs = null)
+    public void UpdateArticleResult(Object Sender, Avalonia.Input.KeyEventArgs EventArgs = null)
     {
       try { Results.ItemsSource = Articles.SearchArticles(Keywords.Text, 1).FetchAll<ArticlesSimplifiedDAO>(); }
       catch (Exception Exception)

@@ -14,7 +14,7 @@ namespace Frontoffice.GUI
     private TextBox Keywords;
     public DataGrid Results;
     
-    public SearchDepositWindow() : base()
+    public SearchDepositWindow()
     {
       this.InitializeComponent();
       Keywords = this.FindElement<TextBox>("Keywords");
@@ -28,7 +28,7 @@ namespace Frontoffice.GUI
       Keywords.Focus();
     }
     
-    public void UpdateDepositResult(Object Sender, global::Avalonia.Input.KeyEventArgs EventArgs = null)
+    public void UpdateDepositResult(Object Sender, Avalonia.Input.KeyEventArgs EventArgs = null)
     {
       // Reruns the search on each key event; errors show an alert and keep the previous results.
       try { Results.ItemsSource = ArticleDeposits.SearchDeposit(Keywords.Text, true).FetchAll<ArticleDepositsDAO>(); }

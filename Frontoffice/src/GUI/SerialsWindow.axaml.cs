@@ -13,7 +13,7 @@ namespace Frontoffice.GUI
     private StackPanel SerialsLayer;
     private Int32 RequiredAmount;
     
-    public SerialsWindow() : base()
+    public SerialsWindow()
     {
       InitializeComponent();
       SerialsLayer = this.FindElement<StackPanel>("SerialsLayer");
@@ -43,7 +43,7 @@ namespace Frontoffice.GUI
     public void ContinueSerials(Object Sender, RoutedEventArgs Args)
     {
       // Build a verified list of Serials from the grid
-      global::System.Collections.Generic.List<String> Serials = new global::System.Collections.Generic.List<String>();
+      System.Collections.Generic.List<String> Serials = new System.Collections.Generic.List<String>();
       // Empty boxes are skipped, so only filled serials count toward RequiredAmount, in on-screen
       // order.
       foreach (OnScreenKeyBoardTextBox Box in SerialsLayer.GetVisualDescendants().OfType<OnScreenKeyBoardTextBox>())
