@@ -279,8 +279,8 @@ namespace Frontoffice.GUI
 			{
 				// Loose coins are multiplied by coin_value and rolls by coin_roll, the value of a
 				// whole roll. Example: 3 × 2.00 plus 1 roll × 50.00 gives 56.00.
-				double counting = (dcr.Counted * (double) dcr.Coin.coin_value) + (dcr.CountedRolls * (double) dcr.Coin.coin_roll);
-				double disposing = (dcr.Dispose * (double) dcr.Coin.coin_value) + (dcr.DisposeRolls * (double) dcr.Coin.coin_roll);
+				double counting = (dcr.Counted * dcr.Coin.coin_value) + (dcr.CountedRolls * dcr.Coin.coin_roll);
+				double disposing = (dcr.Dispose * dcr.Coin.coin_value) + (dcr.DisposeRolls * dcr.Coin.coin_roll);
 
 				total += counting;
 				total_dispose += disposing;
@@ -576,14 +576,14 @@ namespace Frontoffice.GUI
 		{
 			// The short delay lets layout settle after focus changes, so Extent and Viewport are
 			// current. The offset is then set on the UI thread.
-			new Thread(new ThreadStart(() => {
+			new Thread(() => {
 				Thread.Sleep(100);
 
-				Dispatcher.UIThread.InvokeAsync(new System.Action(() => {
+				Dispatcher.UIThread.InvokeAsync(() => {
 					ScrollViewer scrollViewer = FindElement<ScrollViewer>("MainScrollViewer");
-					scrollViewer.Offset = new Avalonia.Vector(scrollViewer.Offset.X, scrollViewer.Extent.Height - scrollViewer.Viewport.Height);
-				}), DispatcherPriority.Normal);
-			})).Start();
+					scrollViewer.Offset = new Vector(scrollViewer.Offset.X, scrollViewer.Extent.Height - scrollViewer.Viewport.Height);
+				}, DispatcherPriority.Normal);
+			}).Start();
 		}
 	}
 }

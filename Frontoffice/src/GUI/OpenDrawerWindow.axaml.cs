@@ -26,7 +26,7 @@ namespace Frontoffice.GUI
 
             // A background thread counts seconds so the UI thread is never blocked by the one
             // second sleep.
-            new System.Threading.Thread(() =>
+            new Thread(() =>
             {
                 int Seconds = 0;
 
