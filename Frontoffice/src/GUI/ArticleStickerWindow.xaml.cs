@@ -168,10 +168,10 @@ public class ArticleStickerWindow : WindowHelper
             string Query = "SELECT * FROM `ArticlesIdentifiers` WHERE `identifier_articleId` = ? AND `identifier_deleted` = 'N' LIMIT 1";
             Database.QueryParams QueryParams = new();
             QueryParams.Add(Article.article_articleId);
-            Database.ResultSet Weight = Database.Database.Query(Query, QueryParams).Fetch();
+            Database.ResultSet Identifier = Database.Database.Query(Query, QueryParams).Fetch();
             // Weight barcodes take the first 6 characters of the article's first live identifier;
             // no live identifier or one shorter than 6 characters makes this throw.
-            CopiedModel.article_barcode = Weight.GetString("identifier_identifier").Substring(0, 6);
+            CopiedModel.article_barcode = Identifier.GetString("identifier_identifier").Substring(0, 6);
 
             // The amount of kilos
             double Kilos = GetWeightAmount();
@@ -221,12 +221,12 @@ public class ArticleStickerWindow : WindowHelper
             string ProcessedXml = Parser.Render(Hash.FromAnonymousObject(GetPreparedArticle()));
 
             // Try to read the amount from the amount input
-            int Amount = AvaloniaTools.Parsers.ParseInt(this.Amount.Text);
+            int Amount = Parsers.ParseInt(this.Amount.Text);
 
             // Execute the print
             await Printer.GetPrinter().PrintSticker(ProcessedXml, Amount == 0 ? 1 : Amount);
         }
-        catch (System.Exception Exception)
+        catch (Exception Exception)
         {
             await WindowHelper.CreateWindow<Alert>().WithException(Exception).ShowDialog(this);
         }
@@ -320,7 +320,7 @@ public class ArticleStickerWindow : WindowHelper
     private double GetWeightAmount()
     {
         // The weight field is entered in grams; this returns kilos, e.g. "1250" gives 1.25.
-        return AvaloniaTools.Parsers.ParseDouble(Weight.Text ?? (object)0d) / 1000;
+        return Parsers.ParseDouble(Weight.Text ?? (object)0d) / 1000;
     }
 
     private void UpdateWeightLabel()
