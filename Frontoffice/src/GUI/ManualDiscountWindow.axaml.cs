@@ -204,13 +204,13 @@ namespace Frontoffice.GUI
         /// Create an double of the current input (which is purely amount)
         /// </summary>
         /// <returns></returns>
-        private double GetDiscountAmount() => CheckoutCore.Currencies.ParseCents(AvaloniaTools.Parsers.ParseInt(CurrentInput));
+        private double GetDiscountAmount() => CheckoutCore.Currencies.ParseCents(Parsers.ParseInt(CurrentInput));
 
         /// <summary>
         /// Create an double of the current input (which is a percentage)
         /// </summary>
         /// <returns></returns>
-        private double GetDiscountPercentage() => AvaloniaTools.Parsers.ParseDouble(CurrentInput);
+        private double GetDiscountPercentage() => Parsers.ParseDouble(CurrentInput);
 
         /// <summary>
         /// Handle pressed keys

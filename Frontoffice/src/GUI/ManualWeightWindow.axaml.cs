@@ -146,7 +146,7 @@ namespace Frontoffice.GUI
         /// Create an double of the current input (which is the weight in thousandths)
         /// </summary>
         /// <returns></returns>
-        private double GetWeightAmount() => AvaloniaTools.Parsers.ParseDouble(CurrentInput) / 1000;
+        private double GetWeightAmount() => Parsers.ParseDouble(CurrentInput) / 1000;
 
         /// <summary>
         /// Handle pressed keys

@@ -187,7 +187,7 @@ namespace Frontoffice.GUI
         public double GetOpenPriceAmount()
         {
             // Input is parsed as whole cents, so "1995" becomes 19.95.
-            return CheckoutCore.Currencies.ParseCents(AvaloniaTools.Parsers.ParseInt(CurrentInput));
+            return CheckoutCore.Currencies.ParseCents(Parsers.ParseInt(CurrentInput));
         }
 
         /// <summary>
