@@ -144,7 +144,7 @@ namespace Frontoffice.GUI
         private void AddTextToInput(string Text)
         {
             CurrentInput += Text;
-            UpdateOpenPriceAmount();
+            UpdateDiscountAmount();
         }
 
         /// <summary>
@@ -155,7 +155,7 @@ namespace Frontoffice.GUI
             if (CurrentInput.Length > 0)
             {
                 CurrentInput = CurrentInput.Substring(0, CurrentInput.Length - 1);
-                UpdateOpenPriceAmount();
+                UpdateDiscountAmount();
             }
         }
 
@@ -167,7 +167,7 @@ namespace Frontoffice.GUI
         private void ClearInput(object Sender, RoutedEventArgs Args)
         {
             CurrentInput = "";
-            UpdateOpenPriceAmount();
+            UpdateDiscountAmount();
         }
 
         /// <summary>
@@ -183,7 +183,7 @@ namespace Frontoffice.GUI
         /// <summary>
         /// Update the discount textbox
         /// </summary>
-        private void UpdateOpenPriceAmount()
+        private void UpdateDiscountAmount()
         {
             // The percentage is taken as typed, so 1, 5 gives 15 %; on a base of 20.00 the new
             // price shows 17.00.
