@@ -128,7 +128,7 @@ public partial class RelationWindow : WindowHelper
 		return Border;
 	}
 
-	Avalonia.Controls.Primitives.TemplatedControl GenerateInputElement(string Field, bool VATViesCheck)
+	TemplatedControl GenerateInputElement(string Field, bool VATViesCheck)
 	{
 		// Each field binds two-way to the property of Relation with the same name, found through
 		// the window as ancestor, so the field names must match the property names.
@@ -215,13 +215,13 @@ public partial class RelationWindow : WindowHelper
 	/// Enter starts a lookup once. Every other key clears the flag so that the next Enter or focus
 	/// loss runs it again.
 	/// </summary>
-	public void DetectLookupRelation(Object Sender, Avalonia.Input.KeyEventArgs Args) {
+	public void DetectLookupRelation(Object Sender, KeyEventArgs Args) {
 
 		var TextBox = Sender as RelationTextBox;
 
 		// This handler is also attached to VAT text boxes that are not recognition fields, so the
 		// cast only holds for RelationTextBox senders.
-		if(Args.Key == Avalonia.Input.Key.Enter && !TextBox.ExecutedLookup) {
+		if(Args.Key == Key.Enter && !TextBox.ExecutedLookup) {
 			DetectLookupRelation(Sender, (EventArgs) Args);
 			TextBox.ExecutedLookup = true;
 		} else TextBox.ExecutedLookup = false;
@@ -295,7 +295,7 @@ public partial class RelationWindow : WindowHelper
 			VIESVerificationCancellation = new CancellationTokenSource();
 			VIESVerificationCancellation.CancelAfter(10000); // 10 Seconds
 
-			var VIESData = (JObject) await PlatformAPI.Request("fetchVIESInformation", new Platform.APIParameters { Relation.relation_vat }, 10, VIESVerificationCancellation.Token);
+			var VIESData = (JObject) await PlatformAPI.Request("fetchVIESInformation", new APIParameters { Relation.relation_vat }, 10, VIESVerificationCancellation.Token);
 			// Clearing the source tells Save that no check is pending any more. If the request
 			// throws, this line is skipped and the source stays set.
 			VIESVerificationCancellation = null;
@@ -319,7 +319,7 @@ public partial class RelationWindow : WindowHelper
 			// Any failure, including the timeout, hides all VIES layers and asks whether to retry.
 			// A confirmed retry starts the whole check again from the reset.
 			UpdateViesLayer("NONE");
-			if(await CreateWindow<Platform.GUI.Messages.Confirm>().WithMessage(this.FindResource("Relation_VIES_Failure").ToString()).ShowDialog<bool>(this)) {
+			if(await CreateWindow<Confirm>().WithMessage(this.FindResource("Relation_VIES_Failure").ToString()).ShowDialog<bool>(this)) {
 				LookupVatNumber(); // REDO
 			}
 		}
@@ -385,7 +385,7 @@ public partial class RelationWindow : WindowHelper
 				case "address_countryId": return GetAddressCountries();
 			}
 		} catch (Exception Exception) {
-			CreateWindow<Platform.GUI.Messages.Alert>().WithException(Exception).ShowDialog(this);
+			CreateWindow<Alert>().WithException(Exception).ShowDialog(this);
 		}
 
 		// An unknown field or a failed item load gives an empty list, so the combo box is still
@@ -407,7 +407,7 @@ public partial class RelationWindow : WindowHelper
 	List<ComboBoxItemPair> GetRelationPriceLevels() {
 		// Price level names are taken from the property keys of the "pricelevels" object, for
 		// example key "2" gives "Pricelevel 2".
-		var PriceLevels = Platform.PlatformAPI.GetLocationInformation()["pricelevels"];
+		var PriceLevels = PlatformAPI.GetLocationInformation()["pricelevels"];
 		var Result = new List<ComboBoxItemPair>();
 		foreach(var Key in ((JObject) PriceLevels!).Properties().Select(P => P.Name).ToList()) {
 			Result.Add(new ComboBoxItemPair { Value = Key, Label = this.FindResource("Pricelevel")?.ToString() + " " + Key });
@@ -446,14 +446,14 @@ public partial class RelationWindow : WindowHelper
 			try {
 				// Fields whose property is null or missing throw here and keep their old text.
 				Element.Text = NP.Utilities.ReflectionUtils.GetPropValue(Relation, Element.Tag!.ToString()!, false)!.ToString();
-			} catch (System.Exception) { }
+			} catch (Exception) { }
 		}
 
 		// Update ComboBoxes
 		foreach(var Element in Descendants.OfType<ComboBox>()) {
 			try {
 				ComboBoxHelper.SelectByItem(Element, NP.Utilities.ReflectionUtils.GetPropValue(Relation, Element.Tag!.ToString()!, false)!.ToString());
-			} catch (System.Exception) { }
+			} catch (Exception) { }
 		}
 	}
 
@@ -530,7 +530,7 @@ public partial class RelationWindow : WindowHelper
 							+ new Moment(LastCheck, "YYYY-MM-DD").ToString("LL");
 					}
 				}
-			} catch (System.Exception) { }
+			} catch (Exception) { }
 		}
 	}
 
@@ -557,8 +557,8 @@ public partial class RelationWindow : WindowHelper
 			// its stored VIES fields.
 			LookupVatNumber();
 
-		} catch (System.Exception Exception) {
-			CreateWindow<Platform.GUI.Messages.Alert>().WithException(Exception).ShowDialog(this);
+		} catch (Exception Exception) {
+			CreateWindow<Alert>().WithException(Exception).ShowDialog(this);
 		}
 	}
 
@@ -585,7 +585,7 @@ public partial class RelationWindow : WindowHelper
 					var RequiredMessage = this.FindResource("Relation_RequiredException").ToString()
 						.Replace("%1", this.FindResource("Relation_Field_" + Field).ToString());
 					
-					CreateWindow<Platform.GUI.Messages.Alert>().WithMessage(RequiredMessage).ShowDialog(this);
+					CreateWindow<Alert>().WithMessage(RequiredMessage).ShowDialog(this);
 					return;
 				}
 			}
@@ -628,7 +628,7 @@ public partial class RelationWindow : WindowHelper
 					// The id returned by the server replaces the local one, so a new relation
 					// leaves this window with its server id.
 					Relation.relation_relationId = await PlatformAPI.Request("syncRelation",
-						new Platform.APIParameters { JObject.FromObject(Relation) });
+						new APIParameters { JObject.FromObject(Relation) });
 					
 					if(!SkipDatabaseSync) {
 						// The database sync runs on its own thread so the window can close without
@@ -636,7 +636,7 @@ public partial class RelationWindow : WindowHelper
 						new Thread(() => { DatabaseSynchronisation.SyncDatabase(false); }).Start();
 					}
 
-				} catch (System.Exception Exception) {
+				} catch (Exception Exception) {
 					await CreateWindow<Alert>()
 						.WithMessage(this.FindResource("Relation_Sync_Exception").ToString())
 						.WithException(Exception)
@@ -660,15 +660,15 @@ public partial class RelationWindow : WindowHelper
 		var Container = FindElement<ScrollViewer>("RelationForm");
 
 		var Descendants = Container.GetVisualDescendants();
-		var LookupFields = Descendants.OfType<Avalonia.Controls.Primitives.TemplatedControl>()
+		var LookupFields = Descendants.OfType<TemplatedControl>()
 			.Where(Control => Control.Tag != null && RelationElements.Contains(Control.Tag))
-			.ToList<Avalonia.Controls.Primitives.TemplatedControl>();
+			.ToList<TemplatedControl>();
 		
 		foreach(var Element in LookupFields) {
 			try {
 				// The field's parent column is hidden, so its label disappears along with it.
 				((Control)Element.Parent!).IsVisible = RelationMode.IsChecked ?? false;
-			} catch (System.Exception) {  }
+			} catch (Exception) {  }
 		}
 
 		// A card stays visible only while at least one of its tagged fields has a visible column.
@@ -676,9 +676,9 @@ public partial class RelationWindow : WindowHelper
 			.ToList<Border>();
 		foreach(var Element in GroupElements) {
 			try {
-				Element.IsVisible = Element.GetVisualDescendants().OfType<Avalonia.Controls.Primitives.TemplatedControl>()
+				Element.IsVisible = Element.GetVisualDescendants().OfType<TemplatedControl>()
 						.Where(Control => Control.Tag != null && ((Control)Control.Parent!).IsVisible).Count() > 0;
-			} catch (System.Exception) {  }
+			} catch (Exception) {  }
 		}
 	}
 
