@@ -317,7 +317,7 @@ namespace Frontoffice.GUI
                 DriverDetails? DriverDetails = (DriverDetails) Driver.SelectedItem;
                 Description.Text = DriverDetails != null ? DriverDetails.Label : "";
             }
-            catch (System.Exception)
+            catch (Exception)
             {
                 // ignored
             }
@@ -362,7 +362,7 @@ namespace Frontoffice.GUI
                     {
                         Value = DeviceObject.AdditionalFields[DriverField.Name];
                     }
-                    catch (System.Exception)
+                    catch (Exception)
                     {
                         // ignored
                     }
@@ -391,7 +391,7 @@ namespace Frontoffice.GUI
                     }
                 }
             }
-            catch (System.Exception)
+            catch (Exception)
             {
             }
         }
@@ -768,7 +768,7 @@ namespace Frontoffice.GUI
                 
                 Close(DeviceObject);
             }
-            catch (System.Exception e)
+            catch (Exception e)
             {
                 // The exception message is used as a resource key. Only the keys thrown above are
                 // shown as localized alerts; the dialog is not closed on failure.
