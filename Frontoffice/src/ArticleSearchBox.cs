@@ -69,7 +69,7 @@ namespace Frontoffice
             {
                 if (Current is WindowHelper Window)
                 {
-                    SearchWindow = WindowHelper.CreateWindow<GUI.SearchArticlesWindow>().WidthNoneButton();
+                    SearchWindow = WindowHelper.CreateWindow<GUI.SearchArticlesWindow>().WithNoneButton();
                     int? Dialog = await SearchWindow.ShowDialog<int?>(Window);
                     // Cleared before the result is applied so a later press can open a new dialog.
                     SearchWindow = null;

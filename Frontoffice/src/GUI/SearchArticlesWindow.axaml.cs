@@ -52,7 +52,7 @@ namespace Frontoffice.GUI
       }
     }
     
-    public SearchArticlesWindow WidthNoneButton()
+    public SearchArticlesWindow WithNoneButton()
     {
       this.FindElement<Button>("NoneButton").IsVisible = true;
       return this;
@@ -95,7 +95,7 @@ namespace Frontoffice.GUI
     }
     
     /// <summary>
-    /// Returns 0 for "no article", reachable only when WidthNoneButton made the button visible.
+    /// Returns 0 for "no article", reachable only when WithNoneButton made the button visible.
     /// </summary>
     private void SelectNone(Object Sender, RoutedEventArgs Args)
     {
